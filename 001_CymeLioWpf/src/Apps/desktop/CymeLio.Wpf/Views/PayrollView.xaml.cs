@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CymeLio.Wpf.Views;
+
+public partial class PayrollView
+{
+    public PayrollView()
+    {
+        InitializeComponent();
+    }
+}

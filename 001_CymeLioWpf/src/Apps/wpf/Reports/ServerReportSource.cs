@@ -1,0 +1,56 @@
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using CymeLio.Application;
+using CymeLio.Core.CashFlows; using CymeLio.Core.Folders; using CymeLio.Core.Models; using CymeLio.Core.PositionSalaries; using CymeLio.Core.Reports; using CymeLio.Core.Rules; using CymeLio.Core.Salaries; using CymeLio.Core.SalaryAdditions; using CymeLio.Core.SalaryAdvances; using CymeLio.Core.SalaryFunds; using CymeLio.Core.Transports; using CymeLio.Core.Users; using CymeLio.Core.WorkBonuses; using CymeLio.Core.WorkPunishments; using CymeLio.Core.WorkRewards; using CymeLio.Core.WorkTax;
+using Cash = CymeLio.Core.CashFlows.CashFlow; using CashRepo = CymeLio.Core.CashFlows.ICashFlowRepository; using Folder = CymeLio.Core.Folders.Folder; using FolderRepo = CymeLio.Core.Folders.IFolderRepository; using Addition = CymeLio.Core.SalaryAdditions.SalaryAddition; using AdditionRepo = CymeLio.Core.SalaryAdditions.ISalaryAdditionRepository; using Advance = CymeLio.Core.SalaryAdvances.SalaryAdvance; using AdvanceRepo = CymeLio.Core.SalaryAdvances.ISalaryAdvanceRepository; using Fund = CymeLio.Core.SalaryFunds.SalaryFund; using FundRepo = CymeLio.Core.SalaryFunds.ISalaryFundRepository; using Transport = CymeLio.Core.Transports.Transport; using TransportRepo = CymeLio.Core.Transports.ITransportRepository; using Bonus = CymeLio.Core.WorkBonuses.WorkBonus; using BonusRepo = CymeLio.Core.WorkBonuses.IWorkBonusRepository; using Punishment = CymeLio.Core.WorkPunishments.WorkPunishment; using PunishmentRepo = CymeLio.Core.WorkPunishments.IWorkPunishmentRepository; using Reward = CymeLio.Core.WorkRewards.WorkReward; using RewardRepo = CymeLio.Core.WorkRewards.IWorkRewardRepository; using Tax = CymeLio.Core.WorkTax.WorkTax; using TaxRepo = CymeLio.Core.WorkTax.IWorkTaxRepository;
+using CymeLio.Wpf.Sync;
+
+namespace CymeLio.Wpf.Reports;
+
+public sealed partial class ServerReportSource : IReportSource, IPreparedPayrollCache, IWorkUniformSource, IWorkPunishmentSource, IWorkAdvanceSource, IWorkTaxSource, IWorkSupportSource, IWorkBonusSource, IWorkRewardSource
+{
+    public async Task<Cache> EnsureWorkBonusMutationReleasedAsync(Cache saved, string path, CancellationToken ct, ReportOwner? expectedOwner = null)
+    {
+        WpfWorkBonusMutation request = saved.BonusMutation ?? throw new InvalidDataException("Thiếu yêu cầu tiền bonus đang chờ. Giữ dữ liệu để phục hồi.");
+        RequireBonusAccess(request.FactoryId, request.Id);
+        ReportOwner owner = expectedOwner ?? CurrentReportOwner;
+        if (request.DatabaseId != principal.DatabaseId || !ReportFactoryScope.Current(request.Scope, principal, factoryContext) || saved.Manifest?.BundleId.ToString("D") != request.BundleId) throw new PermissionException("Yêu cầu tiền bonus thuộc phiên dữ liệu khác. Giữ yêu cầu để xác minh đúng tài khoản và thiết bị.");
+        string requestHash = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(request, Json)));
+        ct.ThrowIfCancellationRequested(); RequireReportOwner(owner);
+        WpfWorkBonusResult result; try { result = await transport.SendAsync<WpfWorkBonusResult>("bonuses/change", request, ct); } catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { throw new InvalidOperationException("Chưa xác định kết quả tiền bonus. Yêu cầu đã được giữ; bấm Tải lại để xác minh, chưa nhập lại khoản này. " + ex.Message, ex); }
+        if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi. Yêu cầu tiền bonus được giữ để xác minh lại."); RequireBonusAccess(request.FactoryId, request.Id);
+        if (result.RequestId != request.RequestId || result.RequestHash != requestHash || result.DatabaseId != request.DatabaseId || result.Scope != request.Scope || (result.Accepted && (result.Bonus is not { } b || b.WorkerId != request.WorkerId || b.FactoryId != request.FactoryId || b.Date != request.Date || b.Price != request.Price || b.Note != request.Note || b.IsDone != 0 || b.Id <= 0 || (request.Id == 0 && b.CreatedByUserId != principal.User?.Id) || (request.Id > 0 && b.Id != request.Id) || result.IsDeleted != request.Id > 0 || result.ReleasedBundleId?.ToString("D") != request.BundleId)) || (!result.Accepted && (result.Bonus is not null || result.ReleasedBundleId is not null || result.IsDeleted))) throw new InvalidDataException("Phản hồi tiền bonus chưa khớp yêu cầu. Giữ yêu cầu để xác minh lại.");
+        Cache next = saved with { Phase = result.Accepted ? "Released" : "Complete", Payload = result.Accepted ? null : saved.Payload, BonusMutation = null }; await WriteAsync(path, next, ct, owner); if (!result.Accepted) throw new ValidationException(result.Message); return next;
+    }
+
+    public async Task<Cache> EnsureWorkPunishmentMutationReleasedAsync(Cache saved, string path, CancellationToken ct, ReportOwner? expectedOwner = null)
+    {
+        WpfWorkPunishmentMutation request = saved.PunishmentMutation ?? throw new InvalidDataException("Thiếu yêu cầu phạt vi phạm đang chờ. Giữ dữ liệu để phục hồi.");
+        RequirePunishmentAccess(request.FactoryId, request.Id);
+        ReportOwner owner = expectedOwner ?? CurrentReportOwner;
+        if (request.DatabaseId != principal.DatabaseId || !ReportFactoryScope.Current(request.Scope, principal, factoryContext) || saved.Manifest?.BundleId.ToString("D") != request.BundleId) throw new PermissionException("Yêu cầu phạt vi phạm thuộc phiên dữ liệu khác. Giữ yêu cầu để xác minh đúng tài khoản và thiết bị.");
+        string requestHash = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(request, Json)));
+        ct.ThrowIfCancellationRequested(); RequireReportOwner(owner);
+        WpfWorkPunishmentResult result; try { result = await transport.SendAsync<WpfWorkPunishmentResult>("punishments/change", request, ct); } catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { throw new InvalidOperationException("Chưa xác định kết quả phạt vi phạm. Yêu cầu đã được giữ; bấm Tải lại để xác minh, chưa nhập lại khoản này. " + ex.Message, ex); }
+        if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi. Yêu cầu phạt vi phạm được giữ để xác minh lại."); RequirePunishmentAccess(request.FactoryId, request.Id);
+        if (result.RequestId != request.RequestId || result.RequestHash != requestHash || result.DatabaseId != request.DatabaseId || result.Scope != request.Scope || (result.Accepted && (result.Punishment is not { } p || p.WorkerId != request.WorkerId || p.FactoryId != request.FactoryId || p.Date != request.Date || p.Price != request.Price || p.Note != request.Note || p.IsDone != 0 || p.Id <= 0 || (request.Id == 0 && p.CreatedByUserId != principal.User?.Id) || (request.Id > 0 && p.Id != request.Id) || result.IsDeleted != request.Id > 0 || result.ReleasedBundleId?.ToString("D") != request.BundleId)) || (!result.Accepted && (result.Punishment is not null || result.ReleasedBundleId is not null || result.IsDeleted))) throw new InvalidDataException("Phản hồi phạt vi phạm chưa khớp yêu cầu. Giữ yêu cầu để xác minh lại.");
+        Cache next = saved with { Phase = result.Accepted ? "Released" : "Complete", Payload = result.Accepted ? null : saved.Payload, PunishmentMutation = null }; await WriteAsync(path, next, ct, owner); if (!result.Accepted) throw new ValidationException(result.Message); return next;
+    }
+
+    public async Task<Cache> EnsureWorkRewardMutationReleasedAsync(Cache saved, string path, CancellationToken ct, ReportOwner? expectedOwner = null)
+    {
+        WpfWorkRewardMutation request = saved.RewardMutation ?? throw new InvalidDataException("Thiếu yêu cầu tiền thưởng đang chờ. Giữ dữ liệu để phục hồi.");
+        RequireRewardAccess(request.FactoryId, request.Id);
+        ReportOwner owner = expectedOwner ?? CurrentReportOwner;
+        if (request.DatabaseId != principal.DatabaseId || !ReportFactoryScope.Current(request.Scope, principal, factoryContext) || saved.Manifest?.BundleId.ToString("D") != request.BundleId) throw new PermissionException("Yêu cầu tiền thưởng thuộc phiên dữ liệu khác. Giữ yêu cầu để xác minh đúng tài khoản và thiết bị.");
+        string requestHash = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(request, Json)));
+        ct.ThrowIfCancellationRequested(); RequireReportOwner(owner);
+        WpfWorkRewardResult result; try { result = await transport.SendAsync<WpfWorkRewardResult>("rewards/change", request, ct); } catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { throw new InvalidOperationException("Chưa xác định kết quả tiền thưởng. Yêu cầu đã được giữ; bấm Tải lại để xác minh, chưa nhập lại khoản này. " + ex.Message, ex); }
+        if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi. Yêu cầu tiền thưởng được giữ để xác minh lại."); RequireRewardAccess(request.FactoryId, request.Id);
+        if (result.RequestId != request.RequestId || result.RequestHash != requestHash || result.DatabaseId != request.DatabaseId || result.Scope != request.Scope || (result.Accepted && (result.Reward is not { } reward || reward.WorkerId != request.WorkerId || reward.FactoryId != request.FactoryId || reward.Date != request.Date || reward.Price != request.Price || reward.Note != request.Note || reward.IsDone != 0 || reward.Id <= 0 || (request.Id == 0 && reward.CreatedByUserId != principal.User?.Id) || (request.Id > 0 && reward.Id != request.Id) || result.IsDeleted != request.Id > 0 || result.ReleasedBundleId?.ToString("D") != request.BundleId)) || (!result.Accepted && (result.Reward is not null || result.ReleasedBundleId is not null || result.IsDeleted))) throw new InvalidDataException("Phản hồi tiền thưởng chưa khớp yêu cầu. Giữ yêu cầu để xác minh lại.");
+        Cache next = saved with { Phase = result.Accepted ? "Released" : "Complete", Payload = result.Accepted ? null : saved.Payload, RewardMutation = null }; await WriteAsync(path, next, ct, owner); if (!result.Accepted) throw new ValidationException(result.Message); return next;
+    }
+}

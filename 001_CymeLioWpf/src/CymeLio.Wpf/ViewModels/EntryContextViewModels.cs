@@ -1,0 +1,3 @@
+namespace CymeLio.Wpf.ViewModels;
+
+public sealed record EntryContextField(string Label, string Value);

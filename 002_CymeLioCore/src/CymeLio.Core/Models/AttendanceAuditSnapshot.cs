@@ -1,0 +1,9 @@
+namespace CymeLio.Core.Models;
+
+public sealed record AttendanceAuditSnapshot(
+    WorkGroupData Group,
+    WorkData[] Receipts,
+    WorkDataDetail[] Details,
+    AttendanceAuditWorker[] Workers,
+    Part[] Departments,
+    Work[] Products);

@@ -1,0 +1,3 @@
+namespace CymeLio.Core.Rules;
+
+public sealed record FixedDepartment(string Kind, string Name, int Order);

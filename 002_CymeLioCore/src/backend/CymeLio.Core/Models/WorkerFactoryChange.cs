@@ -1,0 +1,3 @@
+namespace CymeLio.Core.Models;
+
+public sealed record WorkerFactoryChange(long FromFactoryId, long ToFactoryId, DateTime EffectiveAt);

@@ -1,0 +1,7 @@
+namespace CymeLio.Core.Navigation;
+
+public enum AppPlatform
+{
+    Mobile = 1,
+    Wpf = 2
+}

@@ -1,0 +1,6 @@
+namespace CymeLio.Core.Rules;
+
+public interface IVietnamClock
+{
+    DateTime Now { get; }
+}

@@ -1,0 +1,9 @@
+namespace CymeLio.Application;
+
+public enum CatalogKind
+{
+    Parts,
+    Machines,
+    Serials,
+    Works
+}

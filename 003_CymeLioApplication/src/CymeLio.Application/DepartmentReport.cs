@@ -1,0 +1,3 @@
+namespace CymeLio.Application;
+
+public sealed record DepartmentReport(long PartId, string PartName, decimal Total, int Entries, int Workers);

@@ -1,0 +1,8 @@
+using CymeLio.Core.Models;
+
+namespace CymeLio.Application;
+
+public interface IAttendanceTraceArchive
+{
+    Task<AttendanceTrace[]> ReadReceiptTracesAsync(long receiptId);
+}

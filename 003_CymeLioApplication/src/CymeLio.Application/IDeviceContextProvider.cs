@@ -1,0 +1,8 @@
+using CymeLio.Core.Models;
+
+namespace CymeLio.Application;
+
+public interface IDeviceContextProvider
+{
+    DeviceContext Get();
+}

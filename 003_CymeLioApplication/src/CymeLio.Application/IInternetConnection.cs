@@ -1,0 +1,6 @@
+namespace CymeLio.Application;
+
+public interface IInternetConnection
+{
+    Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+using CymeLio.Core.Models;
+
+namespace CymeLio.Application;
+
+public interface IPerformanceWriter
+{
+    Task WriteAsync(DataLoadTiming timing);
+}

@@ -1,0 +1,7 @@
+namespace CymeLio.Application;
+
+public interface IRememberedSessionStore
+{
+    Task<RememberedSession?> ReadAsync();
+    Task SaveAsync(RememberedSession session);
+}

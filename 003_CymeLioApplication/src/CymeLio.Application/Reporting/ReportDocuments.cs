@@ -1,0 +1,8 @@
+using System.Security;
+using CymeLio.Core.Rules;
+
+namespace CymeLio.Application.Reporting;
+
+public enum ExportColumnKind { Text, Number, Money, Rate, Date, DateTime }
+
+public sealed record ExportColumn(string Header, ExportColumnKind Kind = ExportColumnKind.Text);

@@ -1,0 +1,37 @@
+using System;
+
+namespace CymeLio.Application;
+
+public sealed record WpfWorkAdvance(
+    long Id,
+    long WorkerId,
+    long FactoryId,
+    DateOnly Date,
+    long Price,
+    string Note,
+    int IsDone,
+    long CreatedByUserId,
+    DateTimeOffset CreatedDateTime);
+
+public sealed record WpfWorkAdvanceMutation(
+    Guid RequestId,
+    Guid DatabaseId,
+    string BundleId,
+    string Scope,
+    long WorkerId,
+    long FactoryId,
+    DateOnly Date,
+    long Price,
+    string Note,
+    long Id = 0);
+
+public sealed record WpfWorkAdvanceResult(
+    Guid RequestId,
+    string RequestHash,
+    Guid DatabaseId,
+    string Scope,
+    bool Accepted,
+    string Message,
+    WpfWorkAdvance? Advance,
+    bool IsDeleted,
+    Guid? ReleasedBundleId);

@@ -1,0 +1,3 @@
+namespace CymeLio.Tracking.Contracts;
+
+public sealed record TrackingQueueStatus(long Pending, long Quarantined, DateTime? OldestPendingAt, long PendingDeliveryReports = 0);

@@ -1,0 +1,9 @@
+using System.Text.Json.Serialization;
+using CymeLio.Core.Models;
+using System.Security.Cryptography;
+namespace CymeLio.Tracking.Contracts;
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(ClientAuditBatch))]
+[JsonSerializable(typeof(ClientAuditReceipt))]
+[JsonSerializable(typeof(ClientAuditPage))]
+public partial class ClientAuditJson : JsonSerializerContext;

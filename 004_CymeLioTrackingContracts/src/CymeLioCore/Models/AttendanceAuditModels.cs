@@ -1,0 +1,11 @@
+using CymeLio.Core.Models;
+namespace CymeLio.Core.Models;
+public sealed record AttendanceAuditWorker(long Id,string Code,string FullName);
+public sealed record AttendanceAuditDetailRecord(long Id,long ReceiptId,string ReceiptCode,string Code,string FullName,decimal SumTime,byte WorkStatus);
+public sealed record AttendanceAuditDataRecord(long Id,string Code,string Name,string ProductCode,string ProductName,byte Status,int WorkCount,decimal ItemTotal,decimal Total);
+public sealed record AttendanceAuditReceiptGroup(long GroupId,string GroupCode,string CreatedBy,DateTime CreatedDate,string UpdatedBy,DateTime? UpdatedDate,byte CreateForm,string? Description,IReadOnlyList<AttendanceAuditDataRecord> Records,IReadOnlyList<AttendanceAuditDetailRecord> Details);
+public sealed record AttendanceAuditSnapshot(WorkGroupData? Group,WorkData[] Receipts,WorkDataDetail[] Details,AttendanceAuditWorker[] Workers,Part[] Departments,Work[] Products);
+public sealed record AttendanceAuditData(string Summary,AttendanceAuditSnapshot Before,AttendanceAuditSnapshot After);
+public sealed record AttendanceAuditEntry(long Id,string Action,string Operation,string Module,string ResourceType,string ResourceIdentifier,string ResourceName,bool IsSuccess,string ApplicationUser,string IpAddress,string? Reason,string? ErrorMessage,DateTime UtcCreatedAt,byte Status,string Data);
+public sealed record AttendanceAuditLog(MonthlyReport<AttendanceAuditEntry> Entries,int TotalNew,int Participants);
+public sealed record AttendanceAuditRecord(long GroupId,string GroupCode,DateTime Date,Department Department,int Participants,decimal Total,int New,string ReceiptCodes,string? Reason);

@@ -1,0 +1,10 @@
+using System.Security.Cryptography;
+using System.Text.Json.Serialization;
+
+namespace CymeLio.Tracking.Contracts;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(ClientAuditBatch))]
+[JsonSerializable(typeof(ClientAuditReceipt))]
+[JsonSerializable(typeof(ClientAuditPage))]
+public partial class ClientAuditJson : JsonSerializerContext;

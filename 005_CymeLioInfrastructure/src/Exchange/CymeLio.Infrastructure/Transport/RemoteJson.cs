@@ -1,0 +1,17 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using CymeLio.Application;
+
+namespace CymeLio.Infrastructure.Transport;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(RemoteCall))]
+[JsonSerializable(typeof(RemoteReply))]
+[JsonSerializable(typeof(RemoteLogin))]
+[JsonSerializable(typeof(RemoteAccess))]
+[JsonSerializable(typeof(ProductLotDirectory))]
+[JsonSerializable(typeof(CatalogKind))]
+[JsonSerializable(typeof(CatalogInput))]
+[JsonSerializable(typeof(AttendanceSavedLine))]
+[JsonSerializable(typeof(AttendanceSavedLine[]))]
+public partial class RemoteJson : JsonSerializerContext;

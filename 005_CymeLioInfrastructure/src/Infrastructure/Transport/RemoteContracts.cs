@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+using CymeLio.Application;
+using CymeLio.Core.Models;
+
+namespace CymeLio.Infrastructure.Transport;
+
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(RemoteCall))]
+[JsonSerializable(typeof(RemoteReply))]
+[JsonSerializable(typeof(RemoteLogin))]
+[JsonSerializable(typeof(RemoteAccess))]
+[JsonSerializable(typeof(ProductLotDirectory))]
+public partial class RemoteJson : JsonSerializerContext;

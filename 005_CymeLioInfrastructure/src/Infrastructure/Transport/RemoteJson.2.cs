@@ -1,0 +1,14 @@
+namespace CymeLio.Infrastructure.Transport;
+
+using System.Text.Json.Serialization;
+using CymeLio.Application;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(RemoteCall))]
+[JsonSerializable(typeof(RemoteReply))]
+[JsonSerializable(typeof(RemoteLogin))]
+[JsonSerializable(typeof(RemoteAccess))]
+[JsonSerializable(typeof(ProductLotDirectory))]
+public partial class RemoteJson : JsonSerializerContext
+{
+}

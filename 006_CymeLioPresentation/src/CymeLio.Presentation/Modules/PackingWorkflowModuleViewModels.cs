@@ -1,0 +1,14 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using CymeLio.Application;
+using CymeLio.Core.Attendance;
+using CymeLio.Core.Navigation;
+
+namespace CymeLio.Presentation.Modules;
+
+public enum PackingStep
+{
+    Machine,
+    Serial,
+    Entry
+}
