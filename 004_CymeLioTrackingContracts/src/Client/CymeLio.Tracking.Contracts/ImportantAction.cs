@@ -5,7 +5,6 @@ using CymeLio.Core.Models;
 
 namespace CymeLio.Tracking.Contracts;
 
-public sealed record ImportantAction(AuditEntry Entry, string Type, string Title, string Summary);
 
 public static class ImportantActionRules
 {

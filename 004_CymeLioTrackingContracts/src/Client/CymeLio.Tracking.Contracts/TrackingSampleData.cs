@@ -29,7 +29,6 @@ public static class DetailedTraceSample
     };
 }
 
-public sealed record ErrorAssessment(string Severity, string Impact, string Suspicion);
 
 public static class ErrorAssessmentRules
 {
