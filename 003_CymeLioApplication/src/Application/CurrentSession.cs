@@ -122,6 +122,7 @@ public sealed class CurrentSession
 
     private sealed record ActionContext(string Operation, string CorrelationId);
 
+    public CurrentSession(AppPlatform platform) { Platform = platform; ResetAccountAccess(); }
     public AppPlatform Platform { get; }
     public AppUser? User { get; private set; }
 

@@ -28,8 +28,8 @@ public sealed class ReportService(
                 "Đã kiểm tra quyền và phạm vi các phiếu xóa cùng giao dịch",
                 "Success");
             return affected.Length;
-        }, "{}", traceBuilder: trace,
-        traceFactory: (state, user, count) => trace.Capture(
+        }, "{}", trace: trace,
+        snapshot: (state, user, count) => trace.Capture(
             state, user, affected, $"{{\"deleted\":{count}}}"));
     }
 

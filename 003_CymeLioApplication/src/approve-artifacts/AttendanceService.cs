@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Collections.Frozen;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CymeLio.Core.Constants;
 
 namespace CymeLio.Application.Services;
 

@@ -7,5 +7,3 @@ public sealed record TableExportDocument(
     IReadOnlyList<IReadOnlyList<object?>> Rows,
     IReadOnlyList<KeyValuePair<string, string>> Metadata,
     IReadOnlyList<object?>? Totals = null);
-
-public enum ExportColumnKind { Text, Number, Money, Rate, Date, DateTime }

@@ -35,7 +35,7 @@ public static class AuditChanges
     private static bool Includes(string operation, params string[] prefixes)
         => operation.Length == 0 || prefixes.Any(p => operation.StartsWith(p + ".", StringComparison.Ordinal)) || operation.StartsWith("demo.", StringComparison.Ordinal);
 
-    public static (string Details, string Entity, long EntityId, string Action, string WorkerContext) Describe(JsonObject before, AppState state, string operation = "")
+    public static (string Details, string EntityType, long EntityId, string Action, string Description) Describe(JsonObject before, AppState state, string operation = "")
     {
         var after = Capture(state, operation); var changes = new JsonArray(); string entity = "", action = "update"; long id = 0;
         foreach (var collection in after)

@@ -165,8 +165,8 @@ public sealed class AttendanceService : ServiceBase
                 };
             },
             AuditInputs.Attendance(input),
-            traceBuilder: trace,
-            captureTrace: (state, user, result) => trace.Capture(state, user, result.WorkDataIds,
+            trace: trace,
+            snapshot: (state, user, result) => trace.Capture(state, user, result.WorkDataIds,
                 JsonSerializer.Serialize(result, AuditInputsJson.Readable.AttendanceResult)));
     }
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using CymeLio.Application.Services;
-using CymeLio.Core.Json;
 using CymeLio.Core.Models;
 
 namespace CymeLio.Application.Services;

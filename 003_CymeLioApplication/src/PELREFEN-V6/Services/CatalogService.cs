@@ -2,7 +2,6 @@ using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
-using CymeLio.Core.Services;
 
 namespace CymeLio.Application.Services;
 

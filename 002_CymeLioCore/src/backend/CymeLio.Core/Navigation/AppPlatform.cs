@@ -3,5 +3,7 @@ namespace CymeLio.Core.Navigation;
 public enum AppPlatform
 {
     Mobile = 1,
-    Wpf = 2
+    Wpf = 2,
+    AccessaX1 = Mobile, Web = Mobile,
+    Windows = Wpf, Desktop = Wpf, WinApp = Wpf, WpfX2 = Wpf, Avalonia = Wpf, Worker = Wpf, WebBrowserV2 = Wpf, Crm = Wpf
 }

@@ -23,5 +23,17 @@ public enum MenuId
     WorkImportChecking = 900,
     WorkImportResults = 950,
     DepartmentCatalog = 975,
-    ProductLots = 1000
+    ProductLots = 1000,
+    TaskList = 1050,
+    DryingAttendance = 1100,
+    DoNyLon66Matchup = 1150,
+    DoNyLay66Official = 1200,
+    Employees = Workers, WorkersAttendance = Workers, WorkEntry = Workers,
+    SortingAttendance = Sorting, RemovalAttendance = DayRemoval, NightRemovalAttendance = NightRemoval,
+    CuttingAttendance = Cutting, ColoringAttendance = Stamping, PackingAttendance = Packing, PackingFactory = Packing,
+    PackingLeave = TemporaryLeave, PackingGroups = Groups, ProductList = Parts, Works = Parts,
+    DepartmentList = DepartmentCatalog, MachineList = Machines, SerialList = Serials, ProductLot = ProductLots,
+    PayrollReport = Reports, WorkReport = Reports, AttendanceAdmin = Reports,
+    WorkImport = WorkImportCreate, WorkImportReceiptList = WorkImportList, WorkImportCheckingList = WorkImportResults,
+    UserManagement = Users, AuditLog = Users
 }

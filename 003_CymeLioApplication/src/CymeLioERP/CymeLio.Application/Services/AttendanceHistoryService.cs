@@ -158,7 +158,7 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
             "",
             0,
             trace,
-            commitTrace: (state, user, deleted) => trace.Capture(state, user, affected, $"{{\"deleted\":{deleted.Length}}}"));
+            snapshot: (state, user, deleted) => trace.Capture(state, user, affected, $"{{\"deleted\":{deleted.Length}}}"));
     }
 
     private static async Task<long[]> DeleteRemoteAsync(IRemoteAppStore remote, MenuId menu, long id, bool byGroup) =>

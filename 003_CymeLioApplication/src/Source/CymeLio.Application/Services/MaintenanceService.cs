@@ -14,7 +14,7 @@ public sealed class MaintenanceService(
         : ChangeAsync(Core.Navigation.MenuId.WorkEntry, "demo.create", "Tạo dữ liệu minh họa trên thiết bị",
         (state, _) =>
         {
-            Access.Require(state, Session, mutation: true);
+            Access.Require(state, Session);
             Require(state.Workers.Count == 0 && state.WorkData.Count == 0, "Chỉ tạo minh họa khi thiết bị chưa có công nhân và chấm công.");
             var parts = state.Parts.Where(item => item.IsActive).ToDictionary(item => item.Code);
             foreach (var code in new[] { "LB", "GBN", "GBD", "CB", "DB", "DG" })

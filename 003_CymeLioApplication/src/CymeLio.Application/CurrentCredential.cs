@@ -1,0 +1,3 @@
+namespace CymeLio.Application;
+
+public sealed record CurrentCredential(long UserId, string Password);

@@ -1,0 +1,3 @@
+namespace CymeLio.Application;
+
+public interface IDeviceProvisioningStore;
