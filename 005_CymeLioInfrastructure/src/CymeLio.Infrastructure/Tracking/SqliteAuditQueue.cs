@@ -152,7 +152,7 @@ public sealed class SqliteAuditQueue : IDisposable
         {
             if (after is not null && string.CompareOrdinal(name, after.FileName) < 0) continue;
             var rows = await Existing(name).ExportPageAsync(after?.FileName == name ? after.Sequence : 0L).ConfigureAwait(false);
-            if (rows.Length > 0) return rows.Select(row => new AuditExportRow(new(name, row.Sequence), row.RawJson)).ToArray();
+            if (rows.Length > 0) return rows.Select(row => new AuditExportRow(new(name, row.Id), row.Payload)).ToArray();
         }
         return Array.Empty<AuditExportRow>();
     });

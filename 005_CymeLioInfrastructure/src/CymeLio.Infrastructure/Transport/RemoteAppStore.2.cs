@@ -12,5 +12,5 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
     private sealed record WarehouseResultWire(long Id, long FactoryId, DateOnly BusinessDate, long CreatedByUserId, long? ApprovedByUserId, long? DeletedByUserId,
         string CreatedByName, string ApprovedByName, DateTimeOffset CreatedDateTime, DateTimeOffset? ApprovedDateTime, int? Status, int? IsDeleted,
         string Code, WarehouseLineWire[] Lines, ImportRowWire[] Result);
-    private sealed record WarehouseLineWire(long WorkId, string Code, string Name, string Number);
+    private sealed partial record WarehouseLineWire(long WorkId, string Code, string Name, string Number);
 }

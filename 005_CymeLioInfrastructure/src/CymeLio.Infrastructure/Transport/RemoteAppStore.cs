@@ -45,7 +45,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
         _accountWatch?.Dispose();
         _accountWatch = null;
         if (_monitorAccounts && _token is not null && _session.User is not null)
-            _session.SetAccountAccess(null, updateRequired: true);
+            _session.SetAccountAccess(null, unverified: true);
     }
 
     public void RecheckAccount()

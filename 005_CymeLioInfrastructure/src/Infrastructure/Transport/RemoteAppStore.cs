@@ -116,8 +116,8 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
             code, key, _deviceId, "wpf",
             Environment.GetEnvironmentVariable("CYMELIO_RELEASE_CHANNEL") ?? "production", version, version,
             challenge?.ActivationVersion, previous,
-            MachineName: meta?.DeviceName ?? Environment.MachineName,
-            OperatingSystem: meta?.OperatingSystem ?? Environment.OSVersion.Version.ToString());
+            DeviceName: meta?.DeviceName ?? Environment.MachineName,
+            OsVersion: meta?.OperatingSystem ?? Environment.OSVersion.Version.ToString());
         using var response = await _http.PostAsJsonAsync(
             "api/sync/device-login", request, DeviceJson);
         if (response.StatusCode == System.Net.HttpStatusCode.Conflict)

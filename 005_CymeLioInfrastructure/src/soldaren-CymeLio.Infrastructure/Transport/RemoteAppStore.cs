@@ -78,7 +78,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
         var origin = call.Menu;
         var sessionId = _session.ServerSessionId;
         var scope = ImportScope(factory);
-        void RequireOwner() => RequireEntryOwner(origin, factory, scope, sessionId);
+        void RequireOwner() => RequireWarehouseOwner(factory, scope, sessionId, origin);
         var workerId = _session.User?.Id;
         await _workImportGate.WaitAsync().ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         try

@@ -58,5 +58,6 @@ public enum ActionPermission
     WorkImportCheckingDelete = DeleteWorkImportChecking, PayrollReportPrint = PrintPayroll,
     TrieuHoiChamCong = DeleteAttendance, NgayNghiDayChamCong = DeleteAttendance7Days, HomDayDayChamCong = DeleteAttendance45Days,
     CreateSelfAttendance = CreateWpfAttendance, SelectLeaderAttendance = WpfReadOnlyCatalogs,
+    AttendanceCreate = CreateWpfAttendance, WorkImportConfirm = ConfirmWorkImport,
     FirstWinAppAction = PrintPayroll, LastWinAppAction = DeleteWorkReward
 }

@@ -5,5 +5,6 @@ public enum AppPlatform
     Mobile = 1,
     Wpf = 2,
     AccessaX1 = Mobile, Web = Mobile,
+    Android = Mobile, ManagementApp = Wpf,
     Windows = Wpf, Desktop = Wpf, WinApp = Wpf, WpfX2 = Wpf, Avalonia = Wpf, Worker = Wpf, WebBrowserV2 = Wpf, Crm = Wpf
 }

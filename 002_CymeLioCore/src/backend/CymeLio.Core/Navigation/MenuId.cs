@@ -35,5 +35,8 @@ public enum MenuId
     DepartmentList = DepartmentCatalog, MachineList = Machines, SerialList = Serials, ProductLot = ProductLots,
     PayrollReport = Reports, WorkReport = Reports, AttendanceAdmin = Reports,
     WorkImport = WorkImportCreate, WorkImportReceiptList = WorkImportList, WorkImportCheckingList = WorkImportResults,
+    ProductWorkImportInput = WorkImportCreate, Allocation = WorkImportCreate, WorkProductionSchedule = WorkImportChecking, CheckingProduction = WorkImportChecking,
+    CheckingAllocation = WorkImportList, AllDeviceProduction = WorkImportResults,
+    TachTiaCayKhac = Packing, DieuTraiCay = DayRemoval, DieuTraiCayPhanBon = NightRemoval, TienXayCaNhan = FlourHandling,
     UserManagement = Users, AuditLog = Users
 }

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using CymeLio.Tracking.Contracts;
-using CymeLio.Application.Abstractions.Tracking;
 
 namespace CymeLio.Infrastructure.Tracking;
 

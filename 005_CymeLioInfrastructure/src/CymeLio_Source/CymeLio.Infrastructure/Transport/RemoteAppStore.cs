@@ -127,7 +127,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
     {
         AttendanceInput input = call.Attendance!;
         Guid sessionId = _session.ServerSessionId;
-        string scope = input.WorkerGroupId is null
+        string scope = input.WorkerGroupId == 0
             ? "attendance.single" : "attendance.group";
         using HttpResponseMessage response = await SendCommandAsync(call);
         bool sameAttempt = response.Headers.TryGetValues(
@@ -149,10 +149,10 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
                 sessionId.ToString("D"), StringComparison.OrdinalIgnoreCase)
             || !sameAttempt
             || outcome is "rejected" or "superseded" || saved is null
-            || saved.Id <= 0 || saved.Date != input.Date
-            || saved.GroupId != (input.WorkerGroupId is long group ? group : 0)
-            || !saved.Memberships.Select(row => row.AssignmentId)
-                .Order().SequenceEqual(input.Members.Order()))
+            || saved.WorkDataIds.Length == 0 || saved.Date is null
+            || (saved.WorkGroupDataId > 0) != (input.WorkerGroupId > 0)
+            || !saved.WorkerIds
+                .Order().SequenceEqual(input.WorkerIds.Order()))
             throw new System.IO.IOException(
                 "Chưa xác định kết quả. Vui lòng mở lại ca rồi kiểm tra trước khi chốt tiếp.");
         if (sameAttempt && outcome is "committed")

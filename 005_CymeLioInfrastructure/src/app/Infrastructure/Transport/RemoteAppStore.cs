@@ -70,7 +70,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
                 && worker.Worker.Id == journal.Id && worker.Worker.FactoryId == journal.TargetFactoryId
                 && (worker.Worker.PartId <= 0
                     ? worker.DepartmentLinks is { } links
-                      && links.All(p => p.BusinessId == journal.Id && p.DepartmentId > 0)
+                      && links.All(p => p.WorkerId == journal.Id && p.PartId > 0)
                       && links.Where(p => p.IsActive).Select(p => p.PartId).Order().SequenceEqual(journal.Ids.Order())
                     : worker.Worker.DepartmentIds().SequenceEqual(journal.Ids)))
             {

@@ -28,7 +28,6 @@ public sealed partial class RemoteAppStore :
 {
     public Task SetEntryMemberWorkingAsync(RemoteCall call) => RunCommandVoidAsync(call);
     public Task<AttendanceResult> SubmitEntryAsync(RemoteCall call) => RunCommandAsync(call);
-    public IAuditWriter? CommandAudit { get; set; }
 
     private AuditEntry CreateCommandActivity(RemoteCall call)
     {
@@ -192,10 +191,10 @@ public sealed partial class RemoteAppStore :
     private void RequireImportOwner(long factoryId, string scope, Guid sessionId)
     {
         RequireAccount();
-        if (_session.Platform != AppPlatform.Android || _session.AccountBlocked ||
+        if (_session.Platform is not (AppPlatform.Android or AppPlatform.Wpf) || _session.AccountBlocked ||
             _session.DatabaseId == Guid.Empty || sessionId == Guid.Empty || sessionId != _session.ServerSessionId ||
             scope != ImportScope(factoryId) ||
-            !CymeLio.Application.Services.WorkImportService.CanCreateAt(_session.User, AppPlatform.Android, factoryId))
+            !CymeLio.Application.Services.WorkImportService.CanCreateAt(_session.User, _session.Platform, factoryId))
             throw new PermissionException("Phiên hoặc quyền tạo phiếu nhập kho tại xưởng đã thay đổi.");
     }
 
