@@ -1,11 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using CymeLio.Application.Abstractions.Persistence;
-using CymeLio.Core.Abstractions.Time;
-using CymeLio.Core.Domain;
-using CymeLio.Application.Contracts.Common;
-using CymeLio.Application.Contracts.Records;
-using CymeLio.Application.Abstractions.Report;
 
 namespace CymeLio.Presentation.Modules
 {

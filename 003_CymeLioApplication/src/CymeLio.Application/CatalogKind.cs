@@ -5,5 +5,8 @@ public enum CatalogKind
     Parts,
     Machines,
     Serials,
-    Works
+    Works,
+    Worker,
+    Factories,
+    Part = Parts, Machine = Machines, Serial = Serials, Work = Works
 }

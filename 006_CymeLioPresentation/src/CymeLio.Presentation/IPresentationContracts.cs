@@ -32,7 +32,16 @@ public enum PageKind
     WpfPermissions,
     ActionPermissions,
     SortingAttendance,
-    ProductLots
+    ProductLots,
+    KhoReport,
+    Account,
+    VersionUploads,
+    Backup,
+    Creation,
+    // Names the WPF shell (001) and the modules use for the pages above.
+    Worker = WorkerEdit, WorkerTransfer = WorkerEdit, CatalogEditor = CatalogEdit, Editor = CatalogEdit,
+    History = AttendanceHistory, Receipt = AttendanceHistoryDetail, AttendanceEdit = AttendanceHistoryDetail,
+    WorkerAttendanceSummary = AttendanceHistoryDetail, LeaveGroup = LeaveMembers
 }
 
 public interface IAppNavigator

@@ -42,7 +42,7 @@ public static class Access
     public static string PlatformDeniedMessage(AppPlatform platform) =>
         "Bạn không có quyền sử dụng trên " + (platform == AppPlatform.WpfX2 ? "WinApp" : "app Mobile");
 
-    public static bool Can(AppUser user, MenuId menu, AppPlatform platform = AppPlatform.AccessaX1, long? factoryId = null)
+    public static bool Can(this AppUser user, MenuId menu, AppPlatform platform = AppPlatform.AccessaX1, long? factoryId = null)
     {
         if (!CanUsePlatform(user, platform)) return false;
         if (menu == MenuId.UserManagement) return user.IsAdmin;
@@ -68,7 +68,7 @@ public static class Access
         return user.IsAdmin || user.DelegateIds.Contains(activeMenuPermission) || user.FactoryGrants.Any(g => g.PermissionIds.Contains(activeMenuPermission));
     }
 
-    public static bool CanPerform(AppUser user, ActionPermission action, AppPlatform platform = AppPlatform.AccessaX1, long? factoryId = null)
+    public static bool CanPerform(this AppUser user, ActionPermission action, AppPlatform platform = AppPlatform.AccessaX1, long? factoryId = null)
     {
         if (!CanUsePlatform(user, platform) || !Enum.IsDefined(action)) return false;
         if (action == ActionPermission.ApproveAttendance && platform != AppPlatform.AccessaX1) return false;

@@ -11,4 +11,4 @@ public interface IIconCanvas
     void Path(params IconSegment[] segments);
 }
 
-public enum IconPathVerb { Move, Line, Curve, Close }
+public enum IconPathVerb { Move, Line, Curve, Close, Cubic = Curve }

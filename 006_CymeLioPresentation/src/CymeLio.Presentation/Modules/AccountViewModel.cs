@@ -1,4 +1,3 @@
-using CymeLio.Application.Abstractions;
 using CymeLio.Application.Services;
 
 namespace CymeLio.Presentation.Modules;

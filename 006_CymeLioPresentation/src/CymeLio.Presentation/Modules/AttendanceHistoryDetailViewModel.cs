@@ -381,7 +381,7 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
         if (isWpf)
             CheckTraces(record, traces);
         _receiptFactory = record.FactoryId;
-        ConfigureFactories(state, _menu, factoryId: record.FactoryId);
+        ConfigureFactories(state, _menu, fixedId: record.FactoryId);
         var principal = state.Users.FirstOrDefault(item => item.Id == (Ui.Session.User?.Id));
         AttendanceDetailLine[] lines = isWpf && (state.WorkDataDetails.Count > 64 || state.Works.Count > 128)
             ? await Task.Run(() => BuildLines(state, _id), cancellation) : BuildLines(state, _id);

@@ -29,7 +29,7 @@ public sealed class MachinesViewModel : ViewModelBase
     public AsyncCommand AddCommand => Command(async () =>
     {
         if (!CanAdd) throw new ValidationException("Không tìm thấy bộ phận Cắt bánh đang sử dụng.");
-        await Ui.Navigation.OpenAsync(new PageRequest(PageKind.CatalogEdit, 0, MenuId.Machines, CatalogKind.Machine, ParentId: partId));
+        await Ui.Navigation.OpenAsync(new PageRequest(PageKind.CatalogEdit, 0, MenuId.Machines, CatalogKind.Machine, PartId: partId));
     });
 
     public override Task LoadAsync() => RunAsync(ReloadAsync);
@@ -56,7 +56,7 @@ public sealed class MachinesViewModel : ViewModelBase
             if (!rowsById.TryGetValue(machine.Id, out var row))
             {
                 var rowId = machine.Id;
-                row = new ListRow { Id = rowId, OpenCommand = Command(() => Ui.Navigation.OpenAsync(new PageRequest(PageKind.CatalogEdit, rowId, MenuId.Machines, CatalogKind.Machine, ParentId: partId))) };
+                row = new ListRow { Id = rowId, OpenCommand = Command(() => Ui.Navigation.OpenAsync(new PageRequest(PageKind.CatalogEdit, rowId, MenuId.Machines, CatalogKind.Machine, PartId: partId))) };
                 rowsById.Add(rowId, row);
             }
             row.Name = machine.Name;

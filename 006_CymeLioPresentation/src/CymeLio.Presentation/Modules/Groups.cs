@@ -1,4 +1,7 @@
 using System.Collections.ObjectModel;
+using CymeLio.Application.Services;
+using CymeLio.Core.Models;
+using CymeLio.Core.Navigation;
 
 namespace CymeLio.Presentation.Modules;
 

@@ -16,7 +16,7 @@ public sealed class ListRow : ObservableObject
     public string FactoryName => FactoryId switch { 1L => "Xưởng 1", 5L => "Xưởng 5", _ => "" };
     public string LockState { get => _lockState; set => Set(ref _lockState, value); }
     public string Unit { get => _unit; set => Set(ref _unit, value); }
-    public long Id { get; init; }
+    public long Id { get; set; }
     public int Index { get => _index; set => Set(ref _index, value); }
     public bool HasId => Id > 0;
     public string IdText => Display.RecordId(Id);

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CymeLio.Application;
-using CymeLio.Core.Attendance;
 using CymeLio.Core.Navigation;
 
 namespace CymeLio.Presentation.Modules;

@@ -390,7 +390,7 @@ public sealed class AttendanceHistoryViewModel : ViewModelBase
                     worker?.Initials ?? "?", r.AttendanceTime(), r.CreatedDateTime, creator?.FullName ?? "",
                     EquipmentText(machines.GetValueOrDefault(r.MachineId), serials.GetValueOrDefault(r.SerialId)),
                     WageAmounts.WholeDong(r.TotalPrice), r.Done, ReadModalCommand(() => Ui.Navigation.OpenAsync(new(PageKind.AttendanceEdit, r.Id,
-                        _menu, factory: r.FactoryId)), nameof(BuildRows)))
+                        _menu, FactoryId: r.FactoryId)), nameof(BuildRows)))
                 {
                     FactoryId = r.FactoryId, WorkerId = r.WorkerId, PartId = r.PartId, CreatorId = r.CreatedByUserId,
                     MachineId = r.MachineId, SerialId = r.SerialId, WorkGroupDataId = r.WorkGroupDataId, PayrollStatus = r.Status,

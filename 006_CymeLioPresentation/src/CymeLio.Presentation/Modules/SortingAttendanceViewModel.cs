@@ -102,11 +102,11 @@ public sealed class SortingAttendanceViewModel(
         if (Lines.Any(line => !_works.Any(work => work.Id == line.WorkId))) throw new ValidationException("Có sản phẩm đã ngừng sử dụng. Vui lòng chọn lại sản phẩm.");
         SetProducts(values.Keys, values);
         var calculation = AttendanceCalculator.Calculate(
-            Lines.Select(line => new QuantityLine(line.WorkId, line.Number, line.Price)).Where(line => line.Number > 0).ToArray());
+            Lines.Select(line => new QuantityLine(line.WorkId, line.Number, line.Price)).Where(line => line.Number > 0).ToArray(), 1);
         var confirmText = WorkerName + " · " + WorkerCode + "\nLựa bánh\nTổng số lượng: " + Display.Quantity(calculation.Quantity) + "\nTổng tiền: " + Display.Money(calculation.Total);
         if (!await Ui.Dialogs.ConfirmAsync("Xác nhận lưu chấm công", confirmText, "Lưu dữ liệu")) { _workflow.SaveCancelled(); return; }
         var quantities = Lines.Where(line => line.Number > 0).Select(line => new AttendanceQuantity(line.WorkId, line.Number)).ToArray();
-        var input = new AttendanceInput(MenuId.AttendanceSorting, [_workerId], 0, 0, 0, quantities) { SortingWorkIds = [.. _recentEdits.Union(quantities.Select(line => line.WorkId))] };
+        var input = new AttendanceInput(MenuId.AttendanceSorting, [_workerId], 0, 0, 0, quantities, "", "") { SortingWorkIds = [.. _recentEdits.Union(quantities.Select(line => line.WorkId))] };
         _workflow.SaveStarted();
         var result = await _service.SaveAsync(input);
         _workflow.Completed(result);
@@ -156,7 +156,7 @@ public sealed class SortingAttendanceViewModel(
         {
             var lines = Lines.Select(line => new QuantityLine(line.WorkId, line.Number, line.Price)).Where(line => line.Number > 0).ToArray();
             Quantity = Display.Quantity(lines.Sum(line => line.Number));
-            Total = lines.Length == 0 ? Display.Money(0m) : Display.Money(AttendanceCalculator.Calculate(lines).Total);
+            Total = lines.Length == 0 ? Display.Money(0m) : Display.Money(AttendanceCalculator.Calculate(lines, 1).Total);
         }
         catch (Exception exception) when (exception is ValidationException or OverflowException) { Total = "—"; Quantity = "—"; }
     }

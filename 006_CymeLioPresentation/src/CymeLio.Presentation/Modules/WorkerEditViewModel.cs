@@ -335,15 +335,15 @@ public sealed class WorkerEditViewModel : ViewModelBase
         _loaded = false;
         Changed(nameof(CanViewHistory));
         var session = Ui.Session;
+        var owner = new ClientDiagnosticContext(session, Ui.Device, FactoryId);
         AppState? state = null;
         if (_targetFactory is { } retainedDestination)
         {
-            if (!Ui.Session.MatchesOwner(session, Ui.Device)) return;
-            state = _state?.Clone();
+            if (!owner.MatchesOwner(session, Ui.Device)) return;
+            state = _state;
             if (state is not null)
             {
-                state.ClientDatabaseId = session.DatabaseId;
-                state.SetFactoryView(retainedDestination.Id, SelectedFactory.Id, Ui.Device.DeviceId, state.LocalUserId);
+                state.DatabaseId = session.DatabaseId;
                 if (!state.Factories.Any(item => item.Id == retainedDestination.Id))
                     state.Factories.Add(new Factory { Id = retainedDestination.Id, Name = retainedDestination.Name, IsActived = true });
                 var destinationPart = state.Parts.FirstOrDefault(item => item.Id == _targetMainDepartment
@@ -354,18 +354,18 @@ public sealed class WorkerEditViewModel : ViewModelBase
                     && destinationPart.ParentId == Draft.SubPartId ? Draft.SubPartId : 0;
             }
         }
-        state ??= await _service.LoadFormAsync(_id);
-        if (!Ui.Session.MatchesOwner(session, Ui.Device)) return;
-        _principal = state.AppUser;
-        var user = state.User ?? state.AppUser;
-        Ui.Session.SetPresentationUser(user);
+        state ??= await _service.LoadAsync();
+        if (!owner.MatchesOwner(session, Ui.Device)) return;
+        _principal = Access.Require(state, Ui.Session);
+        var user = _principal;
+        Ui.Session.SignIn(user);
         AssignmentFactories = user.IsAdmin && Ui.Session.Platform == AppPlatform.Wpf
             ? [.. state.Factories.Where(factory => factory.IsActived && factory.Id is 1 or 5)
                 .Select(factory => new PickerOption(factory.Id, factory.Name))]
             : [];
         PickerOption? currentFactory = AssignmentFactories
             .FirstOrDefault(factory => factory.Id == FactoryId)
-            ?? (user.IsAdmin ? new PickerOption(FactoryId, state.CurrentFactory?.Name ?? FactoryDisplayName) : null);
+            ?? (user.IsAdmin ? new PickerOption(FactoryId, state.Factories.FirstOrDefault(factory => factory.Id == FactoryId)?.Name ?? FactoryName) : null);
         SelectedFactory = currentFactory ?? throw new PermissionException("Bạn không có quyền sửa công nhân ở xưởng đang chọn.");
         if (_targetFactory is { } retainedDestinationOption)
         {
@@ -377,7 +377,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
             throw new PermissionException("Bạn không có quyền sửa công nhân ở xưởng đang chọn.");
         if (!_service.SupportsTransfers || _id <= 0) _targetFactory = null;
         var transfer = CanTransfer ? await _service.PendingTransferAsync(_id) : null;
-        if (!Ui.Session.MatchesOwner(session, Ui.Device)) return;
+        if (!owner.MatchesOwner(session, Ui.Device)) return;
         if (transfer is not null) SetTransferPending(true);
         _state = state;
         _initialState = state;
@@ -392,14 +392,14 @@ public sealed class WorkerEditViewModel : ViewModelBase
         if (_targetFactory is null)
         {
             Draft = found is null
-                ? new Worker { FactoryId = FactoryId, PartId = Ui.Session.Platform == AppPlatform.Wpf ? user.PartId : 0 }
+                ? new Worker { FactoryId = FactoryId }
                 : found with { };
             if (found is not null) { ((FactoryEntity)Draft).FactoryId = FactoryId; Draft.PartId = found.PartId; Draft.SubPartId = found.SubPartId; }
         }
         if (_targetFactory is not null) { _targetMainDepartment = 0; BuildDepartmentChoices(); }
         else Departments = Ui.Session.Platform == AppPlatform.Wpf
             ? [.. state.Parts.Where(part => part.IsActive && part.FactoryId == FactoryId).OrderBy(part => part.OrderNumber).ThenBy(part => part.Name).Select(part => new PickerOption(part.Id, part.Name))]
-            : [.. state.AssignedParts.Select(part => new PickerOption(part.Id, part.Name))];
+            : [.. state.Parts.Where(part => part.IsActive && part.FactoryId == FactoryId).Select(part => new PickerOption(part.Id, part.Name))];
         BuildSupportDepartmentChoices();
         IsActive = found?.IsActive ?? true;
         SexIndex = Draft.Sex;

@@ -57,7 +57,7 @@ public sealed class WorkersViewModel : ViewModelBase
     public AsyncCommand AddCommand => ReadCommand(async () =>
     {
         if (!CanAdd) throw new PermissionException("Bạn không có quyền thêm công nhân.");
-        await Ui.Navigation.OpenAsync(new(PageKind.WorkerEdit, MenuId: MenuId.Workers,
+        await Ui.Navigation.OpenAsync(new(PageKind.WorkerEdit, Menu: MenuId.Workers,
             FactoryId: FactoryId));
     });
 
@@ -85,7 +85,7 @@ public sealed class WorkersViewModel : ViewModelBase
 
     async Task RefreshAsync()
     {
-        using var allFactories = Ui.Session.UseFactory();
+        using var allFactories = Ui.Session.UseFactory(0);
         var state = await _service.LoadAsync(ReadObservations);
         _updating = true;
         try

@@ -77,8 +77,8 @@ public sealed record PresentationContext(
     CymeLio.Application.IAuditWriter? Audit = null)
 {
     public ITableExportService? TableExport { get; init; }
-    public IWorkerAttendanceDialogs? WorkerAttendanceDialogs { get; init; }
-    public IAttendanceCreationDialogs? AttendanceCreation { get; init; }
+    public IWorkerAttendanceDialogs? WorkerAttendanceDialogs { get; set; }
+    public IAttendanceCreationDialogs? AttendanceCreation { get; set; }
 
     public Action<Func<Task>>? QueueReadObservation { get; init; }
 }

@@ -13,7 +13,7 @@ public sealed class HomeViewModel : ViewModelBase
     public AsyncCommand OpenMenuCommand(MenuId menu,PageRequest request)=>Command(async()=>{if(CanOpen(menu))await Ui.Navigation.OpenAsync(request);});
     public override Task LoadAsync()=>RunAsync(async()=>{
         var state=await store.ReadAsync();
-        var current=Access.Require(state,Ui.Session,allowDisabled:false);
+        var current=Access.Require(state,Ui.Session);
         Ui.Session.SignIn(current);
         if(!MenuCatalog.All.Any(menu=>Access.Can(current,menu.Id,Ui.Session.Platform)))Error=Access.PlatformDeniedMessage(Ui.Session.Platform);
         Tiles.Clear();

@@ -59,5 +59,8 @@ public enum ActionPermission
     TrieuHoiChamCong = DeleteAttendance, NgayNghiDayChamCong = DeleteAttendance7Days, HomDayDayChamCong = DeleteAttendance45Days,
     CreateSelfAttendance = CreateWpfAttendance, SelectLeaderAttendance = WpfReadOnlyCatalogs,
     AttendanceCreate = CreateWpfAttendance, WorkImportConfirm = ConfirmWorkImport,
+    GenerateAttendance = CreateAttendance, AttendanceDelete = DeleteAttendance, AttendanceEditDate = EditAttendanceDate,
+    WorkerAdd = CreateWorker, WorkerUpdate = EditWorker, ProductAdd = CreateWork, ProductModify = EditWork, ProductStatus = DeleteWork,
+    AttendanceProductCreate = CreateWork, AttendanceProductEdit = EditWork, AttendanceProductDelete = DeleteWork, CatalogMachineActions = CreateWork,
     FirstWinAppAction = PrintPayroll, LastWinAppAction = DeleteWorkReward
 }

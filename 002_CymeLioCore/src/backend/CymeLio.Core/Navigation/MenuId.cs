@@ -38,5 +38,8 @@ public enum MenuId
     ProductWorkImportInput = WorkImportCreate, Allocation = WorkImportCreate, WorkProductionSchedule = WorkImportChecking, CheckingProduction = WorkImportChecking,
     CheckingAllocation = WorkImportList, AllDeviceProduction = WorkImportResults,
     TachTiaCayKhac = Packing, DieuTraiCay = DayRemoval, DieuTraiCayPhanBon = NightRemoval, TienXayCaNhan = FlourHandling,
+    AttendanceSorting = Sorting, ChamCongDongGoi = Packing, Packaging = Packing, StampingAttendance = Stamping, WorkerAttendance = Cutting,
+    Worker = Workers, WorkerReport = Reports, CatalogWork = Parts, Work = Parts, Catalogs = Parts, Main = Users, MachineDetail = Machines,
+    MobileApp = 1, WpfApp = 2, Attendance = 1250, Attendances = 1300, WorkerEdit = 1350, Settings = 1400, Admin = 1450,
     UserManagement = Users, AuditLog = Users
 }

@@ -1,5 +1,3 @@
-using CymeLio.Application.Collections;
-using CymeLio.Application.Reports;
 using CymeLio.Core.Navigation;
 
 namespace CymeLio.Presentation.Modules;

@@ -134,7 +134,7 @@ public sealed class PackingAttendanceViewModel : ViewModelBase
         var lines = EnteredQuantities();
         AttendanceCalculator.Calculate(lines, workerIds.Length);
         var input = new AttendanceInput(MenuId.ChamCongDongGoi, [], group.GroupId, machine.Id, serial.Id,
-            [.. lines.Select(line => new AttendanceQuantity(line.WorkId, line.Number))], WorkerIds: workerIds);
+            [.. lines.Select(line => new AttendanceQuantity(line.WorkId, line.Number))], "", "", ExpectedWorkerIds: workerIds);
         _workflow.SaveStarted();
         AttendanceResult result;
         try
