@@ -90,11 +90,13 @@ public sealed class UserService(IAppStore store, CurrentSession session, IVietna
             (state, _) =>
             {
                 RequireAdmin(state);
-                return state.Users.Single(item => item.Id == userId) with { DelegateIds = [.. menuIds.Where(id =>
+                var user = state.Users.Single(item => item.Id == userId);
+                user.DelegateIds = [.. menuIds.Where(id =>
                 {
                     var menu = PermissionCatalog.WpfMenus.FirstOrDefault(item => item.Id == id)?.Menu;
                     return MenuCatalog.SupportsFactory(menu ?? (MenuId)id, Session.ActiveFactoryId);
-                })] };
+                })];
+                return user;
             }, "{}", "users", userId);
         RefreshCurrentUser(saved);
         return saved with { Password = "", DelegateIds = [.. saved.DelegateIds] };
