@@ -1,9 +1,7 @@
 using System;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using CymeLio.Application.Client;
 using CymeLio.Presentation;
-using CymeLio.Presentation.ViewModels;
 using CymeLio.Wpf;
 
 namespace CymeLio.Wpf.Reports;

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using CymeLio.Application.Client;
 using CymeLio.Infrastructure.Transport;
 using CymeLio.Presentation;
 using CymeLio.Wpf;

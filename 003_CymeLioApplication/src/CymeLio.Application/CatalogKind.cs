@@ -8,5 +8,6 @@ public enum CatalogKind
     Works,
     Worker,
     Factories,
-    Part = Parts, Machine = Machines, Serial = Serials, Work = Works
+    Part = Parts, Machine = Machines, Serial = Serials, Work = Works,
+    Personnel = Works, Product = Works
 }

@@ -19,7 +19,6 @@ using CymeLio.Core.Navigation;
 using CymeLio.Wpf.Reports;
 using CymeLio.Wpf.Services;
 using CymeLio.Wpf.ViewModels;
-using CymeLio.Application.Work;
 using CymeLio.Core.Models;
 using CymeLio.Core.Rules;
 using CymeLio.Infrastructure.Storage;
@@ -104,7 +103,7 @@ public partial class App : System.Windows.Application
         {
             remoteStore.DeviceMetadata = deviceStore.Get();
             remoteStore.TransferJournal = new WindowsWorkerTransferJournal(Path.Combine(serverRoot, "worker-transfers"), 65536, "chuyển xưởng");
-            remoteStore.WorkImportJournal = new WindowsWorkerTransferJournal(Path.Combine(serverRoot, "work-import"), operation: "nhập kho");
+            remoteStore.WorkImportJournal = new WindowsWorkerTransferJournal(Path.Combine(serverRoot, "work-import"), requestName: "nhập kho");
         }
         var tracking = _tracking = new TrackingClient(Path.Combine(root, "tracking"),
             () => Task.FromResult(new TrackingConnection(
@@ -310,7 +309,7 @@ public partial class App : System.Windows.Application
                 {
                     if (_payrollSync != null) await _payrollSync.StopAsync();
                     using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-                    await _reportSource.ReleaseUnusedAsync(cancellationToken: timeout.Token);
+                    await _reportSource.ReleaseUnusedAsync(false, timeout.Token);
                 }).Wait(TimeSpan.FromSeconds(4));
             }
             catch (Exception) { }

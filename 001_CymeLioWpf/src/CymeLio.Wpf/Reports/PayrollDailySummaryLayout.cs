@@ -1,8 +1,6 @@
 using System.IO;
 using PdfSharp.Drawing;
-using CymeLio.Core.Common;
 using CymeLio.Presentation;
-using CymeLio.Presentation.Payroll;
 
 namespace CymeLio.Wpf.Reports;
 

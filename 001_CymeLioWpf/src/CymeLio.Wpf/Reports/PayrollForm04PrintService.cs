@@ -4,9 +4,6 @@ using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using CymeLio.Core.Models;
-using CymeLio.Presentation.Interactive;
-using CymeLio.Presentation.ViewModels;
-using CymeLio.Wpf.Workers;
 
 namespace CymeLio.Wpf.Reports;
 

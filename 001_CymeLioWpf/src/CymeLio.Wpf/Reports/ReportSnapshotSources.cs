@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CymeLio.Core;
 using CymeLio.Core.Models;
-using CymeLio.Shared;
 
 namespace CymeLio.Wpf.Reports;
 

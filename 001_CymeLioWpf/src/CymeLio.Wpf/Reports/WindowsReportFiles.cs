@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using CymeLio.Application;
 using CymeLio.Application.Services;
 using CymeLio.Core.Models;
-using CymeLio.Core.Privacy;
 using CymeLio.Core.Rules;
 using Navigation = CymeLio.Core.Navigation;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using CymeLio.Application;
 using CymeLio.Core;
 using CymeLio.Core.Models;
-using CymeLio.Domain;
 using CymeLio.Wpf.ViewModels;
 
 namespace CymeLio.Wpf.Services;

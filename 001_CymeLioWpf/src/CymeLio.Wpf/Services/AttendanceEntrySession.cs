@@ -8,14 +8,13 @@ using CymeLio.Core;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
-using CymeLio.Infrastructure.Localization;
 using CymeLio.Infrastructure.Transport;
 using CymeLio.Presentation;
 using CymeLio.Wpf.Reports;
 using CymeLio.Wpf.ViewModels;
-using App = CymeLio.Application;
 
 namespace CymeLio.Wpf.Services;
+using App = CymeLio.Application;
 
 /// <summary>Giám sát phiên còn cần nạp, kèm sản phẩm mặc định; lưu bảo mật theo người dùng và phiên.</summary>
 public sealed class AttendanceEntrySession : IAttendanceEntrySession

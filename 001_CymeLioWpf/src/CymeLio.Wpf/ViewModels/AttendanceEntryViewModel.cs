@@ -1,14 +1,10 @@
 using CymeLio.Application;
 using CymeLio.Application.Services;
-using CymeLio.Application.UseCases;
-using CymeLio.Core.Entities;
-using CymeLio.Core.Repositories;
 using CymeLio.Core.Rules;
 using CymeLio.Presentation;
 
 namespace CymeLio.Wpf.ViewModels;
 
-public enum EntryStep { Welcome, Review, Done }
 
 public sealed record EntryReview(AttendanceInput Input, AttendanceSavedLine[] Lines, string[] People, string Equipment, string[] Quantities, CostCalculation Cost)
 {

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using CymeLio.Application.Features.WorkerReports;
-using CymeLio.Core.Entities;
 
 namespace CymeLio.Wpf.ViewModels;
 

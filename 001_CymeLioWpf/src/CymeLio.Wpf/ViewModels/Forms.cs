@@ -1,14 +1,6 @@
-using CymeLio.Application.Exports;
-using CymeLio.Application.Navigation;
-using CymeLio.Application.Receipts;
-using CymeLio.Core.Configuration;
-using CymeLio.Core.Domain;
 using CymeLio.Core.Rules;
-using CymeLio.Core.Support;
-using CymeLio.Infrastructure.Queries;
 using CymeLio.Presentation;
 using CymeLio.Presentation.Modules;
-using CymeLio.Wpf.UiSupport;
 using WpfMessageBox = System.Windows.MessageBox;
 
 namespace CymeLio.Wpf.ViewModels;

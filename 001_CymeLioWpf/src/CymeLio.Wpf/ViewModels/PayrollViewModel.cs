@@ -8,12 +8,8 @@ using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
 using CymeLio.Presentation;
-using CymeLio.Wpf.Diagnostics;
 using CymeLio.Wpf.Reports;
 using CymeLio.Wpf.Services;
-using CymeLio.Wpf.Updates;
-using CymeLio.Wpf.Utilities;
-using CymeLio.Wpf.Warehouse;
 
 namespace CymeLio.Wpf.ViewModels;
 

@@ -37,7 +37,7 @@ public partial class SelectionWindow : CymeLio.Wpf.Controls.DialogWindow
     public SelectionWindow(
         string title,
         IReadOnlyList<SelectionOption> options,
-        int maximum,
+        int maximum = int.MaxValue,
         SelectionLayout layout = SelectionLayout.List)
     {
         _maximum = maximum;

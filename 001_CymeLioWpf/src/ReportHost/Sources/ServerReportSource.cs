@@ -1,7 +1,6 @@
 using CymeLio.Application;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
-using CymeLio.Presentation.Printing;
 using System.IO;
 using System.Text.Json;
 

@@ -1,8 +1,4 @@
-using CymeLio.Application.Features.PayrollBundles;
-using CymeLio.Application.Features.PayrollBundles.Extensions;
 using CymeLio.Core.Navigation;
-using CymeLio.Application.Exceptions;
-using CymeLio.Application.Features.PayrollBundles.PrintPdf;
 
 namespace CymeLio.Wpf.Reports;
 

@@ -9,8 +9,6 @@ using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
-using CymeLio.Infrastructure.Auth;
-using CymeLio.Infrastructure.Jobs;
 
 namespace CymeLio.Wpf.Reports;
 

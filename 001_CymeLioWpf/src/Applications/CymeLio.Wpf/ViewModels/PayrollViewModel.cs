@@ -1,6 +1,5 @@
 using System.IO;
 using CymeLio.Application.Services;
-using CymeLio.Core.Audit;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
 using CymeLio.Presentation;

@@ -12,7 +12,6 @@ using CymeLio.Core;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Models;
 using CymeLio.Presentation;
-using CymeLio.Wpf.Infrastructure;
 using CymeLio.Wpf.Reports;
 using CymeLio.Wpf.Views;
 

@@ -2,7 +2,6 @@ using CymeLio.Application;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
-using CymeLio.Core.Services;
 using CymeLio.Presentation;
 
 namespace CymeLio.Wpf.ViewModels;

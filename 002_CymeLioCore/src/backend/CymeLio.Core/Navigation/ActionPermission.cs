@@ -62,5 +62,18 @@ public enum ActionPermission
     GenerateAttendance = CreateAttendance, AttendanceDelete = DeleteAttendance, AttendanceEditDate = EditAttendanceDate,
     WorkerAdd = CreateWorker, WorkerUpdate = EditWorker, ProductAdd = CreateWork, ProductModify = EditWork, ProductStatus = DeleteWork,
     AttendanceProductCreate = CreateWork, AttendanceProductEdit = EditWork, AttendanceProductDelete = DeleteWork, CatalogMachineActions = CreateWork,
-    FirstWinAppAction = PrintPayroll, LastWinAppAction = DeleteWorkReward
+    FirstWinAppAction = PrintPayroll, LastWinAppAction = DeleteWorkReward,
+    // Names 001 uses for the payroll adjustments.
+    PayrollUniformCreate = CreateWorkUniform, PayrollUniformDelete = DeleteWorkUniform,
+    PayrollPunishmentCreate = CreateWorkPunishment, WorkPunishmentCreate = CreateWorkPunishment, PayrollPunishmentManage = CreateWorkPunishment,
+    PayrollPunishmentDelete = DeleteWorkPunishment, WorkPunishmentDelete = DeleteWorkPunishment,
+    PayrollAdvanceCreate = CreateWorkAdvance, WorkAdvanceCreate = CreateWorkAdvance, AdvanceCreate = CreateWorkAdvance,
+    PayrollWorkAdvanceCreate = CreateWorkAdvance, AppPayrollAdvanceChange = CreateWorkAdvance,
+    WorkAdvanceDelete = DeleteWorkAdvance, AdvanceDelete = DeleteWorkAdvance, AppPayrollAdvanceDelete = DeleteWorkAdvance,
+    PayrollTaxCreate = CreateWorkTax, WorkTaxCreate = CreateWorkTax, WorkTaxDelete = DeleteWorkTax,
+    PayrollSupportCreate = CreateWorkSupport, WorkSupportCreate = CreateWorkSupport, PayrollSupportWrite = CreateWorkSupport,
+    PayrollSupportDelete = DeleteWorkSupport, WorkSupportDelete = DeleteWorkSupport,
+    PayrollBonusCreate = CreateWorkBonus, WorkBonusCreate = CreateWorkBonus, WorkBonusDelete = DeleteWorkBonus, PayrollBonusChange = DeleteWorkBonus,
+    PayrollRewardCreate = CreateWorkReward, WorkRewardCreate = CreateWorkReward, PayrollRewardWrite = CreateWorkReward,
+    PayrollRewardDelete = DeleteWorkReward, WorkRewardDelete = DeleteWorkReward
 }

@@ -4,7 +4,6 @@ using CymeLio.Core;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
-using CymeLio.Infrastructure.Runtime;
 using CymeLio.Presentation;
 using CymeLio.Wpf.Reports;
 using CymeLio.Wpf.Services;
