@@ -182,5 +182,6 @@ public static class SyncEndpoints
         signedIn.MapGet("work-import/pending", Handler(sync.ImportPendingAsync));
         signedIn.MapGet("work-import/receipts/{id:long}", sync.ImportReceiptAsync);
         signedIn.MapPost("commands", Handler(sync.CommandAsync));
+        signedIn.MapDeviceAdmin(sync);
     }
 }

@@ -31,8 +31,9 @@ public sealed partial class SyncState
         var request = await context.Request.ReadFromJsonAsync<DeviceChallengeRequest>(JsonSerializerOptions.Web) ?? throw new JsonException();
         lock (Lock)
         {
-            var device = Devices.FirstOrDefault(d => d.Usable && d.Code == request.Code);
+            var device = Devices.FirstOrDefault(d => !d.IsDeleted && d.Code == request.Code);
             if (device is null) return Answer.Refuse(403, WrongCode);
+            if (!device.Usable) return Answer.Refuse(403, "Không có quyền truy cập phần mềm! Vui lòng liên hệ Admin.", ("X-Device-Revoked", "1"));
             if (device.Key is not null) return Answer.Refuse(409, "Mã kích hoạt đã được dùng trên một thiết bị khác. Vui lòng liên hệ Admin để đặt lại.");
             device.ActivationVersion = (device.ActivationVersion ?? 0) + 1;
             return Results.Json(new DeviceChallenge(device.ActivationVersion.Value));
