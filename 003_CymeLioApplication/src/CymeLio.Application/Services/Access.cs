@@ -72,7 +72,7 @@ public static class Access
     {
         if (!CanUsePlatform(user, platform) || !Enum.IsDefined(action)) return false;
         if (action == ActionPermission.ApproveAttendance && platform != AppPlatform.AccessaX1) return false;
-        var isWpfAttendanceAction = action is ActionPermission.CreateAttendance or ActionPermission.SelectLeaderAttendance or
+        var isWpfAttendanceAction = action is ActionPermission.SelectLeaderAttendance or
             ActionPermission.CreateSelfAttendance or ActionPermission.UpdateAttendance or ActionPermission.DeleteAttendance or
             ActionPermission.ExportAttendance;
         if (isWpfAttendanceAction && platform != AppPlatform.WpfX2) return false;

@@ -1,4 +1,5 @@
 using CymeLio.Application.Services;
+using CymeLio.Core.Navigation;
 
 namespace CymeLio.Presentation.Modules;
 
@@ -12,7 +13,7 @@ public sealed class LoginViewModel(AuthenticationService auth, PresentationConte
     public string Password { get => _password; set => Set(ref _password, value); }
     public string FullName { get => _fullName; set => Set(ref _fullName, value); }
     public bool Remember { get => _remember; set => Set(ref _remember, value); }
-    public bool UsesActivation => _auth.UsesServer;
+    public bool UsesActivation => _auth.UsesServer && Ui.Session.Platform == AppPlatform.Wpf; // device codes activate WinApp sessions only
     public string UserNameLabel => UsesActivation ? "Mã kích hoạt (6 ký tự)" : "Tên đăng nhập";
     public int UserNameLimit => UsesActivation ? 6 : 64;
     public bool IsSetup
