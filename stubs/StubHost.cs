@@ -183,5 +183,6 @@ public static class SyncEndpoints
         signedIn.MapGet("work-import/receipts/{id:long}", sync.ImportReceiptAsync);
         signedIn.MapPost("commands", Handler(sync.CommandAsync));
         signedIn.MapDeviceAdmin(sync);
+        signedIn.MapWpfReports(sync);
     }
 }
