@@ -137,6 +137,7 @@ public partial class App : System.Windows.Application
         {
             var journal = new PayrollJournal(Path.Combine(serverRoot, "payroll-journal"));
             var pdfStore = new PrintPdfStore(Path.Combine(serverRoot, "print-pdfs"));
+            PdfSharp.Fonts.GlobalFontSettings.FontResolver = new Reports.WindowsFontResolver();
             _pdfCleanupStop = new();
             _pdfCleanup = pdfStore.MaintainAsync(journal, _pdfCleanupStop.Token);
             var serverReports = _reportSource = new ServerReportSource(

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using CymeLio.Application;
 using CymeLio.Application.Services;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;

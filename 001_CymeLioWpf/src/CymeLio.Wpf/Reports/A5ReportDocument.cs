@@ -1,13 +1,12 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using WpfColor = System.Windows.Media.Color;
 
 namespace CymeLio.Wpf.Reports;
 
 /// <summary>
 /// Device-independent A5 report model, rendered to PDF through PdfSharp.
 /// </summary>
-public sealed record ReportTextRun(string Text, double X, double Y, double Size, bool Bold, string? Color = null);
+public sealed record ReportTextRun(string Text, double X, double Y, double Size, bool Bold = false, string? Color = null);
 public sealed record ReportRule(double X, double Y, double Width);
 public sealed record ReportFill(double X, double Y, double Width, double Height, string Color);
 

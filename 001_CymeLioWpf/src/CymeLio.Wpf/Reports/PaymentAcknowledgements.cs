@@ -8,4 +8,4 @@ using CymeLio.Core.Models;
 
 namespace CymeLio.Wpf.Reports;
 
-public enum PayrollPrintLayout { Detailed, DailySummary }
+public enum PayrollPrintLayout { Detailed, DailySummary, Individual = Detailed }

@@ -12,7 +12,7 @@ internal sealed class PayrollDailySummaryLayout : IDisposable
     private readonly A5ReportDocument _document;
     private readonly XGraphics _measure = XGraphics.CreateMeasureContext(new(1000, 1000), XGraphicsUnit.Point, XPageDirection.Downwards);
     private ReportPage _page = null!;
-    private double Inner => ReportPage.Width - 2 * Margin;
+    private double Inner => A5ReportDocument.Width - 2 * Margin;
 
     private PayrollDailySummaryLayout(PayrollSelection selection) => _document = new("Lương tổng hợp theo ngày · " + selection.Month);
 

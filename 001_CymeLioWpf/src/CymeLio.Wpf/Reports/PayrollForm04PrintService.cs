@@ -37,4 +37,8 @@ public sealed record PayrollPrintJob(
     PayrollCalculation Calculation,
     bool Ready,
     bool Acknowledged,
-    bool ConsumesCache = false);
+    bool ConsumesCache = false)
+{
+    public long? WorkerId { get; init; }
+    public PayrollPrintLayout PrintLayout { get; init; }
+}

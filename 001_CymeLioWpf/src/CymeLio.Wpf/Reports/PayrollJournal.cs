@@ -79,7 +79,7 @@ public sealed class PayrollJournal
             {WorkUniformIds=selection.FormatVersion>=3?requestUniforms:null,WorkPunishmentIds=selection.FormatVersion>=4?requestPunishments:null,WorkAdvanceIds=selection.FormatVersion>=5?requestAdvances:null,WorkTaxIds=selection.FormatVersion>=6?requestTaxes:null,WorkSupportIds=selection.FormatVersion>=7?requestSupports:null,WorkBonusIds=selection.FormatVersion>=8?requestBonuses:null,WorkRewardIds=selection.FormatVersion>=9?requestRewards:null,WorkContributionIds=selection.FormatVersion>=10?requestContributions:null,PrintedWorkerIds=selection.FormatVersion>=3?selection.PrintedWorkerIds:null};
             calculation.PartId=selection.FormatVersion<3?null:selection.PartId;
             bool noNewReceipts=requestReceipts.Length==0&&requestUniforms.Length==0&&requestPunishments.Length==0&&requestAdvances.Length==0&&requestTaxes.Length==0&&requestSupports.Length==0&&requestBonuses.Length==0&&requestRewards.Length==0&&requestContributions.Length==0;
-            var job=new PayrollPrintJob(id,summary,Path.GetFullPath(pdfPath),ArchivePath(selection.Scope,id),calculation,false,noNewReceipts,consumesCache);
+            var job=new PayrollPrintJob(id,summary,Path.GetFullPath(pdfPath),ArchivePath(selection.Scope,id),calculation,false,noNewReceipts,consumesCache){WorkerId=selection.WorkerId,PrintLayout=selection.PrintLayout};
             await WriteAsync(job,cancellationToken);
             // A job is first durable without a SHA. Only then generate and
             // verify the file, and durably record its hash and ready state.

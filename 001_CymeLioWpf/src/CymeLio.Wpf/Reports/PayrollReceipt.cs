@@ -49,3 +49,10 @@ public sealed record PayrollReceipt(
     /// </summary>
     public decimal RoundingDifference => Payable - Lines.Sum(line => line.Amount);
 }
+
+/// <summary>The values of <see cref="PayrollReceipt.Status"/>: a new receipt, or one already calculated into a payroll.</summary>
+public static class PayrollReceiptStatus
+{
+    public const int Draft = 0;
+    public const int Calculated = 1;
+}

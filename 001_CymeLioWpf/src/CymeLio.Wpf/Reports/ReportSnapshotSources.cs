@@ -16,6 +16,8 @@ public interface IWpfReportTransport
 public interface IReportSource
 {
     Task<PayrollSnapshot> LoadPayrollAsync(PayrollMonth month, CancellationToken cancellationToken);
+    Task<PayrollSnapshot> LoadPayrollAsync(PayrollMonth month, CancellationToken cancellationToken,
+        IProgress<(int Received, int Total)>? progress) => LoadPayrollAsync(month, cancellationToken);
     Task<ImportReport[]> LoadImportsAsync(DateOnly from, DateOnly to, CancellationToken cancellationToken);
     Task<ReconciliationReport[]> LoadReconciliationsAsync(DateOnly from, DateOnly to, CancellationToken cancellationToken);
     Task<PayrollAcknowledgement> CalculateAsync(PayrollCalculation request, CancellationToken cancellationToken);

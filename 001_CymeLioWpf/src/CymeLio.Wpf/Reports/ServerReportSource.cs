@@ -142,6 +142,54 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     public Task<PayrollSnapshot> LoadPayrollAsync(PayrollMonth month, CancellationToken cancellationToken) =>
         LoadPayrollAsync(month, cancellationToken, null);
 
+    public async Task<PayrollSnapshot> LoadPayrollAsync(PayrollMonth month, CancellationToken cancellationToken,
+        IProgress<(int Received, int Total)>? progress)
+    {
+        await _gate.WaitAsync(cancellationToken);
+        try
+        {
+            Require(MenuId.Payroll);
+            var owner = CurrentReportOwner;
+            var path = CachePath(month);
+            // A kept adjustment request is verified before the month is used again.
+            var saved = Read(path);
+            saved = saved?.Phase switch
+            {
+                "UniformPending" => await ResumeUniformAsync(path, saved, cancellationToken, owner),
+                "PunishmentPending" => await ResumePunishmentAsync(path, saved, cancellationToken, owner),
+                "AdvancePending" => await ResumeAdvanceAsync(path, saved, cancellationToken, owner),
+                "TaxPending" => await ResumeTaxAsync(path, saved, cancellationToken, owner),
+                "SupportPending" => await ResumeSupportAsync(path, saved, cancellationToken, owner),
+                "BonusPending" => await ResumeBonusAsync(path, saved, cancellationToken, owner),
+                "RewardPending" => await ResumeRewardAsync(path, saved, cancellationToken, owner),
+                _ => saved
+            };
+            if (saved is { Phase: "Complete", Request.FormatVersion: PayrollFormatVersion, Manifest: { } kept } && CanUse(kept))
+                return Map(saved);
+            var request = new WpfPrepareReport(Guid.NewGuid(), "payroll", month.Year, month.Month,
+                FormatVersion: PayrollFormatVersion) { AcceptCompressedPayroll = true };
+            var (manifest, payload) = await Download(request, cancellationToken, null, progress);
+            var cache = new Cache("Complete", request, manifest, payload);
+            var snapshot = Map(cache);
+            snapshot.Validate();
+            await WriteAsync(path, cache, cancellationToken, owner);
+            return snapshot;
+        }
+        finally { _gate.Release(); }
+    }
+
+    const int PayrollFormatVersion = 10;
+
+    // The pending adjustment helpers of the other pieces take their arguments in another order.
+    Task<Cache> ResumePunishmentAsync(string path, Cache saved, CancellationToken ct, ReportOwner? owner) =>
+        EnsureWorkPunishmentMutationReleasedAsync(saved, path, ct, owner);
+    Task<Cache> ResumeBonusAsync(string path, Cache saved, CancellationToken ct, ReportOwner? owner) =>
+        EnsureWorkBonusMutationReleasedAsync(saved, path, ct, owner);
+    Task<Cache> ResumeRewardAsync(string path, Cache saved, CancellationToken ct, ReportOwner? owner) =>
+        EnsureWorkRewardMutationReleasedAsync(saved, path, ct, owner);
+    Task<Cache> ResumeAdvanceAsync(string path, Cache saved, CancellationToken ct, ReportOwner? owner) =>
+        CompletePendingAdvanceAsync(saved, owner, ct, path);
+
     public async Task<ImportReport[]> LoadImportsAsync(DateOnly from, DateOnly to, CancellationToken cancellationToken)
     {
         if (Session.ActiveFactoryId == 0 && Session.DatabaseId != Guid.Empty)
@@ -301,23 +349,24 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         if (data.Year != cache.Request.Year || data.Month != cache.Request.Month)
             throw new InvalidDataException("Gói dữ liệu không đúng tháng.");
         return new PayrollSnapshot(manifest.BundleId.ToString("D"), manifest.Scope, new PayrollMonth(data.Year, data.Month),
-            data.LoadedAt, [.. data.Workers.Select(w => new ReportWorker(w.Id, w.Code, w.Name, w.Part))],
-            [.. data.Parts.Select(p => new ReportPart(p.Id, p.Code, p.Name))],
-            [.. data.Receipts.Select(r => new PayrollReceipt(r.Id, r.WorkerId, r.WorkerCode, r.WorkerName, r.PartName,
-                r.Issued, r.Cutoff, r.Source, r.Input, r.Earned, r.Deducted, r.Advance, r.Balance, r.PrintCount, r.Data))],
+            data.LoadedAt, [.. data.Workers.Select(w => new ReportWorker(w.Id, w.Code, w.Name, w.Active, w.PartIds) { FactoryIds = w.FactoryIds })],
+            [.. data.Parts.Select(p => new ReportPart(p.Id, p.Name))],
+            [.. data.Receipts.Select(r => new PayrollReceipt(r.Id, r.WorkerId, r.PartId, r.Department, r.RecordedAt, r.Amount, r.Status, r.GroupQuantity,
+                [.. r.Lines.Select(l => new PayrollLine(l.Id, l.ProductCode, l.ProductName, l.Quantity, l.UnitPrice, l.Amount))])
+            { FactoryId = r.FactoryId })],
             manifest.Fingerprint, manifest.SessionId, manifest.OfflineUntil, manifest.CanPrint)
         {
             FormatVersion = cache.Request.FormatVersion,
             FactoryId = manifest.FactoryId,
             DatabaseId = manifest.DatabaseId,
-            WorkUniforms = [.. (data.WorkUniforms ?? []).Select(u => new PayrollUniform(u.Id, u.WorkerId, u.WorkerCode, u.WorkerName, u.PartName, u.Type, u.Date, u.Quantity, u.UnitPrice, u.Total, u.Note))],
-            WorkPunishments = [.. (data.WorkPunishments ?? []).Select(p => new PayrollPunishment(p.Id, p.WorkerId, p.WorkerCode, p.WorkerName, p.PartName, p.Reason, p.Date, p.Amount, p.Note))],
-            WorkAdvances = [.. (data.WorkAdvances ?? []).Select(a => new PayrollAdvance(a.Id, a.WorkerId, a.WorkerCode, a.WorkerName, a.PartName, a.Type, a.Date, a.Amount, a.Note))],
-            WorkTaxes = [.. (data.WorkTaxes ?? []).Select(t => new PayrollTax(t.Id, t.WorkerId, t.WorkerCode, t.WorkerName, t.PartName, t.Kind, t.Reason, t.Date, t.Amount, t.Note))],
-            WorkSupports = [.. (data.WorkSupports ?? []).Select(s => new PayrollSupport(s.Id, s.WorkerId, s.WorkerCode, s.WorkerName, s.PartName, s.Type, s.Date, s.Amount, s.Note))],
-            WorkBonuses = [.. (data.WorkBonuses ?? []).Select(b => new PayrollBonus(b.Id, b.WorkerId, b.WorkerCode, b.WorkerName, b.PartName, b.Reason, b.Date, b.Amount, b.Note))],
-            WorkRewards = [.. (data.WorkRewards ?? []).Select(r => new PayrollReward(r.Id, r.WorkerId, r.WorkerCode, r.WorkerName, r.PartName, r.Reason, r.Date, r.Amount, r.Note))],
-            WorkContributions = [.. (data.WorkContributions ?? []).Select(c => new PayrollContribution(c.Id, c.WorkerId, c.WorkerCode, c.WorkerName, c.PartName, c.Date, c.Amount, c.Note))]
+            WorkUniforms = [.. (data.WorkUniforms ?? []).Select(u => new PayrollUniform(u.Id, u.WorkerId, u.FactoryId, u.Date, u.Price, u.Note, u.IsDone))],
+            WorkPunishments = [.. (data.WorkPunishments ?? []).Select(p => new PayrollPunishment(p.Id, p.WorkerId, p.FactoryId, p.Date, p.Price, p.Note, p.IsDone))],
+            WorkAdvances = [.. (data.WorkAdvances ?? []).Select(a => new PayrollAdvance(a.Id, a.WorkerId, a.FactoryId, a.Date, a.Price, a.Note, a.IsDone))],
+            WorkTaxes = [.. (data.WorkTaxes ?? []).Select(t => new PayrollTax(t.Id, t.WorkerId, t.FactoryId, t.Date, t.Price, t.Note, t.IsDone))],
+            WorkSupports = [.. (data.WorkSupports ?? []).Select(s => new PayrollSupport(s.Id, s.WorkerId, s.FactoryId, s.Date, s.Price, s.Note, s.IsDone))],
+            WorkBonuses = [.. (data.WorkBonuses ?? []).Select(b => new PayrollBonus(b.Id, b.WorkerId, b.FactoryId, b.Date, b.Price, b.Note, b.IsDone))],
+            WorkRewards = [.. (data.WorkRewards ?? []).Select(r => new PayrollReward(r.Id, r.WorkerId, r.FactoryId, r.Date, r.Price, r.Note, r.IsDone))],
+            WorkContributions = [.. (data.WorkContributions ?? []).Select(c => new PayrollContribution(c.Id, c.WorkerId, c.FactoryId, c.Date, c.Price, c.Kind, c.IsDone))]
         };
     }
 

@@ -25,6 +25,8 @@ public sealed class AttendanceEntryViewModel : ObservableObject
     private bool _loaded, _catalogReady, _busy, _closed, _dirty, _hasCheckpoint, _readingCatalog;
     private long _revision;
     private (long ProductId, int Index)? _quantityFocus;
+    // Changed() here means every property; the shared base fills in the caller's name instead.
+    private void Changed() => Changed("");
 
     public EntryChoice[] VisibleWorkerRows => ShowWorkerChoices ? VisibleChoices : VisibleMembers;
     public bool HasPages => _pageCount > 1;
@@ -107,7 +109,7 @@ public sealed class AttendanceEntryViewModel : ObservableObject
         })); ProductsCommand = new(() => ExecuteAsync(ChooseProductsAsync));
     }
     public string Title => $"Tạo chấm công {MenuCatalog.Get(_menu).Title}";
-    internal (long Factory, MenuId Menu, Guid Workflow, EntryStep Step) AuditContext => (_factory, _menu, Draft.Workflow, Step);
+    internal (long FactoryId, MenuId Menu, Guid SessionId, EntryStep Step) AuditContext => (_factory, _menu, Draft.Workflow, Step);
     internal string FactoryName => $"Xưởng {_factory}";
     internal string ExpectedDate => AttendanceCalendar.DefaultDate(_menu, _factory, _ui.Clock.Now).ToString("dd/MM/yyyy", Display.Vietnam);
     public string Scope => $"{FactoryName}   ·   Ngày chấm công dự kiến {ExpectedDate}";

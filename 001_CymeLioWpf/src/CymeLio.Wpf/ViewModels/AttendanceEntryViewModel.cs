@@ -53,6 +53,8 @@ public sealed class EntryChoice : ObservableObject
         CanToggleSelection = true;
     }
     public long Id => _id;
+    // Changed() here means every property; the shared base fills in the caller's name instead.
+    private void Changed() => Changed("");
     public string Name { get; private set; }
     public string Detail { get; private set; }
     bool _selected;

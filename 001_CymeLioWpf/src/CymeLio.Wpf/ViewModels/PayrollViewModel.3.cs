@@ -6,7 +6,7 @@ namespace CymeLio.Wpf.ViewModels;
 
 public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAccess
 {
-    public async Task RunPrintAsync(
+    public async Task PrintAsync(
         PayrollSelection? workerSelection,
         PayrollPrintLayout layout)
     {
@@ -62,8 +62,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
                 {
                     if (run != _printRun) return;
                     _progressText =
-                        $"Đã tạo {p.CompletedWorkers}/{p.TotalWorkers} công nhân"
-                        + $" · {Display.Money(p.Amount)}";
+                        $"Đã tạo {p.CompletedWorkers}/{p.TotalWorkers} công nhân";
                 });
                 var outcome = await pausable.StartOrResumeAsync(selected,
                     progress, CancellationToken.None);
@@ -82,10 +81,10 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
             {
                 var recovered = (await _journal.RecoverAsync(
                     selected.Scope)).LastOrDefault(j => j.ConsumesCache
-                    && j.Month == selected.Month
+                    && j.Summary.Month == selected.Month
                     && j.WorkerId == selected.WorkerId
                     && j.PrintLayout == selected.PrintLayout
-                    && j.Search.Trim() == selected.Search.Trim());
+                    && j.Summary.Search.Trim() == selected.Search.Trim());
                 if (recovered is not null)
                 {
                     _cacheConsumed = true;
@@ -134,7 +133,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         var (journal, valid) = await Task.Run(async () =>
         {
             var jobs = await _journal.RecoverAsync(scope);
-            return (jobs, !jobs.Any(j => !File.Exists(j.Path)));
+            return (jobs, !jobs.Any(j => !File.Exists(j.ArchivePath)));
         });
         if (!ReferenceEquals(snapshot, _snapshot)
             || Ui.Session.User?.Id != _ownerId

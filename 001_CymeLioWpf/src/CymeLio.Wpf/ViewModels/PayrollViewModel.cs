@@ -39,7 +39,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
                 .Concat(_selection.PartId is null ? detailSelection.WorkContributions.Select(u => u.FactoryCode) : [])
                 .Distinct().Order().ToArray();
             rows.Add(new PayrollWorkerRow(rows.Count + 1, worker, depts, receipts.Sum(r => r.Payable),
-                new AsyncCommand(() => OpenDetailAsync(CurrentWorkerSelection(worker.Id, detailSelection)))) { FactoryId = FactoryId,
+                new AsyncCommand(() => ShowDetailAsync(CurrentWorkerSelection(worker.Id, detailSelection)))) { FactoryId = FactoryId,
                 FactoryName = factories.Length == 0 ? "—" : string.Join(", ", factories),
                 UniformPrice = detailSelection.WorkUniforms.Sum(u => (decimal)u.Price),
                 PunishmentPrice = detailSelection.WorkPunishments.Sum(u => (decimal)u.Price),
@@ -125,7 +125,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         if (create) await _details.ShowAsync(new WorkUniformEditorViewModel(selection, Ui, _details, this), "Mua đồng phục");
         else await _details.ShowAsync(new WorkUniformListViewModel(selection, Ui, _details, this), "Đồng phục · " + selection.Month);
     }
-    internal async Task ChangeUniformAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id)
+    internal async Task ChangeUniformAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
         if (!CanChangeUniform(worker, id == 0 ? ActionPermission.PayrollUniformCreate : ActionPermission.PayrollUniformDelete)

@@ -45,7 +45,7 @@ public sealed class ProductLotsViewModel : ViewModelBase
     public AsyncCommand VerifyX1Command => Command(() => VerifyAsync(1), nameof(VerifyX1Command));
     public AsyncCommand VerifyX5Command => Command(() => VerifyAsync(5), nameof(VerifyX5Command));
     public AsyncCommand RefreshCommand => ReadCommand(ReloadAsync, nameof(RefreshCommand));
-    public AsyncCommand ResetFiltersCommand => ActionCommand(() => { Search = ""; CreatedOn = null; FactoryId = 0; ConfigureFactories(null, MenuId.ProductLots, true, includeAll: true, allLabel: "Tất cả xưởng"); ApplyFilters(); }, nameof(ResetFiltersCommand));
+    public AsyncCommand ResetFiltersCommand => ActionCommand(() => { Search = ""; CreatedOn = null; FactoryId = 0; ConfigureFactories(null, MenuId.ProductLots, true, allLabel: "Tất cả xưởng"); ApplyFilters(); }, nameof(ResetFiltersCommand));
     public override Task LoadAsync() => RunAsync(ReloadAsync);
     public void CancelRead() => _read?.Cancel();
     protected override void OnFactoryChanged() => ApplyFilters();
@@ -64,7 +64,7 @@ public sealed class ProductLotsViewModel : ViewModelBase
                 foreach (var factory in (long[])[1, 5])
                     if (CanView(factory) && await _store.PendingProductLotAsync(factory) is { } call) pending[factory] = call;
                 if (!Current || read.IsCancellationRequested) return;
-                ConfigureFactories(null, MenuId.ProductLots, true, includeAll: true, allLabel: "Tất cả xưởng");
+                ConfigureFactories(null, MenuId.ProductLots, true, allLabel: "Tất cả xưởng");
                 _lots = directory.Lots; _pending.Clear(); foreach (var item in pending) _pending.Add(item.Key, item.Value);
                 _loaded = true; ApplyFilters();
             }

@@ -266,13 +266,13 @@ public sealed class StockReportDetailViewModel : ViewModelBase
 
     public bool MayConfirm => CanAct && IsNew
         && _receipt!.CreatedByUserId != Ui.Session.User?.Id && Access.CanPerform(Ui.Session.User,
-            ActionPermission.Workplace.AddImportReceipt, AppPlatform.Desktop, FactoryId)
+            ActionPermission.ConfirmWorkImport, AppPlatform.Desktop, FactoryId)
         && _origin is MenuId.WarehousePrint;
 
     public bool MayRemove => CanAct && (IsReconciliation
-        ? Access.CanPerform(Ui.Session.User, ActionPermission.Workplace.AddImportReceiptRemoval,
+        ? Access.CanPerform(Ui.Session.User, ActionPermission.DeleteWorkImportChecking,
             AppPlatform.Desktop, FactoryId)
         : IsNew && (_receipt!.CreatedByUserId == Ui.Session.User?.Id
             || (_origin is MenuId.WarehousePrint && Access.CanPerform(Ui.Session.User,
-                ActionPermission.Workplace.Remove, AppPlatform.Desktop, FactoryId))));
+                ActionPermission.DeleteWorkImport, AppPlatform.Desktop, FactoryId))));
 }

@@ -48,7 +48,7 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
         CreateCommand = new AsyncCommand(() => RunAsync(async () =>
         {
             bool canChangeUniform = _payroll.CanChangeUniform(_selection.Workers.Single(),
-                ActionRegistry.Payroll.WorkUniformCreate);
+                ActionPermission.PayrollUniformCreate);
             if (!canChangeUniform) throw new PermissionException("Chưa thể tạo mua đồng phục. Kiểm tra quyền và tải lại tháng.");
             await _details.ShowAsync(new WorkUniformEditorViewModel(_selection, Ui, _details, _payroll), "Mua đồng phục");
             Refresh();
@@ -73,7 +73,7 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
             ? "Đang lọc bộ phận: các khoản dưới đây chưa được trừ vào phần lương này."
             : "Trừ toàn bộ tiền đồng phục khi tính lương tháng; tiền lương có thể âm.";
     public bool CanCreate => IsReady && _payroll.CanChangeUniform(
-        _selection.Workers.Single(), ActionRegistry.Payroll.WorkUniformCreate);
+        _selection.Workers.Single(), ActionPermission.PayrollUniformCreate);
     public bool CanUsePreparedData => PreparedReportAccess.Allows(
         Ui.Session, _selection.SessionId, _selection.OfflineUntil, _selection.FactoryId, _selection.DatabaseId);
     public AsyncCommand CreateCommand { get; }
@@ -82,13 +82,13 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
     {
         _selection = _payroll.CurrentWorkerSelection(_selection.Workers.Single().Id, _selection);
         bool canDelete = _payroll.CanChangeUniform(_selection.Workers.Single(),
-            ActionRegistry.Payroll.WorkUniformDelete);
+            ActionPermission.PayrollUniformDelete);
         Rows.Clear();
         foreach (PayrollUniform item in _selection.WorkUniforms)
             Rows.Add(new WorkUniformRow(Rows.Count + 1, item,
                 new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
                 canDelete && item.IsDone == 0 && !item.PendingCalculation
-                    && Access.CanPerform(Ui.Session.User, ActionRegistry.Payroll.WorkUniformDelete,
+                    && Access.CanPerform(Ui.Session.User, ActionPermission.PayrollUniformDelete,
                         AppPlatform.Desktop, item.FactoryId)));
         Changed(nameof(CanCreate));
         Changed(nameof(TotalText));
@@ -105,7 +105,7 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
         if (!confirmed) return;
         try
         {
-            _ = await _payroll.ChangeUniformAsync(_selection, item.FactoryId, item.Date, item.Price, item.Note, item.Id);
+            await _payroll.ChangeUniformAsync(_selection, item.FactoryId, item.Date, item.Price, item.Note, item.Id);
             Success = "Đã xóa khoản mua đồng phục.";
         }
         finally { Refresh(); }
@@ -137,7 +137,7 @@ public sealed class WorkUniformEditorViewModel : ViewModelBase
         DateTime today = ui.Clock.Now.Date;
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (long factory in selection.Workers.Single().FactoryIds.Where(f =>
-            Access.CanPerform(ui.Session.User, ActionRegistry.Payroll.WorkUniformCreate, AppPlatform.Desktop, f)))
+            Access.CanPerform(ui.Session.User, ActionPermission.PayrollUniformCreate, AppPlatform.Desktop, f)))
             PurchaseFactories.Add(new PickerOption(factory, $"Xưởng {factory}"));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
         SaveCommand = new AsyncCommand(() => RunAsync(SaveAsync));
@@ -166,7 +166,7 @@ public sealed class WorkUniformEditorViewModel : ViewModelBase
         CultureInfo.InvariantCulture, out long vnd) && vnd > 0 ? Display.Money(vnd) : "—";
     public bool CanSave => IsReady && !_submitted
         && PurchaseFactories.Count > 0
-        && _payroll.CanChangeUniform(_selection.Workers.Single(), ActionRegistry.Payroll.WorkUniformCreate);
+        && _payroll.CanChangeUniform(_selection.Workers.Single(), ActionPermission.PayrollUniformCreate);
     public AsyncCommand SaveCommand { get; }
 
     private async Task SaveAsync()
@@ -180,7 +180,7 @@ public sealed class WorkUniformEditorViewModel : ViewModelBase
         _submitted = true; Changed(nameof(CanSave));
         try
         {
-            _ = await _payroll.ChangeUniformAsync(_selection, factory.Id, DateOnly.FromDateTime(date), price, Note.Trim());
+            await _payroll.ChangeUniformAsync(_selection, factory.Id, DateOnly.FromDateTime(date), price, Note.Trim());
             AcceptChanges(); _details.Close();
         }
         catch (Exception e)

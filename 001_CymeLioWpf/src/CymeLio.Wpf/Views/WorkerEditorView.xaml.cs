@@ -33,9 +33,9 @@ public partial class WorkerEditorView
 
         ProfileTabs.SelectedItem = field switch
         {
-            nameof(WorkerEditViewModel.IdentityCardNumber) or nameof(WorkerEditViewModel.IdentityCardIssuePlace) => DocumentsTab,
+            nameof(WorkerEditViewModel.Draft.IdentityCardNumber) or nameof(WorkerEditViewModel.Draft.IdentityCardIssuePlace) => DocumentsTab,
             nameof(WorkerEditViewModel.SocialInsuranceAmount) or nameof(WorkerEditViewModel.TradeUnionAmount) => ContributionsTab,
-            nameof(WorkerEditViewModel.MainDepartmentId) or nameof(WorkerEditViewModel.AssignmentFactory) or nameof(WorkerEditViewModel.SupportDepartmentId) or nameof(WorkerEditViewModel.PartId) or nameof(WorkerEditViewModel.SubPartId) => AssignmentTab,
+            nameof(WorkerEditViewModel.MainDepartmentId) or nameof(WorkerEditViewModel.AssignmentFactory) or nameof(WorkerEditViewModel.SupportDepartmentId) or nameof(WorkerEditViewModel.Draft.PartId) or nameof(WorkerEditViewModel.Draft.SubPartId) => AssignmentTab,
             _ => PersonalTab
         };
     }

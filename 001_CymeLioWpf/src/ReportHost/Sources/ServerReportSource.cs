@@ -15,7 +15,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireBonusAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi tiền bonus.");
@@ -25,7 +25,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
                 saved.Manifest is not { } cachedManifest || cachedManifest.BundleId.ToString("D") != selected.BundleId ||
                 cachedManifest.Scope != selected.Scope || cachedManifest.Fingerprint != selected.Fingerprint)
                 throw new InvalidOperationException("Bộ lương đã thay đổi hoặc dùng định dạng cũ. Hoàn tất đợt cũ và tải lại trước khi nhập tiền bonus.");
-            if ((await aug.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
+            if ((await Journal.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
                 throw new InvalidOperationException("Bộ lương đã có đợt in. Hoàn tất đợt và tải lại tháng trước khi thay đổi tiền bonus.");
             if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi trước khi gửi tiền bonus.");
             RequireBonusAccess(factoryId, id);
@@ -49,8 +49,8 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     private void RequireBonusAccess(long factoryId, long id)
     {
         Require(MenuId.PayrollManagement);
-        if (auf.AccountBlocked || auf.AccountUnverified || auf.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(auf.User, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete, AppPlatform.Wpf, factoryId))
+        if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền bonus tại xưởng đã chọn.");
     }
 
@@ -60,7 +60,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequirePunishmentAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi phạt vi phạm.");
@@ -70,7 +70,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
                 saved.Manifest is not { } cachedManifest || cachedManifest.BundleId.ToString("D") != selected.BundleId ||
                 cachedManifest.Scope != selected.Scope || cachedManifest.Fingerprint != selected.Fingerprint)
                 throw new InvalidOperationException("Bộ lương đã thay đổi hoặc dùng định dạng cũ. Hoàn tất đợt cũ và tải lại trước khi nhập phạt vi phạm.");
-            if ((await aug.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
+            if ((await Journal.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
                 throw new InvalidOperationException("Bộ lương đã có đợt in. Hoàn tất đợt và tải lại tháng trước khi thay đổi phạt vi phạm.");
             if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi trước khi gửi phạt vi phạm.");
             RequirePunishmentAccess(factoryId, id);
@@ -94,8 +94,8 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     private void RequirePunishmentAccess(long factoryId, long id)
     {
         Require(MenuId.PayrollManagement);
-        if (auf.AccountBlocked || auf.AccountUnverified || auf.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(auf.User, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete, AppPlatform.Wpf, factoryId))
+        if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " phạt vi phạm tại xưởng đã chọn.");
     }
 
@@ -105,7 +105,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireRewardAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi tiền thưởng.");
@@ -115,7 +115,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
                 saved.Manifest is not { } cachedManifest || cachedManifest.BundleId.ToString("D") != selected.BundleId ||
                 cachedManifest.Scope != selected.Scope || cachedManifest.Fingerprint != selected.Fingerprint)
                 throw new InvalidOperationException("Bộ lương đã thay đổi hoặc dùng định dạng cũ. Hoàn tất đợt cũ và tải lại trước khi nhập tiền thưởng.");
-            if ((await aug.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
+            if ((await Journal.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
                 throw new InvalidOperationException("Bộ lương đã có đợt in. Hoàn tất đợt và tải lại tháng trước khi thay đổi tiền thưởng.");
             if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi trước khi gửi tiền thưởng.");
             RequireRewardAccess(factoryId, id);
@@ -139,8 +139,8 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     private void RequireRewardAccess(long factoryId, long id)
     {
         Require(MenuId.PayrollManagement);
-        if (auf.AccountBlocked || auf.AccountUnverified || auf.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(auf.User, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete, AppPlatform.Wpf, factoryId))
+        if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền thưởng tại xưởng đã chọn.");
     }
 
@@ -150,7 +150,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireSupportAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi tiền hỗ trợ.");
@@ -160,7 +160,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
                 saved.Manifest is not { } cachedManifest || cachedManifest.BundleId.ToString("D") != selected.BundleId ||
                 cachedManifest.Scope != selected.Scope || cachedManifest.Fingerprint != selected.Fingerprint)
                 throw new InvalidOperationException("Bộ lương đã thay đổi hoặc dùng định dạng cũ. Hoàn tất đợt cũ và tải lại trước khi nhập tiền hỗ trợ.");
-            if ((await aug.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
+            if ((await Journal.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
                 throw new InvalidOperationException("Bộ lương đã có đợt in. Hoàn tất đợt và tải lại tháng trước khi thay đổi tiền hỗ trợ.");
             if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi trước khi gửi tiền hỗ trợ.");
             RequireSupportAccess(factoryId, id);
@@ -184,8 +184,8 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     private void RequireSupportAccess(long factoryId, long id)
     {
         Require(MenuId.PayrollManagement);
-        if (auf.AccountBlocked || auf.AccountUnverified || auf.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(auf.User, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete, AppPlatform.Wpf, factoryId))
+        if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền hỗ trợ tại xưởng đã chọn.");
     }
 
@@ -195,7 +195,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireTaxAccess(factoryId, id);
             var owner = CurrentReportOwner;
             var path = CachePath(selected.Month);
@@ -206,7 +206,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
                 saved.Manifest is not { } cachedManifest || cachedManifest.BundleId.ToString("D") != selected.BundleId ||
                 cachedManifest.Scope != selected.Scope || cachedManifest.Fingerprint != selected.Fingerprint)
                 throw new InvalidOperationException("Bộ lương đã thay đổi hoặc dùng định dạng cũ. Hoàn tất đợt cũ và tải lại trước khi nhập thuế TNCN.");
-            if ((await aug.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
+            if ((await Journal.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
                 throw new InvalidOperationException("Bộ lương đã có đợt in. Hoàn tất đợt và tải lại tháng trước khi thay đổi thuế TNCN.");
             if (owner != CurrentReportOwner) throw new OperationCanceledException("Phiên đã thay đổi trước khi gửi thuế TNCN.");
             RequireTaxAccess(factoryId, id);
@@ -229,8 +229,8 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     private void RequireTaxAccess(long factoryId, long id)
     {
         Require(MenuId.PayrollManagement);
-        if (auf.AccountBlocked || auf.AccountUnverified || auf.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(auf.User, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete, AppPlatform.Wpf, factoryId))
+        if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " thuế TNCN tại xưởng đã chọn.");
     }
 }

@@ -28,7 +28,7 @@ public sealed record PayrollCalculation(
 
     public long[] PrintedWorkerIds { get; init; }
 
-    public long? PartId { get; init; }
+    public long? PartId { get; set; }
 }
 
 public sealed record PayrollAcknowledgement(

@@ -19,17 +19,17 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     public Task<PayrollSelection> ReadPreparedAsync(PayrollSelection selected, CancellationToken cancellationToken) =>
         Task.Run(() =>
         {
-            using var factory = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+            using var factory = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             cancellationToken.ThrowIfCancellationRequested();
             Require(MenuId.Payroll);
             var cache = Read(CachePath(selected.Month)) ?? throw new InvalidDataException("Cache lương đã bị xóa hoặc chưa chuẩn bị đầy đủ. Tải lại tháng trước khi in.");
             if (cache is not { Phase: "Complete", Request.FormatVersion: >= 2 and <= 10 } || cache.Manifest is not { } manifest ||
                 manifest.BundleId.ToString("D") != selected.BundleId || manifest.Scope != selected.Scope ||
                 manifest.Fingerprint != selected.Fingerprint || !manifest.CanPrint ||
-                !PayrollAccess.CanPrint(auf.User, auf.ActiveFactoryId, auf.DatabaseId == Guid.Empty) ||
+                !PayrollAccess.CanPrint(Session.User, Session.ActiveFactoryId, Session.DatabaseId == Guid.Empty) ||
                 !CanUse(manifest))
                 throw new InvalidDataException("Cache lương không khớp đợt in hoặc đã hết phiên sử dụng.");
-            if (aug.Read(selected.Scope).Any(j => j.Ready && j.ConsumesCache && j.Calculation.BundleId == selected.BundleId))
+            if (Journal.Read(selected.Scope).Any(j => j.Ready && j.ConsumesCache && j.Calculation.BundleId == selected.BundleId))
                 throw new InvalidDataException("Đợt này đã có PDF hoàn tất. Mở lại PDF đã lưu hoặc chuẩn bị đợt mới.");
             var prepared = Map(cache).Select(selected.Search, selected.PartId).ForWorker(selected.WorkerId);
             if (!prepared.Workers.Select(w => w.Id).SequenceEqual(selected.Workers.Select(w => w.Id)) ||
@@ -59,13 +59,13 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     public Task DeleteCompletedAsync(PayrollSelection selected, CancellationToken cancellationToken)
     {
-        using var factory = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+        using var factory = ReportFactoryScope.Enter(selected.Scope, Session, Device);
         cancellationToken.ThrowIfCancellationRequested();
         var path = CachePath(selected.Month);
         var cache = Read(path);
         if (cache is null || cache.Manifest?.BundleId.ToString("D") != selected.BundleId || cache.Manifest.Scope != selected.Scope)
             return Task.CompletedTask;
-        if (!aug.Read(selected.Scope).Any(j => j.Ready && j.ConsumesCache && j.Calculation.BundleId == selected.BundleId))
+        if (!Journal.Read(selected.Scope).Any(j => j.Ready && j.ConsumesCache && j.Calculation.BundleId == selected.BundleId))
             throw new InvalidOperationException("Chưa tạo đủ PDF và lưu yêu cầu tính lương; giữ nguyên cache.");
         var release = path + ".release.json";
         using (var stream = new FileStream(release + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None))
@@ -83,12 +83,12 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     string CacheFolder()
     {
-        var u = (auf.User ?? throw new PermissionException("Phiên đã hết hạn.")).Id.ToString();
-        if (auf.DatabaseId == Guid.Empty) return Path.Combine(auh, u);
-        var x = auf.ActiveFactoryId;
-        if (x is not (> 1 and not 5))
+        var u = (Session.User ?? throw new PermissionException("Phiên đã hết hạn.")).Id.ToString();
+        if (Session.DatabaseId == Guid.Empty) return Path.Combine(Directory, u);
+        var x = Session.ActiveFactoryId;
+        if (x is not (1 or 5))
             throw new PermissionException("Chọn xưởng trước khi tải hoặc in lương.");
-        return Path.Combine(auh, auf.DatabaseId.ToString("N"), u, "X" + x);
+        return Path.Combine(Directory, Session.DatabaseId.ToString("N"), u, "X" + x);
     }
 
     string CachePath(PayrollMonth month) =>
@@ -96,14 +96,14 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     async Task ReleaseCompletedAsync(string folder, CancellationToken ct)
     {
-        foreach (var release in Directory.EnumerateFiles(folder, "*.release.json"))
+        foreach (var release in System.IO.Directory.EnumerateFiles(folder, "*.release.json"))
         {
             var request = JsonSerializer.Deserialize<CompletedCache>(File.ReadAllBytes(release), Json)
                 ?? throw new InvalidDataException("Thiếu hồ sơ hoàn tất cache.");
-            if (aui is not null && !ReportFactoryScope.Current(request.Scope, auf, aui))
+            if (Device is not null && !ReportFactoryScope.Current(request.Scope, Session, Device))
                 throw new PermissionException("Hồ sơ hoàn tất thuộc thiết bị khác.");
-            await aug.SyncAsync(request.Scope, this, ct);
-            var ack = await aue.SendAsync<WpfReportReleased>("release", new WpfReleaseReport(request.BundleId), ct);
+            await Journal.SyncAsync(request.Scope, this, ct);
+            var ack = await Transport.SendAsync<WpfReportReleased>("release", new WpfReleaseReport(request.BundleId), ct);
             if (ack.BundleId != request.BundleId || !ack.Released)
                 throw new InvalidDataException("Chưa xác nhận giải phóng đợt lương đã hoàn tất.");
             File.Delete(release);
@@ -112,11 +112,11 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     void Require(MenuId menu)
     {
-        if (auf.AccountLockMessage is not null ||
+        if (Session.AccountLockMessage is not null ||
             (menu is not MenuId.Payroll
-                ? !Access.Can(auf.User, menu, AppPlatform.Windows, auf.ActiveFactoryId is > 0 ? auf.ActiveFactoryId : null)
-                : !PayrollAccess.CanView(auf.User, auf.ActiveFactoryId, auf.DatabaseId == Guid.Empty)))
-            throw new PermissionException(auf.AccountLockMessage ?? "Thiếu quyền báo cáo WPF.");
+                ? !Access.Can(Session.User, menu, AppPlatform.Windows, Session.ActiveFactoryId is > 0 ? Session.ActiveFactoryId : null)
+                : !PayrollAccess.CanView(Session.User, Session.ActiveFactoryId, Session.DatabaseId == Guid.Empty)))
+            throw new PermissionException(Session.AccountLockMessage ?? "Thiếu quyền báo cáo WPF.");
     }
 
     static Cache? Read(string path) =>
@@ -129,7 +129,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     {
         var owner = expectedOwner ?? CurrentReportOwner;
         RequireReportOwner(owner);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var bytes = ProtectedData.Protect(
             JsonSerializer.SerializeToUtf8Bytes(cache, Json), null, DataProtectionScope.CurrentUser);
         using (var stream = new FileStream(path + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None))
@@ -137,7 +137,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
             stream.Write(bytes);
             stream.Flush(true);
         } // Must close before replacing on Windows, otherwise recovery sees the old file.
-        await PayrollFile.CommitAsync(path + ".tmp", path, ct, publishSync: true, verifyBeforePublish: () =>
+        await PayrollFile.CommitAsync(path + ".tmp", path, ct, overwrite: true, checkOwner: () =>
             RequireReportOwner(owner));
         RequireReportOwner(owner);
     }
@@ -148,7 +148,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var originalFactory = ReportFactoryScope.Enter(selected.Scope, auf, aui);
+            using var originalFactory = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireAdvanceAccess(factoryId, id);
             var owner = CurrentReportOwner;
             var path = CachePath(selected.Month);
@@ -161,7 +161,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
                 currentManifest.BundleId.ToString("D") != selected.BundleId ||
                 currentManifest.Scope != selected.Scope || currentManifest.Fingerprint != selected.Fingerprint)
                 throw new InvalidOperationException("Bộ lương đã thay đổi hoặc dùng định dạng cũ. Hoàn tất đợt cũ và tải lại trước khi nhập tạm ứng.");
-            if ((await aug.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
+            if ((await Journal.RecoverAsync(selected.Scope, cancellationToken)).Any(j => j.Calculation.BundleId == selected.BundleId))
                 throw new InvalidOperationException("Bộ lương đã có đợt in. Hoàn tất đợt và tải lại tháng trước khi thay đổi tạm ứng.");
             if (owner != CurrentReportOwner)
                 throw new OperationCanceledException("Phiên đã thay đổi trước khi gửi tạm ứng.");
@@ -187,9 +187,9 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     void RequireAdvanceAccess(long factoryId, long id)
     {
         Require(MenuId.Payroll);
-        if (auf.AccountBlocked || auf.AccountUnverified ||
-            auf.DatabaseId == Guid.Empty ||
-            !Access.CanPerform(auf.User, id == 0 ? ActionPermission.AdvanceCreate : ActionPermission.AdvanceDelete, AppPlatform.Windows, factoryId))
+        if (Session.AccountBlocked || Session.AccountUnverified ||
+            Session.DatabaseId == Guid.Empty ||
+            !Access.CanPerform(Session.User, id == 0 ? ActionPermission.AdvanceCreate : ActionPermission.AdvanceDelete, AppPlatform.Windows, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tạm ứng tại xưởng đã chọn.");
     }
 }

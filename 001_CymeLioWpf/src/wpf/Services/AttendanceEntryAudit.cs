@@ -43,7 +43,7 @@ internal sealed class AttendanceEntryAudit(
             DeviceContext device = ui.Device.Get();
                 DateTime observedAt = ui.Clock.Now;
                 AttendanceEntryAuditState previous =
-                    draft.Audit ?? new(observedAt, 0, 0);
+                    draft.Audit ?? new(observedAt, 0, 0, null);
                 DateTime lastActivityAt = observedAt < previous.StartedAt
                     ? previous.StartedAt
                     : observedAt;
@@ -105,16 +105,16 @@ internal sealed class AttendanceEntryAudit(
                 });
                 return new(
                     Id: Guid.NewGuid(),
-                    CreatedAt: lastActivityAt,
-                    ActorId: _actor.Id,
-                    Action: "attendance.session." + stage,
+                    Time: lastActivityAt,
+                    UserId: _actor.Id,
+                    Operation: "attendance.session." + stage,
                     Description: description,
                     Device: device,
                     Success: error == null,
-                    DetailsJson: JsonSerializer.Serialize(
+                    Request: JsonSerializer.Serialize(
                         session,
                         AttendanceSessionJson.Default.AttendanceSessionSummary),
-                    FailureJson: failure,
+                    Response: failure,
                     requestSession.Length == 0 ? payloadSession : requestSession)
                 {
                     FactoryId = factory,

@@ -389,6 +389,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
         if (_id == 0 && !user.Can(MenuId.Worker, Ui.Session.Platform, FactoryId))
             throw new PermissionException("Bạn không có quyền thêm công nhân tại xưởng đang chọn.");
         _storedWorker = found;
+        _expectedVersion = found is null ? null : WorkerService.VersionOf(found);
         if (_targetFactory is null)
         {
             Draft = found is null

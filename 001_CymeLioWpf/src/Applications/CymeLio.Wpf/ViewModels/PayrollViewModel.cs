@@ -36,7 +36,7 @@ public sealed partial class PayrollViewModel: ViewModelBase,IPreparedReportAcces
   _pausedBatch is {}paused && paused.WorkerId==selection.WorkerId && paused.PrintLayout==layout ?
    "In tiếp " + caption : "In " + caption;
  internal Task PrintWorkerAsync(PayrollSelection selection,PayrollPrintLayout layout)=>
-  RunAsync(()=>PrintAsync(selection,layout),observe:false);
+  RunAsync(()=>PrintAsync(selection,layout));
  async Task PrintRosterAsync(){
   if(IsLoading||_cacheConsumed||_pausedBatch!=null||_selection is not {Workers.Length:>0} selected)return;
   RequirePrintAccess(selected);
@@ -53,14 +53,8 @@ public sealed partial class PayrollViewModel: ViewModelBase,IPreparedReportAcces
   bool Current()=>Ui.Session.ServerSessionId==session && Month==month && JournalScope==scope;
   _syncing=true;NotifyStages();try{
    using var timeout=new CancellationTokenSource(TimeSpan.FromMinutes(4));
-   await Task.Run(async()=>{
-    await ReportDiagnostics.WithinAsync(Ui,"WPF.Payroll.Sync",false,TimeSpan.FromMinutes(4),
-     cancel=>Ui.RunServerAsync((client,sessions,database,token)=>client.SendAsync(new RecordPayrollJournalCommand(
-      scope,session,new FactoryId(FactoryId),database,database==Guid.Empty?null:sessions.Current.DatabaseKeyId?.Value,
-      new PayrollMonth(month)),token),cancel));
-    if(FactoryId!=0)await PayrollJournalFacts.AllowPrintedStatusAsync(
-     Ui.Session.DatabaseId==Guid.Empty?null:ServerResourceCache.Scope(Ui.Session.BaseAddress,Ui.Session.DatabaseId),FactoryId,month,session);
-   },timeout.Token);
+   // The printed jobs of the scope are confirmed through the journal (wpf-reports/calculate).
+   await Task.Run(()=>_journal.SyncAsync(scope,_source,timeout.Token),timeout.Token);
    if(Current())Success="Đã lưu PDF và đồng bộ trạng thái tính lương.";
   }catch(Exception ex){
    if(Current())Error="PDF đã lưu. Trạng thái tính lương đang chờ đồng bộ. "+(ex is PermissionException or ValidationException ? ex.Message :

@@ -19,12 +19,12 @@ namespace CymeLio.Wpf.ViewModels;
 
 public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAccess
 {
-    private async Task LoadAsync()
+    public override async Task LoadAsync()
     {
         if (IsBusy || _pausedBatch is not null) { return; }
         ConfigureFactories(null, MenuId.PayrollMonthly,
             PayrollAccess.CanView(Ui.Session.User, 0), null,
-            title: "X1 + X5 · Lương tổng hợp");
+            allLabel: "X1 + X5 · Lương tổng hợp");
         using var _ = Ui.Session.UseFactory(PermissionFactoryId.GetValueOrDefault());
         var request = ++_generation;
         _loading?.Cancel(); _loading?.Dispose();
@@ -55,18 +55,15 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
                 if (_uniformTotal == 0 || Math.Abs(_uniformProgress - value.Completed) <
                     Math.Max(1.0, value.Total / 120.0)) { SetUniformProgress(value.Completed); }
             });
-            var snapshot = await Task.Run(() => _data.LoadAsync(
-                session, FactoryId, Date(_from), Date(_to), month, 0,
-                publicationToken: Ui.Session.PublicationToken, user, database,
-                progress: progress, cancellationToken: token), token);
+            var snapshot = await Task.Run(() => _source.LoadPayrollAsync(month, token, progress), token);
             if (!IsCurrent(month, database, request, token)) { return; }
             IReadOnlyList<PayrollPrintJob> jobs = await _journal.RecoverAsync(
                 snapshot.Scope, token);
             var files = _files as IPausablePayrollFiles;
             var saved = files is null ? null : await files.FindPendingAsync(
                 snapshot.Scope, snapshot.Month, token);
-            var recovered = jobs.LastOrDefault(item => item.AccessScope == snapshot.Scope);
-            var lastPdf = await Task.Run(() => _journal.Latest(snapshot.Scope), token);
+            var recovered = jobs.LastOrDefault(item => item.ConsumesCache && item.Calculation.BundleId == snapshot.BundleId);
+            var lastPdf = await Task.Run(() => LatestArchive(jobs, snapshot.Scope, snapshot.Month), token);
             if (!IsCurrent(month, database, request, token)) { return; }
             _snapshot = snapshot; _uniformUnverified = false;
             _cacheConsumed = snapshot.CacheConsumed;
@@ -113,10 +110,10 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
                     {
                         var data = await Task.Run(() =>
                         {
-                            var latest = _journal.Latest(scope);
+                            var latest = LatestArchive(_journal.Read(scope), scope, month);
                             var jobs = latest is null
                                 ? (IReadOnlyList<PayrollPrintJob>)[]
-                                : _journal.Recover(scope, latest.Month);
+                                : _journal.Read(scope);
                             return (jobs, latest);
                         }, token);
                         if (IsCurrent(month, database, request, token) && scope == VerifiedJournalScope)
@@ -162,4 +159,23 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         try { await _details.ShowAsync(detail, detail.Title); }
         finally { JournalSnapshotChanged -= journal; PropertyChanged -= watch; }
     }
+
+    int _uniformTotal;
+    double _uniformProgress;
+
+    /// <summary>Pages of the month's bundle, for the download progress bar.</summary>
+    public int ProgressTotal { get => _uniformTotal; private set => Set(ref _uniformTotal, value); }
+    public double ProgressValue => _uniformProgress;
+
+    void SetUniformProgress(int completed)
+    {
+        _uniformProgress = completed;
+        _downloadText = _progressText;
+        Changed(nameof(ProgressValue));
+        Changed(nameof(LoadStageText));
+    }
+
+    bool IsCurrent(PayrollMonth month, Guid database, int request, CancellationToken token) =>
+        !token.IsCancellationRequested && request == _generation
+        && PayrollMonth.From(Month) == month && Ui.Session.DatabaseId == database;
 }

@@ -24,7 +24,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         await _details.ShowAsync(list, $"Phạt vi phạm · {selection.Month}");
     }
 
-    internal async Task ChangePunishmentAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id)
+    internal async Task ChangePunishmentAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
         if(!CanChangePunishment(worker, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete)
@@ -75,7 +75,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         await _details.ShowAsync(list, $"Tạm ứng · {selection.Month}");
     }
 
-    internal async Task ChangeAdvanceAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id)
+    internal async Task ChangeAdvanceAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
         if(!CanChangeAdvance(worker, id == 0 ? ActionPermission.WorkAdvanceCreate : ActionPermission.WorkAdvanceDelete)
@@ -126,7 +126,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         await _details.ShowAsync(list, $"Thuế TNCN · {selection.Month}");
     }
 
-    internal async Task ChangeTaxAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id)
+    internal async Task ChangeTaxAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
         if(!CanChangeTax(worker, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete)
@@ -177,7 +177,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         await _details.ShowAsync(list, $"Tiền hỗ trợ · {selection.Month}");
     }
 
-    internal async Task ChangeSupportAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id)
+    internal async Task ChangeSupportAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
         if(!CanChangeSupport(worker, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete)
@@ -228,7 +228,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         await _details.ShowAsync(list, $"Tiền Bonus · {selection.Month}");
     }
 
-    internal async Task ChangeBonusAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id)
+    internal async Task ChangeBonusAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
         if(!CanChangeBonus(worker, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete)
@@ -279,7 +279,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         await _details.ShowAsync(list, $"Tiền thưởng · {selection.Month}");
     }
 
-    internal async Task ChangeRewardAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id)
+    internal async Task ChangeRewardAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
         if(!CanChangeReward(worker, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete)

@@ -184,9 +184,9 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
         var input = new CymeLio.Application.AttendanceInput(_menu, _menu == MenuId.Group ? [] : people, _menu == MenuId.Group ? Draft.Group : 0,
             Draft.Machine, Draft.Serial, [.. entered.Select(l => new CymeLio.Application.AttendanceQuantity(l.WorkId, l.Number))], "", "",
             _menu == MenuId.Group ? people : null)
-        { ExpectedLines = saved, RequireGroupReceipt = Tiered || _menu == MenuId.ConfirmationRow };
-        input.ExpectedDayRemovalSupport = _menu == MenuId.RemovalDay ? Rates?.HasSupport : null;
-        input.ExpectedNightRemovalSupport = _menu == MenuId.RemovalNight ? Rates?.HasSupport : null;
+        { ExpectedLines = saved, RequireGroupReceipt = Tiered || _menu == MenuId.ConfirmationRow,
+          ExpectedDayRemovalSupport = _menu == MenuId.RemovalDay ? Rates?.HasSupport : null,
+          ExpectedNightRemovalSupport = _menu == MenuId.RemovalNight ? Rates?.HasSupport : null };
         var units = saved.GroupBy(line => line.Unit).Select(group => (Display.Quantity(group.Sum(line => line.Number)) + " " + group.Key).TrimEnd()).ToArray();
         return new(input, saved, people.Select(PeopleLabel).ToArray(), Equipment, units, cost);
     }

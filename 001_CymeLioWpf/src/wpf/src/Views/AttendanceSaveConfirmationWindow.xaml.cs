@@ -35,7 +35,7 @@ public partial class AttendanceSaveConfirmationWindow : DialogWindow
             Notice = notice ?? "",
             HasNotice = notice is not null,
             Workers = workers,
-            WorkerTitle = review.Input.MenuId == Menus.Ironing
+            WorkerTitle = review.Input.MenuId == MenuId.Packing
                 ? $"Công nhân được chia tiền ({workers.Count})"
                 : $"Công nhân ({workers.Count})",
             Excluded = excluded ?? [],

@@ -34,7 +34,7 @@ public sealed class PayrollSyncPump(
         {
             try
             {
-                await _source.SynchronizeAsync();
+                await _source.SyncPendingAsync(_stop.Token);
                 if (!_stop.IsCancellationRequested)
                     _updated();
             }

@@ -154,7 +154,7 @@ public sealed class StockReportsViewModel : ViewModelBase
             if (generation == _generation && !token.IsCancellationRequested && owner.IsCurrent(Ui))
             {
                 Error = ex.Message;
-                await ReportDiagnostics.WriteAsync(Ui, ex, IsReconciliation ? "WPF.Reconciliation.Load" : "WPF.Import.Load", managed: true);
+                await ReportDiagnostics.WriteAsync(Ui, ex, IsReconciliation ? "WPF.Reconciliation.Load" : "WPF.Import.Load", defer: true);
             }
         }
         finally { if (generation == _generation) { IsLoading = false; Changed(nameof(EmptyText)); } }
@@ -207,7 +207,7 @@ public sealed class StockReportsViewModel : ViewModelBase
         if (!_creationPages.TryGetValue(factory, out WorkImportCreateViewModel? creation))
             _creationPages.Add(factory, creation = new WorkImportCreateViewModel(_creation, Ui, _details, factory, _files));
         string title = $"Tạo phiếu nhập kho Xưởng {factory}";
-        await creation.TrackPageAsync(new(PageKind.Creation, 0, MenuId.FactoryCreate, CatalogKind.Product, 0, default, default, factory), title, mobile: true);
+        await creation.TrackPageAsync(new(PageKind.Creation, 0, MenuId.FactoryCreate, CatalogKind.Product, 0, default, default, factory), title, deferReadObservations: true);
         if (!owner.IsCurrent(Ui) || !CanCreateAt(factory)) return;
         await creation.LoadAsync();
         if (!owner.IsCurrent(Ui) || !CanCreateAt(factory)) return;
