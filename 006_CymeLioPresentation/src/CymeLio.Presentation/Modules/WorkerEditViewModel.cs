@@ -354,7 +354,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
                     && destinationPart.ParentId == Draft.SubPartId ? Draft.SubPartId : 0;
             }
         }
-        state ??= await _service.LoadAsync();
+        using (Ui.Session.UseFactory(0)) state ??= await _service.LoadAsync(); // all factories: a transfer picks a department of the other one
         if (!owner.MatchesOwner(session, Ui.Device)) return;
         _principal = Access.Require(state, Ui.Session);
         var user = _principal;
@@ -380,6 +380,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
         if (!owner.MatchesOwner(session, Ui.Device)) return;
         if (transfer is not null) SetTransferPending(true);
         _state = state;
+        _transferOwner = owner;
         _initialState = state;
         var found = _id > 0 ? state.Workers.FirstOrDefault(w => w.Id == _id) : null;
         if (_id > 0 && (found is null || !found.IsActive))

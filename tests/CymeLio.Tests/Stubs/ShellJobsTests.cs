@@ -1,0 +1,256 @@
+using System.Text.Json;
+using CymeLio.Application;
+using CymeLio.Application.Services;
+using CymeLio.Core.Models;
+using CymeLio.Core.Navigation;
+using CymeLio.Core.Rules;
+using CymeLio.Infrastructure.Security;
+using CymeLio.Infrastructure.Storage;
+using CymeLio.Infrastructure.Tracking;
+using CymeLio.Infrastructure.Transport;
+using CymeLio.Presentation;
+using CymeLio.Presentation.Modules;
+using CymeLio.Stubs;
+using CymeLio.Tests.Infrastructure;
+using Microsoft.AspNetCore.Builder;
+
+namespace CymeLio.Tests.Stubs;
+
+/// <summary>The jobs of the WPF shell (issues 10 and 12) against the stand-in: a WPF session activated with a device code, the
+/// 003 services and RemoteAppStore wired as App.cs wires them, the 006 editors the shell opens, and the calls 001's view models make.</summary>
+public sealed class ShellJobsTests : IAsyncLifetime
+{
+    private readonly string _directory = Path.Combine(Path.GetTempPath(), "cymelio-" + Guid.NewGuid().ToString("N"));
+    private readonly VietnamClock _clock = new();
+    private readonly MobileUi _ui = new();
+    private readonly List<RemoteAppStore> _stores = [];
+    private WebApplication _server = null!;
+    private TrackingClient _tracking = null!;
+    private RemoteAppStore _store = null!;
+    private CurrentSession _session = null!;
+    private PresentationContext _context = null!;
+    private long _x5Department;
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(_directory);
+        // Departments are a fixed catalog (CatalogService refuses to save one), so the stand-in starts from a state with one at X5,
+        // and with a second WPF account (a warehouse keeper on another device) to confirm imports.
+        var state = Path.Combine(_directory, "state.json");
+        _x5Department = await new FileAppStore(state, _clock).UpdateAsync(s =>
+        {
+            var part = new Part { Id = s.AllocateId(s.Parts), FactoryId = 5, Code = "LBX5", Name = "Lựa bánh X5", OrderNumber = 1 };
+            s.Parts.Add(part);
+            return part.Id;
+        });
+        var users = Path.Combine(_directory, "users.json");
+        File.WriteAllText(users, JsonSerializer.Serialize(new { users = new[] { new StubUser("admin", "Admin@2026", "Quản trị", 1, "ADMIN1"),
+            new StubUser("kho", "Kho@2026", "Thủ kho", 2, "KHO001") } }, JsonSerializerOptions.Web));
+        _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--state", state, "--users", users]);
+        await _server.StartAsync();
+        _tracking = new TrackingClient(Path.Combine(_directory, "tracking"), () => Task.FromResult(new TrackingConnection("", "")));
+        (_store, _session) = await ActivateAsync("ADMIN1");
+        _context = new PresentationContext(_ui, _ui, _ui, _session, _clock, _tracking, _ui, _ui, _tracking);
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var store in _stores) store.Dispose();
+        _tracking.Dispose();
+        await _server.DisposeAsync();
+        Directory.Delete(_directory, true);
+    }
+
+    /// <summary>An installation with its journals (as App.cs sets them), activated with a device code.</summary>
+    private async Task<(RemoteAppStore, CurrentSession)> ActivateAsync(string code)
+    {
+        var session = new CurrentSession(AppPlatform.Wpf) { FactoryId = 1 };
+        var remembered = new MemorySessionStore();
+        var store = new RemoteAppStore(_server.Urls.First(), session, remembered) { TransferJournal = new MemoryJournal(), WorkImportJournal = new MemoryJournal() };
+        _stores.Add(store);
+        session.BeginAction("app.start");
+        await new AuthenticationService(store, new PasswordHasher(), remembered, session, _clock, _tracking, _ui).LoginAsync(code, "", false);
+        return (store, session);
+    }
+
+    private WorkerService Workers => new(_store, _session, _clock, _tracking, _ui);
+    private CatalogService Catalog => new(_store, _session, _clock, _tracking, _ui);
+    private AttendanceHistoryService History => new(_store, _session, _clock, _tracking, _ui);
+    private DateOnly Today => DateOnly.FromDateTime(_clock.Now);
+
+    /// <summary>As ShellViewModel.OpenAsync opens an editor: the page's factory, then its load.</summary>
+    private static async Task<T> OpenAsync<T>(T page, long factory) where T : ViewModelBase
+    {
+        page.FactoryId = factory;
+        await page.LoadAsync();
+        Assert.Equal("", page.Error);
+        return page;
+    }
+
+    private static async Task RunAsync(ViewModelBase page, AsyncCommand command)
+    {
+        await command.ExecuteAsync();
+        Assert.Equal("", page.Error);
+    }
+
+    [Fact]
+    public async Task A_worker_is_added_edited_transferred_to_factory_5_and_deleted()
+    {
+        var add = await OpenAsync(new WorkerEditViewModel(0, Workers, _context), 1);
+        (add.Draft.Code, add.Draft.FullName, add.MainDepartmentId) = ("CN000101", "Nguyễn Văn An", 1);
+        await RunAsync(add, add.SaveCommand);
+        var id = add.SavedResult!.Worker.Id;
+        var edit = await OpenAsync(new WorkerEditViewModel(id, Workers, _context), 1);
+        edit.Draft.FullName = "Nguyễn Văn Bình";
+        await RunAsync(edit, edit.SaveCommand);
+
+        var transfer = await OpenAsync(new WorkerEditViewModel(id, Workers, _context), 1);
+        transfer.AssignmentFactory = transfer.AssignmentFactories.Single(factory => factory.Id == 5);
+        transfer.MainDepartmentId = _x5Department;
+        await RunAsync(transfer, transfer.SaveCommand); // transfer-preview, then workers.transfer
+        var moved = (await Workers.LoadAsync()).Workers.Single(w => w.Id == id);
+        Assert.Equal((true, "Nguyễn Văn Bình", 5L, _x5Department), (transfer.TransferConfirmed, moved.FullName, moved.FactoryId, moved.PartId));
+
+        var delete = await OpenAsync(new WorkerEditViewModel(id, Workers, _context), 5);
+        await RunAsync(delete, delete.DeleteCommand);
+        Assert.False((await Workers.LoadAsync()).Workers.Single(w => w.Id == id).IsActive);
+    }
+
+    [Fact]
+    public async Task An_attendance_product_is_saved_moved_to_factory_5_and_deleted()
+    {
+        var add = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, 0, 1, Catalog, _context), 1);
+        (add.Code, add.Name, add.Price) = ("LB0002", "Lựa bánh nhỏ", "1250");
+        await RunAsync(add, add.SaveCommand);
+        var id = add.SavedResult!.Item.Id;
+
+        var move = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, id, 0, Catalog, _context), 1);
+        move.ProductFactory = move.ProductFactories.Single(factory => factory.Id == 5);
+        move.SelectedPart = move.Parts.Single(); // the X5 department
+        await RunAsync(move, move.SaveCommand);
+        var target = move.SavedResult!.Item.Id;
+        var works = (await AllWorksAsync()).ToDictionary(w => w.Id);
+        // The X1 product is archived and points at its new X5 copy, with the price kept.
+        Assert.Equal((false, target), (works[id].IsActive, works[id].ReplacedById));
+        Assert.Equal((true, 5L, _x5Department, 1250m), (works[target].IsActive, works[target].FactoryId, works[target].PartId, works[target].Price));
+
+        // catalog.delete carries no factory: App.cs's session has none (all factories); this one works at X1.
+        using (_session.UseFactory(0))
+        {
+            var delete = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, target, 0, Catalog, _context), 5);
+            await RunAsync(delete, delete.DeleteCommand);
+        }
+        Assert.False((await AllWorksAsync()).Single(w => w.Id == target).IsActive);
+    }
+
+    private async Task<List<Work>> AllWorksAsync()
+    {
+        using var all = _session.UseFactory(0);
+        return (await Catalog.LoadAsync(CatalogKind.Works)).Works;
+    }
+
+    [Fact]
+    public async Task A_sorting_receipt_is_saved_moved_to_another_date_and_deleted()
+    {
+        var worker = await Workers.SaveAsync(new Worker { Code = "CN000102", FullName = "Trần Thị Bình" }, [1]);
+        var product = await Catalog.SaveAsync(new CatalogInput(CatalogKind.Works, 0, 1, "LB0003", "Lựa bánh lớn", 1250m, 2, true));
+        AttendanceResult saved;
+        using (_session.UseFactory(1)) // as AttendanceEntrySession: the entry catalog, then the strict attendance.save
+        {
+            var work = (await _store.ReadEntryCatalogAsync(MenuId.Sorting))!.Works.Single(w => w.Id == product);
+            var input = new AttendanceInput(MenuId.Sorting, [worker], 0, 0, 0, [new AttendanceQuantity(product, 3m)], "", "")
+                { ExpectedLines = [new AttendanceSavedLine(product, work.Code, work.Name, 3m, work.Price) { Unit = work.Unit }] };
+            saved = await _store.SubmitEntryAsync(new RemoteCall("attendance.save") { FactoryId = 1, DatabaseId = _session.DatabaseId, Attendance = input });
+        }
+        var receipt = Assert.Single(saved.WorkDataIds);
+        Assert.Equal((Today, 3750m), (saved.Date, saved.Total)); // 3 × 1250
+
+        var redate = await OpenAsync(new AttendanceHistoryDetailViewModel(MenuId.Sorting, receipt, History, _context), 1);
+        var day = Today.AddDays(-1);
+        redate.NewAttendanceDate = day.ToDateTime(TimeOnly.MinValue);
+        await RunAsync(redate, redate.EditDateCommand);
+        var row = Assert.Single((await History.LoadRangeAsync(MenuId.Sorting, day, day)).WorkData);
+        Assert.Equal((receipt, worker, day), (row.Id, row.WorkerId, redate.SavedDate.Date));
+
+        var delete = await OpenAsync(new AttendanceHistoryDetailViewModel(MenuId.Sorting, receipt, History, _context), 1);
+        await RunAsync(delete, delete.DeleteCommand);
+        Assert.Equal([receipt], delete.DeletedReceiptIds);
+        Assert.Empty((await History.LoadRangeAsync(MenuId.Sorting, day, day)).WorkData);
+    }
+
+    [Fact]
+    public async Task An_import_is_created_confirmed_by_another_user_and_its_day_reconciled_then_reopened()
+    {
+        var product = await PackedTodayAsync(4m);
+        var available = await _store.ReadWorkImportAvailabilityAsync(1, Today);
+        // As WorkImportCreateViewModel.CreateAsync: the quantity typed for the row, formatted.
+        var created = (await _store.SubmitWorkImportAsync(new RemoteCall("workImport.create")
+        {
+            Menu = MenuId.WorkImport, FactoryId = 1, DatabaseId = _session.DatabaseId,
+            WorkImport = new WorkImportInput(Today, available.SourceVersion, [new WorkImportLine(product, WorkImportNumbers.Format(WorkImportNumbers.Parse("4")))])
+        }))!;
+
+        // The creator may not confirm: the keeper does, from the list of receipts, with the lines shown (StockReportDetailViewModel).
+        var (keeperStore, keeper) = await ActivateAsync("KHO001");
+        var receipt = await keeperStore.ReadWorkImportReceiptAsync(1, created.Id, MenuId.CheckingAllocation);
+        var confirmed = await keeperStore.SubmitWorkImportActionAsync(WarehouseCall("workImport.confirm", keeper, MenuId.CheckingAllocation, receipt.Id,
+            lines: [.. receipt.Lines.Select(line => new WorkImportLine(line.WorkId, WorkImportNumbers.Format(line.Number)))]));
+        Assert.Equal((1, _session.User!.Id, keeper.User!.Id), (confirmed.Receipt!.Status, confirmed.Receipt.CreatedByUserId, confirmed.Receipt.ApprovedByUserId));
+        var preview = await _store.ReadWorkImportPreviewAsync(1, Today);
+        var difference = Assert.Single(preview.Rows);
+        Assert.Equal((product, 4m, 4m, 0m), (difference.Id, difference.Number1, difference.Number2, difference.Result));
+
+        // WorkImportCheckingViewModel closes the day; the reconciliation's detail reopens it with a reason.
+        var check = await _store.SubmitWorkImportActionAsync(WarehouseCall("workImportChecking.create", _session, MenuId.CheckingProduction, 0, preview.SourceVersion));
+        Assert.Equal(($"DS-{Today:yyyyMMdd}-{check.Id}", true), (check.Reconciliation!.Code, (await _store.ReadWorkImportPreviewAsync(1, Today)).Closed));
+        var reopened = await _store.SubmitWorkImportActionAsync(WarehouseCall("workImportChecking.delete", _session, MenuId.AllDeviceProduction, check.Id,
+            reason: "Mở lại để nhập bổ sung"));
+        Assert.Equal((check.Id, false), (reopened.Id, (await _store.ReadWorkImportPreviewAsync(1, Today)).Closed));
+    }
+
+    /// <summary>As WarehouseActionFlow.ConfirmAsync builds the call.</summary>
+    private RemoteCall WarehouseCall(string operation, CurrentSession session, MenuId origin, long id, string version = "", string? reason = null,
+        WorkImportLine[]? lines = null) => new(operation)
+        { FactoryId = 1, DatabaseId = session.DatabaseId, Id = id, Menu = origin, WorkImport = new WorkImportInput(Today, version, lines ?? []), Reason = reason };
+
+    /// <summary>Today's packing output at X1 (Đóng gói, part 6); packing groups and their attendance are kept from the mobile app.</summary>
+    private async Task<long> PackedTodayAsync(decimal number)
+    {
+        var worker = await Workers.SaveAsync(new Worker { Code = "CN000106", FullName = "Lê Văn Cường" }, [6]);
+        var product = await Catalog.SaveAsync(new CatalogInput(CatalogKind.Works, 0, 6, "SP0006", "Sản phẩm 6", 1250m, 2, true));
+        var session = new CurrentSession(AppPlatform.Mobile) { FactoryId = 1 };
+        using var mobile = new RemoteAppStore(_server.Urls.First(), session, new MemorySessionStore());
+        session.BeginAction("app.start");
+        await new AuthenticationService(mobile, new PasswordHasher(), new MemorySessionStore(), session, _clock, _tracking, _ui).LoginAsync("admin", "Admin@2026", false);
+        var group = await new GroupService(mobile, session, _clock, _tracking, _ui).SaveAsync(new WorkerGroup { PartId = 6, Code = "NHOM01", Name = "Nhóm 1" }, [worker]);
+        await new AttendanceService(mobile, session, _clock, _tracking, _ui)
+            .SaveAsync(new AttendanceInput(MenuId.Packing, [worker], group, 0, 0, [new AttendanceQuantity(product, number)], "", ""));
+        return product;
+    }
+
+    [Fact]
+    public async Task A_product_lot_is_created_edited_and_deleted()
+    {
+        // As ProductLotEditorViewModel (a new lot is named by the day) and ProductLotsViewModel.DeleteAsync.
+        var name = FormattableString.Invariant($"{_clock.Now:dd/MM/yyyy}");
+        var created = await SubmitLotAsync(ProductLots.Create, null, ProductLots.Validate(new("LOT-A1", name, ""), null));
+        var lot = await LotAsync(created.Id);
+        Assert.Equal((1L, "LOT-A1", name, true, Today), (lot.FactoryId, lot.Code, lot.Name, lot.IsActive, lot.ProductionLotDate));
+
+        await SubmitLotAsync(ProductLots.Edit, lot, ProductLots.Validate(new(lot.Code, "Lô ca sáng", " Kiểm lại ", lot), lot));
+        var edited = await LotAsync(lot.Id);
+        Assert.Equal(("LOT-A1", "Lô ca sáng", "Kiểm lại"), (edited.Code, edited.Name, edited.Note));
+
+        await SubmitLotAsync(ProductLots.Delete, edited, new(edited.Code, edited.Name, edited.Note, edited));
+        Assert.False((await LotAsync(lot.Id)).IsActive);
+    }
+
+    private async Task<Serial> SubmitLotAsync(string operation, Serial? lot, ProductLotChange change) => (await _store.SubmitProductLotAsync(new RemoteCall(operation)
+        { Id = lot?.Id ?? 0, FactoryId = 1, DatabaseId = _session.DatabaseId, ProductLot = change }))!;
+
+    private async Task<Serial> LotAsync(long id)
+    {
+        using var all = _session.UseFactory(0);
+        return (await _store.ReadProductLotsAsync()).Lots.Single(lot => lot.Id == id);
+    }
+}
