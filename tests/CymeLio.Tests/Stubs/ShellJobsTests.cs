@@ -64,7 +64,7 @@ public sealed class ShellJobsTests : IAsyncLifetime
     /// <summary>An installation with its journals (as App.cs sets them), activated with a device code.</summary>
     private async Task<(RemoteAppStore, CurrentSession)> ActivateAsync(string code)
     {
-        var session = new CurrentSession(AppPlatform.Wpf) { FactoryId = 1 };
+        var session = new CurrentSession(AppPlatform.Wpf); // as App.cs: no factory (all factories); each page applies its own
         var remembered = new MemorySessionStore();
         var store = new RemoteAppStore(_server.Urls.First(), session, remembered) { TransferJournal = new MemoryJournal(), WorkImportJournal = new MemoryJournal() };
         _stores.Add(store);
@@ -134,12 +134,8 @@ public sealed class ShellJobsTests : IAsyncLifetime
         Assert.Equal((false, target), (works[id].IsActive, works[id].ReplacedById));
         Assert.Equal((true, 5L, _x5Department, 1250m), (works[target].IsActive, works[target].FactoryId, works[target].PartId, works[target].Price));
 
-        // catalog.delete carries no factory: App.cs's session has none (all factories); this one works at X1.
-        using (_session.UseFactory(0))
-        {
-            var delete = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, target, 0, Catalog, _context), 5);
-            await RunAsync(delete, delete.DeleteCommand);
-        }
+        var delete = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, target, 0, Catalog, _context), 5);
+        await RunAsync(delete, delete.DeleteCommand);
         Assert.False((await AllWorksAsync()).Single(w => w.Id == target).IsActive);
     }
 

@@ -77,6 +77,7 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
     private AppUser? _principal;
     private async Task SaveDateAsync(bool byGroup, bool retry = false)
     {
+        using var factory = Ui.Session.UseFactory(FactoryId); // the receipt's factory, as its kept date request
         if (!HasEditDatePermission) throw new PermissionException("Bạn không có quyền sửa ngày chấm công.");
         if (!retry && !CanEditDate) throw new ValidationException("Phiếu đã khóa theo trạng thái lương hoặc cần tải lại trước khi sửa ngày.");
         if (!retry && HasPendingDelete) throw new ValidationException("Cần kiểm tra lại yêu cầu xóa trước khi sửa ngày.");
@@ -155,6 +156,7 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
         : "";
     private async Task ConfirmPendingDeleteAsync()
     {
+        using var factory = Ui.Session.UseFactory(FactoryId);
         if (_pendingDelete is not { } pending) return;
         if (!CanVerifyDelete) throw new PermissionException("Bạn không có quyền xác minh yêu cầu xóa chấm công.");
         try { DeletedReceiptIds = await _service.RetryDeleteAsync(pending); }
@@ -226,6 +228,7 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
         var authorized = false;
         await RunAsync(async () =>
         {
+            using var factory = Ui.Session.UseFactory(FactoryId);
             try
             {
                 var (state, record, traces) = await _service.DetailWithTracesAsync(_menu, _id, default, ReadObservations);
@@ -262,6 +265,7 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
         if (!_dateReady || HasPendingDate || HasPendingDelete)
             throw new ValidationException("Cần kiểm tra lại yêu cầu đang chờ hoặc tải lại phiếu trước khi xóa.");
         if (DeleteDays == 0) throw new PermissionException("Bạn không có quyền xóa chấm công.");
+        using var factory = Ui.Session.UseFactory(FactoryId); // the receipt's factory: its read and the kept delete request
         var owner = (Ui.Session.User?.Id, Ui.Session.ServerSessionId, Ui.Session.DatabaseId);
         var (state, record) = await _service.DetailAsync(_menu, _id);
         var principal = state.Users.FirstOrDefault(user => user.Id == owner.Id);
@@ -341,6 +345,7 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
 
     private async Task LoadReceiptAsync(AppState? snapshot, CancellationToken cancellation = default, Func<bool>? isCurrent = null)
     {
+        using var factory = Ui.Session.UseFactory(FactoryId); // the receipt's factory (set by the shell): its read and the kept date/delete requests
         void Check()
         {
             cancellation.ThrowIfCancellationRequested();

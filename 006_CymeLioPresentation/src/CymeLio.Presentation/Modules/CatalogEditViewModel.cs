@@ -137,7 +137,9 @@ public sealed partial class CatalogEditViewModel : ViewModelBase
             "Lưu thông tin danh mục và đơn giá đã chỉnh sửa?"))return;
         if(_owner is not null && (!_owner.MatchesOwner(Ui.Session,Ui.Device) || Ui.Session.AccountBlocked))
             throw new PermissionException("Phiên làm việc đã thay đổi. Hãy mở lại sản phẩm.");
-        var saved=_targetFactory is null?await service.SaveWithResultAsync(input):await service.MoveWorkAsync(input);
+        CatalogSaveResult saved;
+        if(_targetFactory is null) saved=await service.SaveWithResultAsync(input);
+        else using(Ui.Session.UseFactory(FactoryId)) saved=await service.MoveWorkAsync(input); // the move's source: this page's factory
         if(_owner is not null && (!_owner.MatchesOwner(Ui.Session,Ui.Device) || Ui.Session.AccountBlocked)) return;
         SavedResult=saved;
         await CompleteEditAsync();

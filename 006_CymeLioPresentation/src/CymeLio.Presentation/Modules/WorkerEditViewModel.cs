@@ -306,7 +306,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
         if (TransferConfirmed) return;
         if (_transferPending || IsChangingFactory)
         {
-            await SaveTransferAsync();
+            using (Ui.Session.UseFactory(FactoryId)) await SaveTransferAsync(); // from this page's factory, as the transfer's journal and preview read it
             return;
         }
         var input = CreateSaveInput();
