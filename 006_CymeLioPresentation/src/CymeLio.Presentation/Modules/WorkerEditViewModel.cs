@@ -176,6 +176,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
     {
         var dialogs = Ui.WorkerAttendanceDialogs;
         if (dialogs is null || !CanViewHistory) throw new PermissionException("Bạn không có quyền xem lịch sử chấm công tại xưởng này.");
+        using var scope = Ui.Session.UseFactory(FactoryId);
         await dialogs.ShowAsync(_id);
     });
 
