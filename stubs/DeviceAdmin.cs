@@ -85,6 +85,15 @@ public sealed partial class SyncState
         Releases.FirstOrDefault(r => r.Id == id && r.Status == "published" && r.Scope == scope && r.Channel == channel)
         ?? throw new ValidationException("Bản phát hành chưa được công bố cho nền tảng và kênh này.");
 
+    /// <summary>426 with the published release's URL when the version is below the device's required release or its policy's minimum (under the lock).</summary>
+    public Answer? UpdateRequired(long deviceId, string scope, string channel, string version)
+    {
+        var minimum = Policies.FirstOrDefault(p => p.Scope == scope && p.Channel == channel)?.MinReleaseId ?? 0;
+        var release = Releases.FirstOrDefault(r => r.Status == "published" && (r.Id == RequiredReleases.GetValueOrDefault(deviceId) || r.Id == minimum) &&
+            Version.TryParse(r.Version, out var required) && !(Version.TryParse(version, out var running) && running >= required));
+        return release is null ? null : new(426, JsonSerializer.Serialize(new { message = "Cần cập nhật ứng dụng để tiếp tục sử dụng.", update = new { updateUrl = release.UpdateUrl } }), []);
+    }
+
     public object ChangePolicies(Caller caller, VersionPolicyRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.Reason) || request.Policies.Length == 0) throw new ValidationException("Chọn chính sách và nhập lý do.", "reason");

@@ -50,6 +50,7 @@ public sealed partial class SyncState
             var device = Devices.FirstOrDefault(d => !d.IsDeleted && d.Code == request.Code);
             if (device is null) return Answer.Refuse(403, WrongCode);
             if (!device.Usable) return Answer.Refuse(403, "Không có quyền truy cập phần mềm! Vui lòng liên hệ Admin.", ("X-Device-Revoked", "1"));
+            if (UpdateRequired(device.Id, request.Scope, request.Channel, request.AppVersion) is { } update) return update;
             string? issued = null;
             if (device.Key is null)
             {
@@ -104,6 +105,7 @@ public sealed partial class SyncState
         var bearer = context.Request.Headers.Authorization.ToString();
         StubSession? session = null;
         StubDevice? device = null;
+        Answer? update = null;
         lock (Lock)
         {
             if (bearer.StartsWith("Bearer ", StringComparison.Ordinal) && Guid.TryParse(context.Request.Headers["X-Session-Id"], out var id) &&
@@ -111,10 +113,12 @@ public sealed partial class SyncState
                 CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(bearer[7..]), Encoding.UTF8.GetBytes(found.Token)))
                 session = found;
             device = Devices.FirstOrDefault(d => d.Id == session?.DeviceId);
+            if (device is not null) update = UpdateRequired(device.Id, device.Scope, device.Channel, device.AppVersion);
         }
         if (session is null || Clock.Now >= session.ExpiresAt) return Answer.Refuse(401, "Phiên máy chủ hết hiệu lực. Vui lòng đăng nhập lại.");
         if (session.DeviceId is not null && device?.Usable != true)
             return Answer.Refuse(403, "Không có quyền truy cập phần mềm! Vui lòng liên hệ Admin.", ("X-Device-Revoked", "1"));
+        if (update is not null) return update; // the version the device gave at activation (account-state polls carry no X-App-Version)
         var state = await Store.ReadAsync();
         var user = state.Users.FirstOrDefault(u => u.Id == session.UserId);
         if (!Access.CanUsePlatform(user, session.Platform)) return Answer.Refuse(403, "Tài khoản đã bị khóa.", ("X-Account-Locked", "1"));

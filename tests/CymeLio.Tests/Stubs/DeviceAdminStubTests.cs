@@ -40,7 +40,8 @@ public sealed class DeviceAdminStubTests : IAsyncLifetime
     {
         var session = new CurrentSession(AppPlatform.Wpf) { FactoryId = 1 };
         remembered ??= new MemorySessionStore();
-        _installs.Add((new RemoteAppStore(_server.Urls.First(), session, remembered), session, remembered));
+        // As the shell composes it: the device context (version 1.0.0) sent at activation and on every call.
+        _installs.Add((new RemoteAppStore(_server.Urls.First(), session, remembered) { DeviceMetadata = new DeviceContext("1.0.0", "PC-1", Guid.NewGuid().ToString("D"), "Windows") }, session, remembered));
         session.BeginAction("app.start"); // the program begins an action before its services read
         return _installs[^1];
     }
@@ -104,6 +105,25 @@ public sealed class DeviceAdminStubTests : IAsyncLifetime
         Assert.Null(await restarted.Store.RestoreAsync()); // 409 device_reset: the client wipes its code and key
         Assert.Null(install.Remembered.Saved!.Key);
         Assert.Equal(44, (await ActivateAsync(code, install.Remembered)).Remembered.Saved!.Key!.Length);
+    }
+
+    [Fact]
+    public async Task A_device_under_its_required_version_is_told_to_update_until_the_requirement_is_cleared()
+    {
+        const string url = "https://updates.example.com/cymelio";
+        var (id, code) = await IssueAsync();
+        var install = await ActivateAsync(code);
+        var release = (await ChangeAsync("releases", new ReleaseInput(Guid.Empty, "wpf", "production", "2.0.0", "200", 1, url), Guid.NewGuid())).GetProperty("id").GetInt64();
+        await ChangeAsync("releases/publish", new PublishReleaseRequest(Guid.Empty, release), Guid.NewGuid());
+        async Task Require(long? releaseId) => await ChangeAsync($"devices/{id}", new DeviceMutation(Guid.Empty, (await DeviceAsync(id)).GetProperty("revision").GetInt64(), "require-version", "", releaseId), Guid.NewGuid());
+        await Require(release);
+        var live = await Assert.ThrowsAsync<PermissionException>(() => install.Store.ReadAsync());
+        Assert.Equal(("Cần cập nhật ứng dụng để tiếp tục sử dụng.", url), (install.Session.AccountLockMessage, install.Session.RequiredUpdateUrl));
+        var restarted = Install(install.Remembered); // the restarted app activates again with its saved key
+        var refused = await Assert.ThrowsAsync<PermissionException>(() => restarted.Store.RestoreAsync());
+        Assert.Equal((live.Message, url), (refused.Message, restarted.Session.RequiredUpdateUrl));
+        await Require(null);
+        Assert.Equal("admin", (await Install(install.Remembered).Store.RestoreAsync())!.UserName);
     }
 
     [Fact]

@@ -78,13 +78,18 @@ public partial class App : System.Windows.Application
             return;
         }
         var updater = DesktopUpdater.FromInstalledApp();
-        if (updater?.TryApplyOnStartup(e.Args) == true)
+        if (DesktopUpdater.TryApplyOnStartup(e.Args))
         {
             Shutdown();
             return;
         }
         var clock = _clock;
         var session = new CurrentSession(AppPlatform.Windows);
+        session.AccountAccessChanged += () => // máy chủ bắt buộc cập nhật: tải từ đường dẫn của nó, áp dụng khi mở lại
+        {
+            if (session.AccountLockMessage is not null && session.RequiredUpdateUrl is { } source && DesktopUpdater.FromInstalledApp(source) is { } required)
+                _updateDownload = Task.Run(() => required.DownloadAsync((_updateStop ??= new CancellationTokenSource()).Token));
+        };
         var syncPath = Path.Combine(root, "sync-url.txt");
         var bundledUrl = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(attribute => attribute.Key == "CymeLioDefaultSyncUrl")?.Value ?? "";
@@ -177,7 +182,7 @@ public partial class App : System.Windows.Application
         MainWindow.WindowState = WindowState.Maximized;
         if (updater != null)
         {
-            _updateStop = new CancellationTokenSource();
+            _updateStop ??= new CancellationTokenSource();
             var updateToken = _updateStop.Token;
             _updateDownload = Task.Run(() => updater.DownloadAsync(updateToken));
         }
