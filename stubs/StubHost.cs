@@ -95,11 +95,16 @@ public sealed record Answer(int Status, string Body, (string Name, string Value)
     }
 }
 
-/// <summary>Audit entries of the services: the program sends its own to the tracking server; the stand-in drops these.</summary>
+/// <summary>Audit entries of the services: the program sends its own to the tracking server; the stand-in drops these but keeps
+/// their attendance traces (the last revision written of each), which AuditDispatcher then removes from the state, for the receipt reads.</summary>
 public sealed class StubAudit : IAuditWriter, IDeviceContextProvider
 {
-    public static readonly StubAudit Instance = new();
-    public Task WriteAsync(AuditEntry entry) => Task.CompletedTask;
+    public readonly Dictionary<Guid, AttendanceTrace> Traces = [];
+    public Task WriteAsync(AuditEntry entry)
+    {
+        if (entry.AttendanceTrace is { } trace) lock (Traces) Traces[trace.Id] = trace;
+        return Task.CompletedTask;
+    }
     public Task<string?> ExportAsync() => Task.FromResult<string?>(null);
     public DeviceContext Get() => new("", "CymeLio.Stubs", "", "");
 }
@@ -115,6 +120,7 @@ public sealed partial class SyncState
     public readonly Dictionary<Guid, StubSession> Sessions = [];
     public readonly Dictionary<Guid, Answer> Answers = [];
     public readonly WorkImportState Imports = new();
+    public readonly StubAudit Audit = new();
     public readonly SemaphoreSlim Gate = new(1, 1);
     public readonly object Lock = new();
 
@@ -129,6 +135,12 @@ public sealed partial class SyncState
         if (options.DatabaseId is not null || state.DatabaseId == Guid.Empty) state.DatabaseId = options.DatabaseId ?? Guid.NewGuid();
         foreach (var factory in FactoryCatalog.CreateFactories().Where(f => !state.Factories.Any(known => known.Id == f.Id)))
             state.Factories.Add(factory);
+        // A department for each attendance menu at each factory it supports (the program cannot create departments).
+        foreach (var menu in MenuCatalog.All.Where(m => MenuCatalog.IsAttendance(m.Id)))
+            foreach (var factory in state.Factories.Where(f => MenuCatalog.SupportsFactory(menu.Id, f.Id)
+                && !state.Parts.Any(p => p.FactoryId == f.Id && p.IsActive && p.DepartmentCode == menu.PartCode)))
+                state.Parts.Add(new Part { Id = state.AllocateId(state.Parts), FactoryId = factory.Id, Code = menu.PartCode!, Name = menu.Title,
+                    OrderNumber = state.Parts.Count(p => p.FactoryId == factory.Id) + 1 });
         foreach (var seed in options.Users)
         {
             var user = state.Users.FirstOrDefault(u => string.Equals(u.UserName, seed.UserName, StringComparison.OrdinalIgnoreCase));

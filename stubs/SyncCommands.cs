@@ -74,7 +74,7 @@ public sealed partial class SyncState
     private async Task<string> ExecuteAsync(CurrentSession session, RemoteCall call)
     {
         if (OutcomeHeader(call.Operation) == ImportOutcome) return await ImportCommandAsync(session, call);
-        var (store, clock, audit) = (Store, Clock, StubAudit.Instance);
+        var (store, clock, audit) = (Store, Clock, Audit);
         var group = call.Operation.Contains(".group.", StringComparison.Ordinal);
         RemoteReply reply = call.Operation switch
         {
@@ -120,17 +120,17 @@ public sealed partial class SyncState
     /// <summary>When the client names the receipts it expects, they must be the ones the deletion takes (tried first on a copy of the state).</summary>
     private async Task<long[]> DeleteAttendanceAsync(CurrentSession session, RemoteCall call, bool group)
     {
-        AttendanceHistoryService On(IAppStore store) => new(store, session, Clock, StubAudit.Instance, StubAudit.Instance);
-        if (call.Ids.Length > 0 && !(await On(new MemoryAppStore(await Store.ReadAsync(), Clock)).DeleteWithResultAsync(call.Menu, call.Id, group))
+        AttendanceHistoryService On(IAppStore store, StubAudit audit) => new(store, session, Clock, audit, audit); // the trial keeps no traces
+        if (call.Ids.Length > 0 && !(await On(new MemoryAppStore(await Store.ReadAsync(), Clock), new()).DeleteWithResultAsync(call.Menu, call.Id, group))
                 .Order().SequenceEqual(call.Ids))
             throw new DataConflictException("Danh sách phiếu đã thay đổi. Hãy tải lại trước khi xóa.");
-        return await On(Store).DeleteWithResultAsync(call.Menu, call.Id, group);
+        return await On(Store, Audit).DeleteWithResultAsync(call.Menu, call.Id, group);
     }
 
     private async Task<RemoteReply> ChangePasswordAsync(CurrentSession session, RemoteCall call)
     {
         if (call.Id != session.User!.Id) throw new PermissionException("Chỉ đổi được mật khẩu của chính mình.");
-        await new AccountService(Store, Passwords, session, Clock, StubAudit.Instance, StubAudit.Instance).ChangePasswordAsync(call.CurrentPassword ?? "", call.Password ?? "");
+        await new AccountService(Store, Passwords, session, Clock, Audit, Audit).ChangePasswordAsync(call.CurrentPassword ?? "", call.Password ?? "");
         return new() { Id = call.Id };
     }
 

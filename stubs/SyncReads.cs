@@ -84,7 +84,9 @@ public sealed partial class SyncState
     {
         var (caller, session, state) = Scope(context);
         var group = state.WorkData.FirstOrDefault(r => r.Id == id)?.WorkGroupDataId ?? 0;
-        return Json(Slice(state, AttendanceMenu(state, session, menu), caller.User, r => r.Id == id || group > 0 && r.WorkGroupDataId == group));
+        var answer = Shown(Slice(state, AttendanceMenu(state, session, menu), caller.User, r => r.Id == id || group > 0 && r.WorkGroupDataId == group));
+        lock (Audit.Traces) answer.AttendanceTraces = [.. Audit.Traces.Values.Where(t => t.Receipts.Any(r => r.Id == id))];
+        return Results.Json(answer, AppJsonContext.Default.AppState);
     }
 
     /// <summary>The day's output, computed by the project's DailyProduction from the whole state (it filters the factory itself).</summary>
@@ -117,7 +119,7 @@ public sealed partial class SyncState
     public IResult ProductLotList(HttpContext context)
     {
         var (caller, session, state) = Scope(context);
-        var lots = state.Serials.Where(s => s.ProductionLotDate is not null && ProductLots.CanView(caller.User, session.Platform, s.FactoryId)).ToArray();
+        var lots = state.Serials.Where(s => s.IsActive && s.ProductionLotDate is not null && ProductLots.CanView(caller.User, session.Platform, s.FactoryId)).ToArray();
         return Results.Json(new ProductLotDirectory(DatabaseId, lots), RemoteJson.Default.ProductLotDirectory);
     }
 

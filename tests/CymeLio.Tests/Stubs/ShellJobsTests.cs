@@ -34,22 +34,16 @@ public sealed class ShellJobsTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(_directory);
-        // Departments are a fixed catalog (CatalogService refuses to save one), so the stand-in starts from a state with one at X5,
-        // and with a second WPF account (a warehouse keeper on another device) to confirm imports.
-        var state = Path.Combine(_directory, "state.json");
-        _x5Department = await new FileAppStore(state, _clock).UpdateAsync(s =>
-        {
-            var part = new Part { Id = s.AllocateId(s.Parts), FactoryId = 5, Code = "LBX5", Name = "Lựa bánh X5", OrderNumber = 1 };
-            s.Parts.Add(part);
-            return part.Id;
-        });
+        // The stand-in as the README starts it (no --state: its seed has the departments), with a second WPF account
+        // (a warehouse keeper on another device) to confirm imports.
         var users = Path.Combine(_directory, "users.json");
         File.WriteAllText(users, JsonSerializer.Serialize(new { users = new[] { new StubUser("admin", "Admin@2026", "Quản trị", 1, "ADMIN1"),
             new StubUser("kho", "Kho@2026", "Thủ kho", 2, "KHO001") } }, JsonSerializerOptions.Web));
-        _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--state", state, "--users", users]);
+        _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--users", users]);
         await _server.StartAsync();
         _tracking = new TrackingClient(Path.Combine(_directory, "tracking"), () => Task.FromResult(new TrackingConnection("", "")));
         (_store, _session) = await ActivateAsync("ADMIN1");
+        _x5Department = await DepartmentAsync(MenuId.Sorting, 5);
         _context = new PresentationContext(_ui, _ui, _ui, _session, _clock, _tracking, _ui, _ui, _tracking);
     }
 
@@ -126,7 +120,7 @@ public sealed class ShellJobsTests : IAsyncLifetime
 
         var move = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, id, 0, Catalog, _context), 1);
         move.ProductFactory = move.ProductFactories.Single(factory => factory.Id == 5);
-        move.SelectedPart = move.Parts.Single(); // the X5 department
+        move.SelectedPart = move.Parts.Single(part => part.Id == _x5Department);
         await RunAsync(move, move.SaveCommand);
         var target = move.SavedResult!.Item.Id;
         var works = (await AllWorksAsync()).ToDictionary(w => w.Id);
@@ -172,6 +166,40 @@ public sealed class ShellJobsTests : IAsyncLifetime
         await RunAsync(delete, delete.DeleteCommand);
         Assert.Equal([receipt], delete.DeletedReceiptIds);
         Assert.Empty((await History.LoadRangeAsync(MenuId.Sorting, day, day)).WorkData);
+    }
+
+    [Fact]
+    public async Task Flour_handling_is_recorded_at_factory_1_and_sorting_at_factory_5()
+    {
+        var flour = await RecordAsync(MenuId.FlourHandling, 1, "CN000103", "XB0001");
+        var sorting = await RecordAsync(MenuId.Sorting, 5, "CN000104", "LB0004");
+        // 2 × 1000 each; Xổ bột at X1 is kept under a group receipt.
+        Assert.Equal((2000m, true, 2000m), (flour.Total, flour.WorkGroupDataId > 0, sorting.Total));
+    }
+
+    [Fact]
+    public async Task A_saved_receipts_information_shows_its_trace()
+    {
+        var receipt = (await RecordAsync(MenuId.Sorting, 1, "CN000105", "LB0005")).WorkDataIds.Single();
+        var detail = await OpenAsync(new AttendanceHistoryDetailViewModel(MenuId.Sorting, receipt, History, _context), 1);
+        Assert.True(await detail.VerifyReceiptInformationAsync()); // "Thông tin phiếu và truy vết"
+        Assert.Contains($"attendance.create · Phiếu #{receipt}", detail.TraceSummary);
+    }
+
+    private async Task<long> DepartmentAsync(MenuId menu, long factory) =>
+        (await _store.ReadAsync()).Parts.Single(p => p.FactoryId == factory && p.IsActive && p.DepartmentCode == MenuCatalog.Get(menu).PartCode).Id;
+
+    /// <summary>A worker and a product of the menu's department at the factory, and a receipt of 2 saved as AttendanceEntrySession saves it.</summary>
+    private async Task<AttendanceResult> RecordAsync(MenuId menu, long factory, string workerCode, string productCode)
+    {
+        var part = await DepartmentAsync(menu, factory);
+        var worker = await Workers.SaveAsync(new Worker { FactoryId = factory, Code = workerCode, FullName = "Phạm Văn Dũng" }, [part]);
+        var product = await Catalog.SaveAsync(new CatalogInput(CatalogKind.Works, 0, part, productCode, "Sản phẩm " + productCode, 1000m, 1, true) { FactoryId = factory });
+        using var scope = _session.UseFactory(factory);
+        var work = (await _store.ReadEntryCatalogAsync(menu))!.Works.Single(w => w.Id == product);
+        var input = new AttendanceInput(menu, [worker], 0, 0, 0, [new AttendanceQuantity(product, 2m)], "", "")
+            { ExpectedLines = [new AttendanceSavedLine(product, work.Code, work.Name, 2m, work.Price) { Unit = work.Unit }] };
+        return await _store.SubmitEntryAsync(new RemoteCall("attendance.save") { FactoryId = factory, DatabaseId = _session.DatabaseId, Attendance = input });
     }
 
     [Fact]
@@ -238,7 +266,7 @@ public sealed class ShellJobsTests : IAsyncLifetime
         Assert.Equal(("LOT-A1", "Lô ca sáng", "Kiểm lại"), (edited.Code, edited.Name, edited.Note));
 
         await SubmitLotAsync(ProductLots.Delete, edited, new(edited.Code, edited.Name, edited.Note, edited));
-        Assert.False((await LotAsync(lot.Id)).IsActive);
+        using (_session.UseFactory(0)) Assert.DoesNotContain((await _store.ReadProductLotsAsync()).Lots, listed => listed.Id == lot.Id);
     }
 
     private async Task<Serial> SubmitLotAsync(string operation, Serial? lot, ProductLotChange change) => (await _store.SubmitProductLotAsync(new RemoteCall(operation)
