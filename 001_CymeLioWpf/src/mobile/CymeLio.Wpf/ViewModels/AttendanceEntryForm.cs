@@ -34,7 +34,7 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
 
     public EntryStep[] Steps { get; } = menu switch
     {
-        MenuId.Feeding => [EntryStep.Product, EntryStep.Machine, EntryStep.Serial, EntryStep.Workers, EntryStep.Quantity, EntryStep.Review],
+        MenuId.Feeding => [EntryStep.Product, EntryStep.Machine, EntryStep.Serial, EntryStep.Workers, EntryStep.ConfirmWorkers, EntryStep.Quantity, EntryStep.Review],
         MenuId.Package => [EntryStep.Product, EntryStep.Serial, EntryStep.Workers, EntryStep.Quantity, EntryStep.Review],
         MenuId.Group => [EntryStep.Group, EntryStep.Members, EntryStep.Quantity, EntryStep.Review],
         MenuId.RemovalDay or MenuId.RemovalNight => factory == 5
