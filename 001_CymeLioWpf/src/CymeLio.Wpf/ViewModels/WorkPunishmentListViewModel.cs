@@ -79,7 +79,7 @@ public sealed class WorkPunishmentListViewModel : ViewModelBase, IPreparedReport
         foreach (var item in _selection.WorkPunishments) Rows.Add(new WorkPunishmentRow(Rows.Count + 1,
             item, new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
             manage && item.IsDone == 0 && !item.PendingCalculation &&
-            Access.CanPerform(Ui.Session.User, ActionPermission.PayrollPunishmentDelete, factoryId: item.FactoryId)));
+            Access.CanPerform(Ui.Session.User, ActionPermission.PayrollPunishmentDelete, AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate)); Changed(nameof(TotalText)); Changed(nameof(DeductionNote));
     }
     private async Task DeleteAsync(PayrollPunishment item)
@@ -120,7 +120,7 @@ public sealed class WorkPunishmentEditorViewModel : ViewModelBase
         var now = ui.Clock.Now.Date;
         _date = now >= MonthStart && now <= MonthEnd ? now : MonthStart;
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(f => Access.CanPerform(
-            ui.Session.User, ActionPermission.PayrollPunishmentManage, factoryId: f)))
+            ui.Session.User, ActionPermission.PayrollPunishmentManage, AppPlatform.Wpf, f)))
             PurchaseFactories.Add(new(factoryId, "Xưởng " + factoryId));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
         SaveCommand = new AsyncCommand(() => RunAsync(SaveAsync));

@@ -86,7 +86,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         var u = (Session.User ?? throw new PermissionException("Phiên đã hết hạn.")).Id.ToString();
         if (Session.DatabaseId == Guid.Empty) return Path.Combine(Directory, u);
         var x = Session.ActiveFactoryId;
-        if (x is not (1 or 5))
+        if (x is not (0 or 1 or 5))
             throw new PermissionException("Chọn xưởng trước khi tải hoặc in lương.");
         return Path.Combine(Directory, Session.DatabaseId.ToString("N"), u, "X" + x);
     }
