@@ -68,6 +68,9 @@ public interface IAttendanceCreationDialogs
 public interface IWorkerAttendanceDialogs
 {
     Task ShowAsync(long workerId);
+
+    /// <summary>The history window open now, to which a receipt opened from it applies its delete or date change.</summary>
+    Modules.WorkerAttendanceHistoryViewModel? Current { get; }
 }
 
 public interface IFileShare

@@ -117,6 +117,27 @@ public sealed class ShellJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_worker_is_added_from_the_list_as_it_opens_at_all_factories()
+    {
+        var add = await OpenAsync(new WorkerEditViewModel(0, Workers, _context), 0); // "Thêm công nhân" from "Tất cả xưởng"
+        add.AssignmentFactory = add.AssignmentFactories.Single(factory => factory.Id == 5);
+        (add.Draft.Code, add.Draft.FullName, add.MainDepartmentId) = ("CN000103", "Phạm Văn Dũng", _x5Department);
+        await RunAsync(add, add.SaveCommand);
+        Assert.Equal((5L, _x5Department), (add.SavedResult!.Worker.FactoryId, add.SavedResult.Worker.PartId));
+    }
+
+    [Fact]
+    public async Task A_typed_worker_is_kept_until_the_user_drops_it()
+    {
+        var add = await OpenAsync(new WorkerEditViewModel(0, Workers, _context), 1);
+        Assert.False(add.HasChanges);
+        add.Draft.FullName = "Hoàng Văn Em";
+        Assert.True(add.HasChanges); // DetailWindow asks before closing
+        Assert.True(await add.ConfirmLeaveAsync()); // the user drops it
+        Assert.Equal(("", false), (add.Draft.FullName, add.HasChanges));
+    }
+
+    [Fact]
     public async Task An_attendance_product_is_saved_moved_to_factory_5_and_deleted()
     {
         var add = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, 0, 1, Catalog, _context), 1);

@@ -11,6 +11,8 @@ public sealed class WorkerAttendanceDialogs(
     WorkerAttendanceService service,
     Func<PresentationContext> context) : IWorkerAttendanceDialogs
 {
+    public WorkerAttendanceHistoryViewModel? Current { get; private set; }
+
     public Task ShowAsync(long workerId)
     {
         var current = context();
@@ -28,10 +30,10 @@ public sealed class WorkerAttendanceDialogs(
         var window = new WorkerAttendanceWindow
         {
             Owner = DesktopDialogLayout.ActiveWindow,
-            DataContext = new WorkerAttendanceHistoryViewModel(
+            DataContext = Current = new WorkerAttendanceHistoryViewModel(
                 workerId, service, current, lifetime.Token)
         };
-        window.Closed += (_, _) => lifetime.Cancel();
+        window.Closed += (_, _) => { lifetime.Cancel(); Current = null; };
         DesktopDialogLayout.Prepare(window, 1160, 700);
         window.ShowDialog();
         return Task.CompletedTask;

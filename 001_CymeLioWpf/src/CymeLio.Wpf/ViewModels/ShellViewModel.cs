@@ -296,6 +296,9 @@ public class ShellViewModel(
         Menus.Clear();
         _histories.Clear(); _workers = null; _catalogs = null; _productLots = null; _reports.Clear();
         Title = "Quản lý chấm công";
+        Changed(nameof(UserName));
+        Changed(nameof(Initials));
+        Changed(nameof(CanManageApplicationVersions));
         Content = new ActivationViewModel(_auth, Ui);
         return Task.CompletedTask;
     }
@@ -495,6 +498,11 @@ public class ShellViewModel(
             receipt.HasCurrentReceiptOwner &&
             _histories.TryGetValue(receipt.Menu, out var current))
             await current.ReloadAfterDateEditAsync(date);
+        if (detail is AttendanceHistoryDetailViewModel workerReceipt && Ui.WorkerAttendanceDialogs?.Current is { } workerHistory)
+        {
+            workerHistory.ApplyDeletedReceipts(workerReceipt.DeletedReceiptIds);
+            if (workerReceipt is { SavedDate: not null, HasCurrentReceiptOwner: true }) await workerHistory.ReloadAfterDateEditAsync();
+        }
     }
 
     public Task CancelEditorAsync() => RunAsync(async () =>

@@ -360,6 +360,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
         _principal = Access.Require(state, Ui.Session);
         var user = _principal;
         Ui.Session.SignIn(user);
+        ConfigureFactories(state, MenuId.Worker, allowAll: false);
         AssignmentFactories = user.IsAdmin && Ui.Session.Platform == AppPlatform.Wpf
             ? [.. state.Factories.Where(factory => factory.IsActived && factory.Id is 1 or 5)
                 .Select(factory => new PickerOption(factory.Id, factory.Name))]
@@ -420,6 +421,19 @@ public sealed class WorkerEditViewModel : ViewModelBase
         Changed(nameof(CanSubmit));
         _loaded = true;
         Changed(nameof(CanViewHistory));
+        TrackEdits(() => (Draft: Draft with { }, IsActive, HasBirthday, Birthday, SexIndex, SocialInsuranceAmount, TradeUnionAmount,
+                Factory: AssignmentFactory?.Id, MainDepartmentId),
+            original =>
+            {
+                AssignmentFactory = AssignmentFactories.FirstOrDefault(factory => factory.Id == original.Factory);
+                Draft = original.Draft with { };
+                (IsActive, HasBirthday, Birthday, SexIndex) = (original.IsActive, original.HasBirthday, original.Birthday, original.SexIndex);
+                (SocialInsuranceAmount, TradeUnionAmount) = (original.SocialInsuranceAmount, original.TradeUnionAmount);
+                BuildSupportDepartmentChoices();
+                foreach (var property in new[] { nameof(Gender), nameof(IdentityCardIssueDate), nameof(StartDate),
+                             nameof(MainDepartmentId), nameof(SupportDepartments), nameof(SupportDepartmentId) })
+                    Changed(property);
+            });
     });
 
     protected override void OnFactoryChanged()
