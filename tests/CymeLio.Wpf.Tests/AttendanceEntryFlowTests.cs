@@ -2,33 +2,21 @@ using CymeLio.Application;
 using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
-using CymeLio.Core.Rules;
-using CymeLio.Infrastructure.Security;
 using CymeLio.Infrastructure.Storage;
-using CymeLio.Infrastructure.Tracking;
 using CymeLio.Infrastructure.Transport;
 using CymeLio.Presentation;
-using CymeLio.Stubs;
 using CymeLio.Wpf.Services;
 using CymeLio.Wpf.ViewModels;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Wpf.Tests;
 
 /// <summary>"Chấm công" of Cắt bánh in AttendanceEntryViewModel, against the server stand-in, wired as AttendanceCreationDialogs wires it.</summary>
-public sealed class AttendanceEntryFlowTests : IAsyncLifetime
+public sealed class AttendanceEntryFlowTests : StandInTest
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("cymelio-entry-").FullName;
-    private readonly CurrentSession _session = new(AppPlatform.Windows);
-    private readonly VietnamClock _clock = new();
     private readonly Ui _ui = new();
-    private WebApplication _server = null!;
     private long _part;
-    private WindowsDeviceContext _device = null!;
-    private TrackingClient _tracking = null!;
-    private RemoteAppStore _store = null!;
 
-    public async Task InitializeAsync()
+    protected override async Task<string[]> ArgumentsAsync()
     {
         // Machines and Serials are entered on the mobile app (WinApp may not save a machine), so the stand-in starts with one of each at X1.
         var state = Path.Combine(_folder, "state.json");
@@ -39,22 +27,7 @@ public sealed class AttendanceEntryFlowTests : IAsyncLifetime
             s.Serials.Add(new Serial { Id = s.AllocateId(s.Serials), PartId = part, Code = "SR0001", Name = "Serial cắt 1" });
             return part;
         });
-        _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--state", state, "--device-code", "ADMIN1"]);
-        await _server.StartAsync();
-        var sessions = new WindowsSessionStore(_folder);
-        _device = new WindowsDeviceContext(_folder);
-        _tracking = new TrackingClient(Path.Combine(_folder, "tracking"), () => Task.FromResult(new TrackingConnection("", "", null)));
-        _store = new RemoteAppStore(_server.Urls.First(), _session, sessions) { DeviceMetadata = _device.Get() };
-        _session.BeginAction("app.start");
-        await new AuthenticationService(_store, new PasswordHasher(), sessions, _session, _clock, _tracking, _device).LoginAsync("ADMIN1", "", false);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _store.Dispose();
-        _tracking.Dispose();
-        await _server.DisposeAsync();
-        Directory.Delete(_folder, true);
+        return ["--state", state];
     }
 
     private string CurrentStep(AttendanceEntryViewModel entry) => entry.Progress.Single(step => step.Current).Label;

@@ -3,65 +3,31 @@ using CymeLio.Application;
 using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
-using CymeLio.Core.Rules;
-using CymeLio.Infrastructure.Security;
-using CymeLio.Infrastructure.Storage;
-using CymeLio.Infrastructure.Tracking;
-using CymeLio.Infrastructure.Transport;
 using CymeLio.Presentation;
-using CymeLio.Stubs;
 using CymeLio.Wpf.Reports;
-using CymeLio.Wpf.Services;
 using CymeLio.Wpf.ViewModels;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Wpf.Tests;
 
 /// <summary>Menu "In lương theo tháng" against the server stand-in, with a WPF session of no factory (the combined X1 + X5 month)
 /// wired as App wires it. The month cache is kept with ProtectedData, which Linux lacks: the steps before it are tested.</summary>
-public sealed class PayrollCombinedMonthTests : IAsyncLifetime
+public sealed class PayrollCombinedMonthTests : StandInTest
 {
     private static readonly Guid Database = Guid.Parse("5c1f7a2e-9b34-4d6e-a8f1-2e7d4c3b1a90");
-    private readonly string _folder = Directory.CreateTempSubdirectory("cymelio-combined-").FullName;
-    private readonly CurrentSession _session = new(AppPlatform.Windows);
-    private readonly VietnamClock _clock = new();
-    private WebApplication _server = null!;
     private long _x5Department;
-    private WindowsDeviceContext _device = null!;
-    private TrackingClient _tracking = null!;
-    private RemoteAppStore _store = null!;
     private PayrollJournal _journal = null!;
     private ServerReportSource _source = null!;
 
-    public async Task InitializeAsync()
+    protected override Task<string[]> ArgumentsAsync() => Task.FromResult<string[]>(["--database-id", Database.ToString()]);
+
+    public override async Task InitializeAsync()
     {
-        // Departments are a fixed catalog, so the stand-in starts from a state with one at X5 (as ShellJobsTests does).
-        var state = Path.Combine(_folder, "state.json");
-        _x5Department = await new FileAppStore(state, _clock).UpdateAsync(s =>
-        {
-            var part = new Part { Id = s.AllocateId(s.Parts), FactoryId = 5, Code = "LBX5", Name = "Lựa bánh X5", OrderNumber = 1 };
-            s.Parts.Add(part);
-            return part.Id;
-        });
-        _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--database-id", Database.ToString(), "--state", state]);
-        await _server.StartAsync();
-        var sessions = new WindowsSessionStore(_folder);
-        _device = new WindowsDeviceContext(_folder);
-        _tracking = new TrackingClient(Path.Combine(_folder, "tracking"), () => Task.FromResult(new TrackingConnection("", "", null)));
-        _store = new RemoteAppStore(_server.Urls.First(), _session, sessions) { DeviceMetadata = _device.Get() };
-        _session.BeginAction("app.start");
-        await new AuthenticationService(_store, new PasswordHasher(), sessions, _session, _clock, _tracking, _device).LoginAsync("ADMIN1", "", false);
+        await base.InitializeAsync();
+        // Departments are a fixed catalog: the stand-in seeds Lựa bánh at X5.
+        _x5Department = (await _store.ReadAsync()).Parts.Single(p => p.FactoryId == 5 && p.DepartmentCode == "LB").Id;
         _journal = new PayrollJournal(Path.Combine(_folder, "payroll-journal"));
         _source = new ServerReportSource(new WpfReportTransport(_store), _session, _journal, Path.Combine(_folder, "report-cache"),
             deviceId: _device.Get().DeviceId);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _store.Dispose();
-        _tracking.Dispose();
-        await _server.DisposeAsync();
-        Directory.Delete(_folder, true);
     }
 
     private PayrollMonth Month => PayrollMonth.From(_clock.Now);

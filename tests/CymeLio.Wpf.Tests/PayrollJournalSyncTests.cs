@@ -4,51 +4,25 @@ using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
-using CymeLio.Infrastructure.Security;
-using CymeLio.Infrastructure.Tracking;
-using CymeLio.Infrastructure.Transport;
-using CymeLio.Stubs;
 using CymeLio.Wpf.Reports;
-using CymeLio.Wpf.Services;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Wpf.Tests;
 
 /// <summary>A recorded print synced by ServerReportSource.SyncPendingAsync against the server stand-in, wired as App wires it.</summary>
-public sealed class PayrollJournalSyncTests : IAsyncLifetime
+public sealed class PayrollJournalSyncTests() : StandInTest(1)
 {
     private static readonly Guid Database = Guid.Parse("0b7d3c2e-5a41-4f0e-8e6a-3d2c1b0a9f87");
-    private readonly WebApplication _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--database-id", Database.ToString(),
-        "--admin-user", "admin", "--admin-password", "Admin@2026", "--device-code", "ADMIN1"]);
-    private readonly string _folder = Directory.CreateTempSubdirectory("cymelio-sync-").FullName;
-    private readonly CurrentSession _session = new(AppPlatform.Windows) { FactoryId = 1 };
-    private readonly VietnamClock _clock = new();
-    private WindowsDeviceContext _device = null!;
-    private TrackingClient _tracking = null!;
-    private RemoteAppStore _store = null!;
     private PayrollJournal _journal = null!;
     private ServerReportSource _source = null!;
 
-    public async Task InitializeAsync()
+    protected override Task<string[]> ArgumentsAsync() => Task.FromResult<string[]>(["--database-id", Database.ToString()]);
+
+    public override async Task InitializeAsync()
     {
-        await _server.StartAsync();
-        var sessions = new WindowsSessionStore(_folder);
-        _device = new WindowsDeviceContext(_folder);
-        _tracking = new TrackingClient(Path.Combine(_folder, "tracking"), () => Task.FromResult(new TrackingConnection("", "", null)));
-        _store = new RemoteAppStore(_server.Urls.First(), _session, sessions) { DeviceMetadata = _device.Get() };
-        _session.BeginAction("app.start");
-        await new AuthenticationService(_store, new PasswordHasher(), sessions, _session, _clock, _tracking, _device).LoginAsync("ADMIN1", "", false);
+        await base.InitializeAsync();
         _journal = new PayrollJournal(Path.Combine(_folder, "payroll-journal"));
         _source = new ServerReportSource(new WpfReportTransport(_store), _session, _journal, Path.Combine(_folder, "report-cache"),
             deviceId: _device.Get().DeviceId);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _store.Dispose();
-        _tracking.Dispose();
-        await _server.DisposeAsync();
-        Directory.Delete(_folder, true);
     }
 
     private DateOnly Today => DateOnly.FromDateTime(_clock.Now);

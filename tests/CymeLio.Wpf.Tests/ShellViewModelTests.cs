@@ -2,43 +2,27 @@ using CymeLio.Application;
 using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
-using CymeLio.Core.Rules;
 using CymeLio.Infrastructure.Security;
-using CymeLio.Infrastructure.Tracking;
-using CymeLio.Infrastructure.Transport;
 using CymeLio.Presentation;
 using CymeLio.Presentation.Modules;
-using CymeLio.Stubs;
 using CymeLio.Wpf.Services;
 using CymeLio.Wpf.ViewModels;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Wpf.Tests;
 
 /// <summary>The shell as App.OnStartup composes it, activated from its own login page against the server stand-in;
 /// only its windows (DetailWindow, WorkerAttendanceWindow) and its DPAPI journal, which need Windows, are stood in by <see cref="Windows"/>.</summary>
-public sealed class ShellViewModelTests : IAsyncLifetime
+public sealed class ShellViewModelTests : StandInTest
 {
-    private readonly WebApplication _server = StubHost.Build(["--urls", "http://127.0.0.1:0",
-        "--admin-user", "admin", "--admin-password", "Admin@2026", "--device-code", "ADMIN1"]);
-    private readonly string _folder = Directory.CreateTempSubdirectory("cymelio-shell-").FullName;
-    private readonly CurrentSession _session = new(AppPlatform.Windows);
-    private readonly VietnamClock _clock = new();
     private readonly Windows _windows = new();
-    private WindowsDeviceContext _device = null!;
-    private TrackingClient _tracking = null!;
-    private RemoteAppStore _store = null!;
     private PresentationContext _ui = null!;
     private ShellViewModel _shell = null!;
 
-    public async Task InitializeAsync()
+    protected override IWorkerTransferJournal TransferJournal => _windows;
+
+    protected override async Task SignInAsync()
     {
-        await _server.StartAsync();
-        var sessions = new WindowsSessionStore(_folder);
-        _device = new WindowsDeviceContext(_folder);
-        _tracking = new TrackingClient(Path.Combine(_folder, "tracking"), () => Task.FromResult(new TrackingConnection("", "", null)));
-        _store = new RemoteAppStore(_server.Urls.First(), _session, sessions) { DeviceMetadata = _device.Get(), TransferJournal = _windows };
-        var auth = new AuthenticationService(_store, new PasswordHasher(), sessions, _session, _clock, _tracking, _device);
+        var auth = new AuthenticationService(_store, new PasswordHasher(), _sessions, _session, _clock, _tracking, _device);
         var navigator = new DesktopNavigator();
         _ui = new PresentationContext(navigator, _windows, _windows, _session, _clock, _tracking, _device, _windows, _tracking)
             { WorkerAttendanceDialogs = _windows };
@@ -50,14 +34,6 @@ public sealed class ShellViewModelTests : IAsyncLifetime
         activation.Code = "ADMIN1";
         await activation.ActivateCommand.ExecuteAsync();
         Assert.Equal(("", true), (activation.Error, _shell.IsSignedIn));
-    }
-
-    public async Task DisposeAsync()
-    {
-        _store.Dispose();
-        _tracking.Dispose();
-        await _server.DisposeAsync();
-        Directory.Delete(_folder, true);
     }
 
     [Fact]
