@@ -122,7 +122,7 @@ public sealed class CurrentSession
 
     private sealed record ActionContext(string Operation, string CorrelationId);
 
-    public CurrentSession(AppPlatform platform) { Platform = platform; ResetAccountAccess(); }
+    public CurrentSession(AppPlatform platform) { Platform = platform; _accountAccess = new AccountAccess(null, false); }
     public AppPlatform Platform { get; }
     public AppUser? User { get; private set; }
 

@@ -17,7 +17,7 @@ public interface IReportSource
 {
     Task<PayrollSnapshot> LoadPayrollAsync(PayrollMonth month, CancellationToken cancellationToken);
     Task<PayrollSnapshot> LoadPayrollAsync(PayrollMonth month, CancellationToken cancellationToken,
-        IProgress<(int Received, int Total)>? progress) => LoadPayrollAsync(month, cancellationToken);
+        IProgress<(int Received, int Total)>? progress);
     Task<ImportReport[]> LoadImportsAsync(DateOnly from, DateOnly to, CancellationToken cancellationToken);
     Task<ReconciliationReport[]> LoadReconciliationsAsync(DateOnly from, DateOnly to, CancellationToken cancellationToken);
     Task<PayrollAcknowledgement> CalculateAsync(PayrollCalculation request, CancellationToken cancellationToken);

@@ -286,6 +286,23 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
         FactoryId = work.FactoryId, Unit = work.Unit, Locked = work.Locked,
     };
     /// <summary>
+    /// Dữ liệu sửa của mục danh mục theo loại và mã.
+    /// </summary>
+    public static IEnumerable<CatalogInput> ToInputs(AppState state, CatalogKind kind, long id) => kind switch {
+        CatalogKind.Parts => state.Parts.Where(item => item.Id == id)
+            .Select(item => new CatalogInput(kind, item.Id, 0, item.Code,
+            item.Name, 0, item.OrderNumber, item.IsActive) { FactoryId = item.FactoryId }),
+        CatalogKind.Machines => state.Machines.Where(item => item.Id == id)
+            .Select(item => new CatalogInput(kind, item.Id, item.PartId,
+            item.Code, item.Name, 0, 0, item.IsActive) { FactoryId = item.FactoryId }),
+        CatalogKind.Serials => state.Serials.Where(item => item.Id == id)
+            .Select(item => new CatalogInput(kind, item.Id,
+            item.PartId.GetValueOrDefault(), item.Code, item.Name, 0, 0, item.IsActive) {
+                FactoryId = item.FactoryId, Note = item.Note,
+            }),
+        _ => state.Works.Where(item => item.Id == id).Select(ToInput),
+    };
+    /// <summary>
     /// Chặn thiếu mã tên.
     /// </summary>
     public static void ValidateFields(string? code, string? name) {
@@ -308,20 +325,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
         AppState state = await remote.ReadAsync();
         long id = reply.Id > 0 ? reply.Id : call.Id;
         CatalogKind kind = call.Catalog?.Kind ?? CatalogKind.Works;
-        CatalogInput found = kind switch {
-            CatalogKind.Parts => state.Parts.Where(item => item.Id == id)
-                .Select(item => new CatalogInput(kind, item.Id, 0, item.Code,
-                item.Name, 0, item.OrderNumber, item.IsActive) { FactoryId = item.FactoryId }).Single(),
-            CatalogKind.Machines => state.Machines.Where(item => item.Id == id)
-                .Select(item => new CatalogInput(kind, item.Id, item.PartId,
-                item.Code, item.Name, 0, 0, item.IsActive) { FactoryId = item.FactoryId }).Single(),
-            CatalogKind.Serials => state.Serials.Where(item => item.Id == id)
-                .Select(item => new CatalogInput(kind, item.Id,
-                item.PartId.GetValueOrDefault(), item.Code, item.Name, 0, 0, item.IsActive) {
-                    FactoryId = item.FactoryId, Note = item.Note,
-                }).Single(),
-            _ => ToInput(state.Works.Single(item => item.Id == id)),
-        };
+        CatalogInput found = ToInputs(state, kind, id).Single();
         return new CatalogSaveResult(found);
     }
     /// <summary>

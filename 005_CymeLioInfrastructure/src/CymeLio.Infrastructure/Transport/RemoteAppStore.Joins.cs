@@ -29,9 +29,8 @@ public sealed partial class RemoteAppStore
             throw new InvalidDataException("Nguồn yêu cầu đổi thành viên nhóm không hợp lệ.");
         using var response = await SendCommandAsync(call);
         if (sessionId != _session.ServerSessionId) throw new OperationCanceledException("Phiên đã thay đổi. Yêu cầu được giữ để xác minh.");
-        var matched = response.Headers.TryGetValues("X-CymeLio-Request-Id", out var values) &&
-            Guid.TryParse(values.SingleOrDefault(), out var echoed) && echoed == call.RequestId;
-        var outcome = response.Headers.TryGetValues("X-CymeLio-Attendance-Outcome", out var outcomes) ? outcomes.SingleOrDefault() : null;
+        var matched = Guid.TryParse(Header(response, "X-CymeLio-Request-Id"), out var echoed) && echoed == call.RequestId;
+        var outcome = Header(response, "X-CymeLio-Attendance-Outcome");
         if (matched && outcome == "rejected" && response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict)
             throw new GroupMemberChangeRejectedException(await response.Content.ReadFromJsonAsync<string>() ?? "CRM đã từ chối thay đổi thành viên nhóm.");
         await EnsureAsync(response, false);

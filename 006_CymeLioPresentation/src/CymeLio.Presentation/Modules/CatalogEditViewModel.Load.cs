@@ -16,16 +16,8 @@ public sealed partial class CatalogEditViewModel
         _owner = new ClientDiagnosticContext(Ui.Session, Ui.Device, FactoryId);
         _principal = state.Users.FirstOrDefault(user => user.Id == Ui.Session.User?.Id);
         var work = kind == CatalogKind.Work ? state.Works.FirstOrDefault(item => item.Id == id) : null;
-        CatalogInput? item = id <= 0 ? null : (kind switch
-        {
-            CatalogKind.Part => state.Parts.Where(x => x.Id == id).Select(x =>
-                new CatalogInput(kind, x.Id, 0, x.Code, x.Name, 0, x.OrderNumber, x.IsActive) { FactoryId = x.FactoryId }),
-            CatalogKind.Machine => state.Machines.Where(x => x.Id == id).Select(x =>
-                new CatalogInput(kind, x.Id, x.PartId, x.Code, x.Name, 0, 0, x.IsActive) { FactoryId = x.FactoryId }),
-            CatalogKind.Serial => state.Serials.Where(x => x.Id == id).Select(x =>
-                new CatalogInput(kind, x.Id, x.PartId ?? 0, x.Code, x.Name, 0, 0, x.IsActive) { FactoryId = x.FactoryId }),
-            _ => work is null ? [] : [CatalogService.ToInput(work)]
-        }).FirstOrDefault() ?? throw new ValidationException("Không tìm thấy dữ liệu danh mục.");
+        CatalogInput? item = id <= 0 ? null : CatalogService.ToInputs(state, kind, id).FirstOrDefault()
+            ?? throw new ValidationException("Không tìm thấy dữ liệu danh mục.");
         var menu = CatalogService.MenuFor(kind);
         ConfigureFactories(state, menu, allowAll: false);
         ProductFactories = id == 0 || IsWork && service.SupportsWorkMoves ? [.. Factories] : [];

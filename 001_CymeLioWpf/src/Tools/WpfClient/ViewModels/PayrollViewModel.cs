@@ -110,10 +110,11 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
                     {
                         var data = await Task.Run(() =>
                         {
-                            var latest = LatestArchive(_journal.Read(scope), scope, month);
+                            var all = _journal.Read(scope);
+                            var latest = LatestArchive(all, scope, month);
                             var jobs = latest is null
                                 ? (IReadOnlyList<PayrollPrintJob>)[]
-                                : _journal.Read(scope);
+                                : all;
                             return (jobs, latest);
                         }, token);
                         if (IsCurrent(month, database, request, token) && scope == VerifiedJournalScope)
