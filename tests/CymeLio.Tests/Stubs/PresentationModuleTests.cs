@@ -4,57 +4,34 @@ using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
 using CymeLio.Infrastructure.Security;
-using CymeLio.Infrastructure.Tracking;
-using CymeLio.Infrastructure.Transport;
 using CymeLio.Presentation;
 using CymeLio.Presentation.Modules;
-using CymeLio.Stubs;
 using CymeLio.Tests.Infrastructure;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Tests.Stubs;
 
 /// <summary>The presentation modules the WPF shell leaves out, driven through their view models as the mobile front end
 /// would: a Mobile session, the services over RemoteAppStore, and the sync stand-in on a loopback port.</summary>
-public sealed class PresentationModuleTests : IAsyncLifetime
+public sealed class PresentationModuleTests() : StandInTest(AppPlatform.Mobile, 1)
 {
-    private const string Password = "Admin@2026";
-    private readonly WebApplication _server = StubHost.Build(["--urls", "http://127.0.0.1:0",
-        "--admin-user", "admin", "--admin-password", Password, "--device-code", "ADMIN1"]);
-    private readonly CurrentSession _session = new(AppPlatform.Mobile) { FactoryId = 1 };
     private readonly MobileUi _ui = new();
-    private readonly VietnamClock _clock = new();
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "cymelio-" + Guid.NewGuid().ToString("N"));
-    private TrackingClient _tracking = null!;
-    private RemoteAppStore _store = null!;
     private PresentationContext _context = null!;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        await _server.StartAsync();
-        _store = new RemoteAppStore(_server.Urls.First(), _session, new MemorySessionStore());
-        _tracking = new TrackingClient(_directory, () => Task.FromResult(new TrackingConnection("", "")));
-        _context = new PresentationContext(_ui, _ui, _ui, _session, _clock, _tracking, _ui, _ui, _tracking);
-        _session.BeginAction("app.start");
+        await base.InitializeAsync();
+        _context = new PresentationContext(_ui, _ui, _ui, _session, _clock, Tracking, _ui, _ui, Tracking);
     }
 
-    public async Task DisposeAsync()
-    {
-        _store.Dispose();
-        _tracking.Dispose();
-        await _server.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, true);
-    }
+    private AuthenticationService Auth => new(_store, new PasswordHasher(), new MemorySessionStore(), _session, _clock, Tracking, _ui, _ui);
+    private UserService Users => new(_store, _session, _clock, Tracking, _ui, new PasswordHasher());
+    private GroupService Groups => new(_store, _session, _clock, Tracking, _ui);
+    private CatalogService Catalog => new(_store, _session, _clock, Tracking, _ui);
+    private AttendanceService Attendance => new(_store, _session, _clock, Tracking, _ui);
+    private ReportService Reports => new(_store, _session, _clock, Tracking, _ui);
+    private WorkerService Workers => new(_store, _session, _clock, Tracking, _ui);
 
-    private AuthenticationService Auth => new(_store, new PasswordHasher(), new MemorySessionStore(), _session, _clock, _tracking, _ui, _ui);
-    private UserService Users => new(_store, _session, _clock, _tracking, _ui, new PasswordHasher());
-    private GroupService Groups => new(_store, _session, _clock, _tracking, _ui);
-    private CatalogService Catalog => new(_store, _session, _clock, _tracking, _ui);
-    private AttendanceService Attendance => new(_store, _session, _clock, _tracking, _ui);
-    private ReportService Reports => new(_store, _session, _clock, _tracking, _ui);
-    private WorkerService Workers => new(_store, _session, _clock, _tracking, _ui);
-
-    private Task SignInAsync() => Auth.LoginAsync("admin", Password, false);
+    private Task LoginAsync() => Auth.LoginAsync("admin", Password, false);
 
     private async Task<long> WorkerAsync(string code, string name, string department)
     {
@@ -85,8 +62,8 @@ public sealed class PresentationModuleTests : IAsyncLifetime
     [Fact]
     public async Task My_account_shows_the_password_and_changes_it_through_the_server()
     {
-        await SignInAsync();
-        var account = new AccountViewModel(Auth, new AccountService(_store, new PasswordHasher(), _session, _clock, _tracking, _ui), _context);
+        await LoginAsync();
+        var account = new AccountViewModel(Auth, new AccountService(_store, new PasswordHasher(), _session, _clock, Tracking, _ui), _context);
         await account.LoadAsync();
         Assert.Equal(("Quản trị", Password), (account.Name, account.CurrentPassword));
         account.Password = "ngan12";
@@ -96,16 +73,16 @@ public sealed class PresentationModuleTests : IAsyncLifetime
         account.Password = "MatKhau@2027";
         await account.SaveCommand.ExecuteAsync();
         Assert.Equal(("", 1, (AppUser?)null), (account.Error, _ui.Logins, _session.User));
-        await Assert.ThrowsAsync<PermissionException>(SignInAsync);
+        await Assert.ThrowsAsync<PermissionException>(LoginAsync);
         Assert.Equal("admin", (await Auth.LoginAsync("admin", "MatKhau@2027", false)).UserName);
     }
 
     [Fact]
     public async Task Settings_export_the_log_files_and_leave_demo_data_to_devices_without_a_server()
     {
-        await SignInAsync();
-        var settings = new SettingsViewModel(Auth, new MaintenanceService(_store, _session, _clock, _tracking, _ui),
-            new AuditDispatcher(_store, _tracking, _session, _clock, _ui), _tracking, _tracking, _context);
+        await LoginAsync();
+        var settings = new SettingsViewModel(Auth, new MaintenanceService(_store, _session, _clock, Tracking, _ui),
+            new AuditDispatcher(_store, Tracking, _session, _clock, _ui), Tracking, Tracking, _context);
         await settings.ExportAuditCommand.ExecuteAsync();
         await settings.ExportIssuesCommand.ExecuteAsync();
         Assert.Equal(["Nhật ký thao tác", "Báo cáo lỗi để phân tích"], _ui.Shared.Select(share => share.Title));
@@ -117,7 +94,7 @@ public sealed class PresentationModuleTests : IAsyncLifetime
     [Fact]
     public async Task A_new_user_is_saved_and_given_mobile_permissions()
     {
-        await SignInAsync();
+        await LoginAsync();
         var editor = new UserEditViewModel(0, Users, _context);
         await editor.LoadAsync();
         await editor.SaveCommand.ExecuteAsync();
@@ -143,7 +120,7 @@ public sealed class PresentationModuleTests : IAsyncLifetime
     [Fact]
     public async Task A_packing_group_is_saved_and_a_member_goes_on_temporary_leave()
     {
-        await SignInAsync();
+        await LoginAsync();
         long[] workers = [await WorkerAsync("CN000021", "Nguyễn Thị Hoa", "DG"), await WorkerAsync("CN000022", "Lê Thị Mai", "DG")];
         var edit = new GroupEditViewModel(0, Groups, _context, async options =>
         {
@@ -174,7 +151,7 @@ public sealed class PresentationModuleTests : IAsyncLifetime
     [Fact]
     public async Task A_cutting_machine_and_a_serial_of_its_department_are_saved_and_listed()
     {
-        await SignInAsync();
+        await LoginAsync();
         var machines = new MachinesViewModel(Catalog, _context);
         await machines.LoadAsync();
         await machines.AddCommand.ExecuteAsync();
@@ -201,7 +178,7 @@ public sealed class PresentationModuleTests : IAsyncLifetime
     [Fact]
     public async Task A_cutting_receipt_is_entered_and_shown_in_the_attendance_statistics()
     {
-        await SignInAsync();
+        await LoginAsync();
         await WorkerAsync("CN000041", "Phạm Văn Dũng", "CB");
         await WorkerAsync("CN000042", "Võ Văn Tâm", "CB");
         var part = (await _store.ReadAsync()).Parts.First(p => p.DepartmentCode == "CB").Id;

@@ -3,73 +3,70 @@ using CymeLio.Application;
 using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
-using CymeLio.Core.Rules;
 using CymeLio.Infrastructure.Security;
-using CymeLio.Infrastructure.Storage;
-using CymeLio.Infrastructure.Tracking;
 using CymeLio.Infrastructure.Transport;
 using CymeLio.Presentation;
 using CymeLio.Presentation.Modules;
 using CymeLio.Stubs;
 using CymeLio.Tests.Infrastructure;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Tests.Stubs;
 
 /// <summary>The jobs of the WPF shell (issues 10 and 12) against the stand-in: a WPF session activated with a device code, the
 /// 003 services and RemoteAppStore wired as App.cs wires them, the 006 editors the shell opens, and the calls 001's view models make.</summary>
-public sealed class ShellJobsTests : IAsyncLifetime
+public sealed class ShellJobsTests() : StandInTest(AppPlatform.Wpf) // as App.cs: no factory (all factories); each page applies its own
 {
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "cymelio-" + Guid.NewGuid().ToString("N"));
-    private readonly VietnamClock _clock = new();
     private readonly MobileUi _ui = new();
     private readonly List<RemoteAppStore> _stores = [];
-    private WebApplication _server = null!;
-    private TrackingClient _tracking = null!;
-    private RemoteAppStore _store = null!;
-    private CurrentSession _session = null!;
     private PresentationContext _context = null!;
     private long _x5Department;
 
-    public async Task InitializeAsync()
+    // The stand-in as the README starts it (no --state: its seed has the departments), with a second WPF account
+    // (a warehouse keeper on another device) to confirm imports.
+    protected override string[] Arguments()
     {
-        Directory.CreateDirectory(_directory);
-        // The stand-in as the README starts it (no --state: its seed has the departments), with a second WPF account
-        // (a warehouse keeper on another device) to confirm imports.
-        var users = Path.Combine(_directory, "users.json");
+        var users = Path.Combine(_folder, "users.json");
         File.WriteAllText(users, JsonSerializer.Serialize(new { users = new[] { new StubUser("admin", "Admin@2026", "Quản trị", 1, "ADMIN1"),
             new StubUser("kho", "Kho@2026", "Thủ kho", 2, "KHO001") } }, JsonSerializerOptions.Web));
-        _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--users", users]);
-        await _server.StartAsync();
-        _tracking = new TrackingClient(Path.Combine(_directory, "tracking"), () => Task.FromResult(new TrackingConnection("", "")));
-        (_store, _session) = await ActivateAsync("ADMIN1");
-        _x5Department = await DepartmentAsync(MenuId.Sorting, 5);
-        _context = new PresentationContext(_ui, _ui, _ui, _session, _clock, _tracking, _ui, _ui, _tracking);
+        return ["--users", users];
     }
 
-    public async Task DisposeAsync()
+    protected override Task SignInAsync() => ActivateAsync(_store, _session, _remembered, "ADMIN1");
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        _x5Department = await DepartmentAsync(MenuId.Sorting, 5);
+        _context = new PresentationContext(_ui, _ui, _ui, _session, _clock, Tracking, _ui, _ui, Tracking);
+    }
+
+    public override async Task DisposeAsync()
     {
         foreach (var store in _stores) store.Dispose();
-        _tracking.Dispose();
-        await _server.DisposeAsync();
-        Directory.Delete(_directory, true);
+        await base.DisposeAsync();
     }
 
-    /// <summary>An installation with its journals (as App.cs sets them), activated with a device code.</summary>
+    /// <summary>Another installation, a WPF session of no factory as the test's own, activated with a device code.</summary>
     private async Task<(RemoteAppStore, CurrentSession)> ActivateAsync(string code)
     {
-        var session = new CurrentSession(AppPlatform.Wpf); // as App.cs: no factory (all factories); each page applies its own
-        var remembered = new MemorySessionStore();
-        var store = new RemoteAppStore(_server.Urls.First(), session, remembered) { TransferJournal = new MemoryJournal(), WorkImportJournal = new MemoryJournal() };
+        var (session, remembered) = (new CurrentSession(AppPlatform.Wpf), new MemorySessionStore());
+        var store = new RemoteAppStore(_server.Urls.First(), session, remembered);
         _stores.Add(store);
         session.BeginAction("app.start");
-        await new AuthenticationService(store, new PasswordHasher(), remembered, session, _clock, _tracking, _ui).LoginAsync(code, "", false);
+        await ActivateAsync(store, session, remembered, code);
         return (store, session);
     }
 
-    private WorkerService Workers => new(_store, _session, _clock, _tracking, _ui);
-    private CatalogService Catalog => new(_store, _session, _clock, _tracking, _ui);
-    private AttendanceHistoryService History => new(_store, _session, _clock, _tracking, _ui);
+    /// <summary>An installation's journals (as App.cs sets them), then its activation with a device code.</summary>
+    private Task ActivateAsync(RemoteAppStore store, CurrentSession session, MemorySessionStore remembered, string code)
+    {
+        (store.TransferJournal, store.WorkImportJournal) = (new MemoryJournal(), new MemoryJournal());
+        return new AuthenticationService(store, new PasswordHasher(), remembered, session, _clock, Tracking, _ui).LoginAsync(code, "", false);
+    }
+
+    private WorkerService Workers => new(_store, _session, _clock, Tracking, _ui);
+    private CatalogService Catalog => new(_store, _session, _clock, Tracking, _ui);
+    private AttendanceHistoryService History => new(_store, _session, _clock, Tracking, _ui);
     private DateOnly Today => DateOnly.FromDateTime(_clock.Now);
 
     /// <summary>As ShellViewModel.OpenAsync opens an editor: the page's factory, then its load.</summary>
@@ -266,9 +263,9 @@ public sealed class ShellJobsTests : IAsyncLifetime
         var session = new CurrentSession(AppPlatform.Mobile) { FactoryId = 1 };
         using var mobile = new RemoteAppStore(_server.Urls.First(), session, new MemorySessionStore());
         session.BeginAction("app.start");
-        await new AuthenticationService(mobile, new PasswordHasher(), new MemorySessionStore(), session, _clock, _tracking, _ui).LoginAsync("admin", "Admin@2026", false);
-        var group = await new GroupService(mobile, session, _clock, _tracking, _ui).SaveAsync(new WorkerGroup { PartId = 6, Code = "NHOM01", Name = "Nhóm 1" }, [worker]);
-        await new AttendanceService(mobile, session, _clock, _tracking, _ui)
+        await new AuthenticationService(mobile, new PasswordHasher(), new MemorySessionStore(), session, _clock, Tracking, _ui).LoginAsync("admin", "Admin@2026", false);
+        var group = await new GroupService(mobile, session, _clock, Tracking, _ui).SaveAsync(new WorkerGroup { PartId = 6, Code = "NHOM01", Name = "Nhóm 1" }, [worker]);
+        await new AttendanceService(mobile, session, _clock, Tracking, _ui)
             .SaveAsync(new AttendanceInput(MenuId.Packing, [worker], group, 0, 0, [new AttendanceQuantity(product, number)], "", ""));
         return product;
     }

@@ -4,38 +4,18 @@ using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
 using CymeLio.Infrastructure.Security;
-using CymeLio.Infrastructure.Transport;
-using CymeLio.Stubs;
 using CymeLio.Tests.Infrastructure;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Tests.Stubs;
 
 /// <summary>The program's client code (RemoteAppStore and the 003 services over it, as App.cs wires them) joining the sync
 /// stand-in started on a loopback port.</summary>
-public sealed class SyncStandInTests : IAsyncLifetime
+public sealed class SyncStandInTests() : StandInTest(AppPlatform.Wpf, 1)
 {
     private static readonly Guid Database = Guid.Parse("6f1c2a51-0d7e-4c3b-9a57-2b8e4f1d9c10");
-    private readonly WebApplication _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--database-id", Database.ToString(),
-        "--admin-user", "admin", "--admin-password", "Admin@2026", "--device-code", "ADMIN1"]);
-    private readonly CurrentSession _session = new(AppPlatform.Wpf) { FactoryId = 1 };
-    private readonly MemorySessionStore _remembered = new();
     private readonly ListAuditWriter _audit = new();
-    private readonly VietnamClock _clock = new();
-    private RemoteAppStore _store = null!;
 
-    public async Task InitializeAsync()
-    {
-        await _server.StartAsync();
-        _store = new RemoteAppStore(_server.Urls.First(), _session, _remembered);
-        _session.BeginAction("app.start"); // the program begins an action before its services read
-    }
-
-    public async Task DisposeAsync()
-    {
-        _store.Dispose();
-        await _server.DisposeAsync();
-    }
+    protected override string[] Arguments() => ["--database-id", Database.ToString()];
 
     // A login with an empty password is a device activation with that code.
     private Task<AppUser> ActivateAsync(string code = "ADMIN1")

@@ -4,41 +4,23 @@ using CymeLio.Application;
 using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
-using CymeLio.Core.Rules;
 using CymeLio.Infrastructure.Security;
 using CymeLio.Infrastructure.Transport;
-using CymeLio.Stubs;
 using CymeLio.Tests.Infrastructure;
-using Microsoft.AspNetCore.Builder;
 
 namespace CymeLio.Tests.Stubs;
 
 /// <summary>api/sync/wpf-reports/* of the stand-in, through RemoteAppStore.SendWpfReportAsync, the bundles checked as the WPF report source checks them.</summary>
-public sealed class WpfReportsStubTests : IAsyncLifetime
+public sealed class WpfReportsStubTests() : StandInTest(AppPlatform.Wpf, 1)
 {
     private static readonly Guid Database = Guid.Parse("0b7d3c2e-5a41-4f0e-8e6a-3d2c1b0a9f87");
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly WebApplication _server = StubHost.Build(["--urls", "http://127.0.0.1:0", "--database-id", Database.ToString(),
-        "--admin-user", "admin", "--admin-password", "Admin@2026", "--device-code", "ADMIN1"]);
-    private readonly CurrentSession _session = new(AppPlatform.Wpf) { FactoryId = 1 };
-    private readonly MemorySessionStore _remembered = new();
     private readonly ListAuditWriter _audit = new();
-    private readonly VietnamClock _clock = new();
-    private RemoteAppStore _store = null!;
 
-    public async Task InitializeAsync()
-    {
-        await _server.StartAsync();
-        _store = new RemoteAppStore(_server.Urls.First(), _session, _remembered);
-        _session.BeginAction("app.start");
-        await new AuthenticationService(_store, new PasswordHasher(), _remembered, _session, _clock, _audit, _audit).LoginAsync("ADMIN1", "", false);
-    }
+    protected override string[] Arguments() => ["--database-id", Database.ToString()];
 
-    public async Task DisposeAsync()
-    {
-        _store.Dispose();
-        await _server.DisposeAsync();
-    }
+    protected override Task SignInAsync() =>
+        new AuthenticationService(_store, new PasswordHasher(), _remembered, _session, _clock, _audit, _audit).LoginAsync("ADMIN1", "", false);
 
     private DateOnly Today => DateOnly.FromDateTime(_clock.Now);
 
