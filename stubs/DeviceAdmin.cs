@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using CymeLio.Application;
 using CymeLio.Core.Rules;
+using static CymeLio.Stubs.SyncEndpoints;
 
 namespace CymeLio.Stubs;
 
@@ -35,15 +36,13 @@ public sealed partial class SyncState
 {
     public readonly List<StubPolicy> Policies = [.. from scope in new[] { "android", "ios", "wpf" } from channel in new[] { "production", "qa" } select new StubPolicy { Scope = scope, Channel = channel }];
     public readonly List<StubRelease> Releases = [];
-    /// <summary>Device id → the release that device is required to run (require-version).</summary>
-    public readonly Dictionary<long, long> RequiredReleases = [];
     /// <summary>The history the window lists, with the PascalCase keys it reads.</summary>
     public readonly List<Dictionary<string, object>> DeviceHistory = [];
     private readonly Dictionary<Guid, Answer> _deviceAnswers = [];
 
     /// <summary>Device administration is for admin accounts (UserTypeId 1) only.</summary>
     public ValueTask<object?> RequireAdminAsync(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next) =>
-        Of(invocation.HttpContext).User.UserTypeId == 1 ? next(invocation) : ValueTask.FromResult<object?>(Answer.Refuse(403, "Chỉ Admin được sử dụng tính năng này."));
+        Of(invocation.HttpContext).User.IsAdmin ? next(invocation) : ValueTask.FromResult<object?>(Answer.Refuse(403, "Chỉ Admin được sử dụng tính năng này."));
 
     public IResult DeviceAdminState(HttpContext context)
     {
@@ -57,7 +56,7 @@ public sealed partial class SyncState
                     id = d.Id, revision = d.Revision, userId = d.UserId, code = d.Code, deviceName = d.DeviceName, appVersion = d.AppVersion,
                     appBuild = d.AppVersion, operatingSystem = "", osVersion = d.OsVersion, deviceUuid = d.DeviceUuid,
                     lastLoginAt = d.LastLoginAt?.ToString("yyyy-MM-dd HH:mm:ss") ?? "", isDeleted = d.IsDeleted || d.Revoked, isActived = d.IsActived,
-                    scope = d.Scope, channel = d.Channel, requiredReleaseId = RequiredReleases.GetValueOrDefault(d.Id)
+                    scope = d.Scope, channel = d.Channel, requiredReleaseId = d.RequiredReleaseId
                 }),
                 history = DeviceHistory
             }, JsonSerializerOptions.Web), []);
@@ -86,12 +85,12 @@ public sealed partial class SyncState
         ?? throw new ValidationException("Bản phát hành chưa được công bố cho nền tảng và kênh này.");
 
     /// <summary>426 with the published release's URL when the version is below the device's required release or its policy's minimum (under the lock).</summary>
-    public Answer? UpdateRequired(long deviceId, string scope, string channel, string version)
+    public Answer? UpdateRequired(StubDevice device, string scope, string channel, string version)
     {
         var minimum = Policies.FirstOrDefault(p => p.Scope == scope && p.Channel == channel)?.MinReleaseId ?? 0;
-        var release = Releases.FirstOrDefault(r => r.Status == "published" && (r.Id == RequiredReleases.GetValueOrDefault(deviceId) || r.Id == minimum) &&
+        var release = Releases.FirstOrDefault(r => r.Status == "published" && (r.Id == device.RequiredReleaseId || r.Id == minimum) &&
             Version.TryParse(r.Version, out var required) && !(Version.TryParse(version, out var running) && running >= required));
-        return release is null ? null : new(426, JsonSerializer.Serialize(new { message = "Cần cập nhật ứng dụng để tiếp tục sử dụng.", update = new { updateUrl = release.UpdateUrl } }), []);
+        return release is null ? null : new(426, JsonSerializer.Serialize(new { message = AccountAccessMessages.Update, update = new { updateUrl = release.UpdateUrl } }), []);
     }
 
     public object ChangePolicies(Caller caller, VersionPolicyRequest request)
@@ -164,8 +163,7 @@ public sealed partial class SyncState
                 break;
             case "enable" or "disable": device.IsActived = mutation.Action == "enable"; break;
             case "revoke": device.Revoked = true; break;
-            case "require-version" when mutation.ReleaseId is { } release: RequiredReleases[id] = Published(release, device.Scope, device.Channel).Id; break;
-            case "require-version": RequiredReleases.Remove(id); break;
+            case "require-version": device.RequiredReleaseId = mutation.ReleaseId is { } release ? Published(release, device.Scope, device.Channel).Id : 0; break;
             default: throw new ValidationException("Thao tác không hợp lệ.");
         }
         device.Revision++;
@@ -176,9 +174,6 @@ public sealed partial class SyncState
 
 public static class DeviceAdminEndpoints
 {
-    // As in SyncEndpoints: a handler taking only HttpContext would bind as a RequestDelegate and drop the IResult it returns.
-    private static Delegate Handler(Func<HttpContext, Task<IResult>> handler) => handler;
-
     public static void MapDeviceAdmin(this RouteGroupBuilder signedIn, SyncState sync)
     {
         var admin = signedIn.MapGroup("device-admin").AddEndpointFilter(sync.RequireAdminAsync);

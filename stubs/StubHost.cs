@@ -62,6 +62,8 @@ public sealed class StubDevice
     public bool IsActived { get; set; } = true;
     public bool IsDeleted { get; set; }
     public bool Revoked { get; set; }
+    /// <summary>The release this device is required to run (require-version), 0 for none.</summary>
+    public long RequiredReleaseId { get; set; }
     public long? ActivationVersion { get; set; }
     public string DeviceUuid { get; set; } = "";
     public string DeviceName { get; set; } = "";
@@ -161,9 +163,8 @@ public sealed partial class SyncState
 
 public static class SyncEndpoints
 {
-    // A method group taking only HttpContext would bind as a RequestDelegate and drop the IResult it returns.
-    private static Delegate Handler(Func<HttpContext, Task<IResult>> handler) => handler;
-
+    // A method group taking only HttpContext would bind as a RequestDelegate and drop the IResult it returns (DeviceAdmin.cs and WpfReports.cs use this one too).
+    internal static Delegate Handler(Func<HttpContext, Task<IResult>> handler) => handler;
 
     public static void MapSync(this WebApplication app, SyncState sync)
     {

@@ -45,10 +45,10 @@ public sealed partial class SyncState
         var echo = (RequestHeader, call.RequestId.ToString("D"));
         try
         {
-            if (call.DatabaseId != DatabaseId) throw new DataConflictException("Database đã được tạo lại. Giữ dữ liệu cũ để đối chiếu và mở lại ứng dụng.");
+            if (call.DatabaseId != DatabaseId) throw new DataConflictException(DatabaseRecreated);
             var session = SessionFor(caller, call.FactoryId);
             session.BeginAction(call.Operation, true, call.RequestId.ToString("N"));
-            var body = await ExecuteAsync(session, call);
+            var body = await ExecuteAsync(session, call, outcome);
             return new(200, body, outcome is null ? [echo] : [echo, (outcome, "committed")]);
         }
         catch (Exception error) when (error is ValidationException or PermissionException)
@@ -71,9 +71,9 @@ public sealed partial class SyncState
         }
     }
 
-    private async Task<string> ExecuteAsync(CurrentSession session, RemoteCall call)
+    private async Task<string> ExecuteAsync(CurrentSession session, RemoteCall call, string? outcome)
     {
-        if (OutcomeHeader(call.Operation) == ImportOutcome) return await ImportCommandAsync(session, call);
+        if (outcome == ImportOutcome) return await ImportCommandAsync(session, call);
         var (store, clock, audit) = (Store, Clock, Audit);
         var group = call.Operation.Contains(".group.", StringComparison.Ordinal);
         RemoteReply reply = call.Operation switch

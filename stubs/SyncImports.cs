@@ -25,9 +25,9 @@ public sealed partial class SyncState
         if (factory is not (1 or 5)) throw new ValidationException("Chọn Xưởng 1 hoặc Xưởng 5.");
         var next = new Dictionary<string, long>
         {
-            [nameof(WorkImport)] = Imports.Receipts.Select(r => r.Id).DefaultIfEmpty().Max(),
-            [nameof(WorkImportDetail)] = Imports.Details.Select(d => d.Id).DefaultIfEmpty().Max(),
-            [nameof(WorkImportChecking)] = Imports.Checkings.Select(c => c.Id).DefaultIfEmpty().Max()
+            [nameof(WorkImport)] = AppState.NextId(Imports.Receipts),
+            [nameof(WorkImportDetail)] = AppState.NextId(Imports.Details),
+            [nameof(WorkImportChecking)] = AppState.NextId(Imports.Checkings)
         };
         var imports = new WorkImportState
         {
@@ -35,7 +35,7 @@ public sealed partial class SyncState
             Receipts = [.. Imports.Receipts.Where(r => r.FactoryId == factory)],
             Details = [.. Imports.Details.Where(d => d.FactoryId == factory)],
             Checkings = [.. Imports.Checkings.Where(c => c.FactoryId == factory)],
-            Allocate = table => ++next[table]
+            Allocate = table => next[table]++
         };
         return (new WorkImportService(imports, session, Clock.Now), imports);
     }
@@ -58,51 +58,39 @@ public sealed partial class SyncState
         check.CreatedByUserId, null, check.DeletedByUserId, NameOf(imports.Source, check.CreatedByUserId), "", Vietnam(check.CreatedDateTime), null,
         0, check.IsDeleted, check.Code ?? "", [], [.. (check.Result ?? []).Select(Row)]);
 
+    /// <summary>A work-import read: the caller signed in at the X-Factory-Id factory, and its imports over the state read for it, under the Gate.</summary>
+    private Task<IResult> ImportReadAsync(HttpContext context, Func<CurrentSession, WorkImportService, WorkImportState, IResult> read)
+    {
+        var (caller, session) = SignedIn(context);
+        return GatedAsync(() =>
+        {
+            var (service, imports) = ImportsAt(caller.State, session);
+            return Task.FromResult(read(session, service, imports));
+        });
+    }
+
     /// <summary>availability (menu WorkImport) and preview (menu WorkImportChecking): rows, version and state of the day.</summary>
-    public async Task<IResult> ImportSnapshotAsync(HttpContext context, DateOnly date, MenuId menu)
+    public Task<IResult> ImportSnapshotAsync(HttpContext context, DateOnly date, MenuId menu) => ImportReadAsync(context, (session, service, imports) =>
     {
-        var (_, session, _) = Scope(context);
-        await Gate.WaitAsync();
-        try
+        service.Require(menu);
+        var pending = imports.Receipts.FirstOrDefault(r => r.IsActive && r.Status == 0);
+        return Results.Json(new
         {
-            var (service, imports) = ImportsAt(Of(context).State, session);
-            service.Require(menu);
-            var pending = imports.Receipts.FirstOrDefault(r => r.IsActive && r.Status == 0);
-            return Results.Json(new
-            {
-                factoryId = session.ActiveFactoryId, businessDate = date, sourceVersion = service.Version(date),
-                closed = imports.Checkings.Any(c => c.IsActive && c.BusinessDate == date), hasPending = pending is not null,
-                pendingId = pending?.Id, rows = service.Compare(date).Select(Row)
-            });
-        }
-        finally { Gate.Release(); }
-    }
+            factoryId = session.ActiveFactoryId, businessDate = date, sourceVersion = service.Version(date),
+            closed = imports.Checkings.Any(c => c.IsActive && c.BusinessDate == date), hasPending = pending is not null,
+            pendingId = pending?.Id, rows = service.Compare(date).Select(Row)
+        });
+    });
 
-    public async Task<IResult> ImportPendingAsync(HttpContext context)
+    public Task<IResult> ImportPendingAsync(HttpContext context) => ImportReadAsync(context, (session, service, imports) =>
     {
-        var (_, session, _) = Scope(context);
-        await Gate.WaitAsync();
-        try
-        {
-            var (service, imports) = ImportsAt(Of(context).State, session);
-            service.Require(MenuId.WorkImportReceiptList);
-            var pending = imports.Receipts.FirstOrDefault(r => r.IsActive && r.Status == 0);
-            return Results.Json(new { factoryId = session.ActiveFactoryId, hasPending = pending is not null, id = pending?.Id });
-        }
-        finally { Gate.Release(); }
-    }
+        service.Require(MenuId.WorkImportReceiptList);
+        var pending = imports.Receipts.FirstOrDefault(r => r.IsActive && r.Status == 0);
+        return Results.Json(new { factoryId = session.ActiveFactoryId, hasPending = pending is not null, id = pending?.Id });
+    });
 
-    public async Task<IResult> ImportReceiptAsync(HttpContext context, long id)
-    {
-        var (_, session, _) = Scope(context);
-        await Gate.WaitAsync();
-        try
-        {
-            var (service, imports) = ImportsAt(Of(context).State, session);
-            return Results.Json(Wire(service.Receipt(id), imports), JsonSerializerOptions.Web);
-        }
-        finally { Gate.Release(); }
-    }
+    public Task<IResult> ImportReceiptAsync(HttpContext context, long id) =>
+        ImportReadAsync(context, (_, service, imports) => Results.Json(Wire(service.Receipt(id), imports), JsonSerializerOptions.Web));
 
     /// <summary>workImport.create/createAll/confirm/delete and workImportChecking.create/delete, answered with the envelope the client checks.</summary>
     private async Task<string> ImportCommandAsync(CurrentSession session, RemoteCall call)

@@ -13,13 +13,22 @@ namespace CymeLio.Stubs;
 public sealed partial class SyncState
 {
     /// <summary>The caller, a session signed in as the caller at the X-Factory-Id factory, and the state seen from that factory.</summary>
-    private (Caller Caller, CurrentSession Session, AppState State) Scope(HttpContext context)
+    private static (Caller Caller, CurrentSession Session, AppState State) Scope(HttpContext context)
+    {
+        var (caller, session) = SignedIn(context);
+        return (caller, session, Seen(caller, session));
+    }
+
+    /// <summary>The caller and a session signed in as the caller at the X-Factory-Id factory (no state projected).</summary>
+    private static (Caller Caller, CurrentSession Session) SignedIn(HttpContext context)
     {
         var caller = Of(context);
-        var factory = long.TryParse(context.Request.Headers["X-Factory-Id"], out var id) ? id : 0;
-        var session = SessionFor(caller, factory);
-        return (caller, session, factory > 0 ? FactoryAppStore.Project(caller.State, factory) : caller.State);
+        return (caller, SessionFor(caller, long.TryParse(context.Request.Headers["X-Factory-Id"], out var id) ? id : 0));
     }
+
+    /// <summary>The caller's state seen from the session's factory (Project refuses an inactive factory with 403).</summary>
+    private static AppState Seen(Caller caller, CurrentSession session) =>
+        session.FactoryId > 0 ? FactoryAppStore.Project(caller.State, session.FactoryId) : caller.State;
 
     private static CurrentSession SessionFor(Caller caller, long factory)
     {

@@ -14,6 +14,8 @@ namespace CymeLio.Stubs;
 public sealed partial class SyncState
 {
     private const string WrongCode = "Mã kích hoạt không đúng hoặc đã bị khóa.";
+    private const string DatabaseRecreated = "Database đã được tạo lại. Giữ dữ liệu cũ để đối chiếu và mở lại ứng dụng.";
+    private static readonly Answer Revoked = Answer.Refuse(403, AccountAccessMessages.Device, ("X-Device-Revoked", "1"));
 
     public static Answer? Refusal(Exception error) => error switch
     {
@@ -25,15 +27,20 @@ public sealed partial class SyncState
         _ => null
     };
 
+    /// <summary>Under the lock: the device of an activation code (not deleted), and the answer refusing a wrong code or a revoked or disabled device.</summary>
+    private Answer? CodeRefusal(string code, out StubDevice device)
+    {
+        device = Devices.FirstOrDefault(d => !d.IsDeleted && d.Code == code)!;
+        return device is null ? Answer.Refuse(403, WrongCode) : device.Usable ? null : Revoked;
+    }
+
     /// <summary>First activation of a device code: only an enabled code whose key has not been issued yet.</summary>
     public async Task<IResult> ChallengeAsync(HttpContext context)
     {
         var request = await context.Request.ReadFromJsonAsync<DeviceChallengeRequest>(JsonSerializerOptions.Web) ?? throw new JsonException();
         lock (Lock)
         {
-            var device = Devices.FirstOrDefault(d => !d.IsDeleted && d.Code == request.Code);
-            if (device is null) return Answer.Refuse(403, WrongCode);
-            if (!device.Usable) return Answer.Refuse(403, "Không có quyền truy cập phần mềm! Vui lòng liên hệ Admin.", ("X-Device-Revoked", "1"));
+            if (CodeRefusal(request.Code, out var device) is { } refusal) return refusal;
             if (device.Key is not null) return Answer.Refuse(409, "Mã kích hoạt đã được dùng trên một thiết bị khác. Vui lòng liên hệ Admin để đặt lại.");
             device.ActivationVersion = (device.ActivationVersion ?? 0) + 1;
             return Results.Json(new DeviceChallenge(device.ActivationVersion.Value));
@@ -47,10 +54,8 @@ public sealed partial class SyncState
         var state = await Store.ReadAsync();
         lock (Lock)
         {
-            var device = Devices.FirstOrDefault(d => !d.IsDeleted && d.Code == request.Code);
-            if (device is null) return Answer.Refuse(403, WrongCode);
-            if (!device.Usable) return Answer.Refuse(403, "Không có quyền truy cập phần mềm! Vui lòng liên hệ Admin.", ("X-Device-Revoked", "1"));
-            if (UpdateRequired(device.Id, request.Scope, request.Channel, request.AppVersion) is { } update) return update;
+            if (CodeRefusal(request.Code, out var device) is { } refusal) return refusal;
+            if (UpdateRequired(device, request.Scope, request.Channel, request.AppVersion) is { } update) return update;
             string? issued = null;
             if (device.Key is null)
             {
@@ -113,17 +118,16 @@ public sealed partial class SyncState
                 CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(bearer[7..]), Encoding.UTF8.GetBytes(found.Token)))
                 session = found;
             device = Devices.FirstOrDefault(d => d.Id == session?.DeviceId);
-            if (device is not null) update = UpdateRequired(device.Id, device.Scope, device.Channel, device.AppVersion);
+            if (device is not null) update = UpdateRequired(device, device.Scope, device.Channel, device.AppVersion);
         }
         if (session is null || Clock.Now >= session.ExpiresAt) return Answer.Refuse(401, "Phiên máy chủ hết hiệu lực. Vui lòng đăng nhập lại.");
-        if (session.DeviceId is not null && device?.Usable != true)
-            return Answer.Refuse(403, "Không có quyền truy cập phần mềm! Vui lòng liên hệ Admin.", ("X-Device-Revoked", "1"));
+        if (session.DeviceId is not null && device?.Usable != true) return Revoked;
         if (update is not null) return update; // the version the device gave at activation (account-state polls carry no X-App-Version)
         var state = await Store.ReadAsync();
         var user = state.Users.FirstOrDefault(u => u.Id == session.UserId);
         if (!Access.CanUsePlatform(user, session.Platform)) return Answer.Refuse(403, "Tài khoản đã bị khóa.", ("X-Account-Locked", "1"));
         if (Guid.TryParse(context.Request.Headers["X-Database-Id"], out var database) && database != Guid.Empty && database != DatabaseId)
-            return Answer.Refuse(409, "Database đã được tạo lại. Giữ dữ liệu cũ để đối chiếu và mở lại ứng dụng.");
+            return Answer.Refuse(409, DatabaseRecreated);
         context.Items[nameof(Caller)] = new Caller(session, user!, state);
         return await next(invocation);
     }

@@ -2,6 +2,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using CymeLio.Tracking.Contracts;
 
 namespace CymeLio.Stubs;
@@ -17,16 +18,15 @@ public static class TrackingEndpoints
     public static WebApplication MapTracking(this WebApplication app, string collectorKey)
     {
         var log = new TrackingLog();
+        var v1 = app.MapGroup("api/v1").AddEndpointFilter((invocation, next) =>
+            !string.IsNullOrEmpty(collectorKey) && invocation.HttpContext.Request.Headers["X-Tracking-Key"].ToString() == collectorKey
+                ? next(invocation) : ValueTask.FromResult<object?>(Unauthorized()));
 
-        app.MapPost("api/v1/ingest", async (HttpContext context) =>
+        v1.MapPost("ingest", async (HttpContext context) =>
         {
-            if (!KeyMatches(context, collectorKey)) return Unauthorized();
-            var body = await ReadAsync(context.Request);
-            if (body is null) return TooLarge();
+            var (tooLarge, batch) = await ReadAsync(context.Request, TrackingJson.Default.TrackingBatch);
+            if (tooLarge) return TooLarge();
             string requestId = context.Request.Headers["X-Load-Request-Id"].ToString();
-            TrackingBatch? batch;
-            try { batch = JsonSerializer.Deserialize(body, TrackingJson.Default.TrackingBatch); }
-            catch (JsonException) { batch = null; }
             if (batch?.Events is null || batch.Errors is null || string.IsNullOrWhiteSpace(requestId)) return BadRequest("Batch Tracking không hợp lệ.");
             if (batch.Events.Length + batch.Errors.Length + (batch.Timings?.Length ?? 0) > MaxItems) return TooLarge();
             lock (log.Gate)
@@ -45,22 +45,16 @@ public static class TrackingEndpoints
             }
         });
 
-        app.MapPost("api/v1/ingest-receipts", async (HttpContext context) =>
+        v1.MapPost("ingest-receipts", async (HttpContext context) =>
         {
-            if (!KeyMatches(context, collectorKey)) return Unauthorized();
-            var body = await ReadAsync(context.Request);
-            if (body is null) return TooLarge();
-            ClientDeliveryRecord? record;
-            try { record = JsonSerializer.Deserialize(body, TrackingJson.Default.ClientDeliveryRecord); }
-            catch (JsonException) { record = null; }
+            var (tooLarge, record) = await ReadAsync(context.Request, TrackingJson.Default.ClientDeliveryRecord);
+            if (tooLarge) return TooLarge();
             if (string.IsNullOrWhiteSpace(record?.Context?.RequestId)) return BadRequest("Báo cáo truyền log không hợp lệ.");
-            lock (log.Gate) log.Deliveries[record.Context.RequestId] = record;
             return Results.Json(new TrackingReceipt(1, 2, record.Context.RequestId) { WorkerAuditEventIds = [] }, TrackingJson.Default.TrackingReceipt);
         });
 
-        app.MapPost("api/v1/client-sessions", async (HttpContext context) =>
+        v1.MapPost("client-sessions", async (HttpContext context) =>
         {
-            if (!KeyMatches(context, collectorKey)) return Unauthorized();
             string? deviceId = null;
             try
             {
@@ -70,19 +64,13 @@ public static class TrackingEndpoints
             }
             catch (JsonException) { }
             if (string.IsNullOrWhiteSpace(deviceId)) return BadRequest("Thiếu mã thiết bị.");
-            var sessionId = Guid.NewGuid();
-            lock (log.Gate) log.Sessions[sessionId] = deviceId;
-            return Results.Json(new { sessionId = sessionId.ToString("D") });
+            return Results.Json(new { sessionId = Guid.NewGuid().ToString("D") });
         });
 
-        app.MapPost("api/v1/client-audit", async (HttpContext context) =>
+        v1.MapPost("client-audit", async (HttpContext context) =>
         {
-            if (!KeyMatches(context, collectorKey)) return Unauthorized();
-            var body = await ReadAsync(context.Request);
-            if (body is null) return TooLarge();
-            ClientAuditBatch? batch;
-            try { batch = JsonSerializer.Deserialize(body, ClientAuditJson.Default.ClientAuditBatch); }
-            catch (JsonException) { batch = null; }
+            var (tooLarge, batch) = await ReadAsync(context.Request, ClientAuditJson.Default.ClientAuditBatch);
+            if (tooLarge) return TooLarge();
             if (batch?.Items is null || string.IsNullOrWhiteSpace(batch.RequestId) || batch.Items.Any(i => i is null || i.Payload is null || i.Sha256 is null))
                 return BadRequest("Batch audit không hợp lệ.");
             if (batch.Items.Length > MaxItems || batch.Items.Length > 1 && batch.Items.Sum(i => (long)Encoding.UTF8.GetByteCount(i.Payload)) > MaxAuditPayload)
@@ -106,9 +94,6 @@ public static class TrackingEndpoints
         return app;
     }
 
-    private static bool KeyMatches(HttpContext context, string collectorKey) =>
-        !string.IsNullOrEmpty(collectorKey) && context.Request.Headers["X-Tracking-Key"].ToString() == collectorKey;
-
     private static bool IsSingleEnvelope(string payload)
     {
         try
@@ -119,18 +104,20 @@ public static class TrackingEndpoints
         catch (JsonException) { return false; }
     }
 
-    private static async Task<byte[]?> ReadAsync(HttpRequest request)
+    /// <summary>The body as T, read up to MaxBody: too large past it, null when it is not T's JSON.</summary>
+    private static async Task<(bool TooLarge, T? Value)> ReadAsync<T>(HttpRequest request, JsonTypeInfo<T> type) where T : class
     {
-        if (request.ContentLength > MaxBody) return null;
+        if (request.ContentLength > MaxBody) return (true, null);
         using var buffer = new MemoryStream();
         var chunk = new byte[81920];
         int read;
         while ((read = await request.Body.ReadAsync(chunk)) > 0)
         {
             buffer.Write(chunk, 0, read);
-            if (buffer.Length > MaxBody) return null;
+            if (buffer.Length > MaxBody) return (true, null);
         }
-        return buffer.ToArray();
+        try { return (false, JsonSerializer.Deserialize(buffer.ToArray(), type)); }
+        catch (JsonException) { return (false, null); }
     }
 
     private static IResult Unauthorized() => Results.Json(new { message = "Khóa Tracking không đúng." }, statusCode: StatusCodes.Status401Unauthorized);

@@ -4,7 +4,7 @@ using CymeLio.Tracking.Contracts;
 
 namespace CymeLio.Stubs;
 
-/// <summary>What the tracking stand-in has received, each kept once (by event id / request id).</summary>
+/// <summary>What the tracking stand-in keeps of what it receives, each once (by event id / request id).</summary>
 public sealed class TrackingLog
 {
     public object Gate { get; } = new();
@@ -12,7 +12,5 @@ public sealed class TrackingLog
     public Dictionary<Guid, ErrorIssue> Errors { get; } = [];
     public Dictionary<Guid, DataLoadTiming> Timings { get; } = [];
     public Dictionary<string, TrackingReceipt> Receipts { get; } = [];
-    public Dictionary<string, ClientDeliveryRecord> Deliveries { get; } = [];
-    public Dictionary<Guid, string> Sessions { get; } = [];
     public Dictionary<Guid, ClientAuditItem> Audit { get; } = [];
 }

@@ -6,6 +6,7 @@ using CymeLio.Application.Services;
 using CymeLio.Core.Models;
 using CymeLio.Core.Navigation;
 using CymeLio.Core.Rules;
+using static CymeLio.Stubs.SyncEndpoints;
 
 namespace CymeLio.Stubs;
 
@@ -77,11 +78,11 @@ public sealed partial class SyncState
     public ValueTask<object?> RequireWpfAsync(EndpointFilterInvocationContext invocation, EndpointFilterDelegate next) =>
         Of(invocation.HttpContext).Session.Platform == AppPlatform.Wpf ? next(invocation) : ValueTask.FromResult<object?>(Answer.Refuse(403, "Báo cáo này chỉ có trên WPF."));
 
-    /// <summary>The caller at the X-Factory-Id factory and the scope its reports are bound to: database/user/device/factory.</summary>
-    private (Caller Caller, CurrentSession Session, AppState State, string Scope) ReportScope(HttpContext context)
+    /// <summary>The caller signed in at the X-Factory-Id factory and the scope its reports are bound to: database/user/device/factory.</summary>
+    private (Caller Caller, CurrentSession Session, string Scope) ReportScope(HttpContext context)
     {
-        var (caller, session, state) = Scope(context);
-        return (caller, session, state, $"{DatabaseId}/{caller.User.Id}/{context.Request.Headers["X-Device-Id"]}/{session.ActiveFactoryId}");
+        var (caller, session) = SignedIn(context);
+        return (caller, session, $"{DatabaseId}/{caller.User.Id}/{context.Request.Headers["X-Device-Id"]}/{session.ActiveFactoryId}");
     }
 
     private async Task<IResult> GatedAsync(Func<Task<IResult>> run)
@@ -98,7 +99,8 @@ public sealed partial class SyncState
     public async Task<IResult> PrepareReportAsync(HttpContext context)
     {
         var request = await context.Request.ReadFromJsonAsync<WpfPrepareReport>(JsonSerializerOptions.Web) ?? throw new JsonException();
-        var (caller, session, state, scope) = ReportScope(context);
+        var (caller, session, scope) = ReportScope(context);
+        var state = Seen(caller, session);
         var factory = session.ActiveFactoryId;
         return await GatedAsync(() =>
         {
@@ -127,7 +129,7 @@ public sealed partial class SyncState
             };
             Bundles[bundle.Id] = bundle;
             return Task.FromResult<IResult>(Results.Json(new WpfReportManifest(bundle.Id, scope, bundle.Fingerprint, payload.Length,
-                (payload.Length + PageSize - 1) / PageSize, caller.Session.Id, new DateTimeOffset(caller.Session.ExpiresAt, TimeSpan.FromHours(7)),
+                (payload.Length + PageSize - 1) / PageSize, caller.Session.Id, Vietnam(caller.Session.ExpiresAt),
                 request.Kind == "payroll" && PayrollAccess.CanPrint(caller.User, factory))
                 { FactoryId = factory, DatabaseId = DatabaseId, PagesPerRequest = 4 }, JsonSerializerOptions.Web));
         });
@@ -154,10 +156,12 @@ public sealed partial class SyncState
         if (version < 2)
             return JsonSerializer.SerializeToUtf8Bytes(new WpfPayrollData(year, month, now, [.. workers.Select(Person)],
                 [.. parts.Values.Select(p => new WpfReportPart(p.Id, p.Name))], [.. receipts.Select(Receipt)]) { ReceiptCreatedAt = created }, JsonSerializerOptions.Web);
+        var receiptsOf = receipts.ToLookup(r => r.WorkerId);
+        var adjustmentsOf = adjustments.ToLookup(a => (a.WorkerId, a.Kind));
         var payments = workers.Select(w =>
         {
-            var mine = receipts.Where(r => r.WorkerId == w.Id).Select(Receipt).ToArray();
-            StubAdjustment[] Mine(string kind) => version >= AdjustmentKinds[kind].Version ? [.. adjustments.Where(a => a.Kind == kind && a.WorkerId == w.Id)] : [];
+            var mine = receiptsOf[w.Id].Select(Receipt).ToArray();
+            StubAdjustment[] Mine(string kind) => version >= AdjustmentKinds[kind].Version ? [.. adjustmentsOf[(w.Id, kind)]] : [];
             T[]? Items<T>(string kind) => version >= AdjustmentKinds[kind].Version ? [.. Mine(kind).Select(a => (T)Item(a))] : null;
             long[]? Ids(string kind) => version >= AdjustmentKinds[kind].Version ? [.. Mine(kind).Select(a => a.Id)] : null;
             long Sum(string kind) => Mine(kind).Sum(a => a.Price);
@@ -205,7 +209,7 @@ public sealed partial class SyncState
     /// <summary>bundles/{id}/{page}?pages=n: up to n pages of 256 KiB from the page on.</summary>
     public Task<IResult> ReportPageAsync(HttpContext context, Guid bundleId, int page, int? pages)
     {
-        var (_, _, _, scope) = ReportScope(context);
+        var (_, _, scope) = ReportScope(context);
         return GatedAsync(() =>
         {
             if (!Bundles.TryGetValue(bundleId, out var bundle) || bundle.Payload is not { } payload)
@@ -239,7 +243,7 @@ public sealed partial class SyncState
     public async Task<IResult> CalculatePayrollAsync(HttpContext context)
     {
         var request = await context.Request.ReadFromJsonAsync<WpfPayrollCalculation>(JsonSerializerOptions.Web) ?? throw new JsonException();
-        var (caller, session, _, scope) = ReportScope(context);
+        var (caller, session, scope) = ReportScope(context);
         var factory = session.ActiveFactoryId;
         return await GatedAsync(async () =>
         {
@@ -283,12 +287,13 @@ public sealed partial class SyncState
         await context.Request.Body.CopyToAsync(buffer);
         var bytes = buffer.ToArray();
         var change = JsonSerializer.Deserialize<AdjustmentChange>(bytes, JsonSerializerOptions.Web) ?? throw new JsonException();
-        var (caller, session, state, scope) = ReportScope(context);
+        var (caller, session, scope) = ReportScope(context);
+        var state = Seen(caller, session);
         var (item, _, create, delete) = AdjustmentKinds[kind];
         return await GatedAsync(() =>
         {
             if (_reportAnswers.TryGetValue(change.RequestId, out var seen)) return Task.FromResult<IResult>(seen);
-            if (change.DatabaseId != DatabaseId) throw new DataConflictException("Database đã được tạo lại. Giữ dữ liệu cũ để đối chiếu và mở lại ứng dụng.");
+            if (change.DatabaseId != DatabaseId) throw new DataConflictException(DatabaseRecreated);
             if (change.Scope != scope) throw new PermissionException("Yêu cầu thuộc cơ sở dữ liệu, tài khoản, thiết bị hoặc xưởng khác.");
             if (!Access.CanPerform(caller.User, change.Id == 0 ? create : delete, AppPlatform.Wpf, change.FactoryId))
                 throw new PermissionException("Bạn không có quyền " + (change.Id == 0 ? "tạo" : "xóa") + " khoản này tại xưởng đã chọn.");
@@ -329,9 +334,6 @@ public sealed partial class SyncState
 
 public static class WpfReportEndpoints
 {
-    // As in SyncEndpoints: a handler taking only HttpContext would bind as a RequestDelegate and drop the IResult it returns.
-    private static Delegate Handler(Func<HttpContext, Task<IResult>> handler) => handler;
-
     public static void MapWpfReports(this RouteGroupBuilder signedIn, SyncState sync)
     {
         var reports = signedIn.MapGroup("wpf-reports").AddEndpointFilter(sync.RequireWpfAsync);
