@@ -63,6 +63,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
                     if (run != _printRun) return;
                     _progressText =
                         $"Đã tạo {p.CompletedWorkers}/{p.TotalWorkers} công nhân";
+                    NotifyBatch();
                 });
                 var outcome = await pausable.StartOrResumeAsync(selected,
                     progress, CancellationToken.None);
