@@ -52,7 +52,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
             {
                 ProgressTotal = value.Total;
                 _progressText = $"Đang đọc dữ liệu · {value.Completed}/{value.Total} công nhân";
-                if (_uniformTotal == 0 || Math.Abs(_uniformProgress - value.Completed) <
+                if (_uniformTotal == 0 || value.Completed == value.Total
+                    || Math.Abs(_uniformProgress - value.Completed) >=
                     Math.Max(1.0, value.Total / 120.0)) { SetUniformProgress(value.Completed); }
             });
             var snapshot = await Task.Run(() => _source.LoadPayrollAsync(month, token, progress), token);
