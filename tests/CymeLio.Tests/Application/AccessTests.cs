@@ -62,6 +62,8 @@ public class AccessTests
     {
         Assert.True(Access.Can(TestUsers.Make([2], false, (1, [10050, 21500])), MenuId.Sorting, AppPlatform.Wpf, 1));
         Assert.False(Access.Can(TestUsers.Make([2], false, (1, [10050])), MenuId.Sorting, AppPlatform.Wpf, 1));
+        var fullAtX1 = TestUsers.Make([2], false, (1, [10050, 20350]), (5, [10050, 21500]));
+        Assert.True(Access.Can(fullAtX1, MenuId.Sorting, AppPlatform.Wpf, 5)); // X5's own grant decides at X5
     }
 
     [Fact]

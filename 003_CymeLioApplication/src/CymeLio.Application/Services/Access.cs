@@ -53,6 +53,7 @@ public static class Access
         if (platform == AppPlatform.WpfX2 && MenuCatalog.IsAttendance(menu) && user.FactoryGrants.Length > 0)
         {
             var grants = user.FactoryGrants.Where(g =>
+                (!factoryId.HasValue || factoryId.Value == 0 || g.FactoryId == factoryId.Value) &&
                 MenuCatalog.SupportsFactory(menu, g.FactoryId) &&
                 (user.IsAdmin || g.PermissionIds.Contains(activeMenuPermission)));
             var required = grants.Any(g => g.PermissionIds.Contains((int)ActionPermission.CreateAttendance))
