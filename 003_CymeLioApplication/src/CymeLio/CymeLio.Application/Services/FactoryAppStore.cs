@@ -77,7 +77,7 @@ public class FactoryAppStore : IAppStore
         {
             var target = (IList)property.GetValue(scoped)!;
             foreach (var item in ((IList)property.GetValue(source)!).Cast<FactoryEntity>()
-                .Where(e => e.FactoryId == factoryId || (e is Worker && historicalWorkers.Contains(e.Id)))) target.Add(item);
+                .Where(e => e.FactoryId == factoryId || (e is Worker && historicalWorkers.Contains(e.Id)))) target.Add(item.FactoryId == factoryId ? item : item with { });
         }
         var members = scoped.WorkerGroupDetails.Select(m => m.Id).ToHashSet();
         scoped.GroupPauseUntil = source.GroupPauseUntil.Where(p => members.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
