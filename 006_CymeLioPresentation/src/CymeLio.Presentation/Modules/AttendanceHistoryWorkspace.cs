@@ -8,6 +8,7 @@ namespace CymeLio.Presentation.Modules;
 internal sealed class AttendanceHistorySnapshot
 {
     private readonly Dictionary<long,WorkData> _receipts;
+    private readonly HashSet<long> _removed=new();
     private readonly ILookup<(long Factory,long Part,long GroupData),WorkData> _members;
     private readonly Dictionary<(long Factory,long Id),WorkGroupData> _groups;
     private readonly ILookup<long,WorkDataDetail> _lines;
@@ -35,7 +36,7 @@ internal sealed class AttendanceHistorySnapshot
         _parts=state.Parts;
         _database=state.DatabaseId;
     }
-    public void Remove(IEnumerable<long> ids){foreach(long id in ids)_receipts.Remove(id);}
+    public void Remove(IEnumerable<long> ids){foreach(long id in ids){_receipts.Remove(id);_removed.Add(id);}}
     public AppState? ForReceipt(long id,long factory,long actorId)
     {
         if(!_receipts.TryGetValue(id,out WorkData? receipt)||!receipt.IsActive||receipt.FactoryId!=factory||!_users.ContainsKey(actorId)) return null;
@@ -46,7 +47,7 @@ internal sealed class AttendanceHistorySnapshot
             DatabaseId=_database,
             Factories=_factories.Where(row=>row.Id==factory).ToList(),
             Parts=_parts.Where(row=>row.Id==receipt.PartId&&row.FactoryId==factory).ToList(),
-            WorkData=receipt.WorkGroupDataId<=0 ? [receipt] : _members[(factory,receipt.PartId,receipt.WorkGroupDataId)].OrderBy(row=>row.Id).ToList(),
+            WorkData=receipt.WorkGroupDataId<=0 ? [receipt] : _members[(factory,receipt.PartId,receipt.WorkGroupDataId)].Where(row=>!_removed.Contains(row.Id)).OrderBy(row=>row.Id).ToList(),
             WorkGroupData=group is null?[]:[group],
             WorkDataDetails=details,
             Works=Find(_works,details.Select(line=>line.WorkId)),
