@@ -98,6 +98,8 @@ public sealed class ShellJobsTests() : StandInTest(AppPlatform.Wpf) // as App.cs
         var transfer = await OpenAsync(new WorkerEditViewModel(id, Workers, _context), 1);
         transfer.AssignmentFactory = transfer.AssignmentFactories.Single(factory => factory.Id == 5);
         transfer.MainDepartmentId = _x5Department;
+        await transfer.LoadAsync(); // the profile reloads; the chosen factory stays, its department is asked again
+        transfer.MainDepartmentId = _x5Department;
         await RunAsync(transfer, transfer.SaveCommand); // transfer-preview, then workers.transfer
         var moved = (await Workers.LoadAsync()).Workers.Single(w => w.Id == id);
         Assert.Equal((true, "Nguyễn Văn Bình", 5L, _x5Department), (transfer.TransferConfirmed, moved.FullName, moved.FactoryId, moved.PartId));

@@ -349,10 +349,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
                     state.Factories.Add(new Factory { Id = retainedDestination.Id, Name = retainedDestination.Name, IsActived = true });
                 var destinationPart = state.Parts.FirstOrDefault(item => item.Id == _targetMainDepartment
                     && item.FactoryId == retainedDestination.Id && item.IsActive);
-                ((FactoryEntity)Draft).FactoryId = retainedDestination.Id;
-                Draft.PartId = destinationPart?.Id ?? 0;
-                Draft.SubPartId = destinationPart is not null && destinationPart.Id == _targetMainDepartment
-                    && destinationPart.ParentId == Draft.SubPartId ? Draft.SubPartId : 0;
+                _targetMainDepartment = destinationPart?.Id ?? 0;
             }
         }
         using (Ui.Session.UseFactory(0)) state ??= await _service.LoadAsync(); // all factories: a transfer picks a department of the other one
