@@ -12,7 +12,7 @@ using CymeLio.Tests.Infrastructure;
 
 namespace CymeLio.Tests.Stubs;
 
-/// <summary>The jobs of the WPF shell (issues 10 and 12) against the stand-in: a WPF session activated with a device code, the
+/// <summary>The jobs of the WPF shell against the stand-in: a WPF session activated with a device code, the
 /// 003 services and RemoteAppStore wired as App.cs wires them, the 006 editors the shell opens, and the calls 001's view models make.</summary>
 public sealed class ShellJobsTests() : StandInTest(AppPlatform.Wpf) // as App.cs: no factory (all factories); each page applies its own
 {
