@@ -376,10 +376,9 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
         }
         else
         {
-            var state0 = snapshot;
             record = await _service.DetailFromHistoryAsync(_menu, snapshot, _id, cancellation, subscription);
             traces = [];
-            state = state0;
+            state = snapshot;
         }
         Check();
         var isWpf = Ui.Session.Platform == AppPlatform.Wpf;

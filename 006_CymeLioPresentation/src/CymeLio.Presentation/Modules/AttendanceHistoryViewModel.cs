@@ -444,9 +444,9 @@ public sealed class AttendanceHistoryViewModel : ViewModelBase
     protected override void OnFactoryChanged() { Filter(); Changed(nameof(AppliedRange)); Changed(nameof(PendingDeletes)); Changed(nameof(CanCreateX1)); Changed(nameof(CanCreateX5)); }
     private void Filter()
     {
-        var q = Search; var empty = string.IsNullOrWhiteSpace(q);
+        var search = Search; var empty = string.IsNullOrWhiteSpace(search);
         var shown = _records.Where(r => FactoryVisible(r.FactoryId) &&
-            (empty || Display.Matches($"{r.IdText} {r.WorkerName} {r.WorkerCode} {r.Reference} {r.Creator} {r.Equipment}", q))).ToArray();
+            (empty || Display.Matches($"{r.IdText} {r.WorkerName} {r.WorkerCode} {r.Reference} {r.Creator} {r.Equipment}", search))).ToArray();
         _total = shown.Sum(r => r.Amount);
         CollectionReconciler.Apply(Rows, shown);
         Changed(nameof(CountText)); Changed(nameof(Total)); Changed(nameof(IsEmpty));

@@ -134,11 +134,11 @@ public sealed class ReportDetailViewModel(
             state.Serials.FirstOrDefault(item => item.Id == record.SerialId)?.Name,
         }.Where(value => !string.IsNullOrWhiteSpace(value)));
         Lines.Clear();
-        decimal oldLines = 0;
+        decimal linesTotal = 0;
         foreach (var line in state.WorkDataDetails.Where(item => item.WorkDataId == id && item.IsActive))
         {
             var lineTotal = WageAmounts.WholeDong(line.Number * line.Price);
-            oldLines += lineTotal;
+            linesTotal += lineTotal;
             Lines.Add(new ListRow
             {
                 Id = line.Id,
@@ -148,7 +148,7 @@ public sealed class ReportDetailViewModel(
                 Amount = Display.Money(lineTotal),
             });
         }
-        var adjustment = WageAmounts.WholeDong(record.TotalPrice) - oldLines;
+        var adjustment = WageAmounts.WholeDong(record.TotalPrice) - linesTotal;
         if (adjustment != 0)
             Lines.Add(new ListRow
             {

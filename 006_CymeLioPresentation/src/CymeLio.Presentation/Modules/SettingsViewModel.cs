@@ -16,15 +16,14 @@ public sealed class SettingsViewModel:ViewModelBase
     public bool IsAdmin=>Ui.Session.User?.IsAdmin??false;
     public AsyncCommand ExportAuditCommand=>Command(async()=>
     {
-        await _dispatcher.FlushAsync();var share=Ui.Share;
+        await _dispatcher.FlushAsync();
         string file=await _audit.ExportAsync();
-        await share.ShareAsync(file,"Nhật ký thao tác");
+        await Ui.Share.ShareAsync(file,"Nhật ký thao tác");
     });
     public AsyncCommand ExportIssuesCommand=>Command(async()=>
     {
-        var share=Ui.Share;
         string file=await _issues.ExportAsync();
-        await share.ShareAsync(file,"Báo cáo lỗi để phân tích");
+        await Ui.Share.ShareAsync(file,"Báo cáo lỗi để phân tích");
     });
     public AsyncCommand DemoCommand=>Command(async()=>
     {

@@ -45,7 +45,7 @@ public sealed class SortingAttendanceViewModel(
             if (_loaded) return;
             var current = await RefreshAsync();
             var availableIds = _works.Select(work => work.Id).ToHashSet();
-            SetProducts(SortingPreferences.Read(current.Note3).Where(availableIds.Contains).Take(5), new Dictionary<long, string>());
+            SetProducts(SortingPreferences.Read(current.Note3).Where(availableIds.Contains).Take(SortingPreferences.RecentLimit), new Dictionary<long, string>());
             TrackEdits(() => string.Join("\n", Lines.Select(line => $"{line.WorkId}:{line.NumberText}")),
                 _ =>
                 {

@@ -73,17 +73,16 @@ _roleName;
 public override async Task LoadAsync(){
 await RunAsync(async()=>{
 if(_loaded)return;
-var s=_initialState??await _service.LoadAsync();
-_principal=_initialState==null?s.Users.FirstOrDefault(user=>user.Id==Ui.Session.User?.Id):Ui.Session.User;
+var state=_initialState??await _service.LoadAsync();
+_principal=_initialState==null?state.Users.FirstOrDefault(user=>user.Id==Ui.Session.User?.Id):Ui.Session.User;
 if(_id>0){
-var found=s.Users.First(item=>item.Id==_id) with{Password=""};
-Draft=found;
+Draft=state.Users.First(item=>item.Id==_id) with{Password=""};
 IsActive=Draft.IsActive;
 }
 _isAdminDraft=Draft.IsAdmin;
-_roleName=s.UserTypes.FirstOrDefault(role=>role.Id==Draft.UserTypeId)?.Name??"";
+_roleName=state.UserTypes.FirstOrDefault(role=>role.Id==Draft.UserTypeId)?.Name??"";
 Roles.Clear();
-foreach(var r in s.UserTypes.Where(item=>item.IsActive&&item.Id!=1))Roles.Add(new(r.Id,r.Name));
+foreach(var r in state.UserTypes.Where(item=>item.IsActive&&item.Id!=1))Roles.Add(new(r.Id,r.Name));
 SelectedRole=Roles.FirstOrDefault(item=>item.Id==(Draft.UserTypeId==0?3:Draft.UserTypeId));
 foreach(var n in new[]{nameof(IsAdminDraft),nameof(CanChangeStatus),nameof(CanChangeRole),nameof(CanEditRole),nameof(CanOpenPermissions),nameof(RoleName)})Changed(n);
 _loaded=true;Changed(nameof(Subtitle));
