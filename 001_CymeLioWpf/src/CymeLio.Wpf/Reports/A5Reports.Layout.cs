@@ -44,7 +44,7 @@ public static partial class A5Reports
             _page = new ReportPage();
             Document.Pages.Add(_page);
             _y = Margin;
-            Text(_heading, Margin, _y, 14, true, "#243C58");
+            Text(_heading, Margin, _y, 14, true, A5ReportDocument.HeadingInk);
             _y += 23;
             foreach (var original in _metadata)
             {
@@ -101,7 +101,7 @@ public static partial class A5Reports
             foreach (var original in Wrap(value, Inner, 9, true))
             {
                 Ensure(14);
-                Text(original, Margin, _y, 9, true, "#243C58");
+                Text(original, Margin, _y, 9, true, A5ReportDocument.HeadingInk);
                 _y += 14;
             }
             _y += 3;
@@ -172,7 +172,7 @@ public static partial class A5Reports
                     continue;
                 }
                 var x = Margin;
-                if (bold) _page.Fills.Add(new ReportFill(Margin, _y, Inner, take * LineHeight + 7, "#EDF2F7"));
+                if (bold) _page.Fills.Add(new ReportFill(Margin, _y, Inner, take * LineHeight + 7, A5ReportDocument.HeaderFill));
                 for (var col = 0; col < cells.Length; col++)
                 {
                     for (var row = 0; row < take; row++)

@@ -37,26 +37,26 @@ public static class PayrollAmounts
     public static PayrollAmountGroup[] Groups(PayrollSelection s) => new[]
     {
         new PayrollAmountGroup("Tiền thưởng", "Thưởng", "Ngày thưởng", true,
-            s.WorkRewards.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, (decimal)row.Price)).ToArray()),
+            s.WorkRewards.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, row.Price)).ToArray()),
         new PayrollAmountGroup("Tiền Bonus", "Bonus", "Ngày bonus", true,
-            s.WorkBonuses.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, (decimal)row.Price)).ToArray()),
+            s.WorkBonuses.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, row.Price)).ToArray()),
         new PayrollAmountGroup("Tiền hỗ trợ", "Hỗ trợ", "Ngày hỗ trợ", true,
-            s.WorkSupports.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, (decimal)row.Price)).ToArray()),
+            s.WorkSupports.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, row.Price)).ToArray()),
         new PayrollAmountGroup("Đồng phục", "Đồng phục", "Ngày mua", false,
-            s.WorkUniforms.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, (decimal)row.Price)).ToArray()),
+            s.WorkUniforms.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, row.Price)).ToArray()),
         new PayrollAmountGroup("Phạt vi phạm", "Vi phạm", "Ngày phạt", false,
-            s.WorkPunishments.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, (decimal)row.Price)).ToArray()),
+            s.WorkPunishments.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, row.Price)).ToArray()),
         new PayrollAmountGroup("Tạm ứng", "Tạm ứng", "Ngày tạm ứng", false,
-            s.WorkAdvances.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, (decimal)row.Price)).ToArray()),
+            s.WorkAdvances.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, row.Price)).ToArray()),
         new PayrollAmountGroup("Thuế TNCN", "Thuế TNCN", "Ngày đóng thuế", false,
-            s.WorkTaxes.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, (decimal)row.Price)).ToArray()),
+            s.WorkTaxes.Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, row.Note, row.Price)).ToArray()),
         new PayrollAmountGroup("BHXH", "BHXH", "Tháng", false, Contributions(s, "SocialInsurance")),
         new PayrollAmountGroup("Công đoàn", "Công đoàn", "Tháng", false, Contributions(s, "TradeUnion"))
     }.Where(group => group.Total > 0).ToArray();
 
     private static PayrollAmountRow[] Contributions(PayrollSelection s, string kind) => s.WorkContributions
         .Where(row => row.Kind == kind)
-        .Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, "Mức đóng từ hồ sơ công nhân", (decimal)row.Price))
+        .Select(row => new PayrollAmountRow(row.Date, row.FactoryCode, "Mức đóng từ hồ sơ công nhân", row.Price))
         .ToArray();
 
     public static string Summary(PayrollSelection s, string separator = " · ")

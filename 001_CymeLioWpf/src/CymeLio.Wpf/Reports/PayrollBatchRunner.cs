@@ -147,7 +147,7 @@ public sealed class PayrollBatchRunner(IPreparedPayrollCache cache, PayrollJourn
     private static void Validate(Checkpoint state, string scope, PayrollMonth month)
     {
         if (state.Batch.Scope != scope || state.Batch.Month != month || state.Batch.Id == Guid.Empty || !Enum.IsDefined(state.Batch.PrintLayout)
-            || (state.Batch.WorkerId is { } selected1 && !state.Batch.WorkerIds.SequenceEqual([selected1])) || state.Workers.Length > state.Batch.WorkerIds.Length
+            || (state.Batch.WorkerId is { } selectedWorker && !state.Batch.WorkerIds.SequenceEqual([selectedWorker])) || state.Workers.Length > state.Batch.WorkerIds.Length
             || state.Batch.WorkerIds.Distinct().Count() != state.Batch.WorkerIds.Length || !state.Workers.Select(w => w.WorkerId).SequenceEqual(state.Batch.WorkerIds.Take(state.Workers.Length)))
             throw new InvalidDataException("Tiến độ in lương bị thiếu hoặc không đúng tài khoản.");
     }

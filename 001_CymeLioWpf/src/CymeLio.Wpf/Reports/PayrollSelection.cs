@@ -121,7 +121,7 @@ public sealed record PayrollSelection(
         || (ApplyRewards && WorkRewards.Length > 0)
         || (PartId is null && WorkContributions.Length > 0);
 
-    public long[] NewReceiptIds => [.. Receipts.Where(r => r.Status == 0).Select(r => r.Id).Order()];
+    public long[] NewReceiptIds => [.. Receipts.Where(r => r.Status == PayrollReceiptStatus.Draft).Select(r => r.Id).Order()];
     public long[] NewUniformIds => DeductUniforms
         ? [.. WorkUniforms.Where(u => u.IsDone == 0).Select(u => u.Id).Order()]
         : [];

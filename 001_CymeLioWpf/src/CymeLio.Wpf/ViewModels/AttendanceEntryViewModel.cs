@@ -233,7 +233,7 @@ public sealed class AttendanceEntryViewModel : ObservableObject
                 await _audit.WriteAsync(failure);
             }
             // Never absorb user-permission failures into a connection message.
-            try { _session.CheckAccess(); _error = await ConnectionErrors.MessageAsync(error, _ui.Internet, AppPlatform.Windows) ?? error.Message; Guard(); } catch (PermissionException error2) { _error = error2.Message; }
+            try { _session.CheckAccess(); _error = await ConnectionErrors.MessageAsync(error, _ui.Internet, AppPlatform.Windows) ?? error.Message; Guard(); } catch (PermissionException permissionError) { _error = permissionError.Message; }
             // Leave the faulty row visible so the user can correct it without guessing each invalid quantity.
             if (ShowEntry && Rows.FirstOrDefault(r => r.HasError) is { } firstInvalid) InvalidQuantity?.Invoke(firstInvalid);
         }

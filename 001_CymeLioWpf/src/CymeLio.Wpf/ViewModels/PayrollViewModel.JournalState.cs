@@ -14,7 +14,7 @@ if(_snapshot is null)return false;
 var done=ready.Where(j=>j.Acknowledged).SelectMany(j=>j.Calculation.ReceiptIds).ToHashSet();
 var pending=ready.Where(j=>!j.Acknowledged).SelectMany(j=>j.Calculation.ReceiptIds).ToHashSet();
 PayrollReceipt[]?receipts=null;
-for(var index=0;index<_snapshot.Receipts.Length;index++){var row=_snapshot.Receipts[index];var status=done.Contains(row.Id)?1:row.Status;var isPending=!done.Contains(row.Id)&&pending.Contains(row.Id);if(status!=row.Status||isPending!=row.PendingCalculation){receipts??=(PayrollReceipt[])_snapshot.Receipts.Clone();receipts[index]=row with{Status=status,PendingCalculation=isPending};}}
+for(var index=0;index<_snapshot.Receipts.Length;index++){var row=_snapshot.Receipts[index];var status=done.Contains(row.Id)?PayrollReceiptStatus.Calculated:row.Status;var isPending=!done.Contains(row.Id)&&pending.Contains(row.Id);if(status!=row.Status||isPending!=row.PendingCalculation){receipts??=(PayrollReceipt[])_snapshot.Receipts.Clone();receipts[index]=row with{Status=status,PendingCalculation=isPending};}}
 var uniformAcknowledged=ready.Where(j=>j.Acknowledged).SelectMany(j=>j.Calculation.WorkUniformIds??[]).ToHashSet();
 var uniformPending=ready.Where(j=>!j.Acknowledged).SelectMany(j=>j.Calculation.WorkUniformIds??[]).ToHashSet();
 var uniforms=_snapshot.WorkUniforms.Select(u=>u with{IsDone=uniformAcknowledged.Contains(u.Id)?1:u.IsDone,PendingCalculation=!uniformAcknowledged.Contains(u.Id)&&uniformPending.Contains(u.Id)}).ToArray();
