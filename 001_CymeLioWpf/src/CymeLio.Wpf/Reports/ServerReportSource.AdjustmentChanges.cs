@@ -15,7 +15,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
+            using var factoryScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireBonusAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi tiền bonus.");
@@ -60,7 +60,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
+            using var factoryScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequirePunishmentAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi phạt vi phạm.");
@@ -105,7 +105,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
+            using var factoryScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireRewardAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi tiền thưởng.");
@@ -150,7 +150,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
+            using var factoryScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireSupportAccess(factoryId, id);
             var owner = CurrentReportOwner; var path = CachePath(selected.Month);
             var saved = Read(path) ?? throw new InvalidDataException("Tải lại tháng lương trước khi thay đổi tiền hỗ trợ.");
@@ -195,7 +195,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            using var factorScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
+            using var factoryScope = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             RequireTaxAccess(factoryId, id);
             var owner = CurrentReportOwner;
             var path = CachePath(selected.Month);
