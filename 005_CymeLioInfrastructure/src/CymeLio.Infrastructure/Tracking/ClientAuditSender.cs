@@ -42,8 +42,8 @@ public sealed class ClientAuditSender
                         registration.Content = JsonContent.Create(new { deviceId });
                         using var reply = await http.SendAsync(registration, timeout.Token).ConfigureAwait(false);
                         reply.EnsureSuccessStatusCode();
-                        using var doc2 = JsonDocument.Parse(await reply.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false));
-                        if (!Guid.TryParse(doc2.RootElement.GetProperty("sessionId").GetString(), out sessionId) || sessionId == Guid.Empty) throw new InvalidDataException("Collector session missing.");
+                        using var replyJson = JsonDocument.Parse(await reply.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false));
+                        if (!Guid.TryParse(replyJson.RootElement.GetProperty("sessionId").GetString(), out sessionId) || sessionId == Guid.Empty) throw new InvalidDataException("Collector session missing.");
                         _collectorSession = sessionId.ToString("D"); _collectorServer = connection.ServerUrl; _collectorKey = connection.CollectorKey;
                     }
             int sent = await SendAttemptAsync(rows).ConfigureAwait(false);

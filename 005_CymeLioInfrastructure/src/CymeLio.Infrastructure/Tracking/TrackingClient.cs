@@ -220,11 +220,11 @@ public sealed partial class TrackingClient : IAuditWriter, IIssueWriter, IPerfor
             using var request = new HttpRequestMessage(HttpMethod.Post, connection.ServerUrl.TrimEnd('/') + "/api/v1/ingest");
             request.Headers.Add("X-Tracking-Key", connection.CollectorKey);
             var queue = QueueStatus();
-            var newest = source[0];
+            var first = source[0];
             var deliveryRequestId = Guid.NewGuid().ToString("N");
             var deliveryRecordedAt = DateTime.UtcNow;
-            var deliveryApplication = newest.Event?.Application ?? newest.Error?.Application ?? newest.Timing!.Application;
-            var deliveryDeviceId = newest.Event?.Device.DeviceId ?? newest.Error?.Device.DeviceId ?? newest.Timing!.Device.DeviceId;
+            var deliveryApplication = first.Event?.Application ?? first.Error?.Application ?? first.Timing!.Application;
+            var deliveryDeviceId = first.Event?.Device.DeviceId ?? first.Error?.Device.DeviceId ?? first.Timing!.Device.DeviceId;
             var delivery = new DeliveryContext(
                 deliveryRequestId,
                 deliveryRecordedAt,

@@ -40,8 +40,8 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
             bool sameAttempt = response.Headers.TryGetValues("X-CymeLio-Request-Id", out var values)
                                && Guid.TryParse(values.SingleOrDefault(), out Guid answered)
                                && answered == call.RequestId;
-            string? outcome = response.Headers.TryGetValues("X-CymeLio-Attendance-Outcome", out var values2)
-                ? values2.SingleOrDefault() : null;
+            string? outcome = response.Headers.TryGetValues("X-CymeLio-Attendance-Outcome", out var outcomes)
+                ? outcomes.SingleOrDefault() : null;
             if (sameAttempt && outcome is "rejected"
                 && response.StatusCode is System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.Conflict)
                 await journal.CompleteAsync(scope);

@@ -29,10 +29,10 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
             throw new InvalidDataException("Nguồn yêu cầu chấm công không hợp lệ.");
         using var response = await SendCommandAsync(call);
         RequireEntryOwner(attendance.MenuId, call.FactoryId, scope, sessionId);
-        var receivedId = response.Headers.TryGetValues("X-CymeLio-Request-Id", out var values) &&
+        var requestMatched = response.Headers.TryGetValues("X-CymeLio-Request-Id", out var values) &&
             Guid.TryParse(values.SingleOrDefault(), out var echoedId) && echoedId == call.RequestId;
         var outcome = response.Headers.TryGetValues("X-CymeLio-Attendance-Outcome", out var outcomeValues) ? outcomeValues.SingleOrDefault() : null;
-        if (receivedId && outcome == "rejected" && response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict)
+        if (requestMatched && outcome == "rejected" && response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict)
         {
             var rejection = await response.Content.ReadFromJsonAsync<string>();
             RequireEntryOwner(attendance.MenuId, call.FactoryId, scope, sessionId);
@@ -43,7 +43,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
         var received = (await response.Content.ReadFromJsonAsync(RemoteJson.Default.RemoteReply))?.Attendance;
         RequireEntryOwner(attendance.MenuId, call.FactoryId, scope, sessionId);
         var expectedWorkers = attendance.MenuId == MenuId.TachTiaCayKhac ? attendance.ExpectedWorkerIds : attendance.WorkerIds;
-        if (!receivedId || outcome != "committed" || received?.Date is null || received.Date == DateOnly.MinValue ||
+        if (!requestMatched || outcome != "committed" || received?.Date is null || received.Date == DateOnly.MinValue ||
             expectedWorkers is not { Length: > 0 } || received.WorkerIds is null || !received.WorkerIds.SequenceEqual(expectedWorkers.Order()) ||
             received.WorkDataIds is null || received.WorkDataIds.Length != expectedWorkers.Length || received.WorkDataIds.Any(id => id <= 0) ||
             received.WorkDataIds.Distinct().Count() != expectedWorkers.Length || attendance.ExpectedLines is not { Length: > 0 } ||
@@ -79,7 +79,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
         var sessionId = _session.ServerSessionId;
         var scope = ImportScope(factory);
         void RequireOwner() => RequireWarehouseOwner(factory, scope, sessionId, origin);
-        var workerId = _session.User?.Id;
+        var actor = _session.User?.Id;
         await _workImportGate.WaitAsync().ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         try
         {
@@ -108,7 +108,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
                 RequireOwner();
                 throw new WorkImportRejectedException(envelope.Error.Message);
             }
-            var result = MapWarehouseAction(call, envelope, businessDate, workerId);
+            var result = MapWarehouseAction(call, envelope, businessDate, actor);
             await journal.CompleteAsync(journalScope).ConfigureAwait(false);
             RequireOwner();
             return result;

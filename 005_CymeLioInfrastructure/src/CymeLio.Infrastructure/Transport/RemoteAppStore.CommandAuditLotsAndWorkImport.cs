@@ -55,11 +55,10 @@ public sealed partial class RemoteAppStore :
             if (input.MachineId > 0) request["machineId"] = input.MachineId;
             if (input.SerialId > 0) request["serialId"] = input.SerialId;
         }
-        var activity = new AuditEntry(Guid.NewGuid(), DateTime.UtcNow, user?.Id ?? 0, "client.command." + call.Operation, call.Operation, device, false,
+        return new AuditEntry(Guid.NewGuid(), DateTime.UtcNow, user?.Id ?? 0, "client.command." + call.Operation, call.Operation, device, false,
             request.ToJsonString(), "{}", requestId) { Application = _session.Application, AccountName = user?.UserName ?? "", UserName = user?.FullName ?? "",
             FactoryId = call.FactoryId > 0 ? call.FactoryId : null, SourceDatabaseId = call.DatabaseId != Guid.Empty ? call.DatabaseId : null, AppSessionId = _session.AppSessionId,
             ServerSessionId = _session.ServerSessionId.ToString("D"), SessionId = _session.SessionId, RequestId = requestId };
-        return activity;
     }
 
     private static async Task RecordCommandActivityAsync(IAuditWriter? audit, AuditEntry activity, long started, string phase, int? status = null, string? failure = null)
@@ -124,7 +123,7 @@ public sealed partial class RemoteAppStore :
         call = pending ?? call; ValidateLotCall(call, factory);
         if (pending is null) await journal.WriteAsync(scope, call);
         RequireLotOwner(owner, session, factory, call.Operation);
-        using var scopeFactory = _session.UseFactory(factory);
+        using var factoryScope = _session.UseFactory(factory);
         using var response = await SendCommandAsync(call);
         RequireLotOwner(owner, session, factory, call.Operation);
         var matched = response.Headers.TryGetValues("X-CymeLio-Request-Id", out var id)
@@ -221,7 +220,7 @@ public sealed partial class RemoteAppStore :
         var scope = ImportScope(factoryId);
         var sessionId = _session.ServerSessionId;
         RequireImportOwner(factoryId, scope, sessionId);
-        using var factory = _session.UseFactory(factoryId);
+        using var factoryScope = _session.UseFactory(factoryId);
         using var request = new HttpRequestMessage(HttpMethod.Get, "api/sync/work-import/" + endpoint);
         request.Headers.Authorization = new("Bearer", _token);
         request.Headers.Add("X-Session-Id", sessionId.ToString("D"));
@@ -288,7 +287,7 @@ public sealed partial class RemoteAppStore :
         var input = ValidateImportCall(call, factoryId);
         if (pending is null) await journal.WriteAsync(scope, call).ConfigureAwait(false);
         RequireImportOwner(factoryId, scope, sessionId);
-        using var factory = _session.UseFactory(factoryId);
+        using var factoryScope = _session.UseFactory(factoryId);
         var envelope = await ReceiveImportAckAsync<WarehouseResultWire>(call, () => RequireImportOwner(factoryId, scope, sessionId)).ConfigureAwait(false);
         if (envelope.Outcome == "rejected")
         {

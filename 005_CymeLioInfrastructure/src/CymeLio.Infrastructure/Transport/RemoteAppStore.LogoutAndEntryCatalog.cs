@@ -66,30 +66,30 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
 
     public async Task<AppState?> LoadAttendanceEntryStateAsync(MenuId menu)
     {
-        var owner = _session.ActiveFactoryId;
+        var factory = _session.ActiveFactoryId;
         var session = _session.ServerSessionId;
         var scope = TransferScope((int)menu);
-        RequireEntryOwner(menu, owner, scope, session);
+        RequireEntryOwner(menu, factory, scope, session);
         using var request = new HttpRequestMessage(HttpMethod.Get,
             $"api/sync/attendance/{(int)menu}/entry");
         request.Headers.Authorization = new("Bearer", _token);
         request.Headers.Add("X-Session-Id", session.ToString("D"));
         AddScopeHeaders(request);
         using var response = await _http.SendAsync(request);
-        RequireEntryOwner(menu, owner, scope, session);
+        RequireEntryOwner(menu, factory, scope, session);
         try
         {
             await EnsureAsync(response, false);
         }
         catch
         {
-            RequireEntryOwner(menu, owner, scope, session);
+            RequireEntryOwner(menu, factory, scope, session);
             throw;
         }
         var state = await response.Content.ReadFromJsonAsync(AppJsonContext.Default.AppState);
-        RequireEntryOwner(menu, owner, scope, session);
+        RequireEntryOwner(menu, factory, scope, session);
         if (state is null || state.DatabaseId != _session.DatabaseId ||
-            !state.Factories.Any(f => f.Id == owner && f.IsActived))
+            !state.Factories.Any(f => f.Id == factory && f.IsActived))
             throw new DataConflictException("Danh mục chấm công không khớp nguồn đang mở.");
         return state;
     }

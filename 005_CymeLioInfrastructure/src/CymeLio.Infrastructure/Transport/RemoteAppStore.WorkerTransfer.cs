@@ -17,19 +17,19 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
 {
     private async Task<WorkerSaveResult> RunWorkerTransferAsync(RemoteCall call)
     {
-        var requestId = call.Id;
-        var scope = TransferScope(requestId);
-        var sess = _session.ServerSessionId;
+        var workerId = call.Id;
+        var scope = TransferScope(workerId);
+        var sessionId = _session.ServerSessionId;
         var owner = _session.ActiveFactoryId;
         await _transferGate.WaitAsync();
         try
         {
-            RequireTransferOwner(scope, sess, requestId);
+            RequireTransferOwner(scope, sessionId, workerId);
             var transferJournal = TransferJournal;
             if (transferJournal is null)
                 throw new ValidationException("Chưa cấu hình nơi giữ yêu cầu chuyển xưởng.");
             var pending = await transferJournal.ReadAsync(scope);
-            RequireTransferOwner(scope, sess, requestId);
+            RequireTransferOwner(scope, sessionId, workerId);
             var journal = pending ?? call with
             {
                 FactoryId = owner,
@@ -37,7 +37,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
             };
             if (journal.Operation != "workers.transfer"
                     || journal.DatabaseId != _session.DatabaseId
-                    || journal.Id != requestId || journal.Id <= 0
+                    || journal.Id != workerId || journal.Id <= 0
                     || journal.FactoryId is not (1 or 5) || journal.TargetFactoryId is not (1 or 5)
                     || journal.TargetFactoryId == journal.FactoryId
                     || string.IsNullOrWhiteSpace(journal.ExpectedWorkerVersion) || journal.Ids.Length == 0
@@ -48,10 +48,10 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
             // When no journal exists, record the command before it is sent.
             if (pending is null)
                 await transferJournal.WriteAsync(scope, journal);
-            RequireTransferOwner(scope, sess, requestId);
-            using var sq = _session.UseFactory(journal.FactoryId);
+            RequireTransferOwner(scope, sessionId, workerId);
+            using var factoryScope = _session.UseFactory(journal.FactoryId);
             using var response = await SendCommandAsync(journal);
-            RequireTransferOwner(scope, sess, requestId);
+            RequireTransferOwner(scope, sessionId, workerId);
             if (response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict
                 && response.Headers.TryGetValues("X-Worker-Transfer-Outcome", out var outcomes)
                 && outcomes.SingleOrDefault() == "rejected"
@@ -63,7 +63,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
             await EnsureAsync(response, false);
             var reply = await response.Content.ReadFromJsonAsync(RemoteJson.Default.RemoteReply);
             var worker = reply?.Worker;
-            RequireTransferOwner(scope, sess, requestId);
+            RequireTransferOwner(scope, sessionId, workerId);
             // Release a pending journal only after the reply carries the same worker
             // identity, target factory and department ids as the journal.
             if (worker is not null
