@@ -222,14 +222,11 @@ public sealed partial class TrackingClient : IAuditWriter, IIssueWriter, IPerfor
             var queue = QueueStatus();
             var first = source[0];
             var deliveryRequestId = Guid.NewGuid().ToString("N");
-            var deliveryRecordedAt = DateTime.UtcNow;
-            var deliveryApplication = first.Event?.Application ?? first.Error?.Application ?? first.Timing!.Application;
-            var deliveryDeviceId = first.Event?.Device.DeviceId ?? first.Error?.Device.DeviceId ?? first.Timing!.Device.DeviceId;
             var delivery = new DeliveryContext(
                 deliveryRequestId,
-                deliveryRecordedAt,
-                deliveryApplication,
-                deliveryDeviceId,
+                DateTime.UtcNow,
+                first.Event?.Application ?? first.Error?.Application ?? first.Timing!.Application,
+                first.Event?.Device.DeviceId ?? first.Error?.Device.DeviceId ?? first.Timing!.Device.DeviceId,
                 queue.Pending,
                 queue.OldestPendingAt);
             request.Headers.Add("X-Load-Request-Id", delivery.RequestId);
