@@ -117,7 +117,7 @@ public sealed class AttendanceService : ServiceBase
                         "Kiểm tra lại danh sách sản phẩm đã chọn.");
                     var worker = state.Workers.Single(item => item.Id == workerIds[0]);
                     var enteredIds = lines.Select(line => line.WorkId).ToHashSet();
-                    var history = SortingPreferences.Read(worker.Note3).Where(validWorks.ContainsKey).Take(5).ToArray();
+                    var history = SortingPreferences.Read(worker.Note3).Where(validWorks.ContainsKey).Take(SortingPreferences.RecentLimit).ToArray();
                     var ordered = regularPreferred.Where(enteredIds.Contains)
                         .Concat(regularPreferred.Where(id => !enteredIds.Contains(id) && !history.Contains(id)));
                     worker.Note3 = SortingPreferences.Write(ordered.Concat(history));

@@ -125,11 +125,11 @@ public sealed class UserService(IAppStore store, CurrentSession session, IVietna
                 var selected = grants.GetValueOrDefault(factory)?.PermissionIds.ToHashSet() ?? [];
                 foreach (var m in MenuCatalog.All.Where(m => MenuCatalog.IsAttendance(m.Id) && MenuCatalog.SupportsFactory(m.Id, factory)))
                     selected.Add(PermissionCatalog.MenuPermission(AppPlatform.Windows, m.Id)!.Value);
-                selected.UnionWith([10000, 10400, 21500, 21550]);
+                selected.UnionWith([(int)WpfMenuId.Workers, (int)WpfMenuId.Parts, (int)ActionPermission.CreateWpfAttendance, (int)ActionPermission.WpfReadOnlyCatalogs]);
                 grants[factory] = new FactoryGrant { FactoryId = factory, PermissionIds = [.. selected.Order()] };
             }
             user.FactoryGrants = [.. grants.Values.OrderBy(g => g.FactoryId)];
-            user.DelegateIds = [.. user.DelegateIds.Append(2).Distinct().Order()];
+            user.DelegateIds = [.. user.DelegateIds.Append((int)AppPlatform.Windows).Distinct().Order()];
             return user;
         }, "{}", "users", userId);
         return saved with { Password = "" };
