@@ -5,8 +5,8 @@ namespace CymeLio.Application
 {
     public sealed record WorkImport : FactoryEntity
     {
-        private DateOnly bdate;
-        private string? code = "";
+        private DateOnly businessDate;
+        private string? description = "";
         private int status;
         private DateTime created;
         private long user;
@@ -15,8 +15,8 @@ namespace CymeLio.Application
         private long? deletedUser;
         private DateTime? deleted;
         private string? deleteReason;
-        public DateOnly BusinessDate { get => bdate; set => bdate = value; }
-        public string? Description { get => code; set => code = value; }
+        public DateOnly BusinessDate { get => businessDate; set => businessDate = value; }
+        public string? Description { get => description; set => description = value; }
         public int Status { get => status; set => status = value; }
         public DateTime CreatedDateTime { get => created; set => created = value; }
         public long CreatedByUserId { get => user; set => user = value; }
@@ -43,20 +43,20 @@ namespace CymeLio.Application
 
     public sealed record WorkImportChecking : FactoryEntity
     {
-        private DateOnly bdate;
+        private DateOnly businessDate;
         private string? code = "";
-        private WorkImportQuantity[]? oldData = Array.Empty<WorkImportQuantity>();
-        private WorkImportQuantity[]? newData = Array.Empty<WorkImportQuantity>();
+        private WorkImportQuantity[]? produced = Array.Empty<WorkImportQuantity>();
+        private WorkImportQuantity[]? imported = Array.Empty<WorkImportQuantity>();
         private WorkImportDifference[]? difference = Array.Empty<WorkImportDifference>();
         private DateTime created;
         private long user;
         private long? deletedUser;
         private DateTime? deleted;
         private string? deleteReason;
-        public DateOnly BusinessDate { get => bdate; set => bdate = value; }
+        public DateOnly BusinessDate { get => businessDate; set => businessDate = value; }
         public string? Code { get => code; set => code = value; }
-        public WorkImportQuantity[]? Data1 { get => oldData; set => oldData = value; }
-        public WorkImportQuantity[]? Data2 { get=>newData; set=>newData = value; }
+        public WorkImportQuantity[]? Data1 { get => produced; set => produced = value; }
+        public WorkImportQuantity[]? Data2 { get=>imported; set=>imported = value; }
         public WorkImportDifference[]? Result { get=>difference; set=> difference = value; }
         public DateTime CreatedDateTime { get => created; set => created = value; }
         public long CreatedByUserId { get => user; set => user = value; }

@@ -119,16 +119,16 @@ public sealed record DailyProduction(
                 if (!valid)
                     throw new ValidationException($"Chưa đủ dữ liệu đối soát sản phẩm của phiếu #{first.Id}.");
             }
-            groups.TryGetValue(first.WorkGroupDataId, out var wage);
-            var attendance = wage?.AttendanceDate() ?? first.AttendanceDate();
+            groups.TryGetValue(first.WorkGroupDataId, out var groupReceipt);
+            var attendance = groupReceipt?.AttendanceDate() ?? first.AttendanceDate();
             if (attendance != day && !batch.Any(r => r.AttendanceDate() == day)) continue;
             if ((menu is MenuId.DoNyLon66Matchup or MenuId.DoNyLay66Official)
                     && first.WorkGroupDataId == 0 && (first.ProductionBatchId ?? 0) == 0)
                 Invalid(++operatorGroupCount == 1);
             if (first.WorkGroupDataId > 0)
             {
-                Invalid(wage is not null);
-                if (wage!.WorkerIds.Length > 0) Invalid(wage.WorkerIds.Order().SequenceEqual(batch.Select(r => r.WorkerId).Order()));
+                Invalid(groupReceipt is not null);
+                if (groupReceipt!.WorkerIds.Length > 0) Invalid(groupReceipt.WorkerIds.Order().SequenceEqual(batch.Select(r => r.WorkerId).Order()));
             }
             var all = lines[first.Id].ToArray(); Invalid(all.Length > 0 && all.All(l => l.WorkId > 0 && l.Number >= 0m && l.Price >= 0m));
             foreach (var other in batch.Skip(1)) Invalid(lines[other.Id].Select(l => (l.WorkId, l.Number, l.Price)).SequenceEqual(all.Select(l => (l.WorkId, l.Number, l.Price))));
@@ -141,7 +141,7 @@ public sealed record DailyProduction(
                 .OrderBy(x => x.Line.WorkId).GroupBy(x => x.Line.WorkId).ToArray();
             var paid = batch.Sum(r => r.TotalPrice);
             Invalid(paid >= 0m && batch.All(r => r.TotalPrice >= 0m && r.TotalPrice == decimal.Truncate(r.TotalPrice)));
-            if (wage is not null) Invalid(wage.TotalPrice == paid);
+            if (groupReceipt is not null) Invalid(groupReceipt.TotalPrice == paid);
             var weights = byWork.Select(g => g.Sum(x => x.Amount)).ToArray();
             if (byWork.Length > 1)
             {

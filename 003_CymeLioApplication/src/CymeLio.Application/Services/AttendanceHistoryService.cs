@@ -52,8 +52,7 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
             Access.RequireAction(state, Session, ActionPermission.EditAttendanceDate);
             if (Session.Platform == AppPlatform.Avalonia) ValidateWpfDate(input.Date, DateOnly.FromDateTime(Clock.Now));
             var partId = menu == MenuId.AttendanceAdmin ? 0 : PartId(state, menu);
-            var query = state.WorkData.Where(r => r.IsActive && (byGroup ? r.WorkGroupDataId == id : r.Id == id));
-            var receipts = query.OrderBy(r => r.Id).ToArray();
+            var receipts = state.WorkData.Where(r => r.IsActive && (byGroup ? r.WorkGroupDataId == id : r.Id == id)).OrderBy(r => r.Id).ToArray();
             var group = byGroup ? state.WorkGroupData.SingleOrDefault(g => g.Id == id && g.IsActive) : null;
             Require(receipts.Length > 0 && (byGroup ? group is not null : true) && (menu == MenuId.AttendanceAdmin || partId > 0 && receipts.All(r => r.PartId == partId))
                 && receipts.All(r => r.PartId == receipts[0].PartId && r.FactoryId == receipts[0].FactoryId)

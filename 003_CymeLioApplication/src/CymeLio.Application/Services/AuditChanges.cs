@@ -73,18 +73,18 @@ public static class AuditChanges
             var permissionChanges = new JsonArray();
             foreach (var change in changes.OfType<JsonObject>())
             {
-                var oldP = Permissions(change["before"]); var newP = Permissions(change["after"]);
-                foreach (var factoryId in oldP.Keys.Union(newP.Keys).Order())
+                var oldPermissions = Permissions(change["before"]); var newPermissions = Permissions(change["after"]);
+                foreach (var factoryId in oldPermissions.Keys.Union(newPermissions.Keys).Order())
                 {
-                    var oldIds = oldP.GetValueOrDefault(factoryId) ?? []; var newIds = newP.GetValueOrDefault(factoryId) ?? [];
+                    var oldIds = oldPermissions.GetValueOrDefault(factoryId) ?? []; var newIds = newPermissions.GetValueOrDefault(factoryId) ?? [];
                     var added = newIds.Except(oldIds).Order().ToArray(); var removed = oldIds.Except(newIds).Order().ToArray();
-                    if (added.Length != 0 || removed.Length != 0 || oldP.ContainsKey(factoryId) != newP.ContainsKey(factoryId))
+                    if (added.Length != 0 || removed.Length != 0 || oldPermissions.ContainsKey(factoryId) != newPermissions.ContainsKey(factoryId))
                         permissionChanges.Add(new JsonObject
                         {
                             ["factoryId"] = factoryId,
                             ["added"] = new JsonArray(added.Select(id => JsonValue.Create(id)).ToArray()),
                             ["removed"] = new JsonArray(removed.Select(id => JsonValue.Create(id)).ToArray()),
-                            ["membershipAdded"] = factoryId > 0 && !oldP.ContainsKey(factoryId) && newP.ContainsKey(factoryId)
+                            ["membershipAdded"] = factoryId > 0 && !oldPermissions.ContainsKey(factoryId) && newPermissions.ContainsKey(factoryId)
                         });
                 }
             }
@@ -115,12 +115,12 @@ public static class AuditChanges
 
     private static Dictionary<long, int[]> Permissions(JsonNode? user)
     {
-        Dictionary<long, int[]> result = new() { [0] = IntsN(user?["delegateIds"]) };
+        Dictionary<long, int[]> result = new() { [0] = ReadIds(user?["delegateIds"]) };
         foreach (JsonNode? grant in user?["factoryGrants"] as JsonArray ?? [])
-            result.Add(grant!["factoryId"]!.GetValue<long>(), IntsN(grant["permissionIds"]));
+            result.Add(grant!["factoryId"]!.GetValue<long>(), ReadIds(grant["permissionIds"]));
         return result;
     }
 
-    internal static int[] IntsN(JsonNode? value)
+    internal static int[] ReadIds(JsonNode? value)
         => (value as JsonArray ?? []).Select(id => id!.GetValue<int>()).ToArray();
 }

@@ -16,6 +16,6 @@ public static class AuditInputs
     public static string Worker(Worker worker, IReadOnlyCollection<long> parts) => new JsonObject
     {
         ["worker"] = JsonSerializer.SerializeToNode(worker, AuditStateJson.Default.Worker),
-        ["partIds"] = new JsonArray(parts.Select(id => (JsonNode)JsonValue.Create(id)!).ToArray()),
+        ["partIds"] = new JsonArray(parts.Select(id => JsonValue.Create(id)).ToArray()),
     }.ToJsonString(AuditInputsJson.Readable.Options);
 }

@@ -142,7 +142,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
                 ValidateFields(input.Code, input.Name);
                 string code = input.Code.Trim().ToUpperInvariant();
                 string name = input.Name.Trim();
-                int shown = input.IsActive ? 0 : 1;
+                int isDeleted = input.IsActive ? 0 : 1;
                 if (input.Kind is CatalogKind.Parts or CatalogKind.Works) {
                     Require(input.OrderNumber >= 0, "Thứ tự hiển thị phải là số nguyên không âm.");
                 }
@@ -163,7 +163,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
                         long partId = existingPart?.Id ?? state.AllocateId(state.Parts);
                         if (existingPart is not null) state.Parts.Remove(existingPart);
                         state.Parts.Add(new Part { Id = partId, Code = code, Name = name,
-                            OrderNumber = input.OrderNumber, IsDeleted = shown });
+                            OrderNumber = input.OrderNumber, IsDeleted = isDeleted });
                         return new CatalogSaveResult(input with { Id = partId, Code = code, Name = name });
                     case CatalogKind.Machines:
                         Unique(state.Machines.Select(item => (item.Id, item.Code, item.IsActive)), input.Id, code);
@@ -172,7 +172,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
                         long machineId = existingMachine?.Id ?? state.AllocateId(state.Machines);
                         if (existingMachine is not null) state.Machines.Remove(existingMachine);
                         state.Machines.Add(new Machine { FactoryId = input.FactoryId, Id = machineId, PartId = input.PartId, Code = code,
-                            Name = name, IsDeleted = shown
+                            Name = name, IsDeleted = isDeleted
                           });
                         return new CatalogSaveResult(input with { Id = machineId, Code = code, Name = name });
                     case CatalogKind.Serials:
@@ -203,7 +203,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
                         if (existingSerial is not null) state.Serials.Remove(existingSerial);
                         state.Serials.Add(new Serial { FactoryId = input.FactoryId, Id = serialId,
                             PartId = input.PartId == 0 ? null : input.PartId,
-                            Code = code, Name = name, Note = note, IsDeleted = shown,
+                            Code = code, Name = name, Note = note, IsDeleted = isDeleted,
                             CreatedDateTime = existingSerial is not null
                                 ? existingSerial.CreatedDateTime?.ToUniversalTime() : DateTimeOffset.UtcNow
                           });
@@ -325,8 +325,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
         AppState state = await remote.ReadAsync();
         long id = reply.Id > 0 ? reply.Id : call.Id;
         CatalogKind kind = call.Catalog?.Kind ?? CatalogKind.Works;
-        CatalogInput found = ToInputs(state, kind, id).Single();
-        return new CatalogSaveResult(found);
+        return new CatalogSaveResult(ToInputs(state, kind, id).Single());
     }
     /// <summary>
     /// Mã không được trùng với bản ghi khác đang hoạt động.

@@ -13,7 +13,7 @@ public class FactoryAppStore : IAppStore
         .Where(p => p.PropertyType.IsGenericType
             && p.PropertyType.GetGenericTypeDefinition() == typeof(List<>)
             && typeof(Entity).IsAssignableFrom(p.PropertyType.GenericTypeArguments[0])).ToArray();
-    private static readonly PropertyInfo[] Collections = typeof(AppState).GetProperties()
+    private static readonly PropertyInfo[] FactoryCollections = typeof(AppState).GetProperties()
         .Where(p => p.PropertyType.IsGenericType
             && p.PropertyType.GetGenericTypeDefinition() == typeof(List<>)
             && typeof(FactoryEntity).IsAssignableFrom(p.PropertyType.GenericTypeArguments[0])).ToArray();
@@ -43,7 +43,7 @@ public class FactoryAppStore : IAppStore
         return inner.UpdateAsync(state =>
         {
             if (factoryId <= 0) return update(state);
-            var owners = Collections.ToDictionary(p => p, p => ((IList)p.GetValue(state)!)
+            var owners = FactoryCollections.ToDictionary(p => p, p => ((IList)p.GetValue(state)!)
                 .Cast<FactoryEntity>().ToDictionary(e => e.Id, e => e.FactoryId));
             var scopedState = Project(state, factoryId);
             var result = update(scopedState);
@@ -73,7 +73,7 @@ public class FactoryAppStore : IAppStore
         };
         var historicalWorkers = source.WorkerFactoryMemberships.Where(m => m.FactoryId == factoryId).Select(m => m.WorkerId)
             .Concat(source.WorkData.Where(r => r.FactoryId == factoryId).Select(r => r.WorkerId)).ToHashSet();
-        foreach (var property in Collections)
+        foreach (var property in FactoryCollections)
         {
             var target = (IList)property.GetValue(scoped)!;
             foreach (var item in ((IList)property.GetValue(source)!).Cast<FactoryEntity>()
@@ -86,7 +86,7 @@ public class FactoryAppStore : IAppStore
     private static void Merge(AppState target, AppState scoped, long factoryId, Dictionary<PropertyInfo, Dictionary<long, long>> owners)
     {
         var groupMembers = target.WorkerGroupDetails.Where(m => m.FactoryId == factoryId).Select(m => m.Id).ToHashSet();
-        foreach (var property in Collections)
+        foreach (var property in FactoryCollections)
         {
             var original = (IList)property.GetValue(target)!;
             var originalOwners = owners[property];
@@ -120,7 +120,7 @@ public class FactoryAppStore : IAppStore
     }
     public static void ValidateReferences(AppState state, long factoryId)
     {
-        var ids = Collections.ToDictionary(p => p.PropertyType.GenericTypeArguments[0], p => ((IList)p.GetValue(state)!)
+        var ids = FactoryCollections.ToDictionary(p => p.PropertyType.GenericTypeArguments[0], p => ((IList)p.GetValue(state)!)
             .Cast<FactoryEntity>().Where(e => e.FactoryId == factoryId).Select(e => e.Id).ToHashSet());
         ids[typeof(Worker)].UnionWith(state.WorkerFactoryMemberships.Where(m => m.FactoryId == factoryId).Select(m => m.WorkerId));
         void Check<T>(long id, bool optional = false) where T : FactoryEntity { if (!(optional && id == 0) && !ids[typeof(T)].Contains(id)) throw new ValidationException("Dữ liệu liên quan không thuộc cùng xưởng."); }

@@ -41,7 +41,7 @@ public sealed class WorkImportService
             if (date != day) { if (rows.All(r => DateOnly.FromDateTime(r.CreatedDateTime) != day)) continue; }
             if (rows.Any(r => DateOnly.FromDateTime(r.CreatedDateTime) != date) || date != day) Invalid();
             var workerIds = header?.WorkerIds; if (workerIds is { Length: > 0 }) { var set = workerIds.ToHashSet(); if (set.Count != workerIds.Length || rows.Length != workerIds.Length || !set.SetEquals(rows.Select(r => r.WorkerId))) Invalid(); }
-            Dictionary<long, decimal> group0 = null; foreach (var row in rows)
+            Dictionary<long, decimal> groupQuantities = null; foreach (var row in rows)
             {
                 var rowDetails = details[row.Id].ToArray();
                 if (rowDetails.Length == 0)
@@ -52,10 +52,10 @@ public sealed class WorkImportService
                     if (!products.ContainsKey(d.WorkId) || d.Number < 0 || decimal.Round(d.Number, 2) != d.Number) Invalid();
                     map[d.WorkId] = map.GetValueOrDefault(d.WorkId) + d.Number;
                 }
-                if (group0 is not null && (group0.Count != map.Count || group0.Any(x => !map.TryGetValue(x.Key, out var y) || y != x.Value))) Invalid();
-                group0 = map;
+                if (groupQuantities is not null && (groupQuantities.Count != map.Count || groupQuantities.Any(x => !map.TryGetValue(x.Key, out var y) || y != x.Value))) Invalid();
+                groupQuantities = map;
             }
-            foreach (var (w, v) in group0!) actual[w] = actual.GetValueOrDefault(w) + v;
+            foreach (var (w, v) in groupQuantities!) actual[w] = actual.GetValueOrDefault(w) + v;
         }
         return actual.OrderBy(x => x.Key).Select(x => { var w = products[x.Key]; return new WorkImportQuantity(x.Key, w.Code, w.Name, x.Value); }).ToArray();
     }

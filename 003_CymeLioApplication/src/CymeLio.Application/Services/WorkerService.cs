@@ -200,9 +200,9 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
         var normalized = worker with
         {
             CreatedDateTime = Normalize(worker.CreatedDateTime),
-            UpdatedDateTime = worker.UpdatedDateTime is { } a ? Normalize(a) : null,
-            DeletedDateTime = worker.DeletedDateTime is { } b ? Normalize(b) : null,
-            IdentityCardIssueDate = worker.IdentityCardIssueDate is { } c ? Normalize(c) : null
+            UpdatedDateTime = worker.UpdatedDateTime is { } updated ? Normalize(updated) : null,
+            DeletedDateTime = worker.DeletedDateTime is { } deleted ? Normalize(deleted) : null,
+            IdentityCardIssueDate = worker.IdentityCardIssueDate is { } issued ? Normalize(issued) : null
         };
         var bytes = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(normalized);
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
@@ -255,7 +255,6 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
         IRemoteAppStore remote,
         RemoteCall call)
     {
-        var result = await remote.InvokeAsync(call);
-        return result.Worker!;
+        return (await remote.InvokeAsync(call)).Worker!;
     }
 }
