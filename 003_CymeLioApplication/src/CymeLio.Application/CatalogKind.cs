@@ -9,5 +9,5 @@ public enum CatalogKind
     Worker,
     Factories,
     Part = Parts, Machine = Machines, Serial = Serials, Work = Works,
-    Personnel = Works, Product = Works
+    Product = Works
 }

@@ -133,12 +133,12 @@ public sealed class ShellJobsTests() : StandInTest(AppPlatform.Wpf) // as App.cs
     [Fact]
     public async Task An_attendance_product_is_saved_moved_to_factory_5_and_deleted()
     {
-        var add = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, 0, 1, Catalog, _context), 1);
+        var add = await OpenAsync(new CatalogEditViewModel(CatalogKind.Works, 0, 1, Catalog, _context), 1);
         (add.Code, add.Name, add.Price) = ("LB0002", "Lựa bánh nhỏ", "1250");
         await RunAsync(add, add.SaveCommand);
         var id = add.SavedResult!.Item.Id;
 
-        var move = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, id, 0, Catalog, _context), 1);
+        var move = await OpenAsync(new CatalogEditViewModel(CatalogKind.Works, id, 0, Catalog, _context), 1);
         move.ProductFactory = move.ProductFactories.Single(factory => factory.Id == 5);
         move.SelectedPart = move.Parts.Single(part => part.Id == _x5Department);
         await RunAsync(move, move.SaveCommand);
@@ -148,7 +148,7 @@ public sealed class ShellJobsTests() : StandInTest(AppPlatform.Wpf) // as App.cs
         Assert.Equal((false, target), (works[id].IsActive, works[id].ReplacedById));
         Assert.Equal((true, 5L, _x5Department, 1250m), (works[target].IsActive, works[target].FactoryId, works[target].PartId, works[target].Price));
 
-        var delete = await OpenAsync(new CatalogEditViewModel(CatalogKind.Personnel, target, 0, Catalog, _context), 5);
+        var delete = await OpenAsync(new CatalogEditViewModel(CatalogKind.Works, target, 0, Catalog, _context), 5);
         await RunAsync(delete, delete.DeleteCommand);
         Assert.False((await AllWorksAsync()).Single(w => w.Id == target).IsActive);
     }

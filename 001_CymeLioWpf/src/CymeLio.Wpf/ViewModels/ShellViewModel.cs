@@ -246,7 +246,7 @@ public class ShellViewModel(
     private static PageRequest ForMenu(MenuId menu) => menu switch
     {
         MenuId.CongNhan => new(PageKind.Workers, 0, MenuId.CongNhan),
-        MenuId.SanPham => new(PageKind.Catalogs, 0, MenuId.SanPham, CatalogKind.Personnel),
+        MenuId.SanPham => new(PageKind.Catalogs, 0, MenuId.SanPham, CatalogKind.Works),
         MenuId.LoSanPham => new(PageKind.ProductLots, 0, MenuId.LoSanPham),
         MenuId.BangLuong or MenuId.QuanLyNhapKho or MenuId.DoiSoatKho or MenuId.GhepSanPham or MenuId.DoiSoatVaGoNhapKho =>
             new(PageKind.KhoReport, 0, menu),
@@ -342,7 +342,7 @@ public class ShellViewModel(
             }
             return;
         }
-        if (request.Kind is PageKind.CatalogEditor or PageKind.Catalogs && request.Catalog != CatalogKind.Personnel)
+        if (request.Kind is PageKind.CatalogEditor or PageKind.Catalogs && request.Catalog != CatalogKind.Works)
             throw new InvalidOperationException("Chọn danh mục sản phẩm chấm công.");
         if (request.Kind == PageKind.Receipt)
         {
@@ -435,8 +435,8 @@ public class ShellViewModel(
                 _workers ??= new WorkersViewModel(_workerService, Ui);
                 Content = _workers; Title = "Công nhân"; break;
             case PageKind.Catalogs:
-                if (request.Catalog != CatalogKind.Personnel) throw new InvalidOperationException("Chọn danh mục sản phẩm chấm công.");
-                _catalogs ??= new(CatalogKind.Personnel, 0,
+                if (request.Catalog != CatalogKind.Works) throw new InvalidOperationException("Chọn danh mục sản phẩm chấm công.");
+                _catalogs ??= new(CatalogKind.Works, 0,
                     _catalogService ?? throw new InvalidOperationException("Chưa cấu hình dịch vụ sản phẩm."), Ui);
                 Content = _catalogs; Title = "Sản phẩm chấm công"; break;
             case PageKind.ProductLots:
