@@ -16,7 +16,7 @@ namespace CymeLio.Wpf.Tests;
 public abstract class StandInTest(long factory = 0) : IAsyncLifetime
 {
     protected readonly string _folder = Directory.CreateTempSubdirectory("cymelio-standin-").FullName;
-    protected readonly CurrentSession _session = new(AppPlatform.Windows) { FactoryId = factory };
+    protected readonly CurrentSession _session = new(AppPlatform.Wpf) { FactoryId = factory };
     protected readonly VietnamClock _clock = new();
     protected WebApplication _server = null!;
     protected WindowsSessionStore _sessions = null!;

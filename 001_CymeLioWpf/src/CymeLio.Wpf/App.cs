@@ -84,7 +84,7 @@ public partial class App : System.Windows.Application
             return;
         }
         var clock = _clock;
-        var session = new CurrentSession(AppPlatform.Windows);
+        var session = new CurrentSession(AppPlatform.Wpf);
         session.AccountAccessChanged += () => // máy chủ bắt buộc cập nhật: tải từ đường dẫn của nó, áp dụng khi mở lại
         {
             if (session.AccountLockMessage is not null && session.RequiredUpdateUrl is { } source && DesktopUpdater.FromInstalledApp(source) is { } required)

@@ -102,7 +102,7 @@ public sealed class CurrentSession
         string? Message,
         bool Unverified);
 
-    public string Application => Platform == AppPlatform.Desktop ? "WPFApp" : "Mobile";
+    public string Application => Platform == AppPlatform.Wpf ? "WPFApp" : "Mobile";
 
     public string CorrelationId => (_action.Value ?? _latest)!.CorrelationId;
     public string LastOperation => (_action.Value ?? _latest)!.Operation;

@@ -114,7 +114,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     {
         if (Session.AccountLockMessage is not null ||
             (menu is not MenuId.Payroll
-                ? !Access.Can(Session.User, menu, AppPlatform.Windows, Session.ActiveFactoryId is > 0 ? Session.ActiveFactoryId : null)
+                ? !Access.Can(Session.User, menu, AppPlatform.Wpf, Session.ActiveFactoryId is > 0 ? Session.ActiveFactoryId : null)
                 : !PayrollAccess.CanView(Session.User, Session.ActiveFactoryId, Session.DatabaseId == Guid.Empty)))
             throw new PermissionException(Session.AccountLockMessage ?? "Thiếu quyền báo cáo WPF.");
     }
@@ -189,7 +189,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         Require(MenuId.Payroll);
         if (Session.AccountBlocked || Session.AccountUnverified ||
             Session.DatabaseId == Guid.Empty ||
-            !Access.CanPerform(Session.User, id == 0 ? ActionPermission.AdvanceCreate : ActionPermission.AdvanceDelete, AppPlatform.Windows, factoryId))
+            !Access.CanPerform(Session.User, id == 0 ? ActionPermission.AdvanceCreate : ActionPermission.AdvanceDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tạm ứng tại xưởng đã chọn.");
     }
 }

@@ -83,7 +83,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
                 foreach (var grant in Session.User?.FactoryGrants ?? [])
                 {
-                    if (Access.Can(Session.User, MenuId.ServerReports, AppPlatform.Windows, grant.FactoryId))
+                    if (Access.Can(Session.User, MenuId.ServerReports, AppPlatform.Wpf, grant.FactoryId))
                     {
                         using var _ = Session.UseFactory(grant.FactoryId);
                         await ReleaseUnusedCoreAsync(previousSessionOnly, cancellationToken);
@@ -197,7 +197,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
             var all = new List<ImportReport>();
             foreach (var grant in Session.User?.FactoryGrants ?? [])
             {
-                if (Access.Can(Session.User, MenuId.ImportReport, AppPlatform.Windows, grant.FactoryId))
+                if (Access.Can(Session.User, MenuId.ImportReport, AppPlatform.Wpf, grant.FactoryId))
                 {
                     using var _ = Session.UseFactory(grant.FactoryId);
                     all.AddRange(await LoadImportsAsync(from, to, cancellationToken));
@@ -228,7 +228,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
             var all = new List<ReconciliationReport>();
             foreach (var grant in Session.User?.FactoryGrants ?? [])
             {
-                if (Access.Can(Session.User, MenuId.ReconciliationReport, AppPlatform.Windows, grant.FactoryId))
+                if (Access.Can(Session.User, MenuId.ReconciliationReport, AppPlatform.Wpf, grant.FactoryId))
                 {
                     using var _ = Session.UseFactory(grant.FactoryId);
                     all.AddRange(await LoadReconciliationsAsync(from, to, cancellationToken));

@@ -76,14 +76,14 @@ public sealed class WindowsReportFiles(
 		string name, Navigation.MenuId menu, long factoryId, Func<A5ReportDocument> create, CancellationToken cancellationToken) {
 		long? user = session?.User?.Id; Guid? sessionId = session?.ServerSessionId; Guid? databaseId = session?.DatabaseId;
 		Require(() => session is null || !session.AccountBlocked && session.User?.Id == user &&
-			session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Windows, factoryId > 0 ? factoryId : null));
+			session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Wpf, factoryId > 0 ? factoryId : null));
 		string path = _pdfs.NewPath(name);
 		cancellationToken.ThrowIfCancellationRequested();
 		await Task.Run(async () => {
 			A5ReportDocument document = create();
 			// PDF serialization starts only after the exact current privilege has been checked.
 			Require(() => session is null || !session.AccountBlocked && session.User?.Id == user &&
-				session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Windows, factoryId > 0 ? factoryId : null));
+				session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Wpf, factoryId > 0 ? factoryId : null));
 			Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 			string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
 			try {
@@ -92,11 +92,11 @@ public sealed class WindowsReportFiles(
 					spooled.Flush(true);
 				await PayrollFile.CommitAsync(temporary, path, cancellationToken, true,
 					() => Require(() => session is null || !session.AccountBlocked && session.User?.Id == user &&
-					session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Windows, factoryId > 0 ? factoryId : null)));
+					session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Wpf, factoryId > 0 ? factoryId : null)));
 			} finally { File.Delete(temporary); }
 		}, cancellationToken);
 		Require(() => session is null || !session.AccountBlocked && session.User?.Id == user &&
-			session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Windows, factoryId > 0 ? factoryId : null));
+			session.ServerSessionId == sessionId && session.DatabaseId == databaseId && Access.Can(session.User, menu, Navigation.AppPlatform.Wpf, factoryId > 0 ? factoryId : null));
 		return path;
 	}
 

@@ -47,8 +47,8 @@ public sealed class AttendanceEntrySession : IAttendanceEntrySession
     {
         CheckOwner();
         if (_ui.Session.AccountBlocked
-            || !Access.Can(_ui.Session.User, _menu, AppPlatform.Desktop, _factory)
-            || !Access.CanPerform(_ui.Session.User, ActionPermission.AttendanceCreate, AppPlatform.Desktop, _factory))
+            || !Access.Can(_ui.Session.User, _menu, AppPlatform.Wpf, _factory)
+            || !Access.CanPerform(_ui.Session.User, ActionPermission.AttendanceCreate, AppPlatform.Wpf, _factory))
             throw new PermissionException("Phiên hoặc quyền tạo chấm công tại xưởng đã thay đổi. Hãy mở lại màn hình.");
     }
     private void CheckOwner()
@@ -81,7 +81,7 @@ public sealed class AttendanceEntrySession : IAttendanceEntrySession
         CheckAccess();
         if (_menu != MenuId.PackagingEntry || call.FactoryId != _factory)
             throw new PermissionException("Tạm nghỉ chỉ dùng trong chấm công Đóng gói của xưởng đang mở.");
-        App.Services.GroupService.RequireSetMemberWorking(_ui.Session.User, AppPlatform.Desktop, _factory);
+        App.Services.GroupService.RequireSetMemberWorking(_ui.Session.User, AppPlatform.Wpf, _factory);
         using var scope = _ui.Session.UseFactory(_factory);
         using var activity = _ui.Session.UseSession(workflow.ToString("N"));
         await _remote.SetEntryMemberWorkingAsync(call);

@@ -132,7 +132,7 @@ public sealed class AttendanceEntryViewModel : ObservableObject
     public bool ShowWorkerRows => ShowWorkerChoices || ShowMembers;
     public bool ShowPackingMembers => ShowMembers && Step == EntryStep.Members;
 
-    public bool CanChangePackingMembers => ShowPackingMembers && GroupService.CanSetMemberWorking(_ui.Session.User, AppPlatform.Windows, _factory);
+    public bool CanChangePackingMembers => ShowPackingMembers && GroupService.CanSetMemberWorking(_ui.Session.User, AppPlatform.Wpf, _factory);
     public bool CanEditPackingMembers => CanChangePackingMembers && !PendingMemberChange;
     public bool HasPackingChanges => ShowPackingMembers && PackingChanges.Count > 0;
     public IReadOnlyList<EntryChoice> ExcludedPackingMembers => _menu != MenuId.Packing ? []
@@ -233,7 +233,7 @@ public sealed class AttendanceEntryViewModel : ObservableObject
                 await _audit.WriteAsync(failure);
             }
             // Never absorb user-permission failures into a connection message.
-            try { _session.CheckAccess(); _error = await ConnectionErrors.MessageAsync(error, _ui.Internet, AppPlatform.Windows) ?? error.Message; Guard(); } catch (PermissionException permissionError) { _error = permissionError.Message; }
+            try { _session.CheckAccess(); _error = await ConnectionErrors.MessageAsync(error, _ui.Internet, AppPlatform.Wpf) ?? error.Message; Guard(); } catch (PermissionException permissionError) { _error = permissionError.Message; }
             // Leave the faulty row visible so the user can correct it without guessing each invalid quantity.
             if (ShowEntry && Rows.FirstOrDefault(r => r.HasError) is { } firstInvalid) InvalidQuantity?.Invoke(firstInvalid);
         }
@@ -580,7 +580,7 @@ public sealed class AttendanceEntryViewModel : ObservableObject
         } while (until != VietnamTime.NextPackingResume(_ui.Clock.Now));
         Guard();
         // Permission may change while asking; recheck before preserving the exact pending request.
-        GroupService.RequireSetMemberWorking(_ui.Session.User, AppPlatform.Windows, _factory);
+        GroupService.RequireSetMemberWorking(_ui.Session.User, AppPlatform.Wpf, _factory);
         Draft.PendingMemberChange = new("groups.member.working") { FactoryId = _factory, DatabaseId = _ui.Session.DatabaseId,
             Id = group.GroupId, Ids = [choice.Id], IsWorking = working, ExpectedPauseUntil = until };
         MarkDirty(); await SendPendingMemberChangeAsync();

@@ -77,7 +77,7 @@ public sealed class WorkRewardListViewModel : ViewModelBase, IPreparedReportAcce
                 RunAsync(() => DeleteAsync(item))),
                 editable && item.IsDone == 0 && !item.PendingCalculation &&
                 Access.CanPerform(Ui.Session.User, ActionPermission.PayrollRewardDelete,
-                    AppPlatform.Desktop, item.FactoryId)));
+                    AppPlatform.Wpf, item.FactoryId)));
         }
         Changed(nameof(CanCreate));
         Changed(nameof(TotalText));
@@ -134,7 +134,7 @@ public sealed class WorkRewardEditorViewModel : ViewModelBase
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(f =>
             Access.CanPerform(ui.Session.User, ActionPermission.PayrollRewardWrite,
-                AppPlatform.Desktop, f)))
+                AppPlatform.Wpf, f)))
         {
             PurchaseFactories.Add(new(factoryId, "Xưởng " + factoryId));
         }
@@ -279,7 +279,7 @@ public sealed class WorkSupportListViewModel : ViewModelBase, IPreparedReportAcc
                 RunAsync(() => DeleteAsync(item))),
                 editable && item.IsDone == 0 && !item.PendingCalculation &&
                 Access.CanPerform(Ui.Session.User, ActionPermission.PayrollSupportDelete,
-                    AppPlatform.Desktop, item.FactoryId)));
+                    AppPlatform.Wpf, item.FactoryId)));
         }
         Changed(nameof(CanCreate));
         Changed(nameof(TotalText));

@@ -28,7 +28,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     {
         var worker = selection.Workers.Single();
         if(!CanChangePunishment(worker, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete, AppPlatform.WpfDesktop, factoryId)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi phạt vi phạm. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -50,7 +50,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         && _source is IWorkAdvanceSource && _files is IWorkUniformMutationGuard && !_cacheConsumed && _pausedBatch is null
         && _snapshot?.FormatVersion >= 5 && _snapshot.Workers.Any(w => w.Id == worker.Id)
         && Ui.Session.User?.Id == _ownerId && !Ui.Session.AccountBlocked && !Ui.Session.AccountUnverified
-        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.WpfDesktop, f));
+        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Wpf, f));
 
     internal Task ShowAdvancesAsync(PayrollSelection selection)
         => ShowAdvanceDialogAsync(selection.Workers.Single().Id, false, selection);
@@ -79,7 +79,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     {
         var worker = selection.Workers.Single();
         if(!CanChangeAdvance(worker, id == 0 ? ActionPermission.WorkAdvanceCreate : ActionPermission.WorkAdvanceDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkAdvanceCreate : ActionPermission.WorkAdvanceDelete, AppPlatform.WpfDesktop, factoryId)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkAdvanceCreate : ActionPermission.WorkAdvanceDelete, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tạm ứng. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -101,7 +101,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         && _source is IWorkTaxSource && _files is IWorkUniformMutationGuard && !_cacheConsumed && _pausedBatch is null
         && _snapshot?.FormatVersion >= 6 && _snapshot.Workers.Any(w => w.Id == worker.Id)
         && Ui.Session.User?.Id == _ownerId && !Ui.Session.AccountBlocked && !Ui.Session.AccountUnverified
-        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.WpfDesktop, f));
+        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Wpf, f));
 
     internal Task ShowTaxesAsync(PayrollSelection selection)
         => ShowTaxDialogAsync(selection.Workers.Single().Id, false, selection);
@@ -130,7 +130,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     {
         var worker = selection.Workers.Single();
         if(!CanChangeTax(worker, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete, AppPlatform.WpfDesktop, factoryId)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi thuế TNCN. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -152,7 +152,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         && _source is IWorkSupportSource && _files is IWorkUniformMutationGuard && !_cacheConsumed && _pausedBatch is null
         && _snapshot?.FormatVersion >= 7 && _snapshot.Workers.Any(w => w.Id == worker.Id)
         && Ui.Session.User?.Id == _ownerId && !Ui.Session.AccountBlocked && !Ui.Session.AccountUnverified
-        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.WpfDesktop, f));
+        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Wpf, f));
 
     internal Task ShowSupportsAsync(PayrollSelection selection)
         => ShowSupportDialogAsync(selection.Workers.Single().Id, false, selection);
@@ -181,7 +181,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     {
         var worker = selection.Workers.Single();
         if(!CanChangeSupport(worker, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete, AppPlatform.WpfDesktop, factoryId)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tiền hỗ trợ. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -203,7 +203,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         && _source is IWorkBonusSource && _files is IWorkUniformMutationGuard && !_cacheConsumed && _pausedBatch is null
         && _snapshot?.FormatVersion >= 8 && _snapshot.Workers.Any(w => w.Id == worker.Id)
         && Ui.Session.User?.Id == _ownerId && !Ui.Session.AccountBlocked && !Ui.Session.AccountUnverified
-        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.WpfDesktop, f));
+        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Wpf, f));
 
     internal Task ShowBonusesAsync(PayrollSelection selection)
         => ShowBonusDialogAsync(selection.Workers.Single().Id, false, selection);
@@ -232,7 +232,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     {
         var worker = selection.Workers.Single();
         if(!CanChangeBonus(worker, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete, AppPlatform.WpfDesktop, factoryId)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tiền bonus. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -254,7 +254,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         && _source is IWorkRewardSource && _files is IWorkUniformMutationGuard && !_cacheConsumed && _pausedBatch is null
         && _snapshot?.FormatVersion >= 9 && _snapshot.Workers.Any(w => w.Id == worker.Id)
         && Ui.Session.User?.Id == _ownerId && !Ui.Session.AccountBlocked && !Ui.Session.AccountUnverified
-        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.WpfDesktop, f));
+        && worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Wpf, f));
 
     internal Task ShowRewardsAsync(PayrollSelection selection)
         => ShowRewardDialogAsync(selection.Workers.Single().Id, false, selection);
@@ -283,7 +283,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     {
         var worker = selection.Workers.Single();
         if(!CanChangeReward(worker, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete, AppPlatform.WpfDesktop, factoryId)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tiền thưởng. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;

@@ -110,7 +110,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         if (IsBusy || IsLoading || _uniformUnverified || _cacheConsumed || _pausedBatch is not null || _source is not IWorkUniformSource || _files is not IWorkUniformMutationGuard) return false;
         if (!(_snapshot?.FormatVersion >= 3) || _snapshot.Workers.All(w => w.Id != worker.Id)
             || Ui.Session.User?.Id != _ownerId || Ui.Session.AccountBlocked || Ui.Session.AccountUnverified) return false;
-        return worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Desktop, f));
+        return worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Wpf, f));
     }
     internal Task ShowUniformsAsync(PayrollSelection selection) => ShowUniformDialogAsync(selection.Workers.Single().Id, false, selection);
     private async Task RunUniformDialogAsync(long workerId, bool create)
@@ -129,7 +129,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     {
         var worker = selection.Workers.Single();
         if (!CanChangeUniform(worker, id == 0 ? ActionPermission.PayrollUniformCreate : ActionPermission.PayrollUniformDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.PayrollUniformCreate : ActionPermission.PayrollUniformDelete, AppPlatform.Desktop, factoryId)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.PayrollUniformCreate : ActionPermission.PayrollUniformDelete, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi đồng phục. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true; Changed(nameof(CanPrint)); Changed(nameof(CanPrintRoster));
@@ -148,7 +148,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
         if (IsBusy || IsLoading || _uniformUnverified || _cacheConsumed || _pausedBatch is not null || _source is not IWorkPunishmentSource || _files is not IWorkUniformMutationGuard) return false;
         if (!(_snapshot?.FormatVersion >= 4) || _snapshot.Workers.All(w => w.Id != worker.Id)
             || Ui.Session.User?.Id != _ownerId || Ui.Session.AccountBlocked || Ui.Session.AccountUnverified) return false;
-        return worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Desktop, f));
+        return worker.FactoryIds.Any(f => Access.CanPerform(Ui.Session.User, permission, AppPlatform.Wpf, f));
     }
     internal Task ShowPunishmentsAsync(PayrollSelection selection) => ShowPunishmentDialogAsync(selection.Workers.Single().Id, false, selection);
     private async Task RunPunishmentDialogAsync(long workerId, bool create)

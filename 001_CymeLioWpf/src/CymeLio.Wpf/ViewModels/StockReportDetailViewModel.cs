@@ -243,7 +243,7 @@ public sealed class StockReportDetailViewModel : ViewModelBase
 
     public bool ShowPrint => _hasFiles && !_removed && !_refreshRequired
         && Access.Can(Ui.Session.User, IsReconciliation ? MenuId.WarehouseReconciliationPrint : MenuId.WarehousePrint,
-            AppPlatform.Desktop, PermissionFactoryId);
+            AppPlatform.Wpf, PermissionFactoryId);
 
     public bool HasPendingAction => _actions?.Pending is not null;
 
@@ -260,19 +260,19 @@ public sealed class StockReportDetailViewModel : ViewModelBase
     public string Reason { get => _reason; set => Set(ref _reason, value); }
 
     private bool CanAct => _actions is not null && !_removed && !_refreshRequired && !HasPendingAction
-        && _owner.IsCurrent(Ui) && Access.Can(Ui.Session.User, _origin, AppPlatform.Desktop, FactoryId);
+        && _owner.IsCurrent(Ui) && Access.Can(Ui.Session.User, _origin, AppPlatform.Wpf, FactoryId);
 
     private bool IsNew => _receipt is { Status: 0, Deleted: false };
 
     public bool MayConfirm => CanAct && IsNew
         && _receipt!.CreatedByUserId != Ui.Session.User?.Id && Access.CanPerform(Ui.Session.User,
-            ActionPermission.ConfirmWorkImport, AppPlatform.Desktop, FactoryId)
+            ActionPermission.ConfirmWorkImport, AppPlatform.Wpf, FactoryId)
         && _origin is MenuId.WarehousePrint;
 
     public bool MayRemove => CanAct && (IsReconciliation
         ? Access.CanPerform(Ui.Session.User, ActionPermission.DeleteWorkImportChecking,
-            AppPlatform.Desktop, FactoryId)
+            AppPlatform.Wpf, FactoryId)
         : IsNew && (_receipt!.CreatedByUserId == Ui.Session.User?.Id
             || (_origin is MenuId.WarehousePrint && Access.CanPerform(Ui.Session.User,
-                ActionPermission.DeleteWorkImport, AppPlatform.Desktop, FactoryId))));
+                ActionPermission.DeleteWorkImport, AppPlatform.Wpf, FactoryId))));
 }

@@ -45,11 +45,11 @@ public sealed class StockReportsViewModel : ViewModelBase
 
     internal static bool MayRead(CurrentSession session, MenuId menu, long? factory = null) =>
         session.DatabaseId != Guid.Empty
-            ? session.User?.FactoryGrants.Any(grant => (!factory.HasValue || factory.Value == 0 || grant.FactoryId == factory.Value) && Access.Can(session.User, menu, AppPlatform.Desktop, grant.FactoryId)) == true
-            : Access.Can(session.User, menu, AppPlatform.Desktop, factory);
+            ? session.User?.FactoryGrants.Any(grant => (!factory.HasValue || factory.Value == 0 || grant.FactoryId == factory.Value) && Access.Can(session.User, menu, AppPlatform.Wpf, grant.FactoryId)) == true
+            : Access.Can(session.User, menu, AppPlatform.Wpf, factory);
     private bool CanCreateAt(long factory) =>
         !IsReconciliation && _creation is not null && Ui.Session.DatabaseId != Guid.Empty && !Ui.Session.AccountBlocked &&
-        WorkImportService.CanCreateAt(Ui.Session.User, AppPlatform.Desktop, factory);
+        WorkImportService.CanCreateAt(Ui.Session.User, AppPlatform.Wpf, factory);
     public bool IsLoading { get => _isLoading; private set { if (Set(ref _isLoading, value)) Changed(nameof(EmptyText)); } }
     public string CountText => $"{Rows.Count} phiếu";
     public string EmptyText => IsLoading ? "Đang tải danh sách…" : HasError ? "Chưa tải được danh sách" : _all.Length == 0 ? "Chưa có phiếu trong thời gian này" : "Không có phiếu phù hợp";
@@ -166,7 +166,7 @@ public sealed class StockReportsViewModel : ViewModelBase
     }
     private async Task OpenPendingReceiptAsync(int generation, long factory, long id)
     {
-        if (_operations is null || generation != _generation || _loadedOwner?.IsCurrent(Ui) != true || !Access.Can(Ui.Session.User, Menu, AppPlatform.Desktop, factory)) return;
+        if (_operations is null || generation != _generation || _loadedOwner?.IsCurrent(Ui) != true || !Access.Can(Ui.Session.User, Menu, AppPlatform.Wpf, factory)) return;
         WorkImportReceiptDetails detail = await _operations.ReadWorkImportReceiptAsync(factory, id, Menu);
         if (generation != _generation || _loadedOwner?.IsCurrent(Ui) != true) return;
         var receipt = new StockReportDetailViewModel(StockReportDetailViewModel.ToReport(detail), _files, Ui);
@@ -224,5 +224,5 @@ public sealed class StockReportsViewModel : ViewModelBase
                 Rows.Add(row with { Index = Rows.Count + 1 });
         Changed(nameof(CountText)); Changed(nameof(EmptyText));
     }
-    private bool CanRead(long factoryId) => FactoryVisible(factoryId) && Access.Can(Ui.Session.User, Menu, AppPlatform.Desktop, factoryId > 0 && (Ui.Session.DatabaseId != Guid.Empty || Ui.Session.User?.FactoryGrants.Length > 0) ? factoryId : null);
+    private bool CanRead(long factoryId) => FactoryVisible(factoryId) && Access.Can(Ui.Session.User, Menu, AppPlatform.Wpf, factoryId > 0 && (Ui.Session.DatabaseId != Guid.Empty || Ui.Session.User?.FactoryGrants.Length > 0) ? factoryId : null);
 }

@@ -82,7 +82,7 @@ internal sealed class WarehouseActionFlow
         if ((factory != 1 && factory != 5) || !_owner.IsCurrent(_ui) || !AccessWarehouse(factory))
             throw new PermissionException("Phiên hoặc quyền nhập kho tại xưởng đã thay đổi. Hãy mở lại màn hình.");
     }
-    private bool AccessWarehouse(long factory) => Access.Can(_ui.Session.User, _origin, Core.Navigation.AppPlatform.Desktop, factory);
+    private bool AccessWarehouse(long factory) => Access.Can(_ui.Session.User, _origin, Core.Navigation.AppPlatform.Wpf, factory);
     private async Task TrackAsync(RemoteCall call, string phase, int? count = null, long id = 0)
     {
         IAuditWriter? audit = _ui.Audit;

@@ -64,7 +64,7 @@ public sealed class WorkAdvanceListViewModel : ViewModelBase, IPreparedReportAcc
             Rows.Add(new WorkAdvanceRow(Rows.Count + 1, item,
                 new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
                 advanceWrite && item.IsDone == 0 && !item.PendingCalculation && Access.CanPerform(Ui.Session.User,
-                    ActionPermission.AppPayrollAdvanceDelete, Core.Navigation.AppPlatform.Desktop, item.FactoryId)));
+                    ActionPermission.AppPayrollAdvanceDelete, Core.Navigation.AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate)); Changed(nameof(TotalText)); Changed(nameof(DeductionNote));
     }
 

@@ -373,7 +373,7 @@ public sealed class WorkImportCreateViewModel : ViewModelBase
         if (!_owner.IsCurrent(Ui) || factory != FactoryId
             || (_fixedFactory is { } expected && factory != expected)
             || day != DateOnly.FromDateTime(_businessDate)
-            || !WorkImportService.CanCreateAt(Ui.Session.User, AppPlatform.Desktop, factory))
+            || !WorkImportService.CanCreateAt(Ui.Session.User, AppPlatform.Wpf, factory))
             throw new PermissionException("Phiên, ngày hoặc quyền tạo phiếu nhập kho tại xưởng đã thay đổi.");
     }
 

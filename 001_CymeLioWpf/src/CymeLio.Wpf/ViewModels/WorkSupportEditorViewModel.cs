@@ -37,7 +37,7 @@ public sealed class WorkSupportEditorViewModel : ViewModelBase
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (var factory in _selection.Workers.Single().FactoryIds.Where(factory =>
             Access.CanPerform(ui.Session.User, SalarySupportCreate,
-                CymeLio.Core.Navigation.AppPlatform.Desktop, factory)))
+                CymeLio.Core.Navigation.AppPlatform.Wpf, factory)))
         {
             PurchaseFactories.Add(new(factory, $"Xưởng {factory}"));
         }

@@ -38,7 +38,7 @@ public sealed class WorkTaxEditorViewModel : ViewModelBase
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (var factory in _selection.Workers.Single().FactoryIds.Where(factory =>
             Access.CanPerform(ui.Session.User, SalaryWorkTaxAdd,
-                CymeLio.Core.Navigation.AppPlatform.Desktop, factory)))
+                CymeLio.Core.Navigation.AppPlatform.Wpf, factory)))
         {
             PurchaseFactories.Add(new(factory, $"Xưởng {factory}"));
         }

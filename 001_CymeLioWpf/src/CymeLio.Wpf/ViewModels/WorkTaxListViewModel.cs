@@ -92,7 +92,7 @@ public sealed class WorkTaxListViewModel : ViewModelBase, IPreparedReportAccess
                 new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
                 deleteAllowed && item.IsDone == 0 && !item.PendingCalculation
                     && Access.CanPerform(Ui.Session.User, Actions.Payroll.SalaryWorkTaxDelete,
-                        CymeLio.Core.Navigation.AppPlatform.Desktop, item.FactoryId)));
+                        CymeLio.Core.Navigation.AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate));
         Changed(nameof(TotalText));
         Changed(nameof(DeductionNote));

@@ -89,7 +89,7 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
                 new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
                 canDelete && item.IsDone == 0 && !item.PendingCalculation
                     && Access.CanPerform(Ui.Session.User, ActionPermission.PayrollUniformDelete,
-                        AppPlatform.Desktop, item.FactoryId)));
+                        AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate));
         Changed(nameof(TotalText));
         Changed(nameof(DeductionNote));
@@ -137,7 +137,7 @@ public sealed class WorkUniformEditorViewModel : ViewModelBase
         DateTime today = ui.Clock.Now.Date;
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (long factory in selection.Workers.Single().FactoryIds.Where(f =>
-            Access.CanPerform(ui.Session.User, ActionPermission.PayrollUniformCreate, AppPlatform.Desktop, f)))
+            Access.CanPerform(ui.Session.User, ActionPermission.PayrollUniformCreate, AppPlatform.Wpf, f)))
             PurchaseFactories.Add(new PickerOption(factory, $"Xưởng {factory}"));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
         SaveCommand = new AsyncCommand(() => RunAsync(SaveAsync));

@@ -40,9 +40,9 @@ public static class Access
         user is not null && user.IsDeleted == 0 && Enum.IsDefined(platform) && user.DelegateIds.Contains((int)platform);
 
     public static string PlatformDeniedMessage(AppPlatform platform) =>
-        "Bạn không có quyền sử dụng trên " + (platform == AppPlatform.WpfX2 ? "WinApp" : "app Mobile");
+        "Bạn không có quyền sử dụng trên " + (platform == AppPlatform.Wpf ? "WinApp" : "app Mobile");
 
-    public static bool Can(this AppUser user, MenuId menu, AppPlatform platform = AppPlatform.AccessaX1, long? factoryId = null)
+    public static bool Can(this AppUser user, MenuId menu, AppPlatform platform = AppPlatform.Mobile, long? factoryId = null)
     {
         if (!CanUsePlatform(user, platform)) return false;
         if (menu == MenuId.UserManagement) return user.IsAdmin;
@@ -50,7 +50,7 @@ public static class Access
         if (menu == MenuId.TaskList)
             return user.IsAdmin || user.DelegateIds.Contains(activeMenuPermission);
 
-        if (platform == AppPlatform.WpfX2 && MenuCatalog.IsAttendance(menu) && user.FactoryGrants.Length > 0)
+        if (platform == AppPlatform.Wpf && MenuCatalog.IsAttendance(menu) && user.FactoryGrants.Length > 0)
         {
             var grants = user.FactoryGrants.Where(g =>
                 (!factoryId.HasValue || factoryId.Value == 0 || g.FactoryId == factoryId.Value) &&
@@ -69,15 +69,15 @@ public static class Access
         return user.IsAdmin || user.DelegateIds.Contains(activeMenuPermission) || user.FactoryGrants.Any(g => g.PermissionIds.Contains(activeMenuPermission));
     }
 
-    public static bool CanPerform(this AppUser user, ActionPermission action, AppPlatform platform = AppPlatform.AccessaX1, long? factoryId = null)
+    public static bool CanPerform(this AppUser user, ActionPermission action, AppPlatform platform = AppPlatform.Mobile, long? factoryId = null)
     {
         if (!CanUsePlatform(user, platform) || !Enum.IsDefined(action)) return false;
-        if (action == ActionPermission.ApproveAttendance && platform != AppPlatform.AccessaX1) return false;
+        if (action == ActionPermission.ApproveAttendance && platform != AppPlatform.Mobile) return false;
         var isWpfAttendanceAction = action is ActionPermission.SelectLeaderAttendance or
             ActionPermission.CreateSelfAttendance or ActionPermission.UpdateAttendance or ActionPermission.DeleteAttendance or
             ActionPermission.ExportAttendance;
-        if (isWpfAttendanceAction && platform != AppPlatform.WpfX2) return false;
-        if (platform == AppPlatform.WpfX2 && !user.IsAdmin && user.FactoryGrants.Length > 0 &&
+        if (isWpfAttendanceAction && platform != AppPlatform.Wpf) return false;
+        if (platform == AppPlatform.Wpf && !user.IsAdmin && user.FactoryGrants.Length > 0 &&
             action is ActionPermission.Browse or ActionPermission.Create or ActionPermission.Update or
                 ActionPermission.Delete or ActionPermission.Print or ActionPermission.Export)
         {
@@ -87,7 +87,7 @@ public static class Access
                 !g.PermissionIds.Contains((int)ActionPermission.SelectLeaderAttendance));
         }
         var isWinAppOnlyAction = action is >= ActionPermission.FirstWinAppAction and <= ActionPermission.LastWinAppAction;
-        if (isWinAppOnlyAction && platform != AppPlatform.WpfX2) return false;
+        if (isWinAppOnlyAction && platform != AppPlatform.Wpf) return false;
         if (factoryId is > 0)
             return user.FactoryGrants.Any(g => g.FactoryId == factoryId && (user.IsAdmin || g.PermissionIds.Contains((int)action)));
         return user.IsAdmin || user.DelegateIds.Contains((int)action) || user.FactoryGrants.Any(g => g.PermissionIds.Contains((int)action));

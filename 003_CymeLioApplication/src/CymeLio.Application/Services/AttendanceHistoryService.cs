@@ -13,14 +13,14 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
     public const string DeleteGroupOperation = "attendance.group.delete";
 
     public Task<RemoteCall?> PendingDeleteAsync(MenuId menu) => Store is IAttendanceDeleteStore keeper
-        && keeper.KeepsAttendanceDeleteRequests && Session.Platform == AppPlatform.Avalonia
+        && keeper.KeepsAttendanceDeleteRequests && Session.Platform == AppPlatform.Wpf
         ? keeper.PendingAttendanceDeleteAsync(menu)
         : Task.FromResult<RemoteCall?>(null);
 
     public Task<long[]> RetryDeleteAsync(RemoteCall request)
     {
         if (Store is not IAttendanceDeleteStore keeper || !keeper.KeepsAttendanceDeleteRequests
-            || Session.Platform != AppPlatform.Avalonia)
+            || Session.Platform != AppPlatform.Wpf)
             throw new Core.Rules.ValidationException("Không có yêu cầu xóa chấm công để xác minh.");
         return keeper.SubmitAttendanceDeleteAsync(request);
     }
@@ -50,7 +50,7 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
         return ChangeAsync(menu, EditDateOperation, "Sửa ngày chấm công", (state, _) =>
         {
             Access.RequireAction(state, Session, ActionPermission.EditAttendanceDate);
-            if (Session.Platform == AppPlatform.Avalonia) ValidateWpfDate(input.Date, DateOnly.FromDateTime(Clock.Now));
+            if (Session.Platform == AppPlatform.Wpf) ValidateWpfDate(input.Date, DateOnly.FromDateTime(Clock.Now));
             var partId = menu == MenuId.AttendanceAdmin ? 0 : PartId(state, menu);
             var receipts = state.WorkData.Where(r => r.IsActive && (byGroup ? r.WorkGroupDataId == id : r.Id == id)).OrderBy(r => r.Id).ToArray();
             var group = byGroup ? state.WorkGroupData.SingleOrDefault(g => g.Id == id && g.IsActive) : null;
@@ -97,7 +97,7 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
     public bool UsesScopedReads => Store is IAttendanceReadStore;
     public Task<Core.Models.AppState> LoadRangeAsync(MenuId menu, DateOnly from, DateOnly to) =>
         Store is IAttendanceReadStore keeper
-            ? Session.Platform == AppPlatform.Avalonia ? keeper.ReadAttendanceWithDetailsAsync(menu, from, to) : keeper.ReadAttendanceAsync(menu, from, to)
+            ? Session.Platform == AppPlatform.Wpf ? keeper.ReadAttendanceWithDetailsAsync(menu, from, to) : keeper.ReadAttendanceAsync(menu, from, to)
             : LoadAsync(menu);
 
     public async Task<Core.Models.WorkData> DetailFromHistoryAsync(MenuId menu, Core.Models.AppState snapshot, long id, CancellationToken cancellation = default, Action<Func<Task>>? observations = null)
@@ -131,7 +131,7 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
     public Task<long[]> DeleteWithResultAsync(MenuId menu, long id, bool byGroup = false, long[]? expectedReceiptIds = null)
     {
         if (expectedReceiptIds is { Length: > 0 } && Store is IAttendanceDeleteStore keeper
-            && keeper.KeepsAttendanceDeleteRequests && Session.Platform == AppPlatform.Avalonia)
+            && keeper.KeepsAttendanceDeleteRequests && Session.Platform == AppPlatform.Wpf)
             return keeper.SubmitAttendanceDeleteAsync(new RemoteCall(byGroup ? DeleteGroupOperation : DeleteOperation) { Id = id, Menu = menu, Ids = expectedReceiptIds });
         if (Store is IRemoteAppStore remote) return DeleteRemoteAsync(remote, menu, id, byGroup);
         long[] affected = [];
@@ -200,7 +200,7 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
         var detail = await DetailAsync(menu, id, cancellation, observations);
         var state = detail.State;
         var record = detail.Record;
-        if (Session.Platform == AppPlatform.Avalonia &&
+        if (Session.Platform == AppPlatform.Wpf &&
             (Session.User is not { IsAdmin: true } actor ||
              !state.Users.Any(user => user.Id == actor.Id && user.IsAdmin)))
             return (state, record, []);

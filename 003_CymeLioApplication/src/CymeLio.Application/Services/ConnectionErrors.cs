@@ -24,7 +24,7 @@ public static class ConnectionErrors
             || exception is TimeoutException
             || exception is OperationCanceledException { InnerException: TimeoutException };
         return !connection ? null : await internet.IsAvailableAsync()
-            ? platform == AppPlatform.Crm ? "Chưa kết nối được CRM. Hãy thử lại." : ServerUnavailable
+            ? platform == AppPlatform.Wpf ? "Chưa kết nối được CRM. Hãy thử lại." : ServerUnavailable
             : InternetUnavailable;
     }
 }

@@ -26,7 +26,7 @@ public sealed class GroupService(
         AppPlatform platform,
         long factory)
     {
-        if (platform != AppPlatform.Worker) return Access.Can(user, MenuId.PackingLeave, platform, factory);
+        if (platform != AppPlatform.Wpf) return Access.Can(user, MenuId.PackingLeave, platform, factory);
         return factory > 0 && Access.Can(user, MenuId.PackingFactory, platform, factory)
             && Access.CanPerform(user, ActionPermission.PackingConfirmWorking, platform, factory)
             && user!.FactoryGrants.Any(grant => grant.FactoryId == factory
@@ -60,7 +60,7 @@ public sealed class GroupService(
             return response.GroupState ?? throw new InvalidOperationException("Máy chủ chưa trả về trạng thái công nhân.");
         }
 
-        var menu = Session.Platform == AppPlatform.Worker
+        var menu = Session.Platform == AppPlatform.Wpf
             ? MenuId.PackingFactory
             : MenuId.PackingLeave;
         return await ChangeAsync(menu, "groups.member.working",
@@ -69,7 +69,7 @@ public sealed class GroupService(
             {
                 RequireSetMemberWorking(actor, Session.Platform, Session.ActiveFactoryId);
                 var pauseUntil = VietnamTime.NextPackingResume(Clock.Now);
-                if (!isWorking && (expectedPauseUntil.HasValue || Session.Platform == AppPlatform.Worker))
+                if (!isWorking && (expectedPauseUntil.HasValue || Session.Platform == AppPlatform.Wpf))
                     Require(expectedPauseUntil == pauseUntil,
                         "Đã sang kỳ làm việc mới. Hãy xác nhận lại thời điểm tạm nghỉ.");
 

@@ -8,20 +8,20 @@ public static class PayrollAccess
     public static bool CanView(AppUser user, long factory, bool legacy = false)
     {
         if (legacy)
-            return Access.Can(user, MenuId.PayrollReport, AppPlatform.Windows);
+            return Access.Can(user, MenuId.PayrollReport, AppPlatform.Wpf);
 
         return factory is 1 or 5
-            ? Access.Can(user, MenuId.PayrollReport, AppPlatform.Windows, factory)
+            ? Access.Can(user, MenuId.PayrollReport, AppPlatform.Wpf, factory)
             : factory == 0 && new[] { 1L, 5 }.All(f =>
-                Access.Can(user, MenuId.PayrollReport, AppPlatform.Windows, f));
+                Access.Can(user, MenuId.PayrollReport, AppPlatform.Wpf, f));
     }
 
     public static bool CanPrint(AppUser user, long factory, bool legacy = false)
     {
         if (!CanView(user, factory, legacy)) return false;
         return legacy
-            ? Access.CanPerform(user, ActionPermission.PayrollReportPrint, AppPlatform.Windows)
+            ? Access.CanPerform(user, ActionPermission.PayrollReportPrint, AppPlatform.Wpf)
             : (factory == 0 ? new long[] { 1, 5 } : [factory]).All(f =>
-                Access.CanPerform(user, ActionPermission.PayrollReportPrint, AppPlatform.Windows, f));
+                Access.CanPerform(user, ActionPermission.PayrollReportPrint, AppPlatform.Wpf, f));
     }
 }

@@ -124,12 +124,12 @@ public sealed class UserService(IAppStore store, CurrentSession session, IVietna
                 Require(state.Factories.Any(f => f.Id == factory && f.IsActived), "Cả hai xưởng phải đang hoạt động.");
                 var selected = grants.GetValueOrDefault(factory)?.PermissionIds.ToHashSet() ?? [];
                 foreach (var m in MenuCatalog.All.Where(m => MenuCatalog.IsAttendance(m.Id) && MenuCatalog.SupportsFactory(m.Id, factory)))
-                    selected.Add(PermissionCatalog.MenuPermission(AppPlatform.Windows, m.Id)!.Value);
+                    selected.Add(PermissionCatalog.MenuPermission(AppPlatform.Wpf, m.Id)!.Value);
                 selected.UnionWith([(int)WpfMenuId.Workers, (int)WpfMenuId.Parts, (int)ActionPermission.CreateWpfAttendance, (int)ActionPermission.WpfReadOnlyCatalogs]);
                 grants[factory] = new FactoryGrant { FactoryId = factory, PermissionIds = [.. selected.Order()] };
             }
             user.FactoryGrants = [.. grants.Values.OrderBy(g => g.FactoryId)];
-            user.DelegateIds = [.. user.DelegateIds.Append((int)AppPlatform.Windows).Distinct().Order()];
+            user.DelegateIds = [.. user.DelegateIds.Append((int)AppPlatform.Wpf).Distinct().Order()];
             return user;
         }, "{}", "users", userId);
         return saved with { Password = "" };

@@ -13,12 +13,12 @@ public sealed class WorkImportService
     private bool AllowedFactory(FactoryGrant g) => g.FactoryId == _session.ActiveFactoryId;
     public AppUser Require(MenuId? menu = null, ActionPermission? action = null)
     {
-        if (_session.Platform == AppPlatform.WinApp)
+        if (_session.Platform == AppPlatform.Wpf)
         {
             if ((_session.ActiveFactoryId != 1 && _session.ActiveFactoryId != 5) || _session.User?.FactoryGrants.Any(g => g.FactoryId == _session.ActiveFactoryId) != true) throw new PermissionException("Bạn không có quyền nhập kho trên WinApp tại xưởng này.");
             if (menu == MenuId.WorkImport) action ??= ActionPermission.WorkImportCreate;
         }
-        else if (_session.Platform != AppPlatform.Web) throw new PermissionException("Phiên nhập kho không hợp lệ.");
+        else if (_session.Platform != AppPlatform.Mobile) throw new PermissionException("Phiên nhập kho không hợp lệ.");
         var actor = Access.Require(_state.Source, _session, menu); if (action is { } a) Access.RequireAction(_state.Source, _session, a);
         return actor;
     }

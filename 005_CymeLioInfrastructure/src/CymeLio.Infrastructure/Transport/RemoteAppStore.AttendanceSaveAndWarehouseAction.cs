@@ -93,7 +93,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
             call = unresolved ?? call;
             var businessDate = ValidateWarehouseAction(call, factory, origin);
             var required = call.Operation switch { "workImport.confirm" => ActionPermission.WorkImportConfirm, "workImportChecking.delete" => ActionPermission.WorkImportCheckingDelete, _ => (ActionPermission?)null };
-            if (required is ActionPermission claim && !Access.CanPerform(_session.User, claim, AppPlatform.Desktop, factory))
+            if (required is ActionPermission claim && !Access.CanPerform(_session.User, claim, AppPlatform.Wpf, factory))
                 throw new PermissionException("Bạn không còn quyền thực hiện thao tác kho tại xưởng này.");
             if (unresolved is null)
             {

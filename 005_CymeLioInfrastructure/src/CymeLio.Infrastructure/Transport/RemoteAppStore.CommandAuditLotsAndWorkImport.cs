@@ -190,7 +190,7 @@ public sealed partial class RemoteAppStore :
     private void RequireImportOwner(long factoryId, string scope, Guid sessionId)
     {
         RequireAccount();
-        if (_session.Platform is not (AppPlatform.Android or AppPlatform.Wpf) || _session.AccountBlocked ||
+        if (_session.Platform is not (AppPlatform.Mobile or AppPlatform.Wpf) || _session.AccountBlocked ||
             _session.DatabaseId == Guid.Empty || sessionId == Guid.Empty || sessionId != _session.ServerSessionId ||
             scope != ImportScope(factoryId) ||
             !CymeLio.Application.Services.WorkImportService.CanCreateAt(_session.User, _session.Platform, factoryId))

@@ -158,7 +158,7 @@ public sealed partial class RemoteAppStore :
         RequireAccount();
 
         if (_session.Platform !=
-                CymeLio.Core.Navigation.AppPlatform.ManagementApp ||
+                CymeLio.Core.Navigation.AppPlatform.Wpf ||
             _session.AccountBlocked ||
             session == Guid.Empty ||
             session != _session.ServerSessionId ||
@@ -172,7 +172,7 @@ public sealed partial class RemoteAppStore :
             !CymeLio.Application.Services.Access.Can(
                 _session.User!,
                 origin,
-                CymeLio.Core.Navigation.AppPlatform.ManagementApp,
+                CymeLio.Core.Navigation.AppPlatform.Wpf,
                 factory))
         {
             throw new CymeLio.Core.Rules.PermissionException(

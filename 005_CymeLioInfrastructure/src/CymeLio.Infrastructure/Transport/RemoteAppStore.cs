@@ -171,7 +171,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
     public async Task<AppState> ReadAttendanceAsync(MenuId menu, DateOnly from, DateOnly to)
     {
         var path = FormattableString.Invariant($"api/sync/attendance/{(int)menu}?from={from:yyyy-MM-dd}&to={to:yyyy-MM-dd}");
-        if (_session.Platform == AppPlatform.Web || _session.ActiveFactoryId > 0 || _session.User?.FactoryGrants.Length is not > 0)
+        if (_session.Platform == AppPlatform.Mobile || _session.ActiveFactoryId > 0 || _session.User?.FactoryGrants.Length is not > 0)
             return await ReadAttendanceStateAsync(path);
         var states = new List<AppState>();
         foreach (var grant in _session.User.FactoryGrants.Where(g => Access.Can(_session.User, menu, _session.Platform, g.FactoryId)))
@@ -198,7 +198,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
         => ReadAttendanceStateAsync(FormattableString.Invariant($"api/sync/attendance/{(int)menu}/receipts/{id}"), cancellation);
 
     public Task<AppState> ReadAttendanceWithDetailsAsync(MenuId menu, DateOnly from, DateOnly to)
-        => _session.Platform != AppPlatform.Web
+        => _session.Platform != AppPlatform.Mobile
             ? ReadAttendanceAsync(menu, from, to)
             : ReadAttendanceStateAsync(FormattableString.Invariant($"api/sync/attendance/{(int)menu}?from={from:yyyy-MM-dd}&to={to:yyyy-MM-dd}&includeDetails=true"));
 
@@ -210,7 +210,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore, IAppStore, IDailyP
         var factory = _session.ActiveFactoryId;
         var scope = (_session.User?.Id, _session.ServerSessionId, _deviceId, _session.DatabaseId, factory);
         Authorize();
-        var combined = factory == 0 && _session.Platform == AppPlatform.Web;
+        var combined = factory == 0 && _session.Platform == AppPlatform.Mobile;
         var suffix = combined ? "&combineFactories=true" : "";
         using var request = new HttpRequestMessage(HttpMethod.Get, FormattableString.Invariant($"api/sync/attendance/{(int)menu}/production?day={day:yyyy-MM-dd}{suffix}"));
         AddScopeHeaders(request);

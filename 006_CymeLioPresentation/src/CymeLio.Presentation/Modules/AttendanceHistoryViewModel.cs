@@ -81,9 +81,9 @@ public sealed class AttendanceHistoryViewModel : ViewModelBase
     private bool CanCreateAt(long factory) => Ui.AttendanceCreation != null && _loaded && !HasLoadFailure &&
         (FactoryId == 0L || FactoryId == factory || (_readActor?.IsAdmin == true && Ui.Session.User?.IsAdmin == true)) &&
         Factories.Any(f => f.Id == factory) &&
-        Access.Can(Ui.Session.User, _menu, AppPlatform.Phone, factory) &&
-        Access.CanPerform(_readActor, ActionPermission.AttendanceCreate, AppPlatform.Phone, factory) &&
-        Access.CanPerform(Ui.Session.User, ActionPermission.AttendanceCreate, AppPlatform.Phone, factory);
+        Access.Can(Ui.Session.User, _menu, AppPlatform.Wpf, factory) &&
+        Access.CanPerform(_readActor, ActionPermission.AttendanceCreate, AppPlatform.Wpf, factory) &&
+        Access.CanPerform(Ui.Session.User, ActionPermission.AttendanceCreate, AppPlatform.Wpf, factory);
 
     private async Task CreateAsync(long factory)
     {
@@ -166,8 +166,8 @@ public sealed class AttendanceHistoryViewModel : ViewModelBase
             foreach (var factory in Factories.Where(factory => factory.Id is 1L or 5L).ToArray())
             {
                 if (!Current()) return;
-                if (AttendanceDeletion.AllowedDays(Ui.Session.User, AppPlatform.Phone, factory.Id) == 0 ||
-                    AttendanceDeletion.AllowedDays(_readActor, AppPlatform.Phone, factory.Id) == 0)
+                if (AttendanceDeletion.AllowedDays(Ui.Session.User, AppPlatform.Wpf, factory.Id) == 0 ||
+                    AttendanceDeletion.AllowedDays(_readActor, AppPlatform.Wpf, factory.Id) == 0)
                     continue;
                 using var _ = Ui.Session.UseFactory(factory.Id);
                 var pending = await Task.Run(() => _service.PendingDeleteAsync(_menu));
@@ -313,7 +313,7 @@ public sealed class AttendanceHistoryViewModel : ViewModelBase
         try
         {
             await LoadResultsAsync(requestedFrom, requestedTo);
-            if (Ui.Session.Platform == AppPlatform.Phone)
+            if (Ui.Session.Platform == AppPlatform.Wpf)
                 _ = RefreshPendingDeletesAsync(true);
         }
         catch (Exception error) when (error is PermissionException or ValidationException or OperationCanceledException)

@@ -121,7 +121,7 @@ public sealed partial class CatalogEditViewModel : ViewModelBase
         if(IsArchived) throw new ValidationException("Sản phẩm đã được chuyển. Hãy tải lại danh mục.");
         if(!int.TryParse(Order,out var sort)||sort<0) throw new ValidationException("Thứ tự hiển thị phải là số nguyên không âm.",nameof(Order));
         var part=SelectedPart?.Id??(IsWork?0L:partId);
-        if(Ui.Session.Platform==AppPlatform.WebAdmin)
+        if(Ui.Session.Platform==AppPlatform.Wpf)
         {
             CatalogService.ValidateFields(Code,Name);
             if(HasPart&&kind!=CatalogKind.Serial&&part<=0) throw new ValidationException("Chọn bộ phận đang sử dụng.",nameof(SelectedPart));

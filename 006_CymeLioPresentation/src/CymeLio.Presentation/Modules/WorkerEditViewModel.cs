@@ -314,7 +314,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
         if (Ui.Session.Platform == AppPlatform.Wpf) WorkerService.ValidateFields(input, Ui.Clock.Now);
         if (input.PartId <= 0) throw new ValidationException("Chọn bộ phận chính.", nameof(MainDepartmentId));
         if (!await ConfirmSaveAsync("Lưu thông tin công nhân và bộ phận đã chọn?")) return;
-        if (Ui.Session.Platform == AppPlatform.Android) input.Name = input.FullName.Trim().Split(' ',
+        if (Ui.Session.Platform == AppPlatform.Mobile) input.Name = input.FullName.Trim().Split(' ',
             StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? string.Empty;
         SavedResult = await _service.SaveWithResultAsync(input, input.DepartmentIds(), _expectedVersion);
         Draft = SavedResult.Worker with { };

@@ -96,7 +96,7 @@ public sealed class WorkersViewModel : ViewModelBase
         _partsById = state.Parts.ToDictionary(item => item.Id);
         var previous = SelectedPart?.Id ?? 0;
         CollectionReconciler.Apply(Parts, new[] {
-            new PickerOption(0, Ui.Session.Platform == AppPlatform.Desktop
+            new PickerOption(0, Ui.Session.Platform == AppPlatform.Wpf
                 ? "Tất cả phòng ban"
                 : "Tất cả bộ phận")
         }.Concat(state.Parts.Where(item => item.IsActive

@@ -122,7 +122,7 @@ public abstract partial class ViewModelBase : ObservableObject
     /// same change check before letting the shell close or switch workflow.
     /// </summary>
     public AsyncCommand CloseCommand => _closeCommand ??= new AsyncCommand(RequestCloseAsync);
-    protected Action<Func<Task>>? ReadObservations => Ui.Session.Platform == AppPlatform.Web
+    protected Action<Func<Task>>? ReadObservations => Ui.Session.Platform == AppPlatform.Mobile
         ? Ui.QueueReadObservation : null;
     public bool IsBusy { get => _isBusy; private set { if (Set(ref _isBusy, value)) { Changed(nameof(IsReady)); Changed(nameof(CanChooseFactory)); } } }
     public bool IsReady => !IsBusy;
@@ -255,7 +255,7 @@ public abstract partial class ViewModelBase : ObservableObject
         new(() => RunAsync(action, name));
 
     protected AsyncCommand ReadCommand(Func<Task> action, [CallerMemberName] string name = "") =>
-        new(() => RunAsync(action, name, deferReadObservations: Ui.Session.Platform == AppPlatform.Web));
+        new(() => RunAsync(action, name, deferReadObservations: Ui.Session.Platform == AppPlatform.Mobile));
 
     /// <summary>
     /// Web read-only modal: its viewing audit joins the current read flush,

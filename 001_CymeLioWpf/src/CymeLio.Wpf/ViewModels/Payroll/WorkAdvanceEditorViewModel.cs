@@ -31,7 +31,7 @@ public sealed class WorkAdvanceEditorViewModel : ViewModelBase
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(id =>
             Access.CanPerform(ui.Session.User,
                 CoreNavigation.ActionPermission.PayrollWorkAdvanceCreate,
-                CoreNavigation.AppPlatform.Desktop, id)))
+                CoreNavigation.AppPlatform.Wpf, id)))
             PurchaseFactories.Add(new PickerOption(factoryId, $"Xưởng {factoryId}"));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
         SaveCommand = new(() => RunAsync(SaveAsync));

@@ -76,7 +76,7 @@ public sealed class WorkBonusListViewModel : ViewModelBase, IPreparedReportAcces
                 canChange && item is { IsDone: 0, PendingCalculation: false } &&
                 Access.CanPerform(Ui.Session.User,
                     CoreNavigation.ActionPermission.PayrollBonusChange,
-                    CoreNavigation.AppPlatform.Desktop, item.FactoryId)));
+                    CoreNavigation.AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate)); Changed(nameof(TotalText)); Changed(nameof(DeductionNote));
     }
 
@@ -115,7 +115,7 @@ public sealed class WorkBonusEditorViewModel : ViewModelBase
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(id =>
             Access.CanPerform(ui.Session.User,
                 CoreNavigation.ActionPermission.PayrollBonusCreate,
-                CoreNavigation.AppPlatform.Desktop, id)))
+                CoreNavigation.AppPlatform.Wpf, id)))
             PurchaseFactories.Add(new PickerOption(factoryId,
                 $"Xưởng {factoryId}"));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
