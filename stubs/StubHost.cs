@@ -190,7 +190,7 @@ public static class SyncEndpoints
         signedIn.MapGet("attendance/{menu:int}/entry", sync.Entry);
         signedIn.MapGet("product-lots", sync.ProductLotList);
         signedIn.MapGet("workers/{workerId:long}/transfer-preview", sync.TransferPreview);
-        signedIn.MapGet("work-import/availability", (HttpContext c, DateOnly date) => sync.ImportSnapshotAsync(c, date, MenuId.WorkImport));
+        signedIn.MapGet("work-import/availability", (HttpContext c, DateOnly date) => sync.ImportSnapshotAsync(c, date, MenuId.WorkImportCreate));
         signedIn.MapGet("work-import/preview", (HttpContext c, DateOnly date) => sync.ImportSnapshotAsync(c, date, MenuId.WorkImportChecking));
         signedIn.MapGet("work-import/pending", Handler(sync.ImportPendingAsync));
         signedIn.MapGet("work-import/receipts/{id:long}", sync.ImportReceiptAsync);

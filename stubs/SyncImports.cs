@@ -84,7 +84,7 @@ public sealed partial class SyncState
 
     public Task<IResult> ImportPendingAsync(HttpContext context) => ImportReadAsync(context, (session, service, imports) =>
     {
-        service.Require(MenuId.WorkImportReceiptList);
+        service.Require(MenuId.WorkImportList);
         var pending = imports.Receipts.FirstOrDefault(r => r.IsActive && r.Status == 0);
         return Results.Json(new { factoryId = session.ActiveFactoryId, hasPending = pending is not null, id = pending?.Id });
     });

@@ -115,7 +115,7 @@ public sealed partial class SyncState
             else if (request.Kind is "imports" or "reconciliations")
             {
                 if (factory is not (1 or 5)) throw new ValidationException("Chọn Xưởng 1 hoặc Xưởng 5.");
-                if (!Access.Can(caller.User, request.Kind == "imports" ? MenuId.ImportReport : MenuId.ReconciliationReport, AppPlatform.Wpf, factory))
+                if (!Access.Can(caller.User, request.Kind == "imports" ? MenuId.WorkImportList : MenuId.WorkImportResults, AppPlatform.Wpf, factory))
                     throw new PermissionException("Bạn không có quyền xem báo cáo này tại xưởng đã chọn.");
                 if (request.From is not { } from || request.To is not { } to || from > to) throw new ValidationException("Khoảng ngày không hợp lệ.");
                 payload = request.Kind == "imports" ? ImportReports(state, factory, from, to) : Reconciliations(state, factory, from, to);

@@ -29,7 +29,7 @@ public static class ProductLots
 
   ///<summary>Requires V2 and direct lot visibility in Admin or Factory.</summary>
   public static bool CanView(AppUser user, AppPlatform platform, long factory)
-    => platform == AppPlatform.Wpf && (factory == 1 || factory == 5) && Services.Access.Can(user, MenuId.ProductLot, platform, factory);
+    => platform == AppPlatform.Wpf && (factory == 1 || factory == 5) && Services.Access.Can(user, MenuId.ProductLots, platform, factory);
 
   ///<summary>Requires view access plus the exact mutating permission.</summary>
   public static bool CanChange(AppUser user, AppPlatform platform, long factory, string operation)

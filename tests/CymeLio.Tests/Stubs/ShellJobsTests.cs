@@ -230,14 +230,14 @@ public sealed class ShellJobsTests() : StandInTest(AppPlatform.Wpf) // as App.cs
         // As WorkImportCreateViewModel.CreateAsync: the quantity typed for the row, formatted.
         var created = (await _store.SubmitWorkImportAsync(new RemoteCall("workImport.create")
         {
-            Menu = MenuId.WorkImport, FactoryId = 1, DatabaseId = _session.DatabaseId,
+            Menu = MenuId.WorkImportCreate, FactoryId = 1, DatabaseId = _session.DatabaseId,
             WorkImport = new WorkImportInput(Today, available.SourceVersion, [new WorkImportLine(product, WorkImportNumbers.Format(WorkImportNumbers.Parse("4")))])
         }))!;
 
         // The creator may not confirm: the keeper does, from the list of receipts, with the lines shown (StockReportDetailViewModel).
         var (keeperStore, keeper) = await ActivateAsync("KHO001");
-        var receipt = await keeperStore.ReadWorkImportReceiptAsync(1, created.Id, MenuId.CheckingAllocation);
-        var confirmed = await keeperStore.SubmitWorkImportActionAsync(WarehouseCall("workImport.confirm", keeper, MenuId.CheckingAllocation, receipt.Id,
+        var receipt = await keeperStore.ReadWorkImportReceiptAsync(1, created.Id, MenuId.WorkImportList);
+        var confirmed = await keeperStore.SubmitWorkImportActionAsync(WarehouseCall("workImport.confirm", keeper, MenuId.WorkImportList, receipt.Id,
             lines: [.. receipt.Lines.Select(line => new WorkImportLine(line.WorkId, WorkImportNumbers.Format(line.Number)))]));
         Assert.Equal((1, _session.User!.Id, keeper.User!.Id), (confirmed.Receipt!.Status, confirmed.Receipt.CreatedByUserId, confirmed.Receipt.ApprovedByUserId));
         var preview = await _store.ReadWorkImportPreviewAsync(1, Today);
@@ -245,9 +245,9 @@ public sealed class ShellJobsTests() : StandInTest(AppPlatform.Wpf) // as App.cs
         Assert.Equal((product, 4m, 4m, 0m), (difference.Id, difference.Number1, difference.Number2, difference.Result));
 
         // WorkImportCheckingViewModel closes the day; the reconciliation's detail reopens it with a reason.
-        var check = await _store.SubmitWorkImportActionAsync(WarehouseCall("workImportChecking.create", _session, MenuId.CheckingProduction, 0, preview.SourceVersion));
+        var check = await _store.SubmitWorkImportActionAsync(WarehouseCall("workImportChecking.create", _session, MenuId.WorkImportChecking, 0, preview.SourceVersion));
         Assert.Equal(($"DS-{Today:yyyyMMdd}-{check.Id}", true), (check.Reconciliation!.Code, (await _store.ReadWorkImportPreviewAsync(1, Today)).Closed));
-        var reopened = await _store.SubmitWorkImportActionAsync(WarehouseCall("workImportChecking.delete", _session, MenuId.AllDeviceProduction, check.Id,
+        var reopened = await _store.SubmitWorkImportActionAsync(WarehouseCall("workImportChecking.delete", _session, MenuId.WorkImportResults, check.Id,
             reason: "Mở lại để nhập bổ sung"));
         Assert.Equal((check.Id, false), (reopened.Id, (await _store.ReadWorkImportPreviewAsync(1, Today)).Closed));
     }

@@ -32,11 +32,11 @@ public sealed class FluentIcon : FrameworkElement
         var canvas = new WpfIconCanvas(drawing, pen);
         switch (Kind)
         {
-            case MenuId.Payroll or MenuId.PayrollAnalysis:
+            case MenuId.Reports or MenuId.Reports:
                 canvas.RoundedRectangle(5, 3, 15, 18, 2); canvas.Line(8, 8, 17, 8); canvas.Line(8, 12, 17, 12);
                 canvas.Line(1, 17, 10, 17); canvas.Line(7, 14, 10, 17); canvas.Line(7, 20, 10, 17);
                 break;
-            case MenuId.AccountingPayroll or MenuId.AccountingAnalysis:
+            case MenuId.AccountingPayroll or MenuId.AccountingPayroll:
                 canvas.RoundedRectangle(4, 3, 16, 18, 2); canvas.Line(8, 7, 16, 7);
                 canvas.Line(7, 13, 11, 17); canvas.Line(11, 17, 17, 10);
                 break;

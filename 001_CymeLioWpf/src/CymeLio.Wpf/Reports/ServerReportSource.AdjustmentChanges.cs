@@ -48,7 +48,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     private void RequireBonusAccess(long factoryId, long id)
     {
-        Require(MenuId.PayrollManagement);
+        Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
             !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền bonus tại xưởng đã chọn.");
@@ -93,7 +93,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     private void RequirePunishmentAccess(long factoryId, long id)
     {
-        Require(MenuId.PayrollManagement);
+        Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
             !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " phạt vi phạm tại xưởng đã chọn.");
@@ -138,7 +138,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     private void RequireRewardAccess(long factoryId, long id)
     {
-        Require(MenuId.PayrollManagement);
+        Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
             !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền thưởng tại xưởng đã chọn.");
@@ -183,7 +183,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     private void RequireSupportAccess(long factoryId, long id)
     {
-        Require(MenuId.PayrollManagement);
+        Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
             !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền hỗ trợ tại xưởng đã chọn.");
@@ -228,7 +228,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     private void RequireTaxAccess(long factoryId, long id)
     {
-        Require(MenuId.PayrollManagement);
+        Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
             !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " thuế TNCN tại xưởng đã chọn.");

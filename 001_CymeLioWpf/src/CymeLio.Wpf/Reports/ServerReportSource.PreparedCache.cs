@@ -21,7 +21,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         {
             using var factory = ReportFactoryScope.Enter(selected.Scope, Session, Device);
             cancellationToken.ThrowIfCancellationRequested();
-            Require(MenuId.Payroll);
+            Require(MenuId.Reports);
             var cache = Read(CachePath(selected.Month)) ?? throw new InvalidDataException("Cache lương đã bị xóa hoặc chưa chuẩn bị đầy đủ. Tải lại tháng trước khi in.");
             if (cache is not { Phase: "Complete", Request.FormatVersion: >= 2 and <= 10 } || cache.Manifest is not { } manifest ||
                 manifest.BundleId.ToString("D") != selected.BundleId || manifest.Scope != selected.Scope ||
@@ -113,7 +113,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     void Require(MenuId menu)
     {
         if (Session.AccountLockMessage is not null ||
-            (menu is not MenuId.Payroll
+            (menu is not MenuId.Reports
                 ? !Access.Can(Session.User, menu, AppPlatform.Wpf, Session.ActiveFactoryId is > 0 ? Session.ActiveFactoryId : null)
                 : !PayrollAccess.CanView(Session.User, Session.ActiveFactoryId, Session.DatabaseId == Guid.Empty)))
             throw new PermissionException(Session.AccountLockMessage ?? "Thiếu quyền báo cáo WPF.");
@@ -186,7 +186,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
     void RequireAdvanceAccess(long factoryId, long id)
     {
-        Require(MenuId.Payroll);
+        Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified ||
             Session.DatabaseId == Guid.Empty ||
             !Access.CanPerform(Session.User, id == 0 ? ActionPermission.AdvanceCreate : ActionPermission.AdvanceDelete, AppPlatform.Wpf, factoryId))

@@ -83,7 +83,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
 
                 foreach (var grant in Session.User?.FactoryGrants ?? [])
                 {
-                    if (Access.Can(Session.User, MenuId.ServerReports, AppPlatform.Wpf, grant.FactoryId))
+                    if (Access.Can(Session.User, MenuId.Reports, AppPlatform.Wpf, grant.FactoryId))
                     {
                         using var _ = Session.UseFactory(grant.FactoryId);
                         await ReleaseUnusedCoreAsync(previousSessionOnly, cancellationToken);
@@ -148,7 +148,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            Require(MenuId.Payroll);
+            Require(MenuId.Reports);
             var owner = CurrentReportOwner;
             var path = CachePath(month);
             // A kept adjustment request is verified before the month is used again.
@@ -197,7 +197,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
             var all = new List<ImportReport>();
             foreach (var grant in Session.User?.FactoryGrants ?? [])
             {
-                if (Access.Can(Session.User, MenuId.ImportReport, AppPlatform.Wpf, grant.FactoryId))
+                if (Access.Can(Session.User, MenuId.WorkImportList, AppPlatform.Wpf, grant.FactoryId))
                 {
                     using var _ = Session.UseFactory(grant.FactoryId);
                     all.AddRange(await LoadImportsAsync(from, to, cancellationToken));
@@ -207,7 +207,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
             return [.. all];
         }
 
-        Require(MenuId.ImportReport);
+        Require(MenuId.WorkImportList);
         var request = new WpfPrepareReport(Guid.NewGuid(), "imports", 0, 0, from, to);
         var (_, payload) = await Download(request, cancellationToken);
         var rows = JsonSerializer.Deserialize<WpfImportReport[]>(payload, Json) ??
@@ -228,7 +228,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
             var all = new List<ReconciliationReport>();
             foreach (var grant in Session.User?.FactoryGrants ?? [])
             {
-                if (Access.Can(Session.User, MenuId.ReconciliationReport, AppPlatform.Wpf, grant.FactoryId))
+                if (Access.Can(Session.User, MenuId.WorkImportResults, AppPlatform.Wpf, grant.FactoryId))
                 {
                     using var _ = Session.UseFactory(grant.FactoryId);
                     all.AddRange(await LoadReconciliationsAsync(from, to, cancellationToken));
@@ -238,7 +238,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
             return [.. all];
         }
 
-        Require(MenuId.ReconciliationReport);
+        Require(MenuId.WorkImportResults);
         var request = new WpfPrepareReport(Guid.NewGuid(), "reconciliations", 0, 0, from, to);
         var (_, payload) = await Download(request, cancellationToken);
         var rows = JsonSerializer.Deserialize<WpfReconciliationReport[]>(payload, Json) ??
@@ -258,7 +258,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     public async Task<PayrollAcknowledgement> CalculateAsync(PayrollCalculation request, CancellationToken cancellationToken)
     {
         using var _ = ReportFactoryScope.Enter(request.Scope, Session, Device);
-        Require(MenuId.ServerReports);
+        Require(MenuId.Reports);
         if (!PayrollAccess.CanPrint(Session.User, Session.ActiveFactoryId, Session.DatabaseId == Guid.Empty))
         {
             throw new CymeLio.Core.Rules.PermissionException("Thiếu quyền in lương.");

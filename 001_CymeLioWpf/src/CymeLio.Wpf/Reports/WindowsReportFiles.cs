@@ -67,10 +67,10 @@ public sealed class WindowsReportFiles(
 	}
 
 	public Task<string> SaveImportAsync(ImportReport report, CancellationToken cancellationToken) =>
-		SaveAsync("Nhap-kho-" + report.Id, Navigation.MenuId.Import, report.FactoryId, () => A5Reports.Import(report), cancellationToken);
+		SaveAsync("Nhap-kho-" + report.Id, Navigation.MenuId.WorkImportList, report.FactoryId, () => A5Reports.Import(report), cancellationToken);
 
 	public Task<string> SaveReconciliationAsync(ReconciliationReport report, CancellationToken cancellationToken) =>
-		SaveAsync("Doi-soat-" + report.Id, Navigation.MenuId.Reconciliation, report.FactoryId, () => A5Reports.Reconciliation(report), cancellationToken);
+		SaveAsync("Doi-soat-" + report.Id, Navigation.MenuId.WorkImportResults, report.FactoryId, () => A5Reports.Reconciliation(report), cancellationToken);
 
 	private async Task<string> SaveAsync(
 		string name, Navigation.MenuId menu, long factoryId, Func<A5ReportDocument> create, CancellationToken cancellationToken) {
@@ -121,9 +121,9 @@ public sealed class WindowsReportFiles(
 				SourceDatabaseId = session.DatabaseId == Guid.Empty ? null : session.DatabaseId,
 				FactoryId = scope.FactoryId <= 0 ? null : scope.FactoryId,
 				EntityId = scope.TargetId,
-				EntityType = scope.Menu == Navigation.MenuId.Import
+				EntityType = scope.Menu == Navigation.MenuId.WorkImportList
 					? "WorkImport"
-					: scope.Menu == Navigation.MenuId.Reconciliation ? "WorkImportChecking" : "Worker"
+					: scope.Menu == Navigation.MenuId.WorkImportResults ? "WorkImportChecking" : "Worker"
 			};
 		using PdfReportSource source = await PdfReportSource.OpenAsync(path);
 		async Task Record(string phase, DateTime time, long elapsedMs) {

@@ -35,7 +35,7 @@ public sealed class AttendanceEntrySession : IAttendanceEntrySession
         _entropy = SHA256.HashData(Encoding.UTF8.GetBytes(
             $"{Path.GetFullPath(directory)}|{_owner.Database}|{_owner.User}|{_owner.Device}|{factory}|{(int)menu}"));
         _path = Path.Combine(directory, Convert.ToHexString(_entropy) + ".dat");
-        string defaultsExtension = menu == MenuId.SortingEntry
+        string defaultsExtension = menu == MenuId.Sorting
             ? ".sorting-products.json" : ".attendance-products.json";
         ProductDefaults = new AttendanceProductDefaults(Path.ChangeExtension(_path, defaultsExtension),
             ui.Clock, CheckAccess);
@@ -79,7 +79,7 @@ public sealed class AttendanceEntrySession : IAttendanceEntrySession
     public async Task SetMemberWorkingAsync(App.RemoteCall call, Guid workflow)
     {
         CheckAccess();
-        if (_menu != MenuId.PackagingEntry || call.FactoryId != _factory)
+        if (_menu != MenuId.Packing || call.FactoryId != _factory)
             throw new PermissionException("Tạm nghỉ chỉ dùng trong chấm công Đóng gói của xưởng đang mở.");
         App.Services.GroupService.RequireSetMemberWorking(_ui.Session.User, AppPlatform.Wpf, _factory);
         using var scope = _ui.Session.UseFactory(_factory);

@@ -14,34 +14,34 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
     private readonly long _factory = factory;
     private AppState _catalog = new();
 
-    public bool IsRemoval => _menu is MenuId.RemovalDay or MenuId.RemovalNight;
+    public bool IsRemoval => _menu is MenuId.DayRemoval or MenuId.NightRemoval;
 
     public bool Tiered => IsRemoval && _factory == 1;
 
-    public bool Grid => IsRemoval || _menu is MenuId.Feeding or MenuId.Package;
+    public bool Grid => IsRemoval || _menu is MenuId.Cutting or MenuId.Stamping;
 
     // Category-programmed fixed rows (picker row / confirmation row).
-    public bool CatalogRows => _menu is MenuId.PickerRow or MenuId.ConfirmationRow;
+    public bool CatalogRows => _menu is MenuId.SmallCutting or MenuId.FlourHandling;
 
     public bool HasSortingDraft => Draft.SortingDefaultsApplied || Draft.Products.Count != 0;
 
 
-    public bool CanPickProducts => _menu is MenuId.Picker or MenuId.Group;
+    public bool CanPickProducts => _menu is MenuId.Sorting or MenuId.Packing;
 
     public bool SelectsSingleProduct => Steps[0] == EntryStep.Product;
 
-    public int WorkerLimit => _menu is MenuId.Picker or MenuId.PickerRow or MenuId.Package ? 1 : 2;
+    public int WorkerLimit => _menu is MenuId.Sorting or MenuId.SmallCutting or MenuId.Stamping ? 1 : 2;
 
     public EntryStep[] Steps { get; } = menu switch
     {
-        MenuId.Feeding => [EntryStep.Product, EntryStep.Machine, EntryStep.Serial, EntryStep.Workers, EntryStep.ConfirmWorkers, EntryStep.Quantity, EntryStep.Review],
-        MenuId.Package => [EntryStep.Product, EntryStep.Serial, EntryStep.Workers, EntryStep.Quantity, EntryStep.Review],
-        MenuId.Group => [EntryStep.Group, EntryStep.Members, EntryStep.Quantity, EntryStep.Review],
-        MenuId.RemovalDay or MenuId.RemovalNight => factory == 5
+        MenuId.Cutting => [EntryStep.Product, EntryStep.Machine, EntryStep.Serial, EntryStep.Workers, EntryStep.ConfirmWorkers, EntryStep.Quantity, EntryStep.Review],
+        MenuId.Stamping => [EntryStep.Product, EntryStep.Serial, EntryStep.Workers, EntryStep.Quantity, EntryStep.Review],
+        MenuId.Packing => [EntryStep.Group, EntryStep.Members, EntryStep.Quantity, EntryStep.Review],
+        MenuId.DayRemoval or MenuId.NightRemoval => factory == 5
             ? [EntryStep.Product, EntryStep.Workers, EntryStep.ConfirmWorkers, EntryStep.Quantity, EntryStep.Review]
             : [EntryStep.Workers, EntryStep.ConfirmWorkers, EntryStep.Quantity, EntryStep.Review],
-        MenuId.ConfirmationRow => [EntryStep.Workers, EntryStep.ConfirmWorkers, EntryStep.Quantity, EntryStep.Review],
-        MenuId.Picker or MenuId.PickerRow => [EntryStep.Workers, EntryStep.Quantity, EntryStep.Review],
+        MenuId.FlourHandling => [EntryStep.Workers, EntryStep.ConfirmWorkers, EntryStep.Quantity, EntryStep.Review],
+        MenuId.Sorting or MenuId.SmallCutting => [EntryStep.Workers, EntryStep.Quantity, EntryStep.Review],
         _ => throw new ArgumentOutOfRangeException(nameof(menu))
     };
 
@@ -96,12 +96,12 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
         if (WorkerLimit == 1)
         {
             if (Draft.Workers.SequenceEqual([id])) return;
-            if (_menu is MenuId.Picker or MenuId.PickerRow)
+            if (_menu is MenuId.Sorting or MenuId.SmallCutting)
             {
                 if (Draft.Workers.Length == 1 && (CatalogRows || HasSortingDraft)) Draft.WorkerProducts[Draft.Workers[0]] = Draft.Products;
                 var restored = Draft.WorkerProducts.TryGetValue(id, out var saved);
                 Draft.Products = restored ? new Dictionary<long, string>(saved!) : [];
-                Draft.SortingDefaultsApplied = _menu is MenuId.Picker && restored;
+                Draft.SortingDefaultsApplied = _menu is MenuId.Sorting && restored;
                 if (CatalogRows) foreach (var key in Products.Keys) Draft.Products.TryAdd(key, "");
             }
             Draft.Workers = [id];
@@ -116,7 +116,7 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
     {
         foreach (var id in defaults.Where(Products.ContainsKey))
             Draft.Products.TryAdd(id, "");
-        if (_menu is MenuId.Picker) Draft.SortingDefaultsApplied = true;
+        if (_menu is MenuId.Sorting) Draft.SortingDefaultsApplied = true;
     }
 
     public bool Valid(EntryStep step) => step switch
@@ -133,7 +133,7 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
 
     public long[] WorkingMembers() => Group?.Members.Where(m => m.IsWorking && m.IsEligible).Select(m => m.Id).Order().ToArray() ?? [];
 
-    public long[] People => _menu == MenuId.Group ? Draft.ConfirmedMembers : Draft.Workers;
+    public long[] People => _menu == MenuId.Packing ? Draft.ConfirmedMembers : Draft.Workers;
     public string PeopleLabel(long id) => Workers.TryGetValue(id, out var worker) ? worker.Code + " · " + worker.FullName : $"Công nhân #{id}";
     public string Equipment => string.Join(" · ", new[] { Machines.GetValueOrDefault(Draft.Machine)?.Name, Serials.GetValueOrDefault(Draft.Serial)?.Code, Groups.GetValueOrDefault(Draft.Group)?.Name }.Where(v => !string.IsNullOrWhiteSpace(v)));
 
@@ -166,7 +166,7 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
         foreach (var step in Steps.TakeWhile(s => s != EntryStep.Quantity))
             if (!Valid(step)) { Draft.Step = step; throw new ValidationException("Kiểm tra lại bước " + Label(step) + "."); }
 
-        if (_menu == MenuId.Group && !WorkingMembers().SequenceEqual(Draft.ConfirmedMembers))
+        if (_menu == MenuId.Packing && !WorkingMembers().SequenceEqual(Draft.ConfirmedMembers))
         { Draft.Step = EntryStep.Members; throw new ValidationException("Thành viên đang làm của nhóm đã thay đổi. Vui lòng kiểm tra và xác nhận lại."); }
 
         var entered = new List<QuantityLine>();
@@ -181,12 +181,12 @@ public sealed class AttendanceEntryForm(MenuId menu, long factory)
         var people = People.Order().ToArray();
         var cost = AttendanceCalculator.Calculate(priced, people.Length);
         var saved = priced.Select(WorkLine).ToArray();
-        var input = new CymeLio.Application.AttendanceInput(_menu, _menu == MenuId.Group ? [] : people, _menu == MenuId.Group ? Draft.Group : 0,
+        var input = new CymeLio.Application.AttendanceInput(_menu, _menu == MenuId.Packing ? [] : people, _menu == MenuId.Packing ? Draft.Group : 0,
             Draft.Machine, Draft.Serial, [.. entered.Select(l => new CymeLio.Application.AttendanceQuantity(l.WorkId, l.Number))], "", "",
-            _menu == MenuId.Group ? people : null)
-        { ExpectedLines = saved, RequireGroupReceipt = Tiered || _menu == MenuId.ConfirmationRow,
-          ExpectedDayRemovalSupport = _menu == MenuId.RemovalDay ? Rates?.HasSupport : null,
-          ExpectedNightRemovalSupport = _menu == MenuId.RemovalNight ? Rates?.HasSupport : null };
+            _menu == MenuId.Packing ? people : null)
+        { ExpectedLines = saved, RequireGroupReceipt = Tiered || _menu == MenuId.FlourHandling,
+          ExpectedDayRemovalSupport = _menu == MenuId.DayRemoval ? Rates?.HasSupport : null,
+          ExpectedNightRemovalSupport = _menu == MenuId.NightRemoval ? Rates?.HasSupport : null };
         var units = saved.GroupBy(line => line.Unit).Select(group => (Display.Quantity(group.Sum(line => line.Number)) + " " + group.Key).TrimEnd()).ToArray();
         return new(input, saved, people.Select(PeopleLabel).ToArray(), Equipment, units, cost);
     }

@@ -140,7 +140,7 @@ public sealed class AttendanceEntryViewModel : ObservableObject
     public bool PackingNeedsWorkers => ShowPackingMembers && !Members.Any(member => member.Eligible && member.Working);
     public bool ShowEntry => _catalogReady && !Pending && Step is EntryStep.Quantity or EntryStep.Review;
     public bool ShowGrid => ShowEntry && _form.Grid;
-    public bool CompactQuantityInputs => _menu == MenuId.Perm || _form.IsRemoval;
+    public bool CompactQuantityInputs => _menu == MenuId.FlourHandling || _form.IsRemoval;
     public bool ShowTable => ShowEntry && !_form.Grid;
     private bool IsSorting => _menu == MenuId.Sorting;
     public bool HasProductTablePicker => _form.CanPickProducts;
@@ -157,7 +157,7 @@ public sealed class AttendanceEntryViewModel : ObservableObject
         EntryStep.Quantity or EntryStep.Review => "Lưu",
         EntryStep.Members when PackingNeedsWorkers => "Tải lại danh sách",
         EntryStep.Members or EntryStep.ConfirmWorkers => "Xác nhận công nhân",
-        EntryStep.Workers when _menu is MenuId.Perm or MenuId.Removal => "Xác nhận công nhân",
+        EntryStep.Workers when _menu is MenuId.FlourHandling or MenuId.DayRemoval => "Xác nhận công nhân",
         _ => "Tiếp tục",
     };
     public string Heading => Pending ? "Phiếu đang chờ xác minh" : !_catalogReady ? "Danh mục chấm công" : Step switch

@@ -22,7 +22,7 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     public override async Task LoadAsync()
     {
         if (IsBusy || _pausedBatch is not null) { return; }
-        ConfigureFactories(null, MenuId.PayrollMonthly,
+        ConfigureFactories(null, MenuId.Reports,
             PayrollAccess.CanView(Ui.Session.User, 0), null,
             allLabel: "X1 + X5 · Lương tổng hợp");
         using var _ = Ui.Session.UseFactory(PermissionFactoryId.GetValueOrDefault());

@@ -27,7 +27,7 @@ public sealed partial class PayrollViewModel: ViewModelBase,IPreparedReportAcces
   if(!CanOpenArchive(job))throw new PermissionException("Phiếu chỉ được mở trọn bộ trong phiên hoặc sau khi xác minh.");
   var worker=job.Calculation.PrintedWorkerIds is[{}one]?one:0;
   await _files.OpenAsync(job.ArchivePath,()=>CanOpenArchive(job),
-   "Phiếu lương · "+job.Summary.Month,new ReportPrintScope(MenuId.Payroll,FactoryId,worker));
+   "Phiếu lương · "+job.Summary.Month,new ReportPrintScope(MenuId.Reports,FactoryId,worker));
  }
  internal bool CanPrintWorker(PayrollSelection selection,PayrollPrintLayout layout)=>
   CanPrint && selection.HasPrintableWorkers && _snapshot?.BundleId==selection.BundleId &&
@@ -45,7 +45,7 @@ public sealed partial class PayrollViewModel: ViewModelBase,IPreparedReportAcces
   RequirePrintAccess(selected);
   Success=$"Đã tạo bảng tổng hợp · {selected.WorkerCount} công nhân · {Display.Money(selected.NetTotal)}";
   await _files.OpenAsync(path,()=>HasPrintAccess(selected),
-   "Bảng tổng hợp lương · "+selected.Month,new ReportPrintScope(MenuId.Payroll,selected.FactoryId,0));
+   "Bảng tổng hợp lương · "+selected.Month,new ReportPrintScope(MenuId.Reports,selected.FactoryId,0));
  }
  async Task SyncAsync(){
   if(JournalScope is not {}scope||_syncing)return;

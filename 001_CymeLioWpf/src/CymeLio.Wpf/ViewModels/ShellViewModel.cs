@@ -90,23 +90,23 @@ public class ShellViewModel(
     private bool CanOpenMenu(MenuId menu, long? factory = null)
     {
         var actor = Ui.Session.User;
-        if (menu == MenuId.LoSanPham)
+        if (menu == MenuId.ProductLots)
             return _productLotStore is not null
                 && Ui.Session.DatabaseId != Guid.Empty
                 && actor?.FactoryGrants.Any(g =>
                     (factory is null || factory == g.FactoryId)
                     && ProductLots.CanView(actor, Ui.Session.Platform, g.FactoryId)) is true;
-        if (menu == MenuId.DoiSoatVaGoNhapKho)
+        if (menu == MenuId.WorkImportCreate)
             return _imports is not null
                 && Ui.Session.DatabaseId != Guid.Empty
                 && (factory is > 0
                     ? WorkImportService.CanCreateAt(actor, AppPlatform.Wpf, factory.Value)
                     : actor?.FactoryGrants.Any(g =>
                         WorkImportService.CanCreateAt(actor, AppPlatform.Wpf, g.FactoryId)) is true);
-        if (menu == MenuId.QuanLyNhapKho)
+        if (menu == MenuId.WorkImportList)
             return _reportServices is not null && (StockReportsViewModel.MayRead(Ui.Session, menu, factory)
-                || CanOpenMenu(MenuId.DoiSoatVaGoNhapKho, factory));
-        if (menu == MenuId.GhepSanPham)
+                || CanOpenMenu(MenuId.WorkImportCreate, factory));
+        if (menu == MenuId.WorkImportChecking)
             return _imports is IWorkImportOperations
                 && Ui.Session.DatabaseId != Guid.Empty
                 && Access.Can(actor, menu, AppPlatform.Wpf, factory);
@@ -226,14 +226,14 @@ public class ShellViewModel(
         {
             MenuId? previous = Content switch
             {
-                WorkerEditViewModel => MenuId.CongNhan,
-                CatalogEditViewModel => MenuId.SanPham,
+                WorkerEditViewModel => MenuId.Workers,
+                CatalogEditViewModel => MenuId.Parts,
                 AttendanceHistoryViewModel history => history.Menu,
-                PayrollViewModel => MenuId.BangLuong,
-                WorkImportCheckingViewModel => MenuId.GhepSanPham,
+                PayrollViewModel => MenuId.Reports,
+                WorkImportCheckingViewModel => MenuId.WorkImportChecking,
                 StockReportsViewModel stock => stock.IsReconciliation
-                    ? MenuId.DoiSoatKho
-                    : MenuId.QuanLyNhapKho,
+                    ? MenuId.WorkImportResults
+                    : MenuId.WorkImportList,
                 _ => null
             };
             _selectedMenu = Menus.FirstOrDefault(menu => menu.Id == previous);
@@ -245,10 +245,10 @@ public class ShellViewModel(
 
     private static PageRequest ForMenu(MenuId menu) => menu switch
     {
-        MenuId.CongNhan => new(PageKind.Workers, 0, MenuId.CongNhan),
-        MenuId.SanPham => new(PageKind.Catalogs, 0, MenuId.SanPham, CatalogKind.Works),
-        MenuId.LoSanPham => new(PageKind.ProductLots, 0, MenuId.LoSanPham),
-        MenuId.BangLuong or MenuId.QuanLyNhapKho or MenuId.DoiSoatKho or MenuId.GhepSanPham or MenuId.DoiSoatVaGoNhapKho =>
+        MenuId.Workers => new(PageKind.Workers, 0, MenuId.Workers),
+        MenuId.Parts => new(PageKind.Catalogs, 0, MenuId.Parts, CatalogKind.Works),
+        MenuId.ProductLots => new(PageKind.ProductLots, 0, MenuId.ProductLots),
+        MenuId.Reports or MenuId.WorkImportList or MenuId.WorkImportResults or MenuId.WorkImportChecking or MenuId.WorkImportCreate =>
             new(PageKind.KhoReport, 0, menu),
         _ => new(PageKind.History, 0, menu)
     };
@@ -267,11 +267,11 @@ public class ShellViewModel(
         Menus.Clear();
         foreach (var definition in PermissionCatalog.WpfMenus)
         {
-            if (definition.Menu is not { } menu || menu == MenuId.QuyenNguoiDung || menu == MenuId.DoiSoatVaGoNhapKho
+            if (definition.Menu is not { } menu || menu == MenuId.Users || menu == MenuId.WorkImportCreate
                 || !CanOpenMenu(menu))
                 continue;
-            if (_reportServices is null && (menu == MenuId.BangLuong || menu == MenuId.DoiSoatKho)) continue;
-            Menus.Add(new NavigationItem(menu, menu == MenuId.QuanLyNhapKho ? "Quản lý phiếu nhập kho" : definition.Title));
+            if (_reportServices is null && (menu == MenuId.Reports || menu == MenuId.WorkImportResults)) continue;
+            Menus.Add(new NavigationItem(menu, menu == MenuId.WorkImportList ? "Quản lý phiếu nhập kho" : definition.Title));
         }
         IsSignedIn = true;
         Changed(nameof(UserName));
@@ -306,7 +306,7 @@ public class ShellViewModel(
     public async Task OpenAsync(PageRequest request)
     {
         if (request.Kind is PageKind.VersionUploads or PageKind.Account or PageKind.Permissions
-            || request.Menu == MenuId.QuyenNguoiDung)
+            || request.Menu == MenuId.Users)
             throw new InvalidOperationException("Quản lý tài khoản và phân quyền chỉ có trên ứng dụng Mobile.");
         var routeOwner = (Ui.Session.User?.Id, Ui.Session.ServerSessionId, Ui.Session.DatabaseId, Ui.Device.Get().DeviceId);
         bool OwnerConfirmed() => routeOwner == (
@@ -323,18 +323,18 @@ public class ShellViewModel(
 
         var activeMenu = request.Kind switch
         {
-            PageKind.Workers or PageKind.Worker or PageKind.WorkerTransfer => MenuId.CongNhan,
-            PageKind.Catalogs or PageKind.CatalogEditor => MenuId.SanPham,
-            PageKind.ProductLots => MenuId.LoSanPham,
+            PageKind.Workers or PageKind.Worker or PageKind.WorkerTransfer => MenuId.Workers,
+            PageKind.Catalogs or PageKind.CatalogEditor => MenuId.Parts,
+            PageKind.ProductLots => MenuId.ProductLots,
             _ => request.Menu
         };
         long? permissionFactory = Ui.Session.DatabaseId == Guid.Empty && user.FactoryGrants.Length == 0
             ? null : request.FactoryId > 0 ? request.FactoryId : null;
         if (!CanOpenMenu(activeMenu, permissionFactory))
             throw new PermissionException(Access.PlatformDeniedMessage(AppPlatform.Wpf));
-        if (request.Kind == PageKind.KhoReport && request.Menu == MenuId.DoiSoatVaGoNhapKho)
+        if (request.Kind == PageKind.KhoReport && request.Menu == MenuId.WorkImportCreate)
         {
-            await OpenAsync(request with { Menu = MenuId.QuanLyNhapKho, FactoryId = 0 });
+            await OpenAsync(request with { Menu = MenuId.WorkImportList, FactoryId = 0 });
             if (OwnerConfirmed() && Content is StockReportsViewModel report && !report.IsReconciliation)
             {
                 if (request.FactoryId == 1) await report.CreateX1Command.ExecuteAsync();
@@ -408,7 +408,7 @@ public class ShellViewModel(
         switch (request.Kind)
         {
             case PageKind.KhoReport when request.Menu is MenuId report:
-                if (report == MenuId.GhepSanPham && _imports is IWorkImportOperations operations)
+                if (report == MenuId.WorkImportChecking && _imports is IWorkImportOperations operations)
                 {
                     if (!_reports.TryGetValue(request.Menu, out var importing))
                         importing = _reports[request.Menu] = new WorkImportCheckingViewModel(
@@ -418,17 +418,17 @@ public class ShellViewModel(
                     Title = MenuCatalog.Get(request.Menu).Title;
                     break;
                 }
-                if (report is not (MenuId.BangLuong or MenuId.QuanLyNhapKho or MenuId.DoiSoatKho))
+                if (report is not (MenuId.Reports or MenuId.WorkImportList or MenuId.WorkImportResults))
                     throw new InvalidOperationException("Màn hình chưa được hỗ trợ trên Windows.");
                 if (_reportServices is null) throw new InvalidOperationException("Báo cáo WPF cần kết nối CRM.");
                 if (!_reports.TryGetValue(request.Menu, out var editor))
-                    _reports[request.Menu] = editor = report == MenuId.BangLuong
+                    _reports[request.Menu] = editor = report == MenuId.Reports
                         ? new PayrollViewModel(_reportServices.Source, _reportServices.Files, _reportServices.Journal, _dialogs, Ui)
-                        : new StockReportsViewModel(report == MenuId.DoiSoatKho, _reportServices.Source, _reportServices.Files,
+                        : new StockReportsViewModel(report == MenuId.WorkImportResults, _reportServices.Source, _reportServices.Files,
                             _dialogs, Ui, _imports as IWorkImportOperations, _imports);
                 Content = editor;
-                Title = report == MenuId.BangLuong ? "In lương theo tháng"
-                    : report == MenuId.QuanLyNhapKho ? "Quản lý phiếu nhập kho"
+                Title = report == MenuId.Reports ? "In lương theo tháng"
+                    : report == MenuId.WorkImportList ? "Quản lý phiếu nhập kho"
                     : "Kết quả đối soát";
                 break;
             case PageKind.Workers:
@@ -441,7 +441,7 @@ public class ShellViewModel(
                 Content = _catalogs; Title = "Sản phẩm chấm công"; break;
             case PageKind.ProductLots:
                 Content = _productLots ??= new(_productLotStore!, _dialogs, Ui);
-                Title = MenuCatalog.Get(MenuId.LoSanPham).Title; break;
+                Title = MenuCatalog.Get(MenuId.ProductLots).Title; break;
             case PageKind.History:
                 if (!_histories.TryGetValue(request.Menu, out var history))
                     _histories.Add(request.Menu, history = new(request.Menu, _historyService, Ui));

@@ -201,7 +201,7 @@ public sealed class StockReportDetailViewModel : ViewModelBase
         if (path is null) return;
         RequirePrint();
         await files.OpenAsync(path, CanPrint, Title, new ReportPrintScope(
-            IsReconciliation ? MenuId.WarehouseReconciliationPrint : MenuId.WarehousePrint,
+            IsReconciliation ? MenuId.WorkImportResults : MenuId.WorkImportList,
             FactoryId, reportId));
     });
 
@@ -242,7 +242,7 @@ public sealed class StockReportDetailViewModel : ViewModelBase
     public bool Mutated { get; private set; }
 
     public bool ShowPrint => _hasFiles && !_removed && !_refreshRequired
-        && Access.Can(Ui.Session.User, IsReconciliation ? MenuId.WarehouseReconciliationPrint : MenuId.WarehousePrint,
+        && Access.Can(Ui.Session.User, IsReconciliation ? MenuId.WorkImportResults : MenuId.WorkImportList,
             AppPlatform.Wpf, PermissionFactoryId);
 
     public bool HasPendingAction => _actions?.Pending is not null;
@@ -267,12 +267,12 @@ public sealed class StockReportDetailViewModel : ViewModelBase
     public bool MayConfirm => CanAct && IsNew
         && _receipt!.CreatedByUserId != Ui.Session.User?.Id && Access.CanPerform(Ui.Session.User,
             ActionPermission.ConfirmWorkImport, AppPlatform.Wpf, FactoryId)
-        && _origin is MenuId.WarehousePrint;
+        && _origin is MenuId.WorkImportList;
 
     public bool MayRemove => CanAct && (IsReconciliation
         ? Access.CanPerform(Ui.Session.User, ActionPermission.DeleteWorkImportChecking,
             AppPlatform.Wpf, FactoryId)
         : IsNew && (_receipt!.CreatedByUserId == Ui.Session.User?.Id
-            || (_origin is MenuId.WarehousePrint && Access.CanPerform(Ui.Session.User,
+            || (_origin is MenuId.WorkImportList && Access.CanPerform(Ui.Session.User,
                 ActionPermission.DeleteWorkImport, AppPlatform.Wpf, FactoryId))));
 }

@@ -27,7 +27,7 @@ public sealed class StockReportsViewModel : ViewModelBase
     private StockReportOwner? _loadedOwner;
     private CancellationTokenSource? _loading;
     public bool IsReconciliation { get; }
-    private MenuId Menu => IsReconciliation ? MenuId.FactoryReconciliation : MenuId.FactoryImport;
+    private MenuId Menu => IsReconciliation ? MenuId.WorkImportResults : MenuId.WorkImportList;
     public string DateLabel => IsReconciliation ? "Ngày nghiệp vụ" : "Ngày tạo phiếu";
     public string TimeLabel => IsReconciliation ? "Chốt lúc" : "Tạo lúc";
     public string PersonLabel => IsReconciliation ? "Người chốt" : "Người tạo";
@@ -207,7 +207,7 @@ public sealed class StockReportsViewModel : ViewModelBase
         if (!_creationPages.TryGetValue(factory, out WorkImportCreateViewModel? creation))
             _creationPages.Add(factory, creation = new WorkImportCreateViewModel(_creation, Ui, _details, factory, _files));
         string title = $"Tạo phiếu nhập kho Xưởng {factory}";
-        await creation.TrackPageAsync(new(PageKind.Creation, 0, MenuId.FactoryCreate, CatalogKind.Product, 0, default, default, factory), title, deferReadObservations: true);
+        await creation.TrackPageAsync(new(PageKind.Creation, 0, MenuId.WorkImportCreate, CatalogKind.Product, 0, default, default, factory), title, deferReadObservations: true);
         if (!owner.IsCurrent(Ui) || !CanCreateAt(factory)) return;
         await creation.LoadAsync();
         if (!owner.IsCurrent(Ui) || !CanCreateAt(factory)) return;

@@ -41,7 +41,7 @@ public sealed class WorkImportCheckingViewModel:ViewModelBase
         catch(WorkImportRejectedException){SetPreview(null);throw;}finally{UpdateState();}}
     private async Task SaveResultAsync(WorkImportActionResult result,long factory,DateOnly day){RequireScope(factory,day);
         if(result.Reconciliation is not{} snapshot)throw new InvalidDataException("CRM chưa trả ảnh chụp đối soát đã lưu.");SetPreview(null);var message=$"Đã chốt {snapshot.Code} · Xưởng {snapshot.FactoryId} · {ReportText.Day(snapshot.BusinessDate)}.";
-        try{if(_details is not null){var canFile=Access.Can(Ui.Session.User,MenuId.WarehouseStockSavedReport,AppPlatform.Wpf,factory);
+        try{if(_details is not null){var canFile=Access.Can(Ui.Session.User,MenuId.WorkImportResults,AppPlatform.Wpf,factory);
             var detail=new StockReportDetailViewModel(StockReportDetailViewModel.ToReport(snapshot),canFile?_files:null,Ui);await _details.ShowAsync(detail,detail.Title);RequireScope(factory,day);}
             await LoadCurrentAsync();}
         finally{if(_owner.IsCurrent(Ui)&&FactoryId==factory){Success=message;UpdateState();}}}

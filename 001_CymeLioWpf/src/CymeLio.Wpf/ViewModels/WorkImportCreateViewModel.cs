@@ -42,7 +42,7 @@ public sealed class WorkImportCreateViewModel : ViewModelBase
         if (details is not null && source is IWorkImportOperations operations)
         {
             _operations = operations;
-            _ownerActions = new WarehouseActionFlow(operations, ui, MenuId.WorkImport);
+            _ownerActions = new WarehouseActionFlow(operations, ui, MenuId.WorkImportCreate);
         }
         _businessDate = Today;
         ConfigureFactoryPicker();
@@ -110,7 +110,7 @@ public sealed class WorkImportCreateViewModel : ViewModelBase
         await LoadCurrentAsync();
     });
 
-    void ConfigureFactoryPicker() => ConfigureFactories(null, MenuId.WorkImport, false, _fixedFactory,
+    void ConfigureFactoryPicker() => ConfigureFactories(null, MenuId.WorkImportCreate, false, _fixedFactory,
         ActionPermission.WorkImportCreate, "Tất cả xưởng", false);
 
     void RememberDraft()
@@ -186,7 +186,7 @@ public sealed class WorkImportCreateViewModel : ViewModelBase
             { PendingId: { } id } data || _operations is null || _details is null) return;
         RequireScope(data.FactoryId, data.BusinessDate);
         var receipt = await _operations.ReadWorkImportReceiptAsync(data.FactoryId, id,
-            MenuId.WorkImport);
+            MenuId.WorkImportCreate);
         RequireScope(data.FactoryId, data.BusinessDate);
         await ShowReceiptAsync(receipt, data.BusinessDate);
         await LoadCurrentAsync();
@@ -198,7 +198,7 @@ public sealed class WorkImportCreateViewModel : ViewModelBase
         RequireScope(receipt.FactoryId, selectedDay);
         var detail = new StockReportDetailViewModel(StockReportDetailViewModel.ToReport(receipt),
             _files, Ui);
-        await detail.EnableOperationsAsync(_operations, MenuId.WorkImport, receipt);
+        await detail.EnableOperationsAsync(_operations, MenuId.WorkImportCreate, receipt);
         RequireScope(receipt.FactoryId, selectedDay);
         await _details.ShowAsync(detail, detail.Title);
         RequireScope(receipt.FactoryId, selectedDay);
@@ -277,7 +277,7 @@ public sealed class WorkImportCreateViewModel : ViewModelBase
         await SubmitAsync(new RemoteCall(operation)
         {
             RequestId = request,
-            Menu = MenuId.WorkImport,
+            Menu = MenuId.WorkImportCreate,
             FactoryId = data.FactoryId,
             DatabaseId = _owner.DatabaseId,
             WorkImport = new WorkImportInput(data.BusinessDate, data.SourceVersion, payload)

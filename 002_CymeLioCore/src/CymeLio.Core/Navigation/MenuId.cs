@@ -28,29 +28,6 @@ public enum MenuId
     DryingAttendance = 1100,
     DoNyLon66Matchup = 1150,
     DoNyLay66Official = 1200,
-    Employees = Workers, WorkersAttendance = Workers, WorkEntry = Workers,
-    SortingAttendance = Sorting, RemovalAttendance = DayRemoval, NightRemovalAttendance = NightRemoval,
-    CuttingAttendance = Cutting, ColoringAttendance = Stamping, PackingAttendance = Packing, PackingFactory = Packing,
-    PackingLeave = TemporaryLeave, PackingGroups = Groups, ProductList = Parts, Works = Parts,
-    DepartmentList = DepartmentCatalog, MachineList = Machines, SerialList = Serials, ProductLot = ProductLots,
-    PayrollReport = Reports, WorkReport = Reports, AttendanceAdmin = Reports,
-    WorkImport = WorkImportCreate, WorkImportReceiptList = WorkImportList, WorkImportCheckingList = WorkImportResults,
-    ProductWorkImportInput = WorkImportCreate, Allocation = WorkImportCreate, WorkProductionSchedule = WorkImportChecking, CheckingProduction = WorkImportChecking,
-    CheckingAllocation = WorkImportList, AllDeviceProduction = WorkImportResults,
-    TachTiaCayKhac = Packing, DieuTraiCay = DayRemoval, DieuTraiCayPhanBon = NightRemoval, TienXayCaNhan = FlourHandling,
-    AttendanceSorting = Sorting, ChamCongDongGoi = Packing, Packaging = Packing, StampingAttendance = Stamping, WorkerAttendance = Cutting,
-    Worker = Workers, WorkerReport = Reports, CatalogWork = Parts, Work = Parts, Catalogs = Parts, Main = Users, MachineDetail = Machines,
     MobileApp = 1, WpfApp = 2, Attendance = 1250, Attendances = 1300, WorkerEdit = 1350, Settings = 1400, Admin = 1450,
-    UserManagement = Users, AuditLog = Users,
-    // Names the WPF shell (001) uses, joined with PermissionCatalog.WpfMenus by title.
-    CongNhan = Workers, SanPham = Parts, LoSanPham = ProductLots, BangLuong = Reports, QuyenNguoiDung = Users,
-    QuanLyNhapKho = WorkImportList, DoiSoatKho = WorkImportResults, GhepSanPham = WorkImportChecking, DoiSoatVaGoNhapKho = WorkImportCreate,
-    // Other names 001 uses.
-    FactoryImport = WorkImportList, Import = WorkImportList, ImportReport = WorkImportList, WarehousePrint = WorkImportList,
-    FactoryReconciliation = WorkImportResults, Reconciliation = WorkImportResults, ReconciliationReport = WorkImportResults,
-    WarehouseReconciliationPrint = WorkImportResults, WarehouseStockSavedReport = WorkImportResults, FactoryCreate = WorkImportCreate,
-    Payroll = Reports, PayrollManagement = Reports, PayrollMonthly = Reports, ServerReports = Reports, PayrollAnalysis = Reports,
-    SortingEntry = Sorting, Picker = Sorting, PackagingEntry = Packing, Group = Packing, RemovalDay = DayRemoval, Removal = DayRemoval,
-    RemovalNight = NightRemoval, Feeding = Cutting, Package = Stamping, PickerRow = SmallCutting, ConfirmationRow = FlourHandling, Perm = FlourHandling,
-    Dashboard = 1500, AccountingPayroll = 1550, AccountingAnalysis = AccountingPayroll
+    Dashboard = 1500, AccountingPayroll = 1550
 }

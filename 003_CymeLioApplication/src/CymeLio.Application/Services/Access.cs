@@ -45,7 +45,7 @@ public static class Access
     public static bool Can(this AppUser user, MenuId menu, AppPlatform platform = AppPlatform.Mobile, long? factoryId = null)
     {
         if (!CanUsePlatform(user, platform)) return false;
-        if (menu == MenuId.UserManagement) return user.IsAdmin;
+        if (menu == MenuId.Users) return user.IsAdmin;
         if (PermissionCatalog.MenuPermission(platform, menu) is not { } activeMenuPermission) return false;
         if (menu == MenuId.TaskList)
             return user.IsAdmin || user.DelegateIds.Contains(activeMenuPermission);

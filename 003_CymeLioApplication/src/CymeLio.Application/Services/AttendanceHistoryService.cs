@@ -46,15 +46,15 @@ public sealed class AttendanceHistoryService(IAppStore store, CurrentSession ses
         }
         Require(id > 0 && input.Date != default && input.Date.Year <= 9998 && input.ExpectedReceipts is { Length: > 0 }
             && input.ExpectedReceipts.All(r => r is not null), "Ngày chấm công hoặc thông tin phiếu không hợp lệ.");
-        Require(MenuCatalog.IsAttendance(menu) || menu == MenuId.AttendanceAdmin && Session.Platform == AppPlatform.Wpf, "Bộ phận không hợp lệ.");
+        Require(MenuCatalog.IsAttendance(menu) || menu == MenuId.Reports && Session.Platform == AppPlatform.Wpf, "Bộ phận không hợp lệ.");
         return ChangeAsync(menu, EditDateOperation, "Sửa ngày chấm công", (state, _) =>
         {
             Access.RequireAction(state, Session, ActionPermission.EditAttendanceDate);
             if (Session.Platform == AppPlatform.Wpf) ValidateWpfDate(input.Date, DateOnly.FromDateTime(Clock.Now));
-            var partId = menu == MenuId.AttendanceAdmin ? 0 : PartId(state, menu);
+            var partId = menu == MenuId.Reports ? 0 : PartId(state, menu);
             var receipts = state.WorkData.Where(r => r.IsActive && (byGroup ? r.WorkGroupDataId == id : r.Id == id)).OrderBy(r => r.Id).ToArray();
             var group = byGroup ? state.WorkGroupData.SingleOrDefault(g => g.Id == id && g.IsActive) : null;
-            Require(receipts.Length > 0 && (byGroup ? group is not null : true) && (menu == MenuId.AttendanceAdmin || partId > 0 && receipts.All(r => r.PartId == partId))
+            Require(receipts.Length > 0 && (byGroup ? group is not null : true) && (menu == MenuId.Reports || partId > 0 && receipts.All(r => r.PartId == partId))
                 && receipts.All(r => r.PartId == receipts[0].PartId && r.FactoryId == receipts[0].FactoryId)
                 && (receipts[0].WorkGroupDataId == 0 || state.WorkData.Where(r => r.WorkGroupDataId == receipts[0].WorkGroupDataId).All(r => r.PartId == receipts[0].PartId && r.FactoryId == receipts[0].FactoryId)) && (group is null || group.FactoryId == receipts[0].FactoryId), "Không tìm thấy phiếu chấm công trong bộ phận này.");
             if (group?.AttendanceDate() != input.ExpectedGroupDate || !receipts.Select(r => new AttendanceDateRow(r.Id, r.AttendanceDate())).SequenceEqual(input.ExpectedReceipts.OrderBy(r => r.Id)))

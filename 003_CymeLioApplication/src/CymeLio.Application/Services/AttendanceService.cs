@@ -36,10 +36,10 @@ public sealed class AttendanceService : ServiceBase
                 var part = state.Parts.FirstOrDefault(item => item.DepartmentCode == code && item.IsActive);
                 Require(part != null, "Bộ phận không còn sử dụng.");
                 trace.Step("department.validated", "Bộ phận còn hoạt động", "Success");
-                var needsWorkerGroup = input.MenuId == MenuId.PackingAttendance;
+                var needsWorkerGroup = input.MenuId == MenuId.Packing;
                 var needsMachine = needsWorkerGroup && input.MachineId != 0;
                 var needsSerial = needsWorkerGroup && input.SerialId != 0;
-                var needsProduct = input.MenuId is MenuId.RemovalAttendance or MenuId.NightRemovalAttendance or MenuId.CuttingAttendance or MenuId.ColoringAttendance;
+                var needsProduct = input.MenuId is MenuId.DayRemoval or MenuId.NightRemoval or MenuId.Cutting or MenuId.Stamping;
                 GroupWorkState? packingState = null;
                 long[] workerIds;
                 if (needsWorkerGroup)
@@ -55,7 +55,7 @@ public sealed class AttendanceService : ServiceBase
                     Require(input.WorkerGroupId == 0, "Bộ phận này không sử dụng nhóm Đóng gói.");
                     workerIds = input.WorkerIds.Distinct().Order().ToArray();
                     Require(workerIds.Length == input.WorkerIds.Length, "Không chọn trùng công nhân.");
-                    var max = input.MenuId is MenuId.SortingAttendance or MenuId.DryingAttendance or MenuId.ColoringAttendance ? 1 : 2;
+                    var max = input.MenuId is MenuId.Sorting or MenuId.DryingAttendance or MenuId.Stamping ? 1 : 2;
                     Require(workerIds.Length > 0 && workerIds.Length <= max, "Chọn từ " + 1 + " đến " + max + " công nhân.");
                 }
                 Require(workerIds.Length > 0, "Nhóm không có công nhân đang làm.");
@@ -67,13 +67,13 @@ public sealed class AttendanceService : ServiceBase
                 trace.Step("workers.validated", "Đã đối chiếu " + workerIds.Length + " công nhân và bộ phận/nhóm đang làm", "Success");
                 Machine? machine = null;
                 Serial? serial = null;
-                if (input.MenuId == MenuId.CuttingAttendance || needsMachine)
+                if (input.MenuId == MenuId.Cutting || needsMachine)
                 {
                     machine = state.Machines.FirstOrDefault(item => item.Id == input.MachineId && item.PartId == part!.Id && item.IsActive);
                     Require(input.MachineId > 0 && machine != null, needsMachine ? "Chọn máy thuộc bộ phận Đóng gói." : "Chọn máy thuộc bộ phận Cắt bánh.");
                 }
                 else Require(input.MachineId == 0, "Bộ phận này không sử dụng máy.");
-                if (input.MenuId is MenuId.CuttingAttendance or MenuId.ColoringAttendance || needsMachine || needsSerial)
+                if (input.MenuId is MenuId.Cutting or MenuId.Stamping || needsMachine || needsSerial)
                 {
                     serial = state.Serials.FirstOrDefault(item => item.Id == input.SerialId && item.IsActive);
                     Require(input.SerialId > 0 && serial != null, "Chọn Serial đang sử dụng.");
@@ -89,10 +89,10 @@ public sealed class AttendanceService : ServiceBase
                     .Select(line => new QuantityLine(line.WorkId, line.Number, validWorks[line.WorkId].Price)).ToArray();
                 var rates = RemovalRates.For(part!, state.Workers.Where(worker => workerIds.Contains(worker.Id)), validWorks.Values);
                 if (input.ExpectedDayRemovalSupport is { } expectedDaySupport)
-                    Require(input.MenuId == MenuId.RemovalAttendance && rates?.HasSupport == expectedDaySupport,
+                    Require(input.MenuId == MenuId.DayRemoval && rates?.HasSupport == expectedDaySupport,
                         "Phân công Gỡ bánh ngày đã thay đổi. Vui lòng kiểm tra lại tiền công trước khi lưu.");
                 if (input.ExpectedNightRemovalSupport is { } expectedNightSupport)
-                    Require(input.MenuId == MenuId.NightRemovalAttendance && rates?.HasSupport == expectedNightSupport,
+                    Require(input.MenuId == MenuId.NightRemoval && rates?.HasSupport == expectedNightSupport,
                         "Phân công Gỡ bánh đêm đã thay đổi. Vui lòng kiểm tra lại tiền công trước khi lưu.");
                 if (rates != null)
                 {
@@ -108,7 +108,7 @@ public sealed class AttendanceService : ServiceBase
                 var regularPreferred = input.SortingWorkIds;
                 if (regularPreferred != null)
                 {
-                    Require(input.MenuId == MenuId.SortingAttendance && workerIds.Length == 1,
+                    Require(input.MenuId == MenuId.Sorting && workerIds.Length == 1,
                         "Sản phẩm mặc định này chỉ áp dụng cho Lựa bánh.");
                     Require(regularPreferred.Distinct().Count() == regularPreferred.Length
                         && regularPreferred.All(validWorks.ContainsKey),
@@ -142,7 +142,7 @@ public sealed class AttendanceService : ServiceBase
                     var id = state.AllocateId(state.WorkData);
                     state.WorkData.Add(new WorkData { Id = id, FactoryId = part.FactoryId, WorkGroupDataId = receipt,
                         WorkerId = workerIds[i],
-                        ProductionBatchId = input.MenuId is MenuId.RemovalAttendance or MenuId.NightRemovalAttendance
+                        ProductionBatchId = input.MenuId is MenuId.DayRemoval or MenuId.NightRemoval
                             ? (i == 0 ? id : workDataIds[0]) : null,
                         MachineId = input.MachineId, SerialId = input.SerialId, PartId = part.Id, TotalPrice = calculation.Shares[i],
                         Note = input.Note, Description = input.Description, Done = 0, Status = 0,

@@ -14,10 +14,10 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
     /// Chuyển từng chế độ danh mục sang đúng mã chức năng CRM.
     /// </summary>
     public static MenuId MenuFor(CatalogKind kind) => kind switch {
-        CatalogKind.Machines => MenuId.MachineList,
-        CatalogKind.Serials => MenuId.SerialList,
-        CatalogKind.Parts => MenuId.DepartmentList,
-        CatalogKind.Works => MenuId.ProductList,
+        CatalogKind.Machines => MenuId.Machines,
+        CatalogKind.Serials => MenuId.Serials,
+        CatalogKind.Parts => MenuId.DepartmentCatalog,
+        CatalogKind.Works => MenuId.Parts,
         _ => throw new ValidationException("Loại danh mục không hợp lệ."),
     };
     /// <summary>
@@ -57,8 +57,8 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
             throw new ValidationException("Chọn xưởng đi và xưởng đến khác nhau.");
         }
         RequireSaveAccess(state, session, input);
-        AppUser user = Access.Require(state, session, MenuId.ProductList);
-        if (!Access.Can(user, MenuId.ProductList, session.Platform, targetFactory)
+        AppUser user = Access.Require(state, session, MenuId.Parts);
+        if (!Access.Can(user, MenuId.Parts, session.Platform, targetFactory)
             || !Access.CanPerform(user, ActionPermission.ProductUpdate, session.Platform, targetFactory)
             || (!input.IsActive && !Access.CanPerform(
                 user, ActionPermission.ProductDelete, session.Platform, targetFactory))) {
@@ -93,7 +93,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
     /// Kiểm tra quyền xóa sản phẩm chấm công.
     /// </summary>
     public static void RequireDeleteWorkAccess(AppState state, CurrentSession session) {
-        Access.Require(state, session, MenuId.ProductList);
+        Access.Require(state, session, MenuId.Parts);
         Access.RequireAction(state, session, ActionPermission.ProductDelete);
     }
     /// <summary>
@@ -109,7 +109,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
     /// </summary>
     public Task<CatalogSaveResult> DeleteWorkWithResultAsync(long id) {
         if (Store is not IRemoteAppStore remote) {
-            return ChangeAsync(MenuId.ProductList, "catalog.delete", "Xóa sản phẩm chấm công #" + id,
+            return ChangeAsync(MenuId.Parts, "catalog.delete", "Xóa sản phẩm chấm công #" + id,
             (state, _) => {
                 RequireDeleteWorkAccess(state, Session);
                 Work? item = state.Works.FirstOrDefault(w => w.Id == id && w.IsActive);

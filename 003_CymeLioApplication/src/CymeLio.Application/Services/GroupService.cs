@@ -13,7 +13,7 @@ public sealed class GroupService(
     : ServiceBase(store, session, clock, audit, device)
 {
     public Task<AppState> LoadAsync(bool temporaryLeave = false)
-        => ReadAsync(temporaryLeave ? MenuId.PackingLeave : MenuId.PackingGroups);
+        => ReadAsync(temporaryLeave ? MenuId.TemporaryLeave : MenuId.Groups);
 
     public async Task<GroupWorkState> LoadWorkStateAsync(long groupId)
     {
@@ -26,11 +26,11 @@ public sealed class GroupService(
         AppPlatform platform,
         long factory)
     {
-        if (platform != AppPlatform.Wpf) return Access.Can(user, MenuId.PackingLeave, platform, factory);
-        return factory > 0 && Access.Can(user, MenuId.PackingFactory, platform, factory)
+        if (platform != AppPlatform.Wpf) return Access.Can(user, MenuId.TemporaryLeave, platform, factory);
+        return factory > 0 && Access.Can(user, MenuId.Packing, platform, factory)
             && Access.CanPerform(user, ActionPermission.PackingConfirmWorking, platform, factory)
             && user!.FactoryGrants.Any(grant => grant.FactoryId == factory
-                && (user.IsAdmin || grant.PermissionIds.Contains((int)MenuId.PackingLeave)));
+                && (user.IsAdmin || grant.PermissionIds.Contains((int)MenuId.TemporaryLeave)));
     }
 
     public static void RequireSetMemberWorking(
@@ -61,8 +61,8 @@ public sealed class GroupService(
         }
 
         var menu = Session.Platform == AppPlatform.Wpf
-            ? MenuId.PackingFactory
-            : MenuId.PackingLeave;
+            ? MenuId.Packing
+            : MenuId.TemporaryLeave;
         return await ChangeAsync(menu, "groups.member.working",
             (isWorking ? "Xác nhận đang làm: " : "Xác nhận tạm nghỉ: ") + workerId + ", nhóm " + groupId,
             (state, actor) =>
@@ -143,7 +143,7 @@ public sealed class GroupService(
                 Ids = [.. workerIds]
             });
 
-        return ChangeAsync(MenuId.PackingGroups, "groups.save",
+        return ChangeAsync(MenuId.Groups, "groups.save",
             "Lưu nhóm " + group.Name + ", " + workerIds.Count + " thành viên", (state, _) =>
         {
             var part = state.Parts.FirstOrDefault(item => item.DepartmentCode == "DG" && item.IsActive);
@@ -208,7 +208,7 @@ public sealed class GroupService(
                 Ids = [.. workerIds]
             });
 
-        return ChangeAsync(MenuId.PackingLeave, "groups.pause",
+        return ChangeAsync(MenuId.TemporaryLeave, "groups.pause",
             "Xác nhận tạm nghỉ " + workerIds.Count + " công nhân trong nhóm " + groupId,
             (state, _) =>
         {

@@ -11,7 +11,7 @@ public sealed class MaintenanceService(
 {
     public Task<int> AddDemoAsync() => Store is IRemoteAppStore
         ? throw new Core.Rules.ValidationException("Máy chủ đã dùng dữ liệu chung. Không thêm dữ liệu minh họa trên thiết bị.")
-        : ChangeAsync(Core.Navigation.MenuId.WorkEntry, "demo.create", "Tạo dữ liệu minh họa trên thiết bị",
+        : ChangeAsync(Core.Navigation.MenuId.Workers, "demo.create", "Tạo dữ liệu minh họa trên thiết bị",
         (state, _) =>
         {
             Access.Require(state, Session);

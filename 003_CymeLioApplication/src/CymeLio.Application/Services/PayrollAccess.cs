@@ -8,12 +8,12 @@ public static class PayrollAccess
     public static bool CanView(AppUser user, long factory, bool legacy = false)
     {
         if (legacy)
-            return Access.Can(user, MenuId.PayrollReport, AppPlatform.Wpf);
+            return Access.Can(user, MenuId.Reports, AppPlatform.Wpf);
 
         return factory is 1 or 5
-            ? Access.Can(user, MenuId.PayrollReport, AppPlatform.Wpf, factory)
+            ? Access.Can(user, MenuId.Reports, AppPlatform.Wpf, factory)
             : factory == 0 && new[] { 1L, 5 }.All(f =>
-                Access.Can(user, MenuId.PayrollReport, AppPlatform.Wpf, f));
+                Access.Can(user, MenuId.Reports, AppPlatform.Wpf, f));
     }
 
     public static bool CanPrint(AppUser user, long factory, bool legacy = false)

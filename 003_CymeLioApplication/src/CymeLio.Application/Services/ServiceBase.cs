@@ -38,7 +38,7 @@ public abstract class ServiceBase
         result = await Store.UpdateAsync(state =>
         {
             var acting = Access.Require(state, Session, menu);
-            if (menu != MenuId.AuditLog) state.ResetExpiredPauses(Clock.Now);
+            if (menu != MenuId.Users) state.ResetExpiredPauses(Clock.Now);
             trace?.Step("authorization.checked", "Đã kiểm tra người thao tác và quyền bộ phận");
             var before = AuditChanges.Capture(state, operation);
             AppState? trackedBefore = operation is "attendance.create" or "attendance.delete" or "attendance.date.update"
@@ -147,7 +147,7 @@ public abstract class ServiceBase
                 if (owner is not null && (!owner.MatchesOwner(Session, Device) || Session.AccountBlocked))
                     throw new OperationCanceledException("Phiên xem dữ liệu đã thay đổi.");
                 Access.Require(loaded, Session, menu);
-                if (menu != MenuId.AuditLog && loaded.ResetExpiredPauses(Clock.Now))
+                if (menu != MenuId.Users && loaded.ResetExpiredPauses(Clock.Now))
                 {
                     await Store.UpdateAsync(current => current.ResetExpiredPauses(Clock.Now), cancellation);
                     loaded = await Store.ReadAsync(cancellation);
@@ -156,9 +156,9 @@ public abstract class ServiceBase
             }, loaded => menu switch
             {
                 MenuId.Workers => loaded.Workers.Count,
-                MenuId.AuditLog => loaded.Users.Count,
-                MenuId.Works => loaded.Works.Count,
-                _ when MenuCatalog.IsAttendance(menu) || menu == MenuId.WorkReport => loaded.WorkData.Count,
+                MenuId.Users => loaded.Users.Count,
+                MenuId.Parts => loaded.Works.Count,
+                _ when MenuCatalog.IsAttendance(menu) || menu == MenuId.Reports => loaded.WorkData.Count,
                 _ => null
             }, observations);
         cancellation.ThrowIfCancellationRequested();

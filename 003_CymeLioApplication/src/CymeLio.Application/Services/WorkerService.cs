@@ -10,7 +10,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
 {
     public static void RequireSaveAccess(AppState state, CurrentSession session, Worker worker)
     {
-        Access.Require(state, session, MenuId.Employees);
+        Access.Require(state, session, MenuId.Workers);
         if (session.ActiveFactoryId > 0 && worker.FactoryId != session.ActiveFactoryId)
             throw new ValidationException("Công nhân không thuộc xưởng đang thao tác.");
         Access.RequireAction(state, session, worker.Id == 0 ? ActionPermission.WorkerCreate : ActionPermission.WorkerEdit);
@@ -24,7 +24,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
         Access.Require(
             state,
             session,
-            MenuId.Employees);
+            MenuId.Workers);
         Access.RequireAction(
             state,
             session,
@@ -34,7 +34,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
         Action<Func<Task>>? observations = null)
     {
         return ReadAsync(
-            MenuId.Employees,
+            MenuId.Workers,
             "workers.list",
             observations);
     }
@@ -44,7 +44,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
         Access.Require(
             state,
             Session,
-            MenuId.Employees);
+            MenuId.Workers);
     }
     private IWorkerTransferStore Transfers =>
         Store as IWorkerTransferStore
@@ -64,7 +64,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
     public Task<WorkerSaveResult> DeleteWithResultAsync(long id)
     {
         if (Store is not IRemoteAppStore remote)
-            return ChangeAsync(MenuId.Employees, "workers.delete", "Xóa công nhân #" + id, (state, _) =>
+            return ChangeAsync(MenuId.Workers, "workers.delete", "Xóa công nhân #" + id, (state, _) =>
             {
                 RequireChangeAccess(state, Session, true);
                 var worker = state.Workers.FirstOrDefault(w => w.Id == id && w.IsActive) ?? throw new ValidationException("Không tìm thấy công nhân.");
@@ -86,7 +86,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
     {
         if (Store is not IRemoteAppStore remote)
             return ChangeAsync(
-                MenuId.Employees,
+                MenuId.Workers,
                 worker.Id == 0
                     ? "workers.create"
                     : worker.IsActive
@@ -213,7 +213,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
     {
         if (Store is not IRemoteAppStore remote)
             return ChangeAsync(
-                MenuId.Employees,
+                MenuId.Workers,
                 "workers.update",
                 "Cập nhật bộ phận công nhân #" + workerId,
             (state, _) =>

@@ -42,7 +42,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
         catch { RequireEntryOwner(attendance.MenuId, call.FactoryId, scope, sessionId); throw; }
         var received = (await response.Content.ReadFromJsonAsync(RemoteJson.Default.RemoteReply))?.Attendance;
         RequireEntryOwner(attendance.MenuId, call.FactoryId, scope, sessionId);
-        var expectedWorkers = attendance.MenuId == MenuId.TachTiaCayKhac ? attendance.ExpectedWorkerIds : attendance.WorkerIds;
+        var expectedWorkers = attendance.MenuId == MenuId.Packing ? attendance.ExpectedWorkerIds : attendance.WorkerIds;
         if (!requestMatched || outcome != "committed" || received?.Date is null || received.Date == DateOnly.MinValue ||
             expectedWorkers is not { Length: > 0 } || received.WorkerIds is null || !received.WorkerIds.SequenceEqual(expectedWorkers.Order()) ||
             received.WorkDataIds is null || received.WorkDataIds.Length != expectedWorkers.Length || received.WorkDataIds.Any(id => id <= 0) ||
@@ -57,11 +57,11 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
             throw new IOException("Tiền công trong phản hồi không khớp phiếu đã xác nhận.");
         var requiresGroup = MenuCatalog.RequiresGroupReceipt(attendance.MenuId, call.FactoryId);
         var missingLegacyGroup = !attendance.RequireGroupReceipt && call.FactoryId == 1 &&
-            ((attendance.MenuId is MenuId.DieuTraiCay or MenuId.DieuTraiCayPhanBon) ||
-             (attendance.MenuId == MenuId.TienXayCaNhan && expectedWorkers.Length == 1));
+            ((attendance.MenuId is MenuId.DayRemoval or MenuId.NightRemoval) ||
+             (attendance.MenuId == MenuId.FlourHandling && expectedWorkers.Length == 1));
         if (received.WorkGroupDataId < 0 || (received.WorkGroupDataId > 0) != requiresGroup && !missingLegacyGroup)
             throw new IOException("Mã phiếu nhóm trong phản hồi không hợp lệ.");
-        if (attendance.MenuId == MenuId.TachTiaCayKhac && (received.Packing?.Group is not { } group ||
+        if (attendance.MenuId == MenuId.Packing && (received.Packing?.Group is not { } group ||
             group.GroupId != attendance.WorkerGroupId || group.Members is null ||
             !group.Members.Where(m => m.IsWorking && m.IsEligible).Select(m => m.Id).Order().SequenceEqual(received.WorkerIds)))
         {

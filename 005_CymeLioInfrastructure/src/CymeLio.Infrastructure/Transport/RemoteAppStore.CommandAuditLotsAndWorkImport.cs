@@ -198,9 +198,9 @@ public sealed partial class RemoteAppStore :
     }
 
     public Task<WorkImportAvailability> ReadWorkImportAvailabilityAsync(long factoryId, DateOnly day)
-        => ReadWorkImportSnapshotAsync(factoryId, day, "availability", MenuId.ProductWorkImportInput);
+        => ReadWorkImportSnapshotAsync(factoryId, day, "availability", MenuId.WorkImportCreate);
     public Task<WorkImportAvailability> ReadWorkImportPreviewAsync(long factoryId, DateOnly day)
-        => ReadWorkImportSnapshotAsync(factoryId, day, "preview", MenuId.WorkProductionSchedule);
+        => ReadWorkImportSnapshotAsync(factoryId, day, "preview", MenuId.WorkImportChecking);
 
     private async Task<WorkImportAvailability> ReadWorkImportSnapshotAsync(
         long factoryId, DateOnly day, string endpoint, MenuId origin)

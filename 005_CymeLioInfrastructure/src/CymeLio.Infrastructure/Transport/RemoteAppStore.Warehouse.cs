@@ -148,7 +148,7 @@ public sealed partial class RemoteAppStore :
         Guid session,
         CymeLio.Core.Navigation.MenuId origin)
     {
-        if (origin == CymeLio.Core.Navigation.MenuId.Allocation)
+        if (origin == CymeLio.Core.Navigation.MenuId.WorkImportCreate)
         {
             RequireImportOwner(factory, scope, session);
 
@@ -166,9 +166,9 @@ public sealed partial class RemoteAppStore :
             scope != ImportScope(factory) ||
             factory is not(1 or 5) ||
             origin is not(
-                CymeLio.Core.Navigation.MenuId.AllDeviceProduction
-                    or CymeLio.Core.Navigation.MenuId.CheckingAllocation
-                    or CymeLio.Core.Navigation.MenuId.CheckingProduction) ||
+                CymeLio.Core.Navigation.MenuId.WorkImportResults
+                    or CymeLio.Core.Navigation.MenuId.WorkImportList
+                    or CymeLio.Core.Navigation.MenuId.WorkImportChecking) ||
             !CymeLio.Application.Services.Access.Can(
                 _session.User!,
                 origin,
@@ -186,8 +186,8 @@ public sealed partial class RemoteAppStore :
         CymeLio.Core.Navigation.MenuId origin)
     {
         if (origin is not(
-                CymeLio.Core.Navigation.MenuId.Allocation
-                    or CymeLio.Core.Navigation.MenuId.CheckingAllocation) ||
+                CymeLio.Core.Navigation.MenuId.WorkImportCreate
+                    or CymeLio.Core.Navigation.MenuId.WorkImportList) ||
             id <= 0)
         {
             throw new System.IO.InvalidDataException(
@@ -208,7 +208,7 @@ public sealed partial class RemoteAppStore :
         var row = await ReadWarehouseAsync<CurrentWarehouseReceipt>(
             factoryId,
             "pending",
-            CymeLio.Core.Navigation.MenuId.CheckingAllocation)
+            CymeLio.Core.Navigation.MenuId.WorkImportList)
             .ConfigureAwait(false);
 
         if (row.FactoryId != factoryId ||
@@ -261,17 +261,17 @@ public sealed partial class RemoteAppStore :
         var valid = call.Operation switch
         {
             "workImport.confirm" => call.Id > 0 &&
-                origin == CymeLio.Core.Navigation.MenuId.CheckingAllocation &&
+                origin == CymeLio.Core.Navigation.MenuId.WorkImportList &&
                 call.Reason is null,
             "workImport.delete" => call.Id > 0 &&
-                origin is CymeLio.Core.Navigation.MenuId.Allocation or
-                    CymeLio.Core.Navigation.MenuId.CheckingAllocation &&
+                origin is CymeLio.Core.Navigation.MenuId.WorkImportCreate or
+                    CymeLio.Core.Navigation.MenuId.WorkImportList &&
                 ValidReason(call.Reason),
             "workImportChecking.create" => call.Id == 0 &&
-                origin == CymeLio.Core.Navigation.MenuId.CheckingProduction &&
+                origin == CymeLio.Core.Navigation.MenuId.WorkImportChecking &&
                 call.Reason is null,
             "workImportChecking.delete" => call.Id > 0 &&
-                origin == CymeLio.Core.Navigation.MenuId.AllDeviceProduction &&
+                origin == CymeLio.Core.Navigation.MenuId.WorkImportResults &&
                 ValidReason(call.Reason),
             _ => false,
         };

@@ -14,7 +14,7 @@ public static class FluentIconDrawing
                 canvas.Circle(16, 11, 1);
                 canvas.Circle(10, 16, 1);
                 break;
-            case MenuId.Catalogs:
+            case MenuId.Parts:
                 canvas.Circle(12, 12, 4);
                 for (var index = 0; index < 8; index++)
                 {
@@ -76,7 +76,7 @@ public static class FluentIconDrawing
                 canvas.RoundedRectangle(12, 8, 3, 10, 1);
                 canvas.RoundedRectangle(18, 4, 3, 14, 1);
                 break;
-            case MenuId.Packaging:
+            case MenuId.Packing:
                 foreach (var row in new float[] { 3, 14 })
                     foreach (var column in new float[] { 3, 14 })
                         canvas.RoundedRectangle(row, column, 7, 7, 1.5f);

@@ -34,8 +34,8 @@ public abstract class AttendanceViewModel : ViewModelBase
     protected virtual bool RequiresProductSelection => false;
     protected virtual void OnAttendanceSaved(AttendanceInput input, AttendanceResult result, AppState state) { }
     public override string Title => MenuCatalog.Get(_menu).Title;
-    public bool HasMachine => _menu == MenuId.CuttingAttendance;
-    public int MaximumPeople => _menu is MenuId.SortingAttendance or MenuId.DryingAttendance or MenuId.ColoringAttendance ? 1 : 2;
+    public bool HasMachine => _menu == MenuId.Cutting;
+    public int MaximumPeople => _menu is MenuId.Sorting or MenuId.DryingAttendance or MenuId.Stamping ? 1 : 2;
     public PickerOption? SelectedMachine { get; set; }
     public PickerOption? SelectedSerial { get; set; }
     public long? SelectedProductId { get; set; }
@@ -60,8 +60,8 @@ public abstract class AttendanceViewModel : ViewModelBase
         }
         var input = new AttendanceInput(_menu, _workerIds, 0, SelectedMachine?.Id ?? 0, SelectedSerial?.Id ?? 0, quantities, "", "")
         {
-            ExpectedDayRemovalSupport = _menu == MenuId.RemovalAttendance ? _rates?.HasSupport : null,
-            ExpectedNightRemovalSupport = _menu == MenuId.NightRemovalAttendance ? _rates?.HasSupport : null
+            ExpectedDayRemovalSupport = _menu == MenuId.DayRemoval ? _rates?.HasSupport : null,
+            ExpectedNightRemovalSupport = _menu == MenuId.NightRemoval ? _rates?.HasSupport : null
         };
         _workflow.SaveStarted();
         var result = await _service.SaveAsync(input, _saveRequestId ??= Guid.NewGuid());

@@ -116,7 +116,7 @@ public sealed partial class CatalogEditViewModel : ViewModelBase
     PickerOption? _part;
     public PickerOption? SelectedPart { get=>_part; set{if(Set(ref _part,value))Changed(nameof(SelectedPartName));} }
     public AsyncCommand WorksCommand=>Command(()=>Ui.Navigation.OpenAsync(
-        new PageRequest(PageKind.Catalogs,0,MenuId.CatalogWork,CatalogKind.Work,id)));
+        new PageRequest(PageKind.Catalogs,0,MenuId.Parts,CatalogKind.Work,id)));
     public AsyncCommand SaveCommand=>Command(async()=>{
         if(IsArchived) throw new ValidationException("Sản phẩm đã được chuyển. Hãy tải lại danh mục.");
         if(!int.TryParse(Order,out var sort)||sort<0) throw new ValidationException("Thứ tự hiển thị phải là số nguyên không âm.",nameof(Order));

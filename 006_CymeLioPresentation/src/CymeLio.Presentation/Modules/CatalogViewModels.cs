@@ -132,7 +132,7 @@ public sealed class MachineEditViewModel : ViewModelBase
             Code = machine.Code;
             Name = machine.Name;
             IsActive = machine.IsActive;
-            await service.RecordViewAsync(MenuId.MachineDetail, "Machines", id, "Xem " + Title + " · " + Name);
+            await service.RecordViewAsync(MenuId.Machines, "Machines", id, "Xem " + Title + " · " + Name);
         }
         partId = department.Id;
         loaded = true;

@@ -13,7 +13,7 @@ using CymeLio.Presentation.Modules.Removal;
 namespace CymeLio.Presentation.Modules;
 
 public sealed class CuttingAttendanceViewModel(
-    AttendanceService service, PresentationContext ui, MenuId menu = MenuId.CuttingAttendance)
+    AttendanceService service, PresentationContext ui, MenuId menu = MenuId.Cutting)
     : AttendanceViewModel(menu, service, ui)
 {
     ListRow[] _machines = [];
@@ -28,7 +28,7 @@ public sealed class CuttingAttendanceViewModel(
     protected override bool RequiresConfirmedWorkers => true;
     protected override bool RequiresProductSelection => true;
     public CuttingStep Step { get; private set; } = CuttingStep.Product;
-    public bool IsStamping { get; } = menu == MenuId.StampingAttendance;
+    public bool IsStamping { get; } = menu == MenuId.Stamping;
     public bool IsPicking => Step is not CuttingStep.Entry;
     public bool IsPickingWorkers => Step == CuttingStep.Workers;
     public bool IsPickingSerial => Step == CuttingStep.Serial;

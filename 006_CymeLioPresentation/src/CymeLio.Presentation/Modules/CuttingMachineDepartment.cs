@@ -10,7 +10,7 @@ internal static class CuttingMachineDepartment
     {
         return state.Parts.FirstOrDefault(part =>
             part.IsActive
-            && part.DepartmentCode == MenuCatalog.Get(MenuId.WorkerAttendance).PartCode)
+            && part.DepartmentCode == MenuCatalog.Get(MenuId.Cutting).PartCode)
             ?? throw new ValidationException("Không tìm thấy bộ phận Cắt bánh đang sử dụng.");
     }
 }

@@ -29,7 +29,7 @@ public sealed class PackingAttendanceViewModel : ViewModelBase
     public PackingAttendanceViewModel(AttendanceService service, PresentationContext ui, Func<StandardSortingProductPickerViewModel, Task<bool>> pickProducts) : base(ui)
     {
         _service = service; _pickProducts = pickProducts;
-        _workflow = new AttendanceWorkflow(ui.Session, ui.Audit, ui.Clock, ui.Device, MenuId.ChamCongDongGoi);
+        _workflow = new AttendanceWorkflow(ui.Session, ui.Audit, ui.Clock, ui.Device, MenuId.Packing);
         TrackEdits(() => (SelectedGroup?.Id, string.Join("\n", Lines.Select(line => $"{line.WorkId}:{line.NumberText}"))), _ => ClearDraft());
         BackCommand = new AsyncCommand(BackAsync);
     }
@@ -58,7 +58,7 @@ public sealed class PackingAttendanceViewModel : ViewModelBase
     public override Task LoadAsync() => _state is null ? RunAsync(LoadCatalogAsync) : Task.CompletedTask;
     private async Task LoadCatalogAsync()
     {
-        var state = await _service.LoadAsync(MenuId.ChamCongDongGoi);
+        var state = await _service.LoadAsync(MenuId.Packing);
         var part = PackingPart(state);
         _state = state;
         _canCreate = Access.CanPerform(state.Users.FirstOrDefault(user => user.Id == Ui.Session.User?.Id), PermissionCatalog.AttendanceCreate(Ui.Session.Platform), Ui.Session.Platform);
@@ -114,7 +114,7 @@ public sealed class PackingAttendanceViewModel : ViewModelBase
     {
         if (!IsEntry) return;
         var values = Lines.ToDictionary(line => line.WorkId, line => line.NumberText);
-        var state = await _service.LoadAsync(MenuId.ChamCongDongGoi);
+        var state = await _service.LoadAsync(MenuId.Packing);
         var part = PackingPart(state);
         var works = state.Works.Where(item => item.IsActive && item.PartId == part.Id).OrderBy(item => item.OrderNumber).ThenBy(item => item.Name, StringComparer.Create(Display.Vietnam, true)).ThenBy(item => item.Id).ToArray();
         var picker = new StandardSortingProductPickerViewModel(works.Select(work => new StandardSortingProductChoice(work.Id, work.Name, work.Code, work.Price, values.ContainsKey(work.Id))));
@@ -133,7 +133,7 @@ public sealed class PackingAttendanceViewModel : ViewModelBase
         var workerIds = ActiveWorkerIds(group);
         var lines = EnteredQuantities();
         AttendanceCalculator.Calculate(lines, workerIds.Length);
-        var input = new AttendanceInput(MenuId.ChamCongDongGoi, [], group.GroupId, machine.Id, serial.Id,
+        var input = new AttendanceInput(MenuId.Packing, [], group.GroupId, machine.Id, serial.Id,
             [.. lines.Select(line => new AttendanceQuantity(line.WorkId, line.Number))], "", "", ExpectedWorkerIds: workerIds);
         _workflow.SaveStarted();
         AttendanceResult result;
@@ -143,7 +143,7 @@ public sealed class PackingAttendanceViewModel : ViewModelBase
         }
         catch (ValidationException exception) when (exception.Message == "Thành viên đang làm của nhóm đã thay đổi. Vui lòng kiểm tra và xác nhận lại.")
         {
-            var state = await _service.LoadAsync(MenuId.ChamCongDongGoi);
+            var state = await _service.LoadAsync(MenuId.Packing);
             _state = state; _group = GroupService.DescribeWorkState(state, group.GroupId);
             _workflow.WorkersSelected(ActiveWorkerIds(_group));
             Changed(nameof(GroupSummary)); DraftChanged();

@@ -42,7 +42,7 @@ public sealed class ReportsViewModel : ViewModelBase
                 Name = item.PartName,
                 Amount = Display.Money(item.Total),
                 Subtitle = item.Entries + " lượt chấm · " + item.Workers + " công nhân",
-                OpenCommand = Command(() => Ui.Navigation.OpenAsync(new PageRequest(PageKind.ReportWorkers, item.PartId, MenuId.WorkerReport, CatalogKind.Worker, 0, from, to, 0)), nameof(RefreshAsync))
+                OpenCommand = Command(() => Ui.Navigation.OpenAsync(new PageRequest(PageKind.ReportWorkers, item.PartId, MenuId.Reports, CatalogKind.Worker, 0, from, to, 0)), nameof(RefreshAsync))
             });
         Total = Display.Money(departments.Sum(item => item.Total));
     }

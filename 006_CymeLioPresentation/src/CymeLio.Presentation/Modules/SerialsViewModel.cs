@@ -18,7 +18,7 @@ public sealed class SerialsViewModel(
     public ObservableCollection<ListRow> Rows { get; } = [];
     public bool CanAdd => _state is not null && _state.Parts.Any(part => part.IsActive
         && (partId > 0 ? part.Id == partId
-            : part.DepartmentCode == MenuCatalog.Get(MenuId.Work).PartCode));
+            : part.DepartmentCode == MenuCatalog.Get(MenuId.Parts).PartCode));
     public string Search { get => _search; set { if (Set(ref _search, value ?? "")) Filter(); } }
     public AsyncCommand ResetSearchCommand => ActionCommand(() => Search = "");
     public AsyncCommand RefreshCommand => Command(ReloadAsync);

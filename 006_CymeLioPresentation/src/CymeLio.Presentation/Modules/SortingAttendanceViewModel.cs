@@ -16,7 +16,7 @@ public sealed class SortingAttendanceViewModel(
     private AttendanceService _service = service;
     private Func<StandardSortingProductPickerViewModel, Task<bool>> _pickProducts = pickProducts;
     private Action<SortingReceipt> _showReceipt = showReceipt;
-    private readonly AttendanceWorkflow _workflow = new(ui.Session, ui.Audit, ui.Clock, ui.Device, MenuId.AttendanceSorting);
+    private readonly AttendanceWorkflow _workflow = new(ui.Session, ui.Audit, ui.Clock, ui.Device, MenuId.Sorting);
     private Work[] _works = [];
     private readonly List<long> _recentEdits = [];
     private bool _loaded, _receiptDelivered;
@@ -60,7 +60,7 @@ public sealed class SortingAttendanceViewModel(
 
     private async Task<Worker> RefreshAsync()
     {
-        var state = await _service.LoadAsync(MenuId.AttendanceSorting);
+        var state = await _service.LoadAsync(MenuId.Sorting);
         var part = state.Parts.FirstOrDefault(item => item.DepartmentCode == "LB" && item.IsActive)
             ?? throw new ValidationException("Bộ phận Lựa bánh không còn sử dụng.");
         var worker = state.Workers.FirstOrDefault(item => item.Id == _workerId && item.IsActive);
@@ -106,7 +106,7 @@ public sealed class SortingAttendanceViewModel(
         var confirmText = WorkerName + " · " + WorkerCode + "\nLựa bánh\nTổng số lượng: " + Display.Quantity(calculation.Quantity) + "\nTổng tiền: " + Display.Money(calculation.Total);
         if (!await Ui.Dialogs.ConfirmAsync("Xác nhận lưu chấm công", confirmText, "Lưu dữ liệu")) { _workflow.SaveCancelled(); return; }
         var quantities = Lines.Where(line => line.Number > 0).Select(line => new AttendanceQuantity(line.WorkId, line.Number)).ToArray();
-        var input = new AttendanceInput(MenuId.AttendanceSorting, [_workerId], 0, 0, 0, quantities, "", "") { SortingWorkIds = [.. _recentEdits.Union(quantities.Select(line => line.WorkId))] };
+        var input = new AttendanceInput(MenuId.Sorting, [_workerId], 0, 0, 0, quantities, "", "") { SortingWorkIds = [.. _recentEdits.Union(quantities.Select(line => line.WorkId))] };
         _workflow.SaveStarted();
         var result = await _service.SaveAsync(input);
         _workflow.Completed(result);

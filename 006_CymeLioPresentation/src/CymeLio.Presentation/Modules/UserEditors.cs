@@ -62,7 +62,7 @@ public AsyncCommand ActionPermissionsCommand=>Command(OpenPermissionsAsync);
 private async Task OpenPermissionsAsync(){
 var accessState=await _service.LoadPermissionsAsync();
 if(_id==0||!accessState.Users.Any(user=>user.Id==_id))throw new ValidationException("Hãy lưu tài khoản trước khi phân quyền.");
-await Ui.Navigation.OpenAsync(new PageRequest(PageKind.Permissions,_id,MenuId.Main,default,0,default,default,0));
+await Ui.Navigation.OpenAsync(new PageRequest(PageKind.Permissions,_id,MenuId.Users,default,0,default,default,0));
 }
 public string RoleName=>IsAdminDraft?"Admin":SelectedRole?.Name??_roleName;
 public string PermissionCaption=>"Phân quyền";
@@ -104,7 +104,7 @@ var savedId=SavedUser.Id;
 Password="";
 if(_openPermissionsAfterCreate&&_id==0&&Ui.Session.User?.IsAdmin==true){
 await CompleteEditAsync();
-await Ui.Navigation.OpenAsync(new PageRequest(PageKind.Permissions,savedId,MenuId.Main,default,0,default,default,0));
+await Ui.Navigation.OpenAsync(new PageRequest(PageKind.Permissions,savedId,MenuId.Users,default,0,default,default,0));
 }else await CompleteEditAsync();
 });
 }

@@ -69,7 +69,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
     private bool HasTransferRights(AppUser? user)
     {
         long[] factories = [1, 5];
-        return factories.All(f => user.Can(MenuId.Worker, Ui.Session.Platform, f) &&
+        return factories.All(f => user.Can(MenuId.Workers, Ui.Session.Platform, f) &&
             user.CanPerform(ActionPermission.WorkerUpdate, Ui.Session.Platform, f));
     }
     public IReadOnlyList<PickerOption> AssignmentFactories { get; private set; }
@@ -357,7 +357,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
         _principal = Access.Require(state, Ui.Session);
         var user = _principal;
         Ui.Session.SignIn(user);
-        ConfigureFactories(state, MenuId.Worker, allowAll: false);
+        ConfigureFactories(state, MenuId.Workers, allowAll: false);
         AssignmentFactories = user.IsAdmin && Ui.Session.Platform == AppPlatform.Wpf
             ? [.. state.Factories.Where(factory => factory.IsActived && factory.Id is 1 or 5)
                 .Select(factory => new PickerOption(factory.Id, factory.Name))]
@@ -372,7 +372,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
                 AssignmentFactories = [.. AssignmentFactories, retainedDestinationOption];
             _targetFactory = retainedDestinationOption;
         }
-        if (!user.Can(MenuId.Worker, Ui.Session.Platform, FactoryId))
+        if (!user.Can(MenuId.Workers, Ui.Session.Platform, FactoryId))
             throw new PermissionException("Bạn không có quyền sửa công nhân ở xưởng đang chọn.");
         if (!_service.SupportsTransfers || _id <= 0) _targetFactory = null;
         var transfer = CanTransfer ? await _service.PendingTransferAsync(_id) : null;
@@ -384,9 +384,9 @@ public sealed class WorkerEditViewModel : ViewModelBase
         var found = _id > 0 ? state.Workers.FirstOrDefault(w => w.Id == _id) : null;
         if (_id > 0 && (found is null || !found.IsActive))
             throw new PermissionException("Công nhân này không còn trong danh sách đang làm.");
-        if (_id > 0 && !user.Can(MenuId.Worker, Ui.Session.Platform, found!.FactoryId))
+        if (_id > 0 && !user.Can(MenuId.Workers, Ui.Session.Platform, found!.FactoryId))
             throw new PermissionException("Bạn không có quyền xem công nhân tại xưởng này.");
-        if (_id == 0 && !user.Can(MenuId.Worker, Ui.Session.Platform, FactoryId))
+        if (_id == 0 && !user.Can(MenuId.Workers, Ui.Session.Platform, FactoryId))
             throw new PermissionException("Bạn không có quyền thêm công nhân tại xưởng đang chọn.");
         _storedWorker = found;
         _expectedVersion = found is null ? null : WorkerService.VersionOf(found);
