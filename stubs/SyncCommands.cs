@@ -156,7 +156,7 @@ public sealed partial class SyncState
         var (from, to) = (session.ActiveFactoryId, call.TargetFactoryId);
         if (from is not (1 or 5) || to is not (1 or 5) || from == to) throw new ValidationException("Chọn xưởng đến khác xưởng hiện tại.");
         WorkerService.RequireChangeAccess(state, session, false);
-        if (!Access.Can(session.User!, MenuId.Workers, session.Platform, to) || !Access.CanPerform(session.User!, ActionPermission.WorkerEdit, session.Platform, to))
+        if (!Access.Can(session.User!, MenuId.Workers, session.Platform, to) || !Access.CanPerform(session.User!, ActionPermission.EditWorker, session.Platform, to))
             throw new PermissionException("Bạn không có quyền sửa công nhân tại xưởng đến.");
         var worker = state.Workers.FirstOrDefault(w => w.Id == call.Id && w.IsActive && w.FactoryId == from) ?? throw new ValidationException("Không tìm thấy công nhân.");
         if (call.ExpectedWorkerVersion != WorkerService.VersionOf(worker))

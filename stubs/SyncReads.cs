@@ -120,7 +120,7 @@ public sealed partial class SyncState
         var (_, session, state) = Scope(context);
         if (session.ActiveFactoryId is not (1 or 5)) throw new ValidationException("Chọn Xưởng 1 hoặc Xưởng 5 để chấm công.");
         AttendanceMenu(state, session, menu);
-        Access.RequireAction(state, session, ActionPermission.AttendanceCreate);
+        Access.RequireAction(state, session, ActionPermission.CreateWpfAttendance);
         (state.WorkData, state.WorkDataDetails, state.WorkGroupData) = ([], [], []);
         return Json(state);
     }

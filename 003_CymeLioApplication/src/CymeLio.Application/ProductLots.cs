@@ -21,9 +21,9 @@ public static class ProductLots
   ///<summary>Maps a lot operation to its exact direct authorization.</summary>
   public static ActionPermission? Action(string operation) => operation switch
   {
-    Create => ActionPermission.ProductLotCreate,
-    Edit => ActionPermission.ProductLotEdit,
-    Delete => ActionPermission.ProductLotDelete,
+    Create => ActionPermission.CreateProductLot,
+    Edit => ActionPermission.EditProductLot,
+    Delete => ActionPermission.DeleteProductLot,
     _ => null
   };
 

@@ -50,7 +50,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     {
         Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete, AppPlatform.Wpf, factoryId))
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.CreateWorkBonus : ActionPermission.DeleteWorkBonus, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền bonus tại xưởng đã chọn.");
     }
 
@@ -95,7 +95,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     {
         Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete, AppPlatform.Wpf, factoryId))
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.CreateWorkPunishment : ActionPermission.DeleteWorkPunishment, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " phạt vi phạm tại xưởng đã chọn.");
     }
 
@@ -140,7 +140,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     {
         Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete, AppPlatform.Wpf, factoryId))
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.CreateWorkReward : ActionPermission.DeleteWorkReward, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền thưởng tại xưởng đã chọn.");
     }
 
@@ -185,7 +185,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     {
         Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete, AppPlatform.Wpf, factoryId))
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.CreateWorkSupport : ActionPermission.DeleteWorkSupport, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tiền hỗ trợ tại xưởng đã chọn.");
     }
 
@@ -230,7 +230,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
     {
         Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified || Session.DatabaseId == Guid.Empty ||
-            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete, AppPlatform.Wpf, factoryId))
+            !CymeLio.Application.Services.Access.CanPerform(Session.User, id == 0 ? ActionPermission.CreateWorkTax : ActionPermission.DeleteWorkTax, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " thuế TNCN tại xưởng đã chọn.");
     }
 }

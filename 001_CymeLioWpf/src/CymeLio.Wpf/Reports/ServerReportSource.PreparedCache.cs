@@ -189,7 +189,7 @@ public sealed partial class ServerReportSource : IReportSource, IPreparedPayroll
         Require(MenuId.Reports);
         if (Session.AccountBlocked || Session.AccountUnverified ||
             Session.DatabaseId == Guid.Empty ||
-            !Access.CanPerform(Session.User, id == 0 ? ActionPermission.AdvanceCreate : ActionPermission.AdvanceDelete, AppPlatform.Wpf, factoryId))
+            !Access.CanPerform(Session.User, id == 0 ? ActionPermission.CreateWorkAdvance : ActionPermission.DeleteWorkAdvance, AppPlatform.Wpf, factoryId))
             throw new PermissionException("Cần kết nối và quyền " + (id == 0 ? "tạo" : "xóa") + " tạm ứng tại xưởng đã chọn.");
     }
 }

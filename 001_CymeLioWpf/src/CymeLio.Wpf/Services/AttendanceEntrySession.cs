@@ -48,7 +48,7 @@ public sealed class AttendanceEntrySession : IAttendanceEntrySession
         CheckOwner();
         if (_ui.Session.AccountBlocked
             || !Access.Can(_ui.Session.User, _menu, AppPlatform.Wpf, _factory)
-            || !Access.CanPerform(_ui.Session.User, ActionPermission.AttendanceCreate, AppPlatform.Wpf, _factory))
+            || !Access.CanPerform(_ui.Session.User, ActionPermission.CreateWpfAttendance, AppPlatform.Wpf, _factory))
             throw new PermissionException("Phiên hoặc quyền tạo chấm công tại xưởng đã thay đổi. Hãy mở lại màn hình.");
     }
     private void CheckOwner()

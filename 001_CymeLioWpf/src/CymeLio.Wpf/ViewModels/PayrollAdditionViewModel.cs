@@ -27,7 +27,7 @@ public sealed class WorkRewardListViewModel : ViewModelBase, IPreparedReportAcce
         FactoryId = selection.FactoryId;
         CreateCommand = new AsyncCommand(() => RunAsync(async () =>
         {
-            if (!_payroll.CanChangeReward(_selection.Workers.Single(), ActionPermission.PayrollRewardWrite))
+            if (!_payroll.CanChangeReward(_selection.Workers.Single(), ActionPermission.CreateWorkReward))
             {
                 throw new PermissionException(
                     "Chưa thể tạo tiền thưởng. Kiểm tra quyền và tải lại tháng.");
@@ -59,7 +59,7 @@ public sealed class WorkRewardListViewModel : ViewModelBase, IPreparedReportAcce
             ? "Cộng toàn bộ tiền thưởng khi tính lương tháng."
             : "Đang lọc bộ phận: các khoản dưới đây chưa được cộng vào phần lương này.";
     public bool CanCreate => IsReady && _payroll.CanChangeReward(
-        _selection.Workers.Single(), ActionPermission.PayrollRewardWrite);
+        _selection.Workers.Single(), ActionPermission.CreateWorkReward);
     public bool CanUsePreparedData => PreparedReportAccess.Allows(
         Ui.Session, _selection.SessionId, _selection.OfflineUntil,
         _selection.FactoryId, _selection.DatabaseId);
@@ -69,14 +69,14 @@ public sealed class WorkRewardListViewModel : ViewModelBase, IPreparedReportAcce
     {
         _selection = _payroll.CurrentWorkerSelection(_selection.Workers.Single().Id, _selection);
         bool editable = _payroll.CanChangeReward(
-            _selection.Workers.Single(), ActionPermission.PayrollRewardDelete);
+            _selection.Workers.Single(), ActionPermission.DeleteWorkReward);
         Rows.Clear();
         foreach (PayrollReward item in _selection.WorkRewards)
         {
             Rows.Add(new(Rows.Count + 1, item, new(() =>
                 RunAsync(() => DeleteAsync(item))),
                 editable && item.IsDone == 0 && !item.PendingCalculation &&
-                Access.CanPerform(Ui.Session.User, ActionPermission.PayrollRewardDelete,
+                Access.CanPerform(Ui.Session.User, ActionPermission.DeleteWorkReward,
                     AppPlatform.Wpf, item.FactoryId)));
         }
         Changed(nameof(CanCreate));
@@ -133,7 +133,7 @@ public sealed class WorkRewardEditorViewModel : ViewModelBase
         DateTime today = ui.Clock.Now.Date;
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(f =>
-            Access.CanPerform(ui.Session.User, ActionPermission.PayrollRewardWrite,
+            Access.CanPerform(ui.Session.User, ActionPermission.CreateWorkReward,
                 AppPlatform.Wpf, f)))
         {
             PurchaseFactories.Add(new(factoryId, "Xưởng " + factoryId));
@@ -171,7 +171,7 @@ public sealed class WorkRewardEditorViewModel : ViewModelBase
             ? Display.Money(amount) : "—";
     public bool CanSave => IsReady && !_submitted && PurchaseFactories.Count > 0 &&
         _payroll.CanChangeReward(_selection.Workers.Single(),
-            ActionPermission.PayrollRewardWrite);
+            ActionPermission.CreateWorkReward);
     public AsyncCommand SaveCommand { get; }
 
     private async Task SaveAsync()
@@ -229,7 +229,7 @@ public sealed class WorkSupportListViewModel : ViewModelBase, IPreparedReportAcc
         CreateCommand = new AsyncCommand(() => RunAsync(async () =>
         {
             if (!_payroll.CanChangeSupport(_selection.Workers.Single(),
-                ActionPermission.PayrollSupportWrite))
+                ActionPermission.CreateWorkSupport))
             {
                 throw new PermissionException(
                     "Chưa thể tạo tiền hỗ trợ. Kiểm tra quyền và tải lại tháng.");
@@ -261,7 +261,7 @@ public sealed class WorkSupportListViewModel : ViewModelBase, IPreparedReportAcc
             ? "Cộng toàn bộ tiền hỗ trợ khi tính lương tháng."
             : "Đang lọc bộ phận: các khoản dưới đây chưa được cộng vào phần lương này.";
     public bool CanCreate => IsReady && _payroll.CanChangeSupport(
-        _selection.Workers.Single(), ActionPermission.PayrollSupportWrite);
+        _selection.Workers.Single(), ActionPermission.CreateWorkSupport);
     public bool CanUsePreparedData => PreparedReportAccess.Allows(
         Ui.Session, _selection.SessionId, _selection.OfflineUntil,
         _selection.FactoryId, _selection.DatabaseId);
@@ -271,14 +271,14 @@ public sealed class WorkSupportListViewModel : ViewModelBase, IPreparedReportAcc
     {
         _selection = _payroll.CurrentWorkerSelection(_selection.Workers.Single().Id, _selection);
         bool editable = _payroll.CanChangeSupport(
-            _selection.Workers.Single(), ActionPermission.PayrollSupportDelete);
+            _selection.Workers.Single(), ActionPermission.DeleteWorkSupport);
         Rows.Clear();
         foreach (PayrollSupport item in _selection.WorkSupports)
         {
             Rows.Add(new(Rows.Count + 1, item, new(() =>
                 RunAsync(() => DeleteAsync(item))),
                 editable && item.IsDone == 0 && !item.PendingCalculation &&
-                Access.CanPerform(Ui.Session.User, ActionPermission.PayrollSupportDelete,
+                Access.CanPerform(Ui.Session.User, ActionPermission.DeleteWorkSupport,
                     AppPlatform.Wpf, item.FactoryId)));
         }
         Changed(nameof(CanCreate));

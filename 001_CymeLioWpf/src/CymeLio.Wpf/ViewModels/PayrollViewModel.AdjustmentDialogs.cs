@@ -27,8 +27,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     internal async Task ChangePunishmentAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
-        if(!CanChangePunishment(worker, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkPunishmentCreate : ActionPermission.WorkPunishmentDelete, AppPlatform.Wpf, factoryId)
+        if(!CanChangePunishment(worker, id == 0 ? ActionPermission.CreateWorkPunishment : ActionPermission.DeleteWorkPunishment)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.CreateWorkPunishment : ActionPermission.DeleteWorkPunishment, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi phạt vi phạm. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -78,8 +78,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     internal async Task ChangeAdvanceAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
-        if(!CanChangeAdvance(worker, id == 0 ? ActionPermission.WorkAdvanceCreate : ActionPermission.WorkAdvanceDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkAdvanceCreate : ActionPermission.WorkAdvanceDelete, AppPlatform.Wpf, factoryId)
+        if(!CanChangeAdvance(worker, id == 0 ? ActionPermission.CreateWorkAdvance : ActionPermission.DeleteWorkAdvance)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.CreateWorkAdvance : ActionPermission.DeleteWorkAdvance, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tạm ứng. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -129,8 +129,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     internal async Task ChangeTaxAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
-        if(!CanChangeTax(worker, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkTaxCreate : ActionPermission.WorkTaxDelete, AppPlatform.Wpf, factoryId)
+        if(!CanChangeTax(worker, id == 0 ? ActionPermission.CreateWorkTax : ActionPermission.DeleteWorkTax)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.CreateWorkTax : ActionPermission.DeleteWorkTax, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi thuế TNCN. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -180,8 +180,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     internal async Task ChangeSupportAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
-        if(!CanChangeSupport(worker, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkSupportCreate : ActionPermission.WorkSupportDelete, AppPlatform.Wpf, factoryId)
+        if(!CanChangeSupport(worker, id == 0 ? ActionPermission.CreateWorkSupport : ActionPermission.DeleteWorkSupport)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.CreateWorkSupport : ActionPermission.DeleteWorkSupport, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tiền hỗ trợ. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -231,8 +231,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     internal async Task ChangeBonusAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
-        if(!CanChangeBonus(worker, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkBonusCreate : ActionPermission.WorkBonusDelete, AppPlatform.Wpf, factoryId)
+        if(!CanChangeBonus(worker, id == 0 ? ActionPermission.CreateWorkBonus : ActionPermission.DeleteWorkBonus)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.CreateWorkBonus : ActionPermission.DeleteWorkBonus, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tiền bonus. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;
@@ -282,8 +282,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     internal async Task ChangeRewardAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
-        if(!CanChangeReward(worker, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.WorkRewardCreate : ActionPermission.WorkRewardDelete, AppPlatform.Wpf, factoryId)
+        if(!CanChangeReward(worker, id == 0 ? ActionPermission.CreateWorkReward : ActionPermission.DeleteWorkReward)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.CreateWorkReward : ActionPermission.DeleteWorkReward, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi tiền thưởng. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true;

@@ -47,25 +47,25 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
                 SupportPrice = detailSelection.WorkSupports.Sum(u => (decimal)u.Price), BonusPrice = detailSelection.WorkBonuses.Sum(u => (decimal)u.Price),
                 RewardPrice = detailSelection.WorkRewards.Sum(u => (decimal)u.Price), SocialInsurancePrice = detailSelection.SocialInsuranceTotal,
                 TradeUnionPrice = detailSelection.TradeUnionTotal, DeductUniforms = _selection.DeductUniforms,
-                CanBuyUniform = CanChangeUniform(worker, ActionPermission.PayrollUniformCreate),
+                CanBuyUniform = CanChangeUniform(worker, ActionPermission.CreateWorkUniform),
                 BuyUniformCommand = new AsyncCommand(() => RunUniformDialogAsync(worker.Id, true)),
                 UniformsCommand = new AsyncCommand(() => RunUniformDialogAsync(worker.Id, false)),
-                CanBuyPunishment = CanChangePunishment(worker, ActionPermission.PayrollPunishmentCreate),
+                CanBuyPunishment = CanChangePunishment(worker, ActionPermission.CreateWorkPunishment),
                 BuyPunishmentCommand = new AsyncCommand(() => RunPunishmentDialogAsync(worker.Id, true)),
                 PunishmentsCommand = new AsyncCommand(() => RunPunishmentDialogAsync(worker.Id, false)),
-                CanBuyAdvance = CanChangeAdvance(worker, ActionPermission.PayrollAdvanceCreate),
+                CanBuyAdvance = CanChangeAdvance(worker, ActionPermission.CreateWorkAdvance),
                 BuyAdvanceCommand = new AsyncCommand(() => RunAdvanceDialogAsync(worker.Id, true)),
                 AdvancesCommand = new AsyncCommand(() => RunAdvanceDialogAsync(worker.Id, false)),
-                CanBuyTax = CanChangeTax(worker, ActionPermission.PayrollTaxCreate),
+                CanBuyTax = CanChangeTax(worker, ActionPermission.CreateWorkTax),
                 BuyTaxCommand = new AsyncCommand(() => RunTaxDialogAsync(worker.Id, true)),
                 TaxesCommand = new AsyncCommand(() => RunTaxDialogAsync(worker.Id, false)),
-                CanBuySupport = CanChangeSupport(worker, ActionPermission.PayrollSupportCreate),
+                CanBuySupport = CanChangeSupport(worker, ActionPermission.CreateWorkSupport),
                 BuySupportCommand = new AsyncCommand(() => RunSupportDialogAsync(worker.Id, true)),
                 SupportsCommand = new AsyncCommand(() => RunSupportDialogAsync(worker.Id, false)),
-                CanBuyBonus = CanChangeBonus(worker, ActionPermission.PayrollBonusCreate),
+                CanBuyBonus = CanChangeBonus(worker, ActionPermission.CreateWorkBonus),
                 BuyBonusCommand = new AsyncCommand(() => RunBonusDialogAsync(worker.Id, true)),
                 BonusesCommand = new AsyncCommand(() => RunBonusDialogAsync(worker.Id, false)),
-                CanBuyReward = CanChangeReward(worker, ActionPermission.PayrollRewardCreate),
+                CanBuyReward = CanChangeReward(worker, ActionPermission.CreateWorkReward),
                 BuyRewardCommand = new AsyncCommand(() => RunRewardDialogAsync(worker.Id, true)),
                 RewardsCommand = new AsyncCommand(() => RunRewardDialogAsync(worker.Id, false))
             });
@@ -128,8 +128,8 @@ public sealed partial class PayrollViewModel : ViewModelBase, IPreparedReportAcc
     internal async Task ChangeUniformAsync(PayrollSelection selection, long factoryId, DateOnly date, long price, string note, long id = 0)
     {
         var worker = selection.Workers.Single();
-        if (!CanChangeUniform(worker, id == 0 ? ActionPermission.PayrollUniformCreate : ActionPermission.PayrollUniformDelete)
-            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.PayrollUniformCreate : ActionPermission.PayrollUniformDelete, AppPlatform.Wpf, factoryId)
+        if (!CanChangeUniform(worker, id == 0 ? ActionPermission.CreateWorkUniform : ActionPermission.DeleteWorkUniform)
+            || !Access.CanPerform(Ui.Session.User, id == 0 ? ActionPermission.CreateWorkUniform : ActionPermission.DeleteWorkUniform, AppPlatform.Wpf, factoryId)
             || _snapshot?.BundleId != selection.BundleId || selection.DatabaseId != Ui.Session.DatabaseId)
             throw new PermissionException("Chưa thể thay đổi đồng phục. Kiểm tra quyền, hoàn tất đợt in và tải lại tháng.");
         _uniformUnverified = true; Changed(nameof(CanPrint)); Changed(nameof(CanPrintRoster));

@@ -24,7 +24,7 @@ public sealed class WorkAdvanceListViewModel : ViewModelBase, IPreparedReportAcc
         FactoryId = selection.FactoryId;
         CreateCommand = new AsyncCommand(() => RunAsync(async () =>
         {
-            if (!_payroll.CanChangeAdvance(_selection.Workers.Single(), ActionPermission.AppPayrollAdvanceChange))
+            if (!_payroll.CanChangeAdvance(_selection.Workers.Single(), ActionPermission.CreateWorkAdvance))
                 throw new PermissionException("Chưa thể tạo tạm ứng. Kiểm tra quyền và tải lại tháng.");
             await _details.ShowAsync(new WorkAdvanceEditorViewModel(_selection, Ui, _details, _payroll), "Tạm ứng");
             Refresh();
@@ -48,7 +48,7 @@ public sealed class WorkAdvanceListViewModel : ViewModelBase, IPreparedReportAcc
         : _selection.DeductAdvances ? "Trừ toàn bộ tiền tạm ứng khi tính lương tháng; tiền lương có thể âm."
         : "Đang lọc bộ phận: các khoản dưới đây chưa được trừ vào phần lương này.";
     public bool CanCreate => IsReady
-        && _payroll.CanChangeAdvance(_selection.Workers.Single(), ActionPermission.AppPayrollAdvanceChange);
+        && _payroll.CanChangeAdvance(_selection.Workers.Single(), ActionPermission.CreateWorkAdvance);
 
     public bool CanUsePreparedData => PreparedReportAccess.Allows(Ui.Session, _selection.SessionId,
         _selection.OfflineUntil, _selection.FactoryId, _selection.DatabaseId);
@@ -58,13 +58,13 @@ public sealed class WorkAdvanceListViewModel : ViewModelBase, IPreparedReportAcc
     private void Refresh()
     {
         _selection = _payroll.CurrentWorkerSelection(_selection.Workers.Single().Id, _selection);
-        bool advanceWrite = _payroll.CanChangeAdvance(_selection.Workers.Single(), ActionPermission.AppPayrollAdvanceDelete);
+        bool advanceWrite = _payroll.CanChangeAdvance(_selection.Workers.Single(), ActionPermission.DeleteWorkAdvance);
         Rows.Clear();
         foreach (var item in _selection.WorkAdvances)
             Rows.Add(new WorkAdvanceRow(Rows.Count + 1, item,
                 new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
                 advanceWrite && item.IsDone == 0 && !item.PendingCalculation && Access.CanPerform(Ui.Session.User,
-                    ActionPermission.AppPayrollAdvanceDelete, Core.Navigation.AppPlatform.Wpf, item.FactoryId)));
+                    ActionPermission.DeleteWorkAdvance, Core.Navigation.AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate)); Changed(nameof(TotalText)); Changed(nameof(DeductionNote));
     }
 

@@ -111,7 +111,7 @@ public sealed class WorkImportCreateViewModel : ViewModelBase
     });
 
     void ConfigureFactoryPicker() => ConfigureFactories(null, MenuId.WorkImportCreate, false, _fixedFactory,
-        ActionPermission.WorkImportCreate, "Tất cả xưởng", false);
+        ActionPermission.CreateWorkImport, "Tất cả xưởng", false);
 
     void RememberDraft()
     {

@@ -35,7 +35,7 @@ public sealed class WorkPunishmentListViewModel : ViewModelBase, IPreparedReport
         CreateCommand = new AsyncCommand(() => RunAsync(async () =>
         {
             if (!_payroll.CanChangePunishment(_selection.Workers.Single(),
-                    ActionPermission.PayrollPunishmentManage))
+                    ActionPermission.CreateWorkPunishment))
                 throw new PermissionException(
                     "Chưa thể tạo phạt vi phạm. Kiểm tra quyền và tải lại tháng.");
             await _details.ShowAsync(new WorkPunishmentEditorViewModel(_selection, Ui, _details, _payroll),
@@ -66,7 +66,7 @@ public sealed class WorkPunishmentListViewModel : ViewModelBase, IPreparedReport
             ? "Trừ toàn bộ tiền phạt vi phạm khi tính lương tháng; tiền lương có thể âm."
             : "Đang lọc bộ phận: các khoản dưới đây chưa được trừ vào phần lương này.";
     public bool CanCreate => IsReady && _payroll.CanChangePunishment(_selection.Workers.Single(),
-        ActionPermission.PayrollPunishmentManage);
+        ActionPermission.CreateWorkPunishment);
     public bool CanUsePreparedData => PreparedReportAccess.Allows(Ui.Session, _selection.SessionId,
         _selection.OfflineUntil, _selection.FactoryId, _selection.DatabaseId);
     public AsyncCommand CreateCommand { get; }
@@ -74,12 +74,12 @@ public sealed class WorkPunishmentListViewModel : ViewModelBase, IPreparedReport
     {
         _selection = _payroll.CurrentWorkerSelection(_selection.Workers.Single().Id, _selection);
         var manage = _payroll.CanChangePunishment(_selection.Workers.Single(),
-            ActionPermission.PayrollPunishmentDelete);
+            ActionPermission.DeleteWorkPunishment);
         Rows.Clear();
         foreach (var item in _selection.WorkPunishments) Rows.Add(new WorkPunishmentRow(Rows.Count + 1,
             item, new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
             manage && item.IsDone == 0 && !item.PendingCalculation &&
-            Access.CanPerform(Ui.Session.User, ActionPermission.PayrollPunishmentDelete, AppPlatform.Wpf, item.FactoryId)));
+            Access.CanPerform(Ui.Session.User, ActionPermission.DeleteWorkPunishment, AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate)); Changed(nameof(TotalText)); Changed(nameof(DeductionNote));
     }
     private async Task DeleteAsync(PayrollPunishment item)
@@ -120,7 +120,7 @@ public sealed class WorkPunishmentEditorViewModel : ViewModelBase
         var now = ui.Clock.Now.Date;
         _date = now >= MonthStart && now <= MonthEnd ? now : MonthStart;
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(f => Access.CanPerform(
-            ui.Session.User, ActionPermission.PayrollPunishmentManage, AppPlatform.Wpf, f)))
+            ui.Session.User, ActionPermission.CreateWorkPunishment, AppPlatform.Wpf, f)))
             PurchaseFactories.Add(new(factoryId, "Xưởng " + factoryId));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
         SaveCommand = new AsyncCommand(() => RunAsync(SaveAsync));
@@ -153,7 +153,7 @@ public sealed class WorkPunishmentEditorViewModel : ViewModelBase
     public string AmountText => !long.TryParse(Price.Trim(), NumberStyles.None,
         CultureInfo.InvariantCulture, out var amount) || amount <= 0 ? "—" : Display.Money(amount);
     public bool CanSave => IsReady && !_submitted && PurchaseFactories.Count > 0 && _payroll.CanChangePunishment(_selection.Workers.Single(),
-        ActionPermission.PayrollPunishmentManage);
+        ActionPermission.CreateWorkPunishment);
     public AsyncCommand SaveCommand { get; }
     private async Task SaveAsync()
     {

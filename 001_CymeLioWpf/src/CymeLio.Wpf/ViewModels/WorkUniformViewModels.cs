@@ -48,7 +48,7 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
         CreateCommand = new AsyncCommand(() => RunAsync(async () =>
         {
             bool canChangeUniform = _payroll.CanChangeUniform(_selection.Workers.Single(),
-                ActionPermission.PayrollUniformCreate);
+                ActionPermission.CreateWorkUniform);
             if (!canChangeUniform) throw new PermissionException("Chưa thể tạo mua đồng phục. Kiểm tra quyền và tải lại tháng.");
             await _details.ShowAsync(new WorkUniformEditorViewModel(_selection, Ui, _details, _payroll), "Mua đồng phục");
             Refresh();
@@ -73,7 +73,7 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
             ? "Đang lọc bộ phận: các khoản dưới đây chưa được trừ vào phần lương này."
             : "Trừ toàn bộ tiền đồng phục khi tính lương tháng; tiền lương có thể âm.";
     public bool CanCreate => IsReady && _payroll.CanChangeUniform(
-        _selection.Workers.Single(), ActionPermission.PayrollUniformCreate);
+        _selection.Workers.Single(), ActionPermission.CreateWorkUniform);
     public bool CanUsePreparedData => PreparedReportAccess.Allows(
         Ui.Session, _selection.SessionId, _selection.OfflineUntil, _selection.FactoryId, _selection.DatabaseId);
     public AsyncCommand CreateCommand { get; }
@@ -82,13 +82,13 @@ public sealed class WorkUniformListViewModel : ViewModelBase, IPreparedReportAcc
     {
         _selection = _payroll.CurrentWorkerSelection(_selection.Workers.Single().Id, _selection);
         bool canDelete = _payroll.CanChangeUniform(_selection.Workers.Single(),
-            ActionPermission.PayrollUniformDelete);
+            ActionPermission.DeleteWorkUniform);
         Rows.Clear();
         foreach (PayrollUniform item in _selection.WorkUniforms)
             Rows.Add(new WorkUniformRow(Rows.Count + 1, item,
                 new AsyncCommand(() => RunAsync(() => DeleteAsync(item))),
                 canDelete && item.IsDone == 0 && !item.PendingCalculation
-                    && Access.CanPerform(Ui.Session.User, ActionPermission.PayrollUniformDelete,
+                    && Access.CanPerform(Ui.Session.User, ActionPermission.DeleteWorkUniform,
                         AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate));
         Changed(nameof(TotalText));
@@ -137,7 +137,7 @@ public sealed class WorkUniformEditorViewModel : ViewModelBase
         DateTime today = ui.Clock.Now.Date;
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (long factory in selection.Workers.Single().FactoryIds.Where(f =>
-            Access.CanPerform(ui.Session.User, ActionPermission.PayrollUniformCreate, AppPlatform.Wpf, f)))
+            Access.CanPerform(ui.Session.User, ActionPermission.CreateWorkUniform, AppPlatform.Wpf, f)))
             PurchaseFactories.Add(new PickerOption(factory, $"Xưởng {factory}"));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
         SaveCommand = new AsyncCommand(() => RunAsync(SaveAsync));
@@ -166,7 +166,7 @@ public sealed class WorkUniformEditorViewModel : ViewModelBase
         CultureInfo.InvariantCulture, out long vnd) && vnd > 0 ? Display.Money(vnd) : "—";
     public bool CanSave => IsReady && !_submitted
         && PurchaseFactories.Count > 0
-        && _payroll.CanChangeUniform(_selection.Workers.Single(), ActionPermission.PayrollUniformCreate);
+        && _payroll.CanChangeUniform(_selection.Workers.Single(), ActionPermission.CreateWorkUniform);
     public AsyncCommand SaveCommand { get; }
 
     private async Task SaveAsync()

@@ -57,7 +57,7 @@ public static class Access
                 MenuCatalog.SupportsFactory(menu, g.FactoryId) &&
                 (user.IsAdmin || g.PermissionIds.Contains(activeMenuPermission)));
             var required = grants.Any(g => g.PermissionIds.Contains((int)ActionPermission.CreateAttendance))
-                ? ActionPermission.CreateAttendance : ActionPermission.CreateSelfAttendance;
+                ? ActionPermission.CreateAttendance : ActionPermission.CreateWpfAttendance;
             return grants.Any(g => (!factoryId.HasValue || factoryId.Value == 0 || g.FactoryId == factoryId.Value) &&
                 (user.IsAdmin || g.PermissionIds.Contains((int)required)));
         }
@@ -73,8 +73,8 @@ public static class Access
     {
         if (!CanUsePlatform(user, platform) || !Enum.IsDefined(action)) return false;
         if (action == ActionPermission.ApproveAttendance && platform != AppPlatform.Mobile) return false;
-        var isWpfAttendanceAction = action is ActionPermission.SelectLeaderAttendance or
-            ActionPermission.CreateSelfAttendance or ActionPermission.UpdateAttendance or ActionPermission.DeleteAttendance or
+        var isWpfAttendanceAction = action is ActionPermission.WpfReadOnlyCatalogs or
+            ActionPermission.CreateWpfAttendance or ActionPermission.UpdateAttendance or ActionPermission.DeleteAttendance or
             ActionPermission.ExportAttendance;
         if (isWpfAttendanceAction && platform != AppPlatform.Wpf) return false;
         if (platform == AppPlatform.Wpf && !user.IsAdmin && user.FactoryGrants.Length > 0 &&
@@ -84,7 +84,7 @@ public static class Access
             return user.FactoryGrants.Any(g =>
                 (!factoryId.HasValue || factoryId.Value == 0 || g.FactoryId == factoryId.Value) &&
                 g.PermissionIds.Contains((int)action) &&
-                !g.PermissionIds.Contains((int)ActionPermission.SelectLeaderAttendance));
+                !g.PermissionIds.Contains((int)ActionPermission.WpfReadOnlyCatalogs));
         }
         var isWinAppOnlyAction = action is >= ActionPermission.FirstWinAppAction and <= ActionPermission.LastWinAppAction;
         if (isWinAppOnlyAction && platform != AppPlatform.Wpf) return false;

@@ -7,9 +7,9 @@ namespace CymeLio.Application.Services;
 public static class AttendanceDeletion
 {
     public static int AllowedDays(AppUser user, AppPlatform platform, long? factoryId) =>
-        Access.CanPerform(user, ActionPermission.HomDayDayChamCong, platform, factoryId) ? 45 :
-        Access.CanPerform(user, ActionPermission.NgayNghiDayChamCong, platform, factoryId) ? 7 :
-        Access.CanPerform(user, ActionPermission.TrieuHoiChamCong, platform, factoryId) ? 3 : 0;
+        Access.CanPerform(user, ActionPermission.DeleteAttendance45Days, platform, factoryId) ? 45 :
+        Access.CanPerform(user, ActionPermission.DeleteAttendance7Days, platform, factoryId) ? 7 :
+        Access.CanPerform(user, ActionPermission.DeleteAttendance, platform, factoryId) ? 3 : 0;
 
     public static int RequireDays(AppUser user, AppPlatform platform, long? factoryId)
     {

@@ -35,12 +35,12 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
         AppUser user = Access.Require(state, session, MenuFor(input.Kind));
         if (input.Kind == CatalogKind.Serials) {
             Access.RequireAction(state, session, input.Id == 0
-                ? ActionPermission.SerialCreate : ActionPermission.SerialUpdate);
+                ? ActionPermission.CreateSerial : ActionPermission.EditSerial);
         }
         if (input.Kind != CatalogKind.Works) return;
         Access.RequireAction(state, session, input.Id == 0
-            ? ActionPermission.ProductCreate : ActionPermission.ProductUpdate);
-        if (!input.IsActive) Access.RequireAction(state, session, ActionPermission.ProductDelete);
+            ? ActionPermission.CreateWork : ActionPermission.EditWork);
+        if (!input.IsActive) Access.RequireAction(state, session, ActionPermission.DeleteWork);
         if (input.Locked is not null && !user.IsAdmin) {
             throw new PermissionException("Chỉ Admin được thay đổi khóa sản phẩm.");
         }
@@ -59,9 +59,9 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
         RequireSaveAccess(state, session, input);
         AppUser user = Access.Require(state, session, MenuId.Parts);
         if (!Access.Can(user, MenuId.Parts, session.Platform, targetFactory)
-            || !Access.CanPerform(user, ActionPermission.ProductUpdate, session.Platform, targetFactory)
+            || !Access.CanPerform(user, ActionPermission.EditWork, session.Platform, targetFactory)
             || (!input.IsActive && !Access.CanPerform(
-                user, ActionPermission.ProductDelete, session.Platform, targetFactory))) {
+                user, ActionPermission.DeleteWork, session.Platform, targetFactory))) {
             throw new PermissionException("Bạn không có đủ quyền sửa sản phẩm tại xưởng đến.");
         }
     }
@@ -94,7 +94,7 @@ public sealed class CatalogService(IAppStore store, CurrentSession session, IVie
     /// </summary>
     public static void RequireDeleteWorkAccess(AppState state, CurrentSession session) {
         Access.Require(state, session, MenuId.Parts);
-        Access.RequireAction(state, session, ActionPermission.ProductDelete);
+        Access.RequireAction(state, session, ActionPermission.DeleteWork);
     }
     /// <summary>
     /// Xóa sản phẩm qua server khi bật CRM, nếu không dùng đường cục bộ.

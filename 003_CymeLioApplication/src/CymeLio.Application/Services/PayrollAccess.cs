@@ -20,8 +20,8 @@ public static class PayrollAccess
     {
         if (!CanView(user, factory, legacy)) return false;
         return legacy
-            ? Access.CanPerform(user, ActionPermission.PayrollReportPrint, AppPlatform.Wpf)
+            ? Access.CanPerform(user, ActionPermission.PrintPayroll, AppPlatform.Wpf)
             : (factory == 0 ? new long[] { 1, 5 } : [factory]).All(f =>
-                Access.CanPerform(user, ActionPermission.PayrollReportPrint, AppPlatform.Wpf, f));
+                Access.CanPerform(user, ActionPermission.PrintPayroll, AppPlatform.Wpf, f));
     }
 }

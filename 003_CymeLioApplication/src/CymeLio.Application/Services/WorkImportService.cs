@@ -9,14 +9,14 @@ public sealed class WorkImportService
 {
     private readonly WorkImportState _state; private readonly CurrentSession _session; private readonly DateTime _now;
     public WorkImportService(WorkImportState state, CurrentSession session, DateTime now) { _state = state; _session = session; _now = now; }
-    public static bool CanCreateAt(AppUser actor, AppPlatform platform, long factoryId) => (factoryId == 1 || factoryId == 5) && Access.Can(actor, MenuId.WorkImportCreate, platform, factoryId) && Access.CanPerform(actor, ActionPermission.WorkImportCreate, platform, factoryId);
+    public static bool CanCreateAt(AppUser actor, AppPlatform platform, long factoryId) => (factoryId == 1 || factoryId == 5) && Access.Can(actor, MenuId.WorkImportCreate, platform, factoryId) && Access.CanPerform(actor, ActionPermission.CreateWorkImport, platform, factoryId);
     private bool AllowedFactory(FactoryGrant g) => g.FactoryId == _session.ActiveFactoryId;
     public AppUser Require(MenuId? menu = null, ActionPermission? action = null)
     {
         if (_session.Platform == AppPlatform.Wpf)
         {
             if ((_session.ActiveFactoryId != 1 && _session.ActiveFactoryId != 5) || _session.User?.FactoryGrants.Any(g => g.FactoryId == _session.ActiveFactoryId) != true) throw new PermissionException("Bạn không có quyền nhập kho trên WinApp tại xưởng này.");
-            if (menu == MenuId.WorkImportCreate) action ??= ActionPermission.WorkImportCreate;
+            if (menu == MenuId.WorkImportCreate) action ??= ActionPermission.CreateWorkImport;
         }
         else if (_session.Platform != AppPlatform.Mobile) throw new PermissionException("Phiên nhập kho không hợp lệ.");
         var actor = Access.Require(_state.Source, _session, menu); if (action is { } a) Access.RequireAction(_state.Source, _session, a);
@@ -86,7 +86,7 @@ public sealed class WorkImportService
     private void VersionMatches(DateOnly day, string expected) { if (string.IsNullOrEmpty(expected) || expected != Version(day)) throw new DataConflictException("SOURCE_CHANGED: Dữ liệu đã thay đổi. Tải lại và xem trước."); }
     public WorkImport Create(WorkImportInput input, bool all)
     {
-        var actor = Require(MenuId.WorkImportCreate, ActionPermission.WorkImportCreate); Day(input.BusinessDate); NoPending(); VersionMatches(input.BusinessDate, input.ExpectedSourceVersion);
+        var actor = Require(MenuId.WorkImportCreate, ActionPermission.CreateWorkImport); Day(input.BusinessDate); NoPending(); VersionMatches(input.BusinessDate, input.ExpectedSourceVersion);
         var remaining = Compare(input.BusinessDate).ToDictionary(x => x.Id);
         var lines = all ? remaining.Values.Where(x => x.Result > 0).Select(x => new WorkImportLine(x.Id, WorkImportNumbers.Format(x.Result))).ToArray() : input.Lines;
         if (lines is not { Length: > 0 } || lines.Any(l => l is null) || lines.Select(l => l.WorkId).Distinct().Count() != lines.Length) throw new ValidationException("QUANTITY_INVALID: Phiếu cần sản phẩm và tổng số lượng lớn hơn 0; không trùng sản phẩm.");
@@ -107,22 +107,22 @@ public sealed class WorkImportService
         switch (operation)
         {
             case "workImport.create":
-            case "workImport.createAll": Require(MenuId.WorkImportCreate, ActionPermission.WorkImportCreate); break;
-            case "workImport.confirm": Require(MenuId.WorkImportList, ActionPermission.WorkImportApprove); break;
+            case "workImport.createAll": Require(MenuId.WorkImportCreate, ActionPermission.CreateWorkImport); break;
+            case "workImport.confirm": Require(MenuId.WorkImportList, ActionPermission.ConfirmWorkImport); break;
             case "workImport.delete":
                 if (Receipt(id).CreatedByUserId != _session.User!.Id)
-                    Require(MenuId.WorkImportList, ActionPermission.WorkImportDelete);
+                    Require(MenuId.WorkImportList, ActionPermission.DeleteWorkImport);
                 break;
             case "workImportChecking.create": Require(MenuId.WorkImportChecking); break;
             case "workImportChecking.delete"
-                    : Require(MenuId.WorkImportResults, ActionPermission.WorkImportCheckingDelete); break;
+                    : Require(MenuId.WorkImportResults, ActionPermission.DeleteWorkImportChecking); break;
             default
                     : throw new ValidationException("Lệnh nhập kho không hợp lệ.");
         }
     }
     public WorkImport Confirm(long id, WorkImportLine[] expectedLines = null)
     {
-        var actor = Require(MenuId.WorkImportList, ActionPermission.WorkImportApprove); var r = Receipt(id); if (actor.Id == r.CreatedByUserId) throw new PermissionException("SELF_CONFIRM_FORBIDDEN: Người tạo không được tự xác nhận."); if (r.IsActive != true || r.Status != 0) throw new ValidationException("RECEIPT_IMMUTABLE: Phiếu không còn ở trạng thái chưa xác nhận."); Day(r.BusinessDate);
+        var actor = Require(MenuId.WorkImportList, ActionPermission.ConfirmWorkImport); var r = Receipt(id); if (actor.Id == r.CreatedByUserId) throw new PermissionException("SELF_CONFIRM_FORBIDDEN: Người tạo không được tự xác nhận."); if (r.IsActive != true || r.Status != 0) throw new ValidationException("RECEIPT_IMMUTABLE: Phiếu không còn ở trạng thái chưa xác nhận."); Day(r.BusinessDate);
         var lines = _state.Details.Where(d => d.IsActive && d.WorkImportId == id).ToArray();
         if (expectedLines is { Length: > 0 } && !WorkImportInput.SameLines(expectedLines, lines.Select(d => new WorkImportLine(d.WorkId, WorkImportNumbers.Format(d.Number))))) throw new DataConflictException("RECEIPT_CHANGED: Chi tiết phiếu nhập kho đã thay đổi. Hãy tải lại và xác nhận.");
         var remaining = Compare(r.BusinessDate).ToDictionary(x => x.Id);
@@ -143,6 +143,6 @@ public sealed class WorkImportService
         var c = new WorkImportChecking { FactoryId = _state.Source.Parts.Single(p => p.DepartmentCode == "DG").FactoryId, Id = _state.Next(nameof(WorkImportChecking)), BusinessDate = day, CreatedDateTime = _now, CreatedByUserId = actor.Id, Result = result, Data1 = result.Select(x => new WorkImportQuantity(x.Id, x.Code, x.Name, x.Number1)).ToArray(), Data2 = result.Select(x => new WorkImportQuantity(x.Id, x.Code, x.Name, x.Number2)).ToArray() };
         c.Code = "DS-" + day.ToString("yyyyMMdd") + "-" + c.Id; _state.Checkings.Add(c); return c;
     }
-    public void Reopen(long id, string reason){ Require(MenuId.WorkImportResults, ActionPermission.WorkImportCheckingDelete); var c = _state.Checkings.SingleOrDefault(x => x.Id == id && x.IsActive) ?? throw new ValidationException("Đối soát không còn hiệu lực."); string clean = Reason(reason); c.IsDeleted = 1; c.DeletedByUserId = _session.User!.Id; c.DeletedDateTime = _now; c.DeleteReason = clean; }
+    public void Reopen(long id, string reason){ Require(MenuId.WorkImportResults, ActionPermission.DeleteWorkImportChecking); var c = _state.Checkings.SingleOrDefault(x => x.Id == id && x.IsActive) ?? throw new ValidationException("Đối soát không còn hiệu lực."); string clean = Reason(reason); c.IsDeleted = 1; c.DeletedByUserId = _session.User!.Id; c.DeletedDateTime = _now; c.DeleteReason = clean; }
     private static string Reason(string reason){ if (string.IsNullOrWhiteSpace(reason) || reason.Length > 1000 || reason.Contains('\0')) throw new ValidationException("Nhập lý do xóa, tối đa 1000 ký tự."); return reason.Trim(); }
 }

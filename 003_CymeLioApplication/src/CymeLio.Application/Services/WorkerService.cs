@@ -13,8 +13,8 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
         Access.Require(state, session, MenuId.Workers);
         if (session.ActiveFactoryId > 0 && worker.FactoryId != session.ActiveFactoryId)
             throw new ValidationException("Công nhân không thuộc xưởng đang thao tác.");
-        Access.RequireAction(state, session, worker.Id == 0 ? ActionPermission.WorkerCreate : ActionPermission.WorkerEdit);
-        if (!worker.IsActive) Access.RequireAction(state, session, ActionPermission.WorkerDelete);
+        Access.RequireAction(state, session, worker.Id == 0 ? ActionPermission.CreateWorker : ActionPermission.EditWorker);
+        if (!worker.IsActive) Access.RequireAction(state, session, ActionPermission.DeleteWorker);
     }
     public static void RequireChangeAccess(
         AppState state,
@@ -28,7 +28,7 @@ public sealed class WorkerService(IAppStore store, CurrentSession session, IViet
         Access.RequireAction(
             state,
             session,
-            delete ? ActionPermission.WorkerDelete : ActionPermission.WorkerEdit);
+            delete ? ActionPermission.DeleteWorker : ActionPermission.EditWorker);
     }
     public Task<AppState> LoadAsync(
         Action<Func<Task>>? observations = null)

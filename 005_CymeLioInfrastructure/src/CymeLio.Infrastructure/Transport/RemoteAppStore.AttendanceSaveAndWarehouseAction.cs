@@ -92,7 +92,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
                 throw new ValidationException("Còn yêu cầu kho đang chờ. Hãy xác minh yêu cầu đó trước.");
             call = unresolved ?? call;
             var businessDate = ValidateWarehouseAction(call, factory, origin);
-            var required = call.Operation switch { "workImport.confirm" => ActionPermission.WorkImportConfirm, "workImportChecking.delete" => ActionPermission.WorkImportCheckingDelete, _ => (ActionPermission?)null };
+            var required = call.Operation switch { "workImport.confirm" => ActionPermission.ConfirmWorkImport, "workImportChecking.delete" => ActionPermission.DeleteWorkImportChecking, _ => (ActionPermission?)null };
             if (required is ActionPermission claim && !Access.CanPerform(_session.User, claim, AppPlatform.Wpf, factory))
                 throw new PermissionException("Bạn không còn quyền thực hiện thao tác kho tại xưởng này.");
             if (unresolved is null)

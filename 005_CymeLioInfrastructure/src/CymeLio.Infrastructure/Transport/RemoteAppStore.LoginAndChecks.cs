@@ -422,7 +422,7 @@ public sealed partial class RemoteAppStore : IRemoteAppStore
             owner != TransferScope((int)menu) || _session.ActiveFactoryId != factory ||
             factory is not (1 or 5) ||
             !Access.Can(_session.User, menu, _session.Platform, factory) ||
-            !Access.CanPerform(_session.User, ActionPermission.AttendanceCreate,
+            !Access.CanPerform(_session.User, ActionPermission.CreateWpfAttendance,
                 _session.Platform, factory))
             throw new PermissionException(
                 "Phiên hoặc quyền tạo chấm công tại xưởng đã thay đổi.");

@@ -46,10 +46,10 @@ public sealed class AttendanceHistoryDetailViewModel : ViewModelBase
     private bool CanActOnReceipt => Ui.Session.Platform != AppPlatform.Wpf || _receiptFactory is { } factory && HasReceiptAccess(factory);
     private bool UsesCurrentFactoryGrants => Ui.Session.Platform == AppPlatform.Wpf && Ui.Session.DatabaseId != Guid.Empty;
     private bool HasEditDatePermission => CanActOnReceipt &&
-                                          Access.CanPerform(_principal, ActionPermission.AttendanceEditDate,
+                                          Access.CanPerform(_principal, ActionPermission.EditAttendanceDate,
                                               Ui.Session.Platform, PermissionFactoryId) &&
                                           (!UsesCurrentFactoryGrants ||
-                                           Access.CanPerform(Ui.Session.User, ActionPermission.AttendanceEditDate,
+                                           Access.CanPerform(Ui.Session.User, ActionPermission.EditAttendanceDate,
                                                Ui.Session.Platform, PermissionFactoryId));
     public string EditDateLabel => _workGroupDataId > 0 ? "Sửa ngày cả nhóm" : "Sửa ngày phiếu";
     public bool CanEditDate => _dateReady &&

@@ -82,8 +82,8 @@ public sealed class AttendanceHistoryViewModel : ViewModelBase
         (FactoryId == 0L || FactoryId == factory || (_readActor?.IsAdmin == true && Ui.Session.User?.IsAdmin == true)) &&
         Factories.Any(f => f.Id == factory) &&
         Access.Can(Ui.Session.User, _menu, AppPlatform.Wpf, factory) &&
-        Access.CanPerform(_readActor, ActionPermission.AttendanceCreate, AppPlatform.Wpf, factory) &&
-        Access.CanPerform(Ui.Session.User, ActionPermission.AttendanceCreate, AppPlatform.Wpf, factory);
+        Access.CanPerform(_readActor, ActionPermission.CreateWpfAttendance, AppPlatform.Wpf, factory) &&
+        Access.CanPerform(Ui.Session.User, ActionPermission.CreateWpfAttendance, AppPlatform.Wpf, factory);
 
     private async Task CreateAsync(long factory)
     {

@@ -46,10 +46,10 @@ public sealed partial class CatalogEditViewModel : ViewModelBase
     PickerOption? _targetFactory;
     ClientDiagnosticContext? _owner;
     public bool CanSave=>!IsArchived && kind!=CatalogKind.Part &&
-        (kind!=CatalogKind.Work || Access.CanPerform(_principal,id==0?ActionPermission.ProductAdd:ActionPermission.ProductModify,Ui.Session.Platform,PermissionFactoryId));
+        (kind!=CatalogKind.Work || Access.CanPerform(_principal,id==0?ActionPermission.CreateWork:ActionPermission.EditWork,Ui.Session.Platform,PermissionFactoryId));
     public bool CanChangeStatus=>!IsArchived&&kind!=CatalogKind.Part&&(kind!=CatalogKind.Work||
-        Access.CanPerform(_principal,ActionPermission.ProductStatus,Ui.Session.Platform,PermissionFactoryId)&&
-        (_targetFactory is null||Access.CanPerform(_principal,ActionPermission.ProductStatus,Ui.Session.Platform,_targetFactory.Id)));
+        Access.CanPerform(_principal,ActionPermission.DeleteWork,Ui.Session.Platform,PermissionFactoryId)&&
+        (_targetFactory is null||Access.CanPerform(_principal,ActionPermission.DeleteWork,Ui.Session.Platform,_targetFactory.Id)));
     public bool CanDelete=>_savedWorkIsActive && CanChangeStatus && _targetFactory is null;
     public bool IsArchived { get; private set; }
     public bool IsWorkIdentityReadOnly=>IsWork && (_originalLocked || !CanSave);

@@ -79,7 +79,7 @@ public sealed class CatalogsViewModel(CatalogKind kind, long partId, CymeLio.App
     public bool CanAdd => kind switch
     {
         CatalogKind.Parts => false,
-        CatalogKind.Works => CymeLio.Application.Services.Access.CanPerform(_state?.Users.FirstOrDefault(user => user.Id == Ui.Session.User?.Id), ActionPermission.CatalogMachineActions, Ui.Session.Platform, PermissionFactoryId),
+        CatalogKind.Works => CymeLio.Application.Services.Access.CanPerform(_state?.Users.FirstOrDefault(user => user.Id == Ui.Session.User?.Id), ActionPermission.CreateWork, Ui.Session.Platform, PermissionFactoryId),
         _ => true
     };
     public AsyncCommand AddCommand => ReadCommand(async () =>

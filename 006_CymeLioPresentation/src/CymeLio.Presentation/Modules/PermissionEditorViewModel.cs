@@ -121,21 +121,21 @@ public sealed class PermissionEditorViewModel : ViewModelBase
         }
         FunctionGroups.Add(new FunctionPermissionGroup(
             "Công nhân",
-            ActionRow(ActionPermission.WorkerCreate, user),
-            ActionRow(ActionPermission.WorkerEdit, user),
-            ActionRow(ActionPermission.WorkerDelete, user),
+            ActionRow(ActionPermission.CreateWorker, user),
+            ActionRow(ActionPermission.EditWorker, user),
+            ActionRow(ActionPermission.DeleteWorker, user),
             true));
         FunctionGroups.Add(new FunctionPermissionGroup(
             "Chấm công",
-            ActionRow(ActionPermission.GenerateAttendance, user),
+            ActionRow(ActionPermission.CreateAttendance, user),
             new ListRow { Name = "—", IsEnabled = false },
-            ActionRow(ActionPermission.AttendanceDelete, user),
+            ActionRow(ActionPermission.DeleteAttendance, user),
             false));
         FunctionGroups.Add(new FunctionPermissionGroup(
             "Sản phẩm chấm công",
-            ActionRow(ActionPermission.AttendanceProductCreate, user),
-            ActionRow(ActionPermission.AttendanceProductEdit, user),
-            ActionRow(ActionPermission.AttendanceProductDelete, user),
+            ActionRow(ActionPermission.CreateWork, user),
+            ActionRow(ActionPermission.EditWork, user),
+            ActionRow(ActionPermission.DeleteWork, user),
             true));
         _loaded = true;
         UpdateEnabledStates();

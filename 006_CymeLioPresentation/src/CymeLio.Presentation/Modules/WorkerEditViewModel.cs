@@ -50,10 +50,10 @@ public sealed class WorkerEditViewModel : ViewModelBase
     public string IdText => Display.RecordId(_id);
     public bool CanSave => !_transferPending && Access.CanPerform(
         _principal,
-        _id == 0 ? ActionPermission.WorkerCreate : ActionPermission.WorkerUpdate,
+        _id == 0 ? ActionPermission.CreateWorker : ActionPermission.EditWorker,
         Ui.Session.Platform,
         PermissionFactoryId);
-    public bool CanChangeStatus => Access.CanPerform(_principal, ActionPermission.WorkerDelete, Ui.Session.Platform, PermissionFactoryId);
+    public bool CanChangeStatus => Access.CanPerform(_principal, ActionPermission.DeleteWorker, Ui.Session.Platform, PermissionFactoryId);
     public bool CanDelete => _id > 0 && !_transferPending && CanChangeStatus;
     public bool ShowsHistoryAction => _id > 0 && Ui.WorkerAttendanceDialogs is not null;
     public bool CanViewHistory => ShowsHistoryAction && _loaded
@@ -70,7 +70,7 @@ public sealed class WorkerEditViewModel : ViewModelBase
     {
         long[] factories = [1, 5];
         return factories.All(f => user.Can(MenuId.Workers, Ui.Session.Platform, f) &&
-            user.CanPerform(ActionPermission.WorkerUpdate, Ui.Session.Platform, f));
+            user.CanPerform(ActionPermission.EditWorker, Ui.Session.Platform, f));
     }
     public IReadOnlyList<PickerOption> AssignmentFactories { get; private set; }
     public bool CanChooseAssignmentFactory => CanSave && AssignmentFactories.Count > 1;

@@ -51,7 +51,7 @@ public sealed class WorkersViewModel : ViewModelBase
     public string CountText => Rows.Count + " công nhân";
     public bool IsEmpty => Rows.Count == 0;
     public bool CanAdd => Access.CanPerform(_state?.Users.FirstOrDefault(user =>
-        user.Id == Ui.Session.User?.Id), ActionPermission.WorkerAdd,
+        user.Id == Ui.Session.User?.Id), ActionPermission.CreateWorker,
         Ui.Session.Platform, PermissionFactoryId);
 
     public AsyncCommand AddCommand => ReadCommand(async () =>
@@ -164,7 +164,7 @@ public sealed class WorkersViewModel : ViewModelBase
         row.CanViewHistory = canViewHistory;
         row.OpenCaption = Access.CanPerform(_state?.Users.FirstOrDefault(user =>
             user.Id == Ui.Session.User?.Id),
-            ActionPermission.WorkerEdit, Ui.Session.Platform,
+            ActionPermission.EditWorker, Ui.Session.Platform,
             PermissionFactory(worker.FactoryId))
             ? "Sửa" : "Xem";
     }
@@ -271,7 +271,7 @@ public sealed class WorkerDetailViewModel : ViewModelBase
     }
 
     public string IdText => Display.RecordId(_id);
-    public bool CanEdit => Access.CanPerform(_principal, ActionPermission.WorkerEdit,
+    public bool CanEdit => Access.CanPerform(_principal, ActionPermission.EditWorker,
         Ui.Session.Platform);
     public Worker Worker { get => _worker; private set => Set(ref _worker, value); }
     public string PartsText { get; private set; }

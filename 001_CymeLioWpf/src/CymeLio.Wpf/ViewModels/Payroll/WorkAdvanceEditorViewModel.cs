@@ -30,7 +30,7 @@ public sealed class WorkAdvanceEditorViewModel : ViewModelBase
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(id =>
             Access.CanPerform(ui.Session.User,
-                CoreNavigation.ActionPermission.PayrollWorkAdvanceCreate,
+                CoreNavigation.ActionPermission.CreateWorkAdvance,
                 CoreNavigation.AppPlatform.Wpf, id)))
             PurchaseFactories.Add(new PickerOption(factoryId, $"Xưởng {factoryId}"));
         _purchaseFactory = PurchaseFactories.FirstOrDefault();
@@ -60,7 +60,7 @@ public sealed class WorkAdvanceEditorViewModel : ViewModelBase
         CultureInfo.InvariantCulture, out var value) && value > 0 ? Display.Money(value) : "—";
     public bool CanSave => IsReady && !_submitted && PurchaseFactories.Count > 0 &&
         _payroll.CanChangeAdvance(_selection.Workers.Single(),
-            CoreNavigation.ActionPermission.PayrollWorkAdvanceCreate);
+            CoreNavigation.ActionPermission.CreateWorkAdvance);
     public AsyncCommand SaveCommand { get; }
 
     private async Task SaveAsync()

@@ -34,7 +34,7 @@ public sealed class WorkBonusListViewModel : ViewModelBase, IPreparedReportAcces
         CreateCommand = new(() => RunAsync(async () =>
         {
             if (!_payroll.CanChangeBonus(_selection.Workers.Single(),
-                CoreNavigation.ActionPermission.PayrollBonusCreate))
+                CoreNavigation.ActionPermission.CreateWorkBonus))
                 throw new PermissionException("Chưa thể tạo tiền bonus. Kiểm tra quyền và tải lại tháng.");
             await _details.ShowAsync(new WorkBonusEditorViewModel(_selection, Ui,
                 _details, _payroll), "Tiền Bonus");
@@ -59,7 +59,7 @@ public sealed class WorkBonusListViewModel : ViewModelBase, IPreparedReportAcces
         : _selection.ApplyBonuses ? "Cộng toàn bộ tiền bonus khi tính lương tháng."
         : "Đang lọc bộ phận: các khoản dưới đây chưa được cộng vào phần lương này.";
     public bool CanCreate => IsReady && _payroll.CanChangeBonus(
-        _selection.Workers.Single(), CoreNavigation.ActionPermission.PayrollBonusCreate);
+        _selection.Workers.Single(), CoreNavigation.ActionPermission.CreateWorkBonus);
     public bool CanUsePreparedData => PreparedReportAccess.Allows(Ui.Session, _selection.SessionId,
         _selection.OfflineUntil, _selection.FactoryId, _selection.DatabaseId);
     public AsyncCommand CreateCommand { get; }
@@ -69,13 +69,13 @@ public sealed class WorkBonusListViewModel : ViewModelBase, IPreparedReportAcces
         _selection = _payroll.CurrentWorkerSelection(
             _selection.Workers.Single().Id, _selection);
         var canChange = _payroll.CanChangeBonus(_selection.Workers.Single(),
-            CoreNavigation.ActionPermission.PayrollBonusChange);
+            CoreNavigation.ActionPermission.DeleteWorkBonus);
         Rows.Clear();
         foreach (var item in _selection.WorkBonuses)
             Rows.Add(new(Rows.Count + 1, item, new(() => RunAsync(() => DeleteAsync(item))),
                 canChange && item is { IsDone: 0, PendingCalculation: false } &&
                 Access.CanPerform(Ui.Session.User,
-                    CoreNavigation.ActionPermission.PayrollBonusChange,
+                    CoreNavigation.ActionPermission.DeleteWorkBonus,
                     CoreNavigation.AppPlatform.Wpf, item.FactoryId)));
         Changed(nameof(CanCreate)); Changed(nameof(TotalText)); Changed(nameof(DeductionNote));
     }
@@ -114,7 +114,7 @@ public sealed class WorkBonusEditorViewModel : ViewModelBase
         _date = today >= MonthStart && today <= MonthEnd ? today : MonthStart;
         foreach (var factoryId in selection.Workers.Single().FactoryIds.Where(id =>
             Access.CanPerform(ui.Session.User,
-                CoreNavigation.ActionPermission.PayrollBonusCreate,
+                CoreNavigation.ActionPermission.CreateWorkBonus,
                 CoreNavigation.AppPlatform.Wpf, id)))
             PurchaseFactories.Add(new PickerOption(factoryId,
                 $"Xưởng {factoryId}"));
@@ -147,7 +147,7 @@ public sealed class WorkBonusEditorViewModel : ViewModelBase
     public string Price
     { get => _price; set { if (Set(ref _price, value)) { Changed(nameof(HasChanges)); Changed(nameof(AmountText)); } } }
     public string AmountText => long.TryParse(Price.Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var v) && v > 0 ? Display.Money(v) : "—";
-    public bool CanSave => IsReady && !_submitted && PurchaseFactories.Count > 0 && _payroll.CanChangeBonus(_selection.Workers.Single(), CoreNavigation.ActionPermission.PayrollBonusCreate);
+    public bool CanSave => IsReady && !_submitted && PurchaseFactories.Count > 0 && _payroll.CanChangeBonus(_selection.Workers.Single(), CoreNavigation.ActionPermission.CreateWorkBonus);
     public AsyncCommand SaveCommand { get; }
 
     private async Task SaveAsync()
