@@ -6,6 +6,5 @@ public enum PermissionArea
     MobileMenus = 1,
     WpfMenus = 2,
     Actions = 3,
-    WpfAttendance = 4,
-    Main = MobileMenus, Platform = Platforms, Wpf = WpfMenus
+    WpfAttendance = 4
 }

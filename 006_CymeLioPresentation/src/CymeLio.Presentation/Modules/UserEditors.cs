@@ -118,7 +118,7 @@ PermissionArea
 _area;
 string _name;
 public bool CanEdit=>_canEdit;
-public PermissionsViewModel(long userId,UserService service,PresentationContext ui,PermissionArea area=PermissionArea.Main):base(ui){
+public PermissionsViewModel(long userId,UserService service,PresentationContext ui,PermissionArea area=PermissionArea.MobileMenus):base(ui){
 _userId=userId;
 _service=service;
 _area=area;
@@ -128,17 +128,17 @@ Rows=new();
 public string Name{get=>_name;private set=>Set(ref _name,value);}
 public ObservableCollection<ListRow>Rows{get;}
 public string Title=>_area switch{
-PermissionArea.Platform=>"Quyền sử dụng ứng dụng",
-PermissionArea.Wpf=>"Phân quyền menu WPF",
+PermissionArea.Platforms=>"Quyền sử dụng ứng dụng",
+PermissionArea.WpfMenus=>"Phân quyền menu WPF",
 PermissionArea.Actions=>"Phân quyền sửa / xóa",
 _=>"Phân quyền menu Mobile"
 };
 public string Description=>_area switch{
 PermissionArea.Actions=>"Cấp riêng quyền sửa công nhân, xóa công nhân, xóa chấm công, sửa sản phẩm và xóa sản phẩm. Tài khoản vẫn cần quyền ứng dụng và menu tương ứng.",
-PermissionArea.Platform=>"Chọn ứng dụng tài khoản được sử dụng. Quyền này áp dụng cho cả Admin và được kiểm tra khi đăng nhập.",
+PermissionArea.Platforms=>"Chọn ứng dụng tài khoản được sử dụng. Quyền này áp dụng cho cả Admin và được kiểm tra khi đăng nhập.",
 _=>"Quyền menu Mobile và WPF độc lập. Tài khoản cần được cấp quyền sử dụng ứng dụng tương ứng. Admin có toàn quyền menu."
 };
-public string CountText=>"Đã cấp "+Rows.Count(item=>item.IsSelected)+"/"+Rows.Count+(_area==PermissionArea.Platform?" ứng dụng":" chức năng");
+public string CountText=>"Đã cấp "+Rows.Count(item=>item.IsSelected)+"/"+Rows.Count+(_area==PermissionArea.Platforms?" ứng dụng":" chức năng");
 public AsyncCommand SaveCommand=>Command(async()=>{
 if(!await ConfirmSaveAsync("Lưu phân quyền của tài khoản này?"))return;
 await _service.SavePermissionsAsync(_userId,Rows.Where(item=>item.IsSelected).Select(item=>(int)item.Id).ToArray(),_area);
