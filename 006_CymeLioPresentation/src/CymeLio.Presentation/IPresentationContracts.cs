@@ -37,11 +37,7 @@ public enum PageKind
     Account,
     VersionUploads,
     Backup,
-    Creation,
-    // Names the WPF shell (001) and the modules use for the pages above.
-    Worker = WorkerEdit, WorkerTransfer = WorkerEdit, CatalogEditor = CatalogEdit, Editor = CatalogEdit,
-    History = AttendanceHistory, Receipt = AttendanceHistoryDetail, AttendanceEdit = AttendanceHistoryDetail,
-    WorkerAttendanceSummary = AttendanceHistoryDetail, LeaveGroup = LeaveMembers
+    Creation
 }
 
 public interface IAppNavigator

@@ -250,7 +250,7 @@ public class ShellViewModel(
         MenuId.ProductLots => new(PageKind.ProductLots, 0, MenuId.ProductLots),
         MenuId.Reports or MenuId.WorkImportList or MenuId.WorkImportResults or MenuId.WorkImportChecking or MenuId.WorkImportCreate =>
             new(PageKind.KhoReport, 0, menu),
-        _ => new(PageKind.History, 0, menu)
+        _ => new(PageKind.AttendanceHistory, 0, menu)
     };
 
     public Task<bool> CanLeaveEditorAsync() => Content?.ConfirmLeaveAsync() ?? Task.FromResult(true);
@@ -312,8 +312,8 @@ public class ShellViewModel(
         bool OwnerConfirmed() => routeOwner == (
             Ui.Session.User?.Id, Ui.Session.ServerSessionId, Ui.Session.DatabaseId, Ui.Device.Get().DeviceId);
 
-        var user = request.Kind == PageKind.Receipt
-                   || (_historyService.UsesScopedReads && request.Kind == PageKind.History)
+        var user = request.Kind == PageKind.AttendanceHistoryDetail
+                   || (_historyService.UsesScopedReads && request.Kind == PageKind.AttendanceHistory)
             ? Ui.Session.User ?? throw new PermissionException("Phiên đăng nhập đã hết hiệu lực.")
             : await _auth.ValidateSessionAsync();
         if (!OwnerConfirmed())
@@ -323,8 +323,8 @@ public class ShellViewModel(
 
         var activeMenu = request.Kind switch
         {
-            PageKind.Workers or PageKind.Worker or PageKind.WorkerTransfer => MenuId.Workers,
-            PageKind.Catalogs or PageKind.CatalogEditor => MenuId.Parts,
+            PageKind.Workers or PageKind.WorkerEdit or PageKind.WorkerEdit => MenuId.Workers,
+            PageKind.Catalogs or PageKind.CatalogEdit => MenuId.Parts,
             PageKind.ProductLots => MenuId.ProductLots,
             _ => request.Menu
         };
@@ -342,9 +342,9 @@ public class ShellViewModel(
             }
             return;
         }
-        if (request.Kind is PageKind.CatalogEditor or PageKind.Catalogs && request.Catalog != CatalogKind.Works)
+        if (request.Kind is PageKind.CatalogEdit or PageKind.Catalogs && request.Catalog != CatalogKind.Works)
             throw new InvalidOperationException("Chọn danh mục sản phẩm chấm công.");
-        if (request.Kind == PageKind.Receipt)
+        if (request.Kind == PageKind.AttendanceHistoryDetail)
         {
             if (_receiptDialogOpen || Ui.Session.AccountBlocked) return;
             var detail = new AttendanceHistoryDetailViewModel(
@@ -383,13 +383,13 @@ public class ShellViewModel(
             }
             return;
         }
-        if (request.Kind is PageKind.Worker or PageKind.WorkerTransfer or PageKind.CatalogEditor)
+        if (request.Kind is PageKind.WorkerEdit or PageKind.WorkerEdit or PageKind.CatalogEdit)
         {
-            ViewModelBase detail = request.Kind == PageKind.CatalogEditor
+            ViewModelBase detail = request.Kind == PageKind.CatalogEdit
                 ? new CatalogEditViewModel(request.Catalog, request.Id, request.PartId,
                     _catalogService ?? throw new InvalidOperationException("Chưa cấu hình dịch vụ sản phẩm."), Ui, _catalogs?.EditorSnapshot)
                 : new WorkerEditViewModel(request.Id, _workerService, Ui, _workers?.EditorSnapshot);
-            string title = request.Kind == PageKind.CatalogEditor
+            string title = request.Kind == PageKind.CatalogEdit
                 ? request.Id == 0 ? "Thêm sản phẩm chấm công" : "Thông tin sản phẩm chấm công"
                 : request.Id == 0 ? "Thêm công nhân" : "Thông tin công nhân";
             detail.FactoryId = request.FactoryId;
@@ -442,7 +442,7 @@ public class ShellViewModel(
             case PageKind.ProductLots:
                 Content = _productLots ??= new(_productLotStore!, _dialogs, Ui);
                 Title = MenuCatalog.Get(MenuId.ProductLots).Title; break;
-            case PageKind.History:
+            case PageKind.AttendanceHistory:
                 if (!_histories.TryGetValue(request.Menu, out var history))
                     _histories.Add(request.Menu, history = new(request.Menu, _historyService, Ui));
                 Content = history; Title = history.Title; break;

@@ -389,7 +389,7 @@ public sealed class AttendanceHistoryViewModel : ViewModelBase
                 var row = new AttendanceHistoryRow(r.Id, worker?.FullName ?? "Công nhân #" + r.WorkerId, worker?.Code ?? "",
                     worker?.Initials ?? "?", r.AttendanceTime(), r.CreatedDateTime, creator?.FullName ?? "",
                     EquipmentText(machines.GetValueOrDefault(r.MachineId), serials.GetValueOrDefault(r.SerialId)),
-                    WageAmounts.WholeDong(r.TotalPrice), r.Done, ReadModalCommand(() => Ui.Navigation.OpenAsync(new(PageKind.AttendanceEdit, r.Id,
+                    WageAmounts.WholeDong(r.TotalPrice), r.Done, ReadModalCommand(() => Ui.Navigation.OpenAsync(new(PageKind.AttendanceHistoryDetail, r.Id,
                         _menu, FactoryId: r.FactoryId)), nameof(BuildRows)))
                 {
                     FactoryId = r.FactoryId, WorkerId = r.WorkerId, PartId = r.PartId, CreatorId = r.CreatedByUserId,

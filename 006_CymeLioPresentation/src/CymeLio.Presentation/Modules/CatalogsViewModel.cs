@@ -85,7 +85,7 @@ public sealed class CatalogsViewModel(CatalogKind kind, long partId, CymeLio.App
     public AsyncCommand AddCommand => ReadCommand(async () =>
     {
         if (!CanAdd) throw new CymeLio.Core.Rules.PermissionException("Bạn không có quyền thêm sản phẩm.");
-        await Ui.Navigation.OpenAsync(new PageRequest(PageKind.Editor, 0, MenuId.Parts, kind, SelectedPart?.Id ?? partId, default, default, FactoryId));
+        await Ui.Navigation.OpenAsync(new PageRequest(PageKind.CatalogEdit, 0, MenuId.Parts, kind, SelectedPart?.Id ?? partId, default, default, FactoryId));
     });
     public override Task LoadAsync() =>
         RunAsync(ReloadAsync);
@@ -191,7 +191,7 @@ public sealed class CatalogsViewModel(CatalogKind kind, long partId, CymeLio.App
             if (!_rowsById.TryGetValue(item.Item1, out var row))
             {
                 var id = item.Item1;
-                row = new ListRow { Id = id, OpenCommand = ReadCommand(() => Ui.Navigation.OpenAsync(new PageRequest(PageKind.Editor, id, MenuId.Parts, kind, partId, default, default, item.Item2))) };
+                row = new ListRow { Id = id, OpenCommand = ReadCommand(() => Ui.Navigation.OpenAsync(new PageRequest(PageKind.CatalogEdit, id, MenuId.Parts, kind, partId, default, default, item.Item2))) };
                 _rowsById.Add(id, row);
             }
             row.FactoryId = item.Item2;

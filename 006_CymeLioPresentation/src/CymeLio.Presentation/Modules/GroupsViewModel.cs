@@ -129,7 +129,7 @@ public sealed class GroupsViewModel : ViewModelBase, IEntityListViewModel
                     : "",
                 IsPaused = !group.IsActive,
                 OpenCommand = Command(() => Ui.Navigation.OpenAsync(new(
-                    leaveMode ? PageKind.LeaveGroup : PageKind.GroupEdit, group.Id, MenuId.Groups)))
+                    leaveMode ? PageKind.LeaveMembers : PageKind.GroupEdit, group.Id, MenuId.Groups)))
             });
         }
         Changed(nameof(CountText));

@@ -199,7 +199,7 @@ public sealed class WorkerAttendanceHistoryViewModel : ViewModelBase
                 WorkGroupDataId = entry.WorkGroupDataId,
                 PayrollStatus = entry.PayrollStatus,
                 OpenCommand = ReadModalCommand(() => Ui.Navigation.OpenAsync(new PageRequest(
-                    PageKind.WorkerAttendanceSummary, entry.Id, entry.Menu, CatalogKind.Factories,
+                    PageKind.AttendanceHistoryDetail, entry.Id, entry.Menu, CatalogKind.Factories,
                     FactoryId: entry.FactoryId)))
             })
             .ToArray();
