@@ -58,8 +58,7 @@ public static class Access
                 (user.IsAdmin || g.PermissionIds.Contains(activeMenuPermission)));
             var required = grants.Any(g => g.PermissionIds.Contains((int)ActionPermission.CreateAttendance))
                 ? ActionPermission.CreateAttendance : ActionPermission.CreateWpfAttendance;
-            return grants.Any(g => (!factoryId.HasValue || factoryId.Value == 0 || g.FactoryId == factoryId.Value) &&
-                (user.IsAdmin || g.PermissionIds.Contains((int)required)));
+            return grants.Any(g => user.IsAdmin || g.PermissionIds.Contains((int)required));
         }
 
         if (MenuCatalog.IsX1Only(menu) && (!factoryId.HasValue || factoryId.Value == 0)) factoryId = 1;
