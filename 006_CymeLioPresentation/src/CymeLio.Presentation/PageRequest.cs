@@ -12,4 +12,5 @@ public sealed record PageRequest(
     long PartId = 0,
     DateOnly From = default,
     DateOnly To = default,
-    long FactoryId = 0);
+    long FactoryId = 0,
+    PermissionArea Area = PermissionArea.MobileMenus);

@@ -104,6 +104,10 @@ public sealed class PresentationModuleTests() : StandInTest(AppPlatform.Mobile, 
         await editor.SaveCommand.ExecuteAsync();
         var id = editor.SavedUser!.Id;
         Assert.Equal(("", new PageRequest(PageKind.Permissions, id, MenuId.Users)), (editor.Error, _ui.Opened.Single()));
+        var saved = new UserEditViewModel(id, Users, _context);
+        await saved.LoadAsync();
+        await saved.WpfPermissionsCommand.ExecuteAsync();
+        Assert.Equal(PermissionArea.WpfMenus, _ui.Opened.Last().Area);
 
         var permissions = new PermissionEditorViewModel(id, Users, _context);
         await permissions.LoadAsync();

@@ -55,14 +55,14 @@ public bool CanChangeRole=>!IsAdminDraft&&(_principal?.IsAdmin==true||_id==0);
 public bool CanEditRole=>CanChangeRole;
 public bool CanOpenPermissions=>_id>0&&_principal?.IsAdmin==true;
 public AsyncCommand MoreCommand=>ActionCommand(()=>More=!More);
-public AsyncCommand PermissionsCommand=>Command(OpenPermissionsAsync);
-public AsyncCommand PlatformPermissionsCommand=>Command(OpenPermissionsAsync);
-public AsyncCommand WpfPermissionsCommand=>Command(OpenPermissionsAsync);
-public AsyncCommand ActionPermissionsCommand=>Command(OpenPermissionsAsync);
-private async Task OpenPermissionsAsync(){
+public AsyncCommand PermissionsCommand=>Command(()=>OpenPermissionsAsync(PermissionArea.MobileMenus));
+public AsyncCommand PlatformPermissionsCommand=>Command(()=>OpenPermissionsAsync(PermissionArea.Platforms));
+public AsyncCommand WpfPermissionsCommand=>Command(()=>OpenPermissionsAsync(PermissionArea.WpfMenus));
+public AsyncCommand ActionPermissionsCommand=>Command(()=>OpenPermissionsAsync(PermissionArea.Actions));
+private async Task OpenPermissionsAsync(PermissionArea area){
 var accessState=await _service.LoadPermissionsAsync();
 if(_id==0||!accessState.Users.Any(user=>user.Id==_id))throw new ValidationException("Hãy lưu tài khoản trước khi phân quyền.");
-await Ui.Navigation.OpenAsync(new PageRequest(PageKind.Permissions,_id,MenuId.Users,default,0,default,default,0));
+await Ui.Navigation.OpenAsync(new PageRequest(PageKind.Permissions,_id,MenuId.Users,default,0,default,default,0,area));
 }
 public string RoleName=>IsAdminDraft?"Admin":SelectedRole?.Name??_roleName;
 public string PermissionCaption=>"Phân quyền";
