@@ -60,17 +60,22 @@ public sealed class PresentationModuleTests() : StandInTest(AppPlatform.Mobile, 
     }
 
     [Fact]
-    public async Task My_account_shows_the_password_and_changes_it_through_the_server()
+    public async Task My_account_changes_the_password_with_the_current_one_through_the_server()
     {
         await LoginAsync();
+        var kept = await _ui.ReadAsync(_session.User!.Id);
+        Assert.True(kept != Password && new PasswordHasher().Verify(Password, kept!)); // only a hash stays on the device
         var account = new AccountViewModel(Auth, new AccountService(_store, new PasswordHasher(), _session, _clock, Tracking, _ui), _context);
         await account.LoadAsync();
-        Assert.Equal(("Quản trị", Password), (account.Name, account.CurrentPassword));
+        Assert.Equal(("Quản trị", ""), (account.Name, account.CurrentPassword));
         account.Password = "ngan12";
         await account.SaveCommand.ExecuteAsync();
         Assert.Equal(("Mật khẩu cần ít nhất 8 ký tự.", "Password"), (account.Error, account.InvalidField));
 
         account.Password = "MatKhau@2027";
+        await account.SaveCommand.ExecuteAsync();
+        Assert.Equal("Mật khẩu hiện tại không đúng.", account.Error);
+        account.CurrentPassword = Password;
         await account.SaveCommand.ExecuteAsync();
         Assert.Equal(("", 1, (AppUser?)null), (account.Error, _ui.Logins, _session.User));
         await Assert.ThrowsAsync<PermissionException>(LoginAsync);
@@ -218,7 +223,7 @@ public sealed class PresentationModuleTests() : StandInTest(AppPlatform.Mobile, 
 }
 
 /// <summary>What the mobile front end supplies around the view models: navigation, dialogs that confirm, shares, the device and
-/// the remembered password of the signed-in account.</summary>
+/// the remembered password hash of the signed-in account.</summary>
 internal sealed class MobileUi : IAppNavigator, IUserDialogs, IFileShare, IDeviceContextProvider, IInternetConnection, ICurrentCredentialStore
 {
     private readonly Dictionary<long, string> _passwords = [];

@@ -62,7 +62,7 @@ public sealed class AuthenticationService(
         if (store is IRemoteAppStore remote)
         {
             var remoteUser = await remote.LoginAsync(userName, password, remember);
-            if (credentials is not null) await credentials.SaveAsync(remoteUser.Id, password, remember);
+            if (credentials is not null) await credentials.SaveAsync(remoteUser.Id, await Task.Run(() => passwords.Hash(password)), remember);
             return remoteUser;
         }
         var state = await store.ReadAsync();
@@ -86,7 +86,7 @@ public sealed class AuthenticationService(
         session.SignIn(user);
         await remembered.SaveAsync(
             remember ? new RememberedSession(user.Id, passwords.Stamp(user.Password), clock.Now.AddDays(30)) : null);
-        if (credentials is not null) await credentials.SaveAsync(user.Id, password, remember);
+        if (credentials is not null) await credentials.SaveAsync(user.Id, await Task.Run(() => passwords.Hash(password)), remember);
         return user with { Password = "" };
     }
 

@@ -17,14 +17,13 @@ public sealed class AccountViewModel : ViewModelBase
     }
     public string Name=>Ui.Session.User?.FullName??"";
     public string UserName=>"Tài khoản: "+Ui.Session.User?.UserName;
-    public string CurrentPassword {get=>_currentPassword;private set=>Set(ref _currentPassword,value);}
+    public string CurrentPassword {get=>_currentPassword;set=>Set(ref _currentPassword,value);}
     public string Password {get=>_password;set{if(Set(ref _password,value)){Changed(nameof(CanSave));Changed(nameof(HasChanges));}}}
     public bool HidePassword {get=>_hidePassword;private set{Set(ref _hidePassword,value);Changed(nameof(VisibilityText));}}
     public string VisibilityText=>HidePassword ? "Hiện" : "Ẩn";
     public bool CanSave=>!string.IsNullOrWhiteSpace(Password)&&Password.Length>=5;
     public bool Saved {get;private set;}
     public AsyncCommand TogglePasswordCommand=>ActionCommand(()=>HidePassword=!HidePassword);
-    public override Task LoadAsync()=>RunAsync(async()=>CurrentPassword=await _authentication.GetCurrentPasswordAsync());
     public AsyncCommand SaveCommand=>Command(async()=>
     {
         AccountService.ValidateNewPassword(Password);
