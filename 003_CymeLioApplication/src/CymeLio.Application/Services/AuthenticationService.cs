@@ -127,14 +127,6 @@ public sealed class AuthenticationService(
         return user;
     }
 
-    public async Task<string> GetCurrentPasswordAsync()
-    {
-        var user = session.User ?? throw new PermissionException("Vui lòng đăng nhập lại.");
-        var password = credentials is null ? null : await credentials.ReadAsync(user.Id);
-        if (password is null) throw new ValidationException("Vui lòng đăng nhập lại để xem mật khẩu hiện tại.");
-        return password;
-    }
-
     public async Task LogoutAsync()
     {
         if (store is IRemoteAppStore remote)
